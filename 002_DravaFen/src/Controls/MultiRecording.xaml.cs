@@ -1,0 +1,13 @@
+using System.Windows;
+using System.Windows.Controls;
+
+namespace DravaFen.Controls
+{
+    public partial class MultiRecording : UserControl
+    {
+        public MultiRecording()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,13 @@
+using System.Windows;
+using System.Windows.Controls;
+
+namespace DravaFen.Features.Edge
+{
+    public partial class EdgeServer : UserControl
+    {
+        public EdgeServer()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,109 @@
+using System;
+using System.Runtime.InteropServices;
+
+using GalaSoft.MvvmLight.CommandWpf;
+
+using MPLATFORMLib;
+
+using SoldeNia.WPF.Shared.TimeSource;
+using System.IO;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace DravaFen.Features.Inspector
+{
+    public class InspectorAudioService
+    {
+        private readonly ITimeSourceService timeSource;
+        private MWriterClass audioWriter;
+        private RelayCommand<bool> toggleSaveCmd;
+
+        public MFileClass AudioInput { get; }
+
+        public string Path { get; private set; }
+
+        public bool SaveAsSeparateFile { get; set; }
+
+        [JsonIgnore]
+        public RelayCommand<bool> ToggleSaveCmd =>
+            this.toggleSaveCmd ??= @toggleSaveCmd = new RelayCommand<bool>(v => SaveAsSeparateFile = v);
+
+        public bool IsConnected()
+        {
+            this.AudioInput.FileStateGet(out var state, out var bitrate);
+            return state == eMState.eMS_Running;
+        }
+
+        public bool IsRecording()
+        {
+            if (this.audioWriter == null)
+            {
+                return false;
+            }
+
+            this.audioWriter.ObjectStateGet(out var state);
+            return state == eMState.eMS_Running;
+        }
+
+        public void OpenAudioStream(string address)
+        {
+            AudioInput.FilePlayStop(0);
+            AudioInput.FileNameSet(address, "network.low_delay=true");
+            AudioInput.FilePlayStart();
+        }
+
+        public void SetDirectory(string directory)
+        {
+            SetPath(() => $@"{directory}\{timeSource.Now():HHmmss}.mp3");
+        }
+
+        public void SetPath(Func<string> path)
+        {
+            var newPath = path.Invoke();
+            this.Path = newPath;
+        }
+
+        public void Split(string path)
+        {
+            audioWriter?.WriterNameSet(path, string.Empty);
+        }
+
+        public void StopRecording()
+        {
+            this.audioWriter?.ObjectClose();
+            if (this.audioWriter != null)
+            {
+                Marshal.ReleaseComObject(audioWriter);
+            }
+        }
+
+        private void AudioInput_OnEventSafe(
+            string bsChannelID,
+            string bsEventName,
+            string bsEventParam,
+            object pEventObject)
+        {
+            if (bsEventParam == "close")
+            {
+                StopRecording();
+            }
+
+            if (pEventObject != null)
+            {
+                _ = Marshal.ReleaseComObject(pEventObject);
+            }
+        }
+
+        private void AudioWriter_OnEventSafe(
+            string bsChannelID,
+            string bsEventName,
+            string bsEventParam,
+            object pEventObject)
+        {
+            if (pEventObject != null)
+            {
+                _ = Marshal.ReleaseComObject(pEventObject);
+            }
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace DravaFen.Features.Rayfin
+{
+    public partial class RayfinDataDisplay
+    {
+        public RayfinDataDisplay()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,121 @@
+using GalaSoft.MvvmLight;
+using MPLATFORMLib;
+using SoldeNia.WPF.Shared.TimeSource;
+using System;
+using System.Drawing;
+using System.Runtime.InteropServices;
+
+namespace SoldeNia.WebRTC.Viewer
+{
+    public class TimecodeReader : ObservableObject, ITimeSourceService
+    {
+        private readonly MLiveClass mLiveClass;
+
+        private bool isStarted;
+        private DateTimeOffset timecode;
+        public DateTimeOffset Timecode
+        {
+            get => timecode;
+            private set => Set(ref timecode, value);
+        }
+
+        public DateTimeOffset Now() => Timecode;
+
+        public void Start()
+        {
+            isStarted = true;
+        }
+
+        public void Stop()
+        {
+            isStarted = false;
+        }
+
+        private string Decode(Bitmap b, int start, int end)
+        {
+            int width = b.Width / 32;
+            string s = "";
+            for (int i = start; i < end; i++)
+            {
+                int x = width / 2 + i * width;
+                Color color = b.GetPixel(x, 16);
+                if (color.R < 128 && color.G < 128 && color.B < 128)
+                {
+                    s += "0";
+                }
+                else
+                {
+                    s += "1";
+                }
+            }
+            return s;
+        }
+
+        private string GetTime(Bitmap b)
+        {
+            int hrs = Convert.ToInt32(Decode(b, 0, 8), 2);
+            int min = Convert.ToInt32(Decode(b, 8, 16), 2);
+            int sec = Convert.ToInt32(Decode(b, 16, 24), 2);
+            int frm = Convert.ToInt32(Decode(b, 24, 32), 2);
+            int ms = frm * 33;
+
+            return $"{hrs:D2}:{min:D2}:{sec:D2}.{ms:D3}";
+        }
+
+        private Bitmap MFrame2Bitmap(ref MFrame mFrame, out M_VID_PROPS vidProps)
+        {
+            mFrame.FrameVideoGetBytes(out int dataSize, out long pVidData);
+            mFrame.FrameAVPropsGet(out M_AV_PROPS avProps);
+
+            Bitmap? bp = null;
+            try
+            {
+                bp = new Bitmap(avProps.vidProps.nWidth, Math.Abs(avProps.vidProps.nHeight),
+                       avProps.vidProps.nRowBytes, System.Drawing.Imaging.PixelFormat.Format32bppRgb, new IntPtr(pVidData));
+            }
+            catch (Exception)
+            {
+            }
+            vidProps = avProps.vidProps;
+            return bp;
+        }
+
+        private void MLiveClass_OnFrameSafe(string bsChannelID, object pMFrame)
+        {
+            if (!isStarted)
+                return;
+
+            ParseFrame();
+        }
+
+        private void ParseFrame()
+        {
+            mLiveClass.ObjectFrameGet(out MFrame mFrame, string.Empty);
+            if (mFrame == null)
+            {
+                GC.Collect();
+                return;
+            }
+
+            using Bitmap bp = MFrame2Bitmap(ref mFrame, out M_VID_PROPS vidProps);
+            if (bp == null)
+            {
+                Marshal.ReleaseComObject(mFrame);
+                GC.Collect();
+                return;
+            }
+
+            using Bitmap txtP = bp.Clone(
+                    new Rectangle(0, bp.Height - 32, bp.Width, 32), bp.PixelFormat);
+
+            if (DateTime.TryParse(GetTime(txtP), out DateTime value))
+            {
+                TimeSpan time = DateTime.UtcNow - value;
+                Timecode = value;
+            }
+
+            Marshal.ReleaseComObject(mFrame);
+            GC.Collect();
+        }
+    }
+}

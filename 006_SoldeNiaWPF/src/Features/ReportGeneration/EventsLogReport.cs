@@ -1,0 +1,278 @@
+using OfficeOpenXml;
+
+using SoldeNia.WPF.Features.DataLogging;
+using SoldeNia.WPF.Features.Eventing.Models;
+
+using System.IO;
+using System.Text.RegularExpressions;
+
+namespace SoldeNia.WPF.Features.ReportGeneration;
+
+public class EventsLogReport : IReportFormat
+{
+	public bool IncludeEvents { get; }
+	public bool IncludePhotos { get; }
+	public bool IncludeVideos { get; }
+	public string Name { get; set; }
+
+	private readonly List<string> columnLabels = new List<string>
+	{ "Timestamp", "Surface Plan", "Event/Category", "Time Elapsed", "Video 1", "Video 2", "Video 3", "Video 4", "Video 5", "Photo 1", "Photo 2", "Photo 3", "Photo 4", "Notes", "Lat", "Long", "Heading", "Depth" };
+
+	private readonly List<int> columnWidths = new List<int>
+	{ 25, 40, 40, 15, 20, 20, 20, 20, 20, 15, 15, 15, 15, 45, 15, 15, 15, 15 };
+
+	struct localFuncInfo
+	{
+		public OfficeOpenXml.ExcelWorksheet sheet;
+		public FileInfo file;
+		public IEnumerable<SoldeNia.WPF.Features.DataLogging.DataLog> data;
+	}
+
+	/// <summary>
+	/// Returns the Data of the last log entry at or before dt, or empty when there is no log or dt
+	/// precedes the first entry. Assumes data is in ascending timestamp order, since Last takes the
+	/// latest match by position.
+	/// </summary>
+	private static string FindData(DateTimeOffset dt, ref localFuncInfo a)
+	{
+		if (!a.data.Any()) return string.Empty;
+		if (dt < a.data.First().Timestamp) return string.Empty;
+		return a.data.Last(d => d.Timestamp <= dt).Data;
+	}
+
+	private static void SetRange(ExcelRange range, object value, ref localFuncInfo a)
+	{
+		range.Merge = true;
+		range.Style.VerticalAlignment = OfficeOpenXml.Style.ExcelVerticalAlignment.Center;
+		a.sheet.SetValue(range.Start.Row, range.Start.Column, value);
+	}
+
+	/// <summary>
+	/// Builds a HYPERLINK formula whose path is relative to the report's folder, so the links keep
+	/// working when the report is moved together with the media.
+	/// </summary>
+	private static bool SetLink(int row, int col, string url, string operation, string linkText, ref localFuncInfo a)
+	{
+		var relative = Path.GetRelativePath(a.file.DirectoryName ?? a.file.FullName, url ?? string.Empty);
+		var r = a.sheet.Cells[row, col];
+		if (operation == "Image")
+		{
+			ReportPalette.ApplyFill(a.sheet.Cells[row, col], ReportPalette.PhotoBackground, ReportPalette.PhotoForeground);
+		}
+		if (operation == "Video")
+		{
+			ReportPalette.ApplyFill(a.sheet.Cells[row, col], ReportPalette.VideoBackground, ReportPalette.VideoForeground);
+		}
+		r.Formula = $"HYPERLINK(\"{relative}\", \"{linkText}\")";
+		return true;
+	}
+
+	public void Generate(
+	FileInfo file,
+	ExcelWorksheet sheet,
+	IEnumerable<string> titles,
+	Dictionary<string, string> projectDetails,
+	IEnumerable<EventRecord> events,
+	IEnumerable<OperationRecord> operations,
+	IEnumerable<SoldeNia.WPF.Features.DataLogging.DataLog> data)
+	{
+		var localConstraint = new localFuncInfo();
+		localConstraint.data = data;
+		localConstraint.sheet = sheet;
+		localConstraint.file = file;
+		try
+		{
+			// Set the widths of the columns for the sheet, this is universal across sheets
+			for (int i = 0; i < columnWidths.Count; i++)
+			{
+				var colnum = i + 1;
+				localConstraint.sheet.Column(colnum).Width = columnWidths[i];
+			}
+
+			var titlesArr = titles.ToArray();
+			if (titlesArr.Length != 0)
+			{
+				var tencell = localConstraint.sheet.Cells["A1"];
+				tencell.Style.Font.Size = 24;
+				tencell.Style.Font.Bold = true;
+				tencell.Value = titlesArr[0];
+			}
+
+			if (titlesArr.Length > 1)
+			{
+				var televencell = localConstraint.sheet.Cells["C1"];
+				televencell.Style.Font.Size = 24;
+				televencell.Style.Font.Bold = true;
+				televencell.Value = titlesArr[1];
+
+			}
+
+			int row = 3, col = 2;
+
+			//run through project details
+			foreach (var (key, value) in projectDetails)
+			{
+				localConstraint.sheet.SetValue(row, col, key + ":");
+				localConstraint.sheet.Cells[row, col].Style.HorizontalAlignment = OfficeOpenXml.Style.ExcelHorizontalAlignment.Right;
+
+				localConstraint.sheet.SetValue(row, col + 1, value);
+				if (col == 2)
+				{
+					col = 4;
+				}
+				else
+				{
+					col = 2;
+					row += 1;
+				}
+			}
+
+			row += 2;
+			ReportPalette.ApplyColumnHeader(localConstraint.sheet.Cells[$"A{row}:N{row}"]);
+			localConstraint.sheet.Row(row).Height = 25;
+
+			for (int i = 0; i < columnLabels.Count; i++)
+			{
+				localConstraint.sheet.SetValue(row, i + 1, columnLabels[i]);
+			}
+			var d = localConstraint.sheet.Cells[$"A{row}"];
+
+
+			//ok.  now we're going to need to handle the actual events
+			//we need to iterate on both events and operations, knowing that either one or the other will 
+			//always contain the smallest timestamp between the two, and that time is the time the operation will appear
+			var evt = events.GetEnumerator(); if (events.Any()) evt.MoveNext();
+			var ops = operations.GetEnumerator(); if (operations.Any()) ops.MoveNext();
+			var contentRow = row + 1;
+			bool eos = false; // end of stream
+			DateTimeOffset lastStart = DateTimeOffset.MinValue;
+			bool beginNewRow = false;
+
+			FileInfo[] videos = new FileInfo[7];
+			// Merges events and operations by timestamp. Each pass consumes whichever record is
+			// earlier, and every event takes two merged rows.
+			while (!eos)
+			{
+				// An exhausted or empty stream counts as MaxValue, so the other stream always wins
+				// the comparison.
+				var evtts = (events.Any()) ? ((evt?.Current != null) ? evt.Current.Timestamp : DateTimeOffset.MaxValue) : DateTimeOffset.MaxValue;
+				var opsts = (operations.Any()) ? ((ops?.Current != null) ? ops.Current.Timestamp : DateTimeOffset.MaxValue) : DateTimeOffset.MaxValue;
+
+				//allow mismatching enumerators
+				if (evt?.Current == null && ops?.Current == null) {eos= true; continue;}
+
+				if (evtts == DateTimeOffset.MaxValue && opsts == DateTimeOffset.MaxValue) eos = true;
+
+				// On equal timestamps, neither branch consumes anything and only the else branch
+				// runs.
+				if (evtts < opsts)
+				{
+
+					if (beginNewRow)
+					{
+						lastStart = DateTimeOffset.MinValue;
+						beginNewRow = false;
+					}
+
+					if (evt?.Current?.Category.Contains("Anomaly") == true)
+					{
+						ReportPalette.ApplyFill(localConstraint.sheet.Cells[$"A{contentRow}:N{contentRow + 1}"],
+							ReportPalette.AnomalyBackground, ReportPalette.AnomalyForeground);
+					}
+
+					SetRange(localConstraint.sheet.Cells[contentRow, 1, contentRow + 1, 1], evt?.Current.Timestamp.ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture), ref localConstraint);
+					SetRange(localConstraint.sheet.Cells[contentRow, 2, contentRow + 1, 2], evt?.Current.ProjectPlanItem, ref localConstraint);
+					SetRange(localConstraint.sheet.Cells[contentRow, 3, contentRow + 1, 3], evt?.Current.Category + " / " + evt?.Current.EventName, ref localConstraint);
+
+					// Elapsed time is shown only once a video has started. Example: start
+					// 10:00:00, event 10:02:30, shown as 00:02:30.
+					if (lastStart > DateTimeOffset.MinValue)
+					{
+						SetRange(localConstraint.sheet.Cells[contentRow, 4, contentRow + 1, 4], (evt?.Current.Timestamp - lastStart)?.ToString(@"hh\:mm\:ss", System.Globalization.CultureInfo.InvariantCulture), ref localConstraint);
+					}
+
+
+					if (videos.Any(v => v != null))
+					{
+						// Only channels 1 to 5 are linked, in columns E to I. Index 0 and channels
+						// above 5 are never written.
+						for (int chan = 1; chan < 6; chan++)
+						{
+							if (videos[chan] != null)
+								SetLink(contentRow, 4 + chan, videos[chan].FullName, "Video", $"vid{chan}", ref localConstraint);
+						}
+					}
+
+					SetRange(localConstraint.sheet.Cells[contentRow, 11, contentRow + 1, 11], evt?.Current.Data, ref localConstraint);
+
+					var logData = FindData(evt?.Current.Timestamp ?? DateTimeOffset.MinValue, ref localConstraint);
+
+					SetRange(localConstraint.sheet.Cells[contentRow, 14, contentRow + 1, 14], logData, ref localConstraint);
+					localConstraint.sheet.Cells[contentRow, 12, contentRow + 1, 12].Merge = true;
+					localConstraint.sheet.Cells[contentRow, 13, contentRow + 1, 13].Merge = true;
+					// Takes latitude and longitude from a GGA sentence in the log data. Groups 3
+					// and 5 are the values, and groups 4 and 6 are the hemispheres, where S or W
+					// adds a minus sign.
+					var gps = Regex.Match(logData, @"(\$\w\wGGA),([^,]+),([^,]+),([^,]+),([^,]+),([^,]+),([^,]+)");
+					if (gps.Success)
+					{
+						SetRange(localConstraint.sheet.Cells[contentRow, 12, contentRow + 1, 12], (gps.Groups[4].Value == "S" ? "-" : "") + gps.Groups[3].Value, ref localConstraint);
+						SetRange(localConstraint.sheet.Cells[contentRow, 13, contentRow + 1, 13], (gps.Groups[6].Value == "W" ? "-" : "") + gps.Groups[5].Value, ref localConstraint);
+					}
+
+					//move to next value
+					if (evt != null)
+						evt.MoveNext();
+
+				}
+				// When an event was just handled, opsts is usually greater than evtts, so this
+				// falls to the else branch and moves down two rows after the event.
+				if (opsts < evtts)
+				{
+					string type = string.Empty;
+					if (ops?.Current?.Service.Contains("Recording") == true) type = "Video";
+					if (ops?.Current?.Service.Contains("Still") == true || ops?.Current?.Service.Contains("Framegrab") == true) type = "Image";
+
+					int chan = 0;
+					// The channel comes from "ChN" in the service name. It stays 0 when there is
+					// no match or the number does not parse.
+					if (Regex.Match(ops?.Current?.Service ?? String.Empty, @"Ch(\d+)") is { Success: true } matched) Int32.TryParse(matched.Groups[1].Value, out chan);
+
+					var why = ops?.Current.Data;
+
+					var @in = Path.Combine(localConstraint.file.DirectoryName ?? string.Empty, why ?? string.Empty);
+					if (string.IsNullOrEmpty(@in)) {if (ops != null) ops.MoveNext(); continue;}
+					if (type == "Video" && ops?.Current?.Description == "File Completed")
+					{
+						// Completing any channel clears every channel, so later events get no
+						// video links until a new file starts.
+						videos = new FileInfo[7];
+					}
+					if (type == "Video" && ops?.Current?.Description == "File Started")
+					{
+						lastStart = ops.Current.Timestamp;
+						videos[chan] = new FileInfo(@in);
+					}
+
+					// Photos are linked on the second row of the preceding event, in columns J to
+					// M for channels 1 to 4.
+					if (type == "Image" && chan > 0 && ops is { Current.Data: not null })
+					{
+						SoldeNia.WPF.Features.ReportGeneration.EventsLogReport.SetLink(contentRow - 1, 4 + chan, @in, String.IsNullOrEmpty(type) ? String.Empty : type, $"ph{chan}", ref localConstraint);
+					}
+
+					if (ops != null)
+						ops.MoveNext();
+				}
+				else
+				{
+					contentRow += 2;
+				}
+			}
+
+		}
+		catch (Exception)
+		{
+		}
+	}
+}
