@@ -2,14 +2,16 @@ using System;
 using System.Text;
 using System.Timers;
 using MPLATFORMLib;
+using SymeBex.DVR.Interfaces;
 using SymeBex.Interfaces;
+using Timer = System.Timers.Timer;
 
 namespace SymeBex.DVR.Services
 {
     /// <summary>
     /// Polls writer statistics while the writer is running and raises change events.
     /// </summary>
-    public class RecordingStatsService: IRecordingTimer
+    public class RecordingStatsService: IRecordingTimer, IRecordingStats
     {
         public event EventHandler<int> BufferChanged;
         public event EventHandler BufferExceeded;
@@ -21,6 +23,17 @@ namespace SymeBex.DVR.Services
         private readonly MWriterClass writer;
 
         private int buffer;
+
+        /// <summary>
+        /// Polls the writer once a second between its "start" and "stop" events.
+        /// </summary>
+        public RecordingStatsService(MWriterClass writer)
+        {
+            this.writer = writer ?? throw new ArgumentNullException(nameof(writer));
+            timer = new Timer(TimeSpan.FromSeconds(1).TotalMilliseconds) { AutoReset = true };
+            timer.Elapsed += Timer_Elapsed;
+            writer.OnEvent += MWriter_OnEventSafe;
+        }
 
         public int Buffer
         {

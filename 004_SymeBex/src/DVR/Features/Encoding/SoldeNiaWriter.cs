@@ -84,6 +84,41 @@ namespace SymeBex.DVR.Features.Encoding
 
         public bool UseGPU { get; set; } = false;
 
+        /// <summary>
+        /// Files are written through the given writer in the given container format ("mp4",
+        /// "mpegts") and protocol ("" for files, e.g. "srt://" for streams). Splitting is off until
+        /// IsSplittingEnabled is set; the split interval starts at 30 minutes until SetSplitTime.
+        /// </summary>
+        public SoldeNiaWriter(string format, string protocol, string appName, VideoScalingService scalingService, MWriterClass writer, RecordingStatsService recordingStats, ITimeSourceService timeSourceService)
+        {
+            this.format = format;
+            this.protocol = protocol;
+            this.appName = appName;
+            this.scalingService = scalingService;
+            this.writer = writer ?? throw new ArgumentNullException(nameof(writer));
+            this.recordingStats = recordingStats;
+            this.timeSourceService = timeSourceService;
+
+            codecs = Enumerable.Empty<string>();
+            encodingStarted = new TaskCompletionSource();
+            // "file-close-info" carries the closed file as name='...' start='...' len='...'
+            // (len in seconds), in the same key='value' form as the writer props.
+            fileNameRegex = new Regex(@"name='([^']*)'");
+            fileStartRegex = new Regex(@"start='([^']*)'");
+            fileLenRegex = new Regex(@"len='([^']*)'");
+
+            splitTimer = new Timer { AutoReset = true, Interval = TimeSpan.FromMinutes(30).TotalMilliseconds };
+            splitTimer.Elapsed += SplitTimer_Elapsed;
+            writer.OnEvent += SoldeNiaMultiTransportWriter_OnEventSafe;
+
+            if (recordingStats != null)
+            {
+                recordingStats.BufferExceeded += RecordingStats_BufferExceeded;
+                recordingStats.RecordingDurationChanged += RecordingStats_RecordingDurationChanged;
+                recordingStats.RecordingError += RecordingStats_RecordingError;
+            }
+        }
+
         public static IEnumerable<string> GetCodecs() => GetCodecs(new MWriterClass());
 
         public static IEnumerable<string> GetCodecs(MWriterClass writer)
