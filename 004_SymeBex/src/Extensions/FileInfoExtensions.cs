@@ -1,3 +1,4 @@
+using System.IO;
 namespace SymeBex.Extensions
 {
     public static class FileInfoExtensions
