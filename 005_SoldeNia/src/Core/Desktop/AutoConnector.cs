@@ -2,6 +2,7 @@ using SoldeNia.WPF.Infrastructure.Communication;
 using System;
 using System.Threading.Tasks;
 using System.Timers;
+using Timer = System.Timers.Timer;
 
 namespace SoldeNia.Core.Desktop
 {
