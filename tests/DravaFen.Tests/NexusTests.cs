@@ -1,0 +1,143 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading.Tasks;
+using MLCHARGENLib;
+using SoldeNia.Nexus;
+using SoldeNia.Nexus.Services;
+using Xunit;
+
+namespace DravaFen.Tests
+{
+    public class NexusTests
+    {
+        private sealed class FakeRecorder : INexusRecorder
+        {
+            public string Started;
+            public int Stops;
+            public bool IsRecording { get; private set; }
+            public string Path { get; private set; } = string.Empty;
+            public void Split(string name) { }
+            public Task StartAsync() => StartAsync("default");
+            public Task StartAsync(string filename)
+            {
+                Started = filename;
+                Path = System.IO.Path.Combine("rec", filename + ".mp4");
+                IsRecording = true;
+                return Task.CompletedTask;
+            }
+            public Task StopAsync()
+            {
+                Stops++;
+                IsRecording = false;
+                return Task.CompletedTask;
+            }
+        }
+
+        private sealed class FakePreview : INexusPreview
+        {
+            public bool IsStarted => true;
+            public Task<bool> TakeFramegrabAsync(string path)
+            {
+                File.WriteAllBytes(path, new byte[] { 1, 2, 3 });
+                return Task.FromResult(true);
+            }
+        }
+
+        private static (NexusTCPServer server, NexusRecordingService recording, FakeRecorder recorder) StartServer()
+        {
+            var recorder = new FakeRecorder();
+            var recording = new NexusRecordingService(recorder);
+            var server = new NexusTCPServer(IPAddress.Loopback, 0);
+            var preview = new FakePreview();
+            _ = new NexusService(preview, recording, server, new NexusOverlayer(preview, new CoMLCharGenClass()), "1.2.3");
+            server.Start();
+            return (server, recording, recorder);
+        }
+
+        private static async Task<string> AskAsync(StreamReader reader, StreamWriter writer, string request)
+        {
+            await writer.WriteLineAsync(request);
+            var line = reader.ReadLineAsync();
+            Assert.True(await Task.WhenAny(line, Task.Delay(5000)) == line, "no answer from the Nexus server");
+            return await line;
+        }
+
+        [Fact]
+        public async Task ClientRequestsReachTheRecorder()
+        {
+            var (server, _, recorder) = StartServer();
+            using (server)
+            using (var client = new TcpClient())
+            {
+                await client.ConnectAsync(IPAddress.Loopback, server.Port);
+                using var stream = client.GetStream();
+                using var reader = new StreamReader(stream, Encoding.ASCII);
+                using var writer = new StreamWriter(stream, Encoding.ASCII) { NewLine = "\r\n", AutoFlush = true };
+
+                Assert.Equal("OK,VERSION,1.2.3", await AskAsync(reader, writer, "VERSION"));
+                Assert.Equal($"OK,START,{Path.Combine("rec", "line42.mp4")}", await AskAsync(reader, writer, "START,line42"));
+                Assert.Equal("line42", recorder.Started);
+                Assert.Equal("OK,STATUS,RECORDING", await AskAsync(reader, writer, "status"));
+                Assert.Equal("OK,STOP", await AskAsync(reader, writer, "STOP"));
+                Assert.Equal(1, recorder.Stops);
+                Assert.Equal("OK,STATUS,STOPPED", await AskAsync(reader, writer, "STATUS"));
+            }
+        }
+
+        [Fact]
+        public async Task SurveyTimeBecomesTheTimeSourceAndBadTimeIsRefused()
+        {
+            var (server, recording, _) = StartServer();
+            using (server)
+            using (var client = new TcpClient())
+            {
+                await client.ConnectAsync(IPAddress.Loopback, server.Port);
+                using var stream = client.GetStream();
+                using var reader = new StreamReader(stream, Encoding.ASCII);
+                using var writer = new StreamWriter(stream, Encoding.ASCII) { NewLine = "\r\n", AutoFlush = true };
+
+                Assert.StartsWith("ERROR,TIME", await AskAsync(reader, writer, "TIME,not a time"));
+                Assert.False(recording.HasTime);
+
+                Assert.Equal("OK,TIME", await AskAsync(reader, writer, "TIME,2020-01-02T03:04:05Z"));
+                Assert.True(recording.HasTime);
+                var now = recording.Now();
+                Assert.InRange(now, new DateTimeOffset(2020, 1, 2, 3, 4, 5, TimeSpan.Zero), new DateTimeOffset(2020, 1, 2, 3, 5, 5, TimeSpan.Zero));
+
+                Assert.Equal("ERROR,JUMP,unknown command", await AskAsync(reader, writer, "JUMP,1"));
+                Assert.Equal("ERROR,OVERLAY,expected OVERLAY,line,text", await AskAsync(reader, writer, "OVERLAY,x"));
+            }
+        }
+
+        [Fact]
+        public async Task StillIsSavedWhereTheSurveyProgramAsks()
+        {
+            var (server, _, _) = StartServer();
+            string dir = Path.Combine(Path.GetTempPath(), "nexus-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            try
+            {
+                using (server)
+                using (var client = new TcpClient())
+                {
+                    await client.ConnectAsync(IPAddress.Loopback, server.Port);
+                    using var stream = client.GetStream();
+                    using var reader = new StreamReader(stream, Encoding.ASCII);
+                    using var writer = new StreamWriter(stream, Encoding.ASCII) { NewLine = "\r\n", AutoFlush = true };
+
+                    string file = Path.Combine(dir, "still.png");
+                    Assert.Equal("OK,STILL", await AskAsync(reader, writer, "STILL," + file));
+                    Assert.True(File.Exists(file));
+                    Assert.Equal("OK,OVERLAY", await AskAsync(reader, writer, "OVERLAY,2,KP 12.345"));
+                }
+            }
+            finally
+            {
+                Directory.Delete(dir, true);
+            }
+        }
+    }
+}
