@@ -125,6 +125,13 @@ namespace SymeBex.FenreRia.Models
             }
         }
 
+        /// <summary>
+        /// Picks the external audio device with its gain (see MLive).
+        /// </summary>
+        public void SetAudioDevice(string device, int gain) => Extensions.MLive.SetAudioDevice(this, device, gain);
+
+        public void SetAudioGain(int gain) => Extensions.MLive.SetAudioGain(this, gain);
+
         public void InputSet(string name)
         {
             DeviceSet("video::line-in", name, string.Empty);

@@ -1,4 +1,5 @@
 using MPLATFORMLib;
+using SoldeNia.Core.Services;
 using SoldeNia.Standard.Enum;
 using SoldeNia.WPF.Infrastructure.Logging;
 using SoldeNia.WPF.Shared.Medialooks;
@@ -6,6 +7,7 @@ using SoldeNia.WPF.Shared.WPF;
 using SymeBex.FenreRia.Interfaces;
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.Drawing;
 using System.Runtime.InteropServices;
 using System.Threading;
@@ -52,8 +54,13 @@ namespace SymeBex.FenreRia.Models
         private long startCount;
         private long stopCount;
 
-        public FenreRiaWebRTCInput()
+        /// <summary>
+        /// Each channel's input writes its own log, e.g. channel 2 to ./log/WebRTCInput2.log.
+        /// </summary>
+        public FenreRiaWebRTCInput(int id)
         {
+            logger = new FileLoggingService(new FileInfo($"./log/WebRTCInput{id}.log"), true);
+
             // Interlocked because inputs may be created on different threads; each instance gets a
             // distinct id for its log lines.
             instanceId = Interlocked.Increment(ref nextId);

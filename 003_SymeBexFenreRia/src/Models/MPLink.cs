@@ -22,6 +22,16 @@ public class MPLink : MFileClass, IFileClass, IPreviewInput, IStreamInput, IAudi
 	public event EventHandler<bool?> IsStartedChanged;
 	public event EventHandler<Size> ResolutionChanged;
 
+	/// <summary>
+	/// The file object plays the address; the live object takes its picture over an "mp://" link
+	/// so it can be used as a live input.
+	/// </summary>
+	public MPLink()
+	{
+		liveClass = new MLiveClass();
+		OnEvent += SoldeNiaFileClass_OnEventSafe;
+	}
+
 	public bool HasSignal
 	{
 		get;
@@ -147,6 +157,14 @@ public class MPLink : MFileClass, IFileClass, IPreviewInput, IStreamInput, IAudi
 	public void SetAudioGain(int gain)
 	{
 		liveClass?.SetAudioGain(gain);
+	}
+
+	/// <summary>
+	/// Starts again on the address and properties of the last start.
+	/// </summary>
+	public Task StartAsync()
+	{
+		return StartAsync(GetAddress(), Parameters ?? string.Empty);
 	}
 
 	public Task StartAsync(string address)

@@ -13,6 +13,7 @@ using System.Runtime.InteropServices;
 using System.Text.Json.Serialization;
 using System.Threading.Tasks;
 using System.Timers;
+using Timer = System.Timers.Timer;
 
 namespace SymeBex.FenreRia.Models
 {

@@ -16,6 +16,7 @@ using System.Runtime.InteropServices;
 using System.Text.Json.Serialization;
 using System.Threading.Tasks;
 using System.Timers;
+using Timer = System.Timers.Timer;
 using ILogger = SoldeNia.WPF.Infrastructure.Logging.ILogger;
 
 namespace SymeBex.FenreRia.Models

@@ -34,19 +34,19 @@ namespace SymeBex.FenreRia.Services
 
         private void FillInputDevices()
         {
-            _ = livesource.DeviceGetCount(0, "video", out int count);
+            livesource.DeviceGetCount(0, "video", out int count);
             string devName;
             string devPath;
             for (int i = 0; i < count; i++)
             {
-                _ = livesource.DeviceGetByIndex(0, "video", i, out devName, out devPath);
+                livesource.DeviceGetByIndex(0, "video", i, out devName, out devPath);
                 // Devices are kept only when their name contains a valid capture name, and names
                 // containing "magewell" are excluded regardless of case.
                 if (ValidInputService.Instance.ValidCaptureDevices.Any(v => devName.Contains(v, System.StringComparison.OrdinalIgnoreCase)) && !devName.ToLower().Contains("magewell"))
                 {
                     try
                     {
-                        _ = livesource.DeviceSet("video", devName, string.Empty);
+                        livesource.DeviceSet("video", devName, string.Empty);
                     }
                     catch
                     {
@@ -54,14 +54,14 @@ namespace SymeBex.FenreRia.Services
                     }
 
                     // Enables per-frame data on the device before its inputs are read.
-                    _ = livesource.PropsSet("object::on_frame.data", "true");
+                    livesource.PropsSet("object::on_frame.data", "true");
 
                     IEnumerable<string> inputNames = livesource.GetVideoInputs();
 
                     Dictionary<string, IEnumerable<string>> formats = new Dictionary<string, IEnumerable<string>>();
                     foreach (string name in inputNames)
                     {
-                        _ = livesource.InputSet(name);
+                        livesource.InputSet(name);
 
                         IEnumerable<string> inputs = livesource.GetVideoFormats();
                         List<string> actualInputs = new List<string>();

@@ -54,7 +54,7 @@ namespace SymeBex.FenreRia.ViewModels
                 {
                     // deviceName is reused across iterations, so each slot takes whatever name
                     // this call leaves in it.
-                    live.DeviceGetByIndex(0, "ext_audio", i, ref deviceName, ref description);
+                    live.DeviceGetByIndex(0, "ext_audio", i, out deviceName, out description);
                     deviceArray[i] = deviceName;
                 }
             }
