@@ -267,7 +267,9 @@ namespace SymeBex.FenreRia.Models
             finally
             {
                 // Frees the probe writer's COM object whether the probe succeeded or not.
-                Marshal.ReleaseComObject(writer);
+                // Only a COM writer has a reference to release (the stand-in's writer is a plain object).
+                if (Marshal.IsComObject(writer))
+                    Marshal.ReleaseComObject(writer);
             }
 
             return false;

@@ -1,0 +1,96 @@
+using OnvifDiscovery;
+using SoldeNia.Core.Desktop.Interfaces;
+using SoldeNia.WPF.Shared.EventLogs;
+using SymeBex.FenreRia.Models;
+using SymeBex.FenreRia.ViewModels;
+using Xunit;
+
+namespace DravaFen.Tests;
+
+[Collection("EventLogService")]
+public class OnvifCameraTests : IDisposable
+{
+    private readonly string folder = Directory.CreateTempSubdirectory().FullName;
+
+    public OnvifCameraTests()
+    {
+        EventLogService.LogFile = Path.Combine(folder, "EventLog.txt");
+    }
+
+    public void Dispose() => Directory.Delete(folder, true);
+
+    [Fact]
+    public async Task TheFinderNamesEachDiscoveredCameraByMakerAndDecodedModel()
+    {
+        var device = new DiscoveryDevice { Mfr = "Acme", Model = "Dome%20Cam%205", Address = "127.0.0.1" };
+        lock (Discovery.Devices)
+        {
+            Discovery.Devices.Add(device);
+        }
+
+        try
+        {
+            var finder = new OnvifCameraFinder();
+            var found = new TaskCompletionSource<IOnvifCamera>(TaskCreationOptions.RunContinuationsAsynchronously);
+            var completed = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+            finder.CameraFound += (_, c) => found.TrySetResult(c);
+            finder.SearchComplete += (_, _) => completed.TrySetResult();
+
+            var search = finder.StartAsync();
+            var camera = await found.Task.WaitAsync(TimeSpan.FromSeconds(5));
+            // Stopping cancels the pass, which still reports that the search is complete.
+            finder.Stop();
+            await search.WaitAsync(TimeSpan.FromSeconds(5));
+            await completed.Task.WaitAsync(TimeSpan.FromSeconds(5));
+
+            Assert.Equal("Acme Dome Cam 5", camera.CameraName);
+            Assert.Equal("127.0.0.1", camera.IPAddress);
+        }
+        finally
+        {
+            lock (Discovery.Devices)
+            {
+                Discovery.Devices.Remove(device);
+            }
+        }
+    }
+
+    [Fact]
+    public async Task TheRtspAddressCarriesTheLoginAndRayfinsGetTheirFixedStream()
+    {
+        var grabber = new OnvifCoreRTSPGrabber();
+
+        var address = await grabber.GetRTSPUriAsync("admin", "secret", "127.0.0.1");
+        Assert.Equal("rtsp://admin:secret@127.0.0.1/", address.ToString());
+
+        var onvif = new OnvifCameraControlVM(new OnvifCamera("Acme Dome", "127.0.0.1"), grabber)
+        {
+            Username = "admin",
+            Password = "secret"
+        };
+        Assert.Equal(address, await onvif.GetRTSPAddress());
+        Assert.Equal(address, onvif.RTSPAddress);
+        Assert.False(onvif.IsFetchingAddress);
+
+        // A Rayfin is not asked: its stream is always on port 5540, channel ch0.
+        var rayfin = new OnvifCameraControlVM(new OnvifCamera("SoldeNia Rayfin #12 v3.1", "127.0.0.1"), grabber);
+        Assert.Equal(new Uri("rtsp://127.0.0.1:5540/ch0"), await rayfin.GetRTSPAddress());
+        Assert.Null(rayfin.RTSPAddress);
+    }
+
+    [Theory]
+    [InlineData("SoldeNia Rayfin #123 v2.1", "SoldeNia Rayfin #123", "123", "2.1")]
+    [InlineData("SoldeNia Rayfin: Port #7 v1.0.4", "SoldeNia Rayfin: Port #7", "7", "1.0.4")]
+    // A name that does not follow the pattern is kept whole, without serial number or version.
+    [InlineData("Acme Dome", "Acme Dome", null, null)]
+    public void TheRayfinModelReadsSerialNumberAndVersionFromItsName(string name, string cameraName, string serial, string version)
+    {
+        var camera = new RayfinCamera(name, "127.0.0.1", false);
+
+        Assert.Equal(cameraName, camera.CameraName);
+        Assert.Equal(serial, camera.SerialNumber);
+        Assert.Equal(version, camera.Version);
+        Assert.False(camera.IsLegacy);
+        Assert.True(new RayfinCamera(name, "127.0.0.1", false, true).IsLegacy);
+    }
+}
