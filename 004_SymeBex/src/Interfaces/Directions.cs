@@ -1,13 +1,11 @@
 namespace SymeBex.Interfaces
 {
     /// <summary>
-    /// Where an item moves in the stacking order: ToFront/FRONT on top, ToBack/BACK underneath.
+    /// Where an item moves in the stacking order.
     /// </summary>
     public enum Directions
     {
-        FRONT,
-        BACK,
-        ToFront = FRONT,
-        ToBack = BACK
+        ToFront,
+        ToBack
     }
 }

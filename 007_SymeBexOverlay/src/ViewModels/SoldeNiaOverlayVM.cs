@@ -598,7 +598,7 @@ namespace SymeBex.Overlay.ViewModels
         }
         void NewOverlay_Moved(object sender, Directions e)
         {
-            if (e == Directions.FRONT)
+            if (e == Directions.ToFront)
             {
                 MoveToFront(sender as BaseOverlayVM);
             }
