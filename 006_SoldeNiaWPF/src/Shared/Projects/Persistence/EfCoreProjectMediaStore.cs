@@ -1,3 +1,4 @@
+using Microsoft.EntityFrameworkCore;
 using SoldeNia.WPF.Shared.Abstractions;
 
 namespace SoldeNia.WPF.Shared.Projects.Persistence;

@@ -1,3 +1,4 @@
+using Microsoft.EntityFrameworkCore;
 namespace SoldeNia.WPF.Shared.Projects.Persistence;
 
 /// <summary>

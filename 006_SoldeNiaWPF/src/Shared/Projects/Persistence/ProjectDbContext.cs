@@ -1,3 +1,4 @@
+using Microsoft.EntityFrameworkCore;
 using SoldeNia.WPF.Features.DataDefinition;
 using SoldeNia.WPF.Features.DataLogging.Persistence;
 using SoldeNia.WPF.Features.Eventing.Models;

@@ -1,0 +1,13 @@
+namespace SoldeNia.WPF.Shared.Paths
+{
+    /// <summary>
+    /// Resolves the time tags of a path template (${YYYY}, ${MM}, ${HH}...).
+    /// </summary>
+    public interface IPathTimeParsingService
+    {
+        /// <summary>
+        /// Resolves the time tags with the current time; other tags stay.
+        /// </summary>
+        string ParseTime(string template);
+    }
+}
