@@ -1,0 +1,206 @@
+using System;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading.Tasks;
+using GalaSoft.MvvmLight;
+using SoldeNia.WPF.Shared.Notifications;
+
+namespace SoldeNia.WPF.Infrastructure.Communication
+{
+    /// <summary>
+    /// A UDP communicator bound to one local port. Received datagrams are raised as text; sent
+    /// text goes to the address set in <see cref="Address"/> ("IP" and "Port"), or, when none is
+    /// set, back to whoever sent the last datagram.
+    /// </summary>
+    public class SubCUDP : ObservableObject, ICommunicator
+    {
+        private readonly object sync = new();
+        private UdpClient client;
+        private IPEndPoint lastRemote;
+        private bool isConnected;
+        private bool isSending;
+
+        public SubCUDP(int port)
+        {
+            Port = port;
+        }
+
+        public event EventHandler<string> DataReceived;
+
+        public event EventHandler<bool> IsConnectedChanged;
+
+        public event EventHandler<bool> IsSendingChanged;
+
+#pragma warning disable CS0067 // nothing to notify yet; the interface asks for the event
+        public event EventHandler<NotifyEventArgs> Notify;
+#pragma warning restore CS0067
+
+        public CommunicatorAddress Address { get; set; } = new();
+
+        public string Append { get; set; } = string.Empty;
+
+        public bool IsConnected
+        {
+            get => isConnected;
+            private set
+            {
+                if (Set(ref isConnected, value))
+                {
+                    RaisePropertyChanged(nameof(Status));
+                    IsConnectedChanged?.Invoke(this, value);
+                }
+            }
+        }
+
+        public bool IsSending
+        {
+            get => isSending;
+            private set
+            {
+                if (Set(ref isSending, value))
+                {
+                    IsSendingChanged?.Invoke(this, value);
+                }
+            }
+        }
+
+        public Func<string, string> Output { get; set; } = s => s;
+
+        public int Port { get; }
+
+        public string Prepend { get; set; } = string.Empty;
+
+        public string Status => IsConnected ? $"Listening on {Port}" : "Disconnected";
+
+        public Task<bool> ConnectAsync()
+        {
+            lock (sync)
+            {
+                if (client == null)
+                {
+                    try
+                    {
+                        client = new UdpClient(new IPEndPoint(IPAddress.Any, Port));
+                    }
+                    catch (SocketException)
+                    {
+                        // The port is taken.
+                        return Task.FromResult(false);
+                    }
+
+                    _ = ReceiveAsync(client);
+                }
+            }
+
+            IsConnected = true;
+            return Task.FromResult(true);
+        }
+
+        public Task<bool> ConnectAsync(CommunicatorAddress address)
+        {
+            Address = address ?? new CommunicatorAddress();
+            return ConnectAsync();
+        }
+
+        public Task DisconnectAsync()
+        {
+            lock (sync)
+            {
+                client?.Dispose();
+                client = null;
+            }
+
+            IsConnected = false;
+            return Task.CompletedTask;
+        }
+
+        /// <summary>
+        /// Sends the text with Prepend and Append around it. Nothing is sent while disconnected
+        /// or when there is nowhere to send to.
+        /// </summary>
+        public async Task SendAsync(CommunicationData data)
+        {
+            var udp = client;
+            var remote = Destination();
+            if (udp == null || remote == null || data == null)
+            {
+                return;
+            }
+
+            var bytes = Encoding.UTF8.GetBytes(Prepend + data.Data + Append);
+            IsSending = true;
+            try
+            {
+                await udp.SendAsync(bytes, bytes.Length, remote);
+            }
+            catch (Exception e) when (e is SocketException || e is ObjectDisposedException)
+            {
+            }
+            finally
+            {
+                IsSending = false;
+            }
+        }
+
+        /// <summary>
+        /// Sends and returns the next text received, or an empty string after five seconds.
+        /// </summary>
+        public async Task<string> SendSyncAsync(CommunicationData data)
+        {
+            var reply = new TaskCompletionSource<string>();
+            void Handler(object sender, string e) => reply.TrySetResult(e);
+            DataReceived += Handler;
+            try
+            {
+                await SendAsync(data);
+                var done = await Task.WhenAny(reply.Task, Task.Delay(TimeSpan.FromSeconds(5)));
+                return done == reply.Task ? reply.Task.Result : string.Empty;
+            }
+            finally
+            {
+                DataReceived -= Handler;
+            }
+        }
+
+        public override string ToString() => $"UDP {Port}";
+
+        private IPEndPoint Destination()
+        {
+            if (IPAddress.TryParse(Address?["IP"], out var ip) && int.TryParse(Address["Port"], out var port))
+            {
+                return new IPEndPoint(ip, port);
+            }
+
+            return lastRemote;
+        }
+
+        private async Task ReceiveAsync(UdpClient udp)
+        {
+            while (true)
+            {
+                UdpReceiveResult result;
+                try
+                {
+                    result = await udp.ReceiveAsync();
+                }
+                catch (ObjectDisposedException)
+                {
+                    return;
+                }
+                catch (SocketException)
+                {
+                    if (client != udp)
+                    {
+                        return;
+                    }
+
+                    continue;
+                }
+
+                lastRemote = result.RemoteEndPoint;
+                DataReceived?.Invoke(this, (Output ?? (s => s))(Encoding.UTF8.GetString(result.Buffer)));
+            }
+        }
+    }
+}
