@@ -33,6 +33,7 @@ namespace SoldeNia.WPF.Infrastructure.Settings
                 throw new InvalidOperationException($"{typeof(T)} has no integer property marked PrimaryKey.");
             }
 
+            file.Refresh();
             if (file.Exists)
             {
                 items.AddRange(JsonSerializer.Deserialize<List<T>>(File.ReadAllText(file.FullName), Options) ?? new List<T>());
