@@ -57,12 +57,34 @@ namespace DravaFen.Tests
             return (server, recording, recorder);
         }
 
-        private static async Task<string> AskAsync(StreamReader reader, StreamWriter writer, string request)
+        /// <summary>
+        /// A survey program's connection: one line a request, one line an answer.
+        /// </summary>
+        private sealed class SurveyClient : IDisposable
         {
-            await writer.WriteLineAsync(request);
-            var line = reader.ReadLineAsync();
-            Assert.True(await Task.WhenAny(line, Task.Delay(5000)) == line, "no answer from the Nexus server");
-            return await line;
+            private readonly TcpClient client = new();
+            private StreamReader reader;
+            private StreamWriter writer;
+
+            public static async Task<SurveyClient> ConnectAsync(NexusTCPServer server)
+            {
+                var survey = new SurveyClient();
+                await survey.client.ConnectAsync(IPAddress.Loopback, server.Port);
+                var stream = survey.client.GetStream();
+                survey.reader = new StreamReader(stream, Encoding.ASCII);
+                survey.writer = new StreamWriter(stream, Encoding.ASCII) { NewLine = "\r\n", AutoFlush = true };
+                return survey;
+            }
+
+            public async Task<string> AskAsync(string request)
+            {
+                await writer.WriteLineAsync(request);
+                var line = reader.ReadLineAsync();
+                Assert.True(await Task.WhenAny(line, Task.Delay(5000)) == line, "no answer from the Nexus server");
+                return await line;
+            }
+
+            public void Dispose() => client.Dispose();
         }
 
         [Fact]
@@ -70,20 +92,16 @@ namespace DravaFen.Tests
         {
             var (server, _, recorder) = StartServer();
             using (server)
-            using (var client = new TcpClient())
+            using (var client = await SurveyClient.ConnectAsync(server))
             {
-                await client.ConnectAsync(IPAddress.Loopback, server.Port);
-                using var stream = client.GetStream();
-                using var reader = new StreamReader(stream, Encoding.ASCII);
-                using var writer = new StreamWriter(stream, Encoding.ASCII) { NewLine = "\r\n", AutoFlush = true };
 
-                Assert.Equal("OK,VERSION,1.2.3", await AskAsync(reader, writer, "VERSION"));
-                Assert.Equal($"OK,START,{Path.Combine("rec", "line42.mp4")}", await AskAsync(reader, writer, "START,line42"));
+                Assert.Equal("OK,VERSION,1.2.3", await client.AskAsync("VERSION"));
+                Assert.Equal($"OK,START,{Path.Combine("rec", "line42.mp4")}", await client.AskAsync("START,line42"));
                 Assert.Equal("line42", recorder.Started);
-                Assert.Equal("OK,STATUS,RECORDING", await AskAsync(reader, writer, "status"));
-                Assert.Equal("OK,STOP", await AskAsync(reader, writer, "STOP"));
+                Assert.Equal("OK,STATUS,RECORDING", await client.AskAsync("status"));
+                Assert.Equal("OK,STOP", await client.AskAsync("STOP"));
                 Assert.Equal(1, recorder.Stops);
-                Assert.Equal("OK,STATUS,STOPPED", await AskAsync(reader, writer, "STATUS"));
+                Assert.Equal("OK,STATUS,STOPPED", await client.AskAsync("STATUS"));
             }
         }
 
@@ -92,23 +110,19 @@ namespace DravaFen.Tests
         {
             var (server, recording, _) = StartServer();
             using (server)
-            using (var client = new TcpClient())
+            using (var client = await SurveyClient.ConnectAsync(server))
             {
-                await client.ConnectAsync(IPAddress.Loopback, server.Port);
-                using var stream = client.GetStream();
-                using var reader = new StreamReader(stream, Encoding.ASCII);
-                using var writer = new StreamWriter(stream, Encoding.ASCII) { NewLine = "\r\n", AutoFlush = true };
 
-                Assert.StartsWith("ERROR,TIME", await AskAsync(reader, writer, "TIME,not a time"));
+                Assert.StartsWith("ERROR,TIME", await client.AskAsync("TIME,not a time"));
                 Assert.False(recording.HasTime);
 
-                Assert.Equal("OK,TIME", await AskAsync(reader, writer, "TIME,2020-01-02T03:04:05Z"));
+                Assert.Equal("OK,TIME", await client.AskAsync("TIME,2020-01-02T03:04:05Z"));
                 Assert.True(recording.HasTime);
                 var now = recording.Now();
                 Assert.InRange(now, new DateTimeOffset(2020, 1, 2, 3, 4, 5, TimeSpan.Zero), new DateTimeOffset(2020, 1, 2, 3, 5, 5, TimeSpan.Zero));
 
-                Assert.Equal("ERROR,JUMP,unknown command", await AskAsync(reader, writer, "JUMP,1"));
-                Assert.Equal("ERROR,OVERLAY,expected OVERLAY,line,text", await AskAsync(reader, writer, "OVERLAY,x"));
+                Assert.Equal("ERROR,JUMP,unknown command", await client.AskAsync("JUMP,1"));
+                Assert.Equal("ERROR,OVERLAY,expected OVERLAY,line,text", await client.AskAsync("OVERLAY,x"));
             }
         }
 
@@ -121,17 +135,12 @@ namespace DravaFen.Tests
             try
             {
                 using (server)
-                using (var client = new TcpClient())
+                using (var client = await SurveyClient.ConnectAsync(server))
                 {
-                    await client.ConnectAsync(IPAddress.Loopback, server.Port);
-                    using var stream = client.GetStream();
-                    using var reader = new StreamReader(stream, Encoding.ASCII);
-                    using var writer = new StreamWriter(stream, Encoding.ASCII) { NewLine = "\r\n", AutoFlush = true };
-
                     string file = Path.Combine(dir, "still.png");
-                    Assert.Equal("OK,STILL", await AskAsync(reader, writer, "STILL," + file));
+                    Assert.Equal("OK,STILL", await client.AskAsync("STILL," + file));
                     Assert.True(File.Exists(file));
-                    Assert.Equal("OK,OVERLAY", await AskAsync(reader, writer, "OVERLAY,2,KP 12.345"));
+                    Assert.Equal("OK,OVERLAY", await client.AskAsync("OVERLAY,2,KP 12.345"));
                 }
             }
             finally
