@@ -2,6 +2,7 @@ using System.Text.RegularExpressions;
 using SoldeNia.WPF.Features.DataDefinition;
 using SoldeNia.WPF.Shared.Projects;
 using SoldeNia.WPF.Shared.TimeSource;
+using SoldeNia.WPF.Shared.Unsorted;
 
 namespace SoldeNia.WPF.Shared.Paths
 {

@@ -1,23 +1,27 @@
-using System;
-
 namespace SoldeNia.WPF.Shared.Unsorted
 {
     /// <summary>
-    /// Turns a path template, whose ${...} placeholders stand for the time, the channel, defined
-    /// data and the like, into a path.
+    /// Turns a path template of text and ${tag} tokens into a path.
     /// </summary>
-    public interface IPathParsingService
+    public interface IPathParsingService : IPathTimeParsingService
     {
         /// <summary>
-        /// Resolves every placeholder of <paramref name="template"/>. With
-        /// <paramref name="isPath"/> the template is a whole path rather than a file name; the
-        /// time placeholders take <paramref name="time"/>, or the current time when it is null.
+        /// Resolves every known tag, the time tags with the current time.
         /// </summary>
-        string Parse(string template, bool isPath = false, DateTimeOffset? time = null);
+        string Parse(string template);
 
         /// <summary>
-        /// Resolves only the time placeholders of <paramref name="template"/>, with
-        /// <paramref name="time"/>, and leaves the others.
+        /// Resolves every known tag; the time tags only when resolveTime is true.
+        /// </summary>
+        string Parse(string template, bool resolveTime);
+
+        /// <summary>
+        /// Resolves every known tag; the time tags, when resolveTime is true, with the given time.
+        /// </summary>
+        string Parse(string template, bool resolveTime, DateTimeOffset time);
+
+        /// <summary>
+        /// Resolves the time tags with the given time; other tags stay.
         /// </summary>
         string ParseTime(string template, DateTimeOffset time);
     }

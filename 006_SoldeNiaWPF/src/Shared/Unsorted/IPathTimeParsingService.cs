@@ -1,11 +1,13 @@
 namespace SoldeNia.WPF.Shared.Unsorted
 {
     /// <summary>
-    /// Resolves the time placeholders of a path template with the current time and leaves the
-    /// others.
+    /// Resolves the time tags of a path template (${YYYY}, ${MM}, ${HH}...).
     /// </summary>
     public interface IPathTimeParsingService
     {
+        /// <summary>
+        /// Resolves the time tags with the current time; other tags stay.
+        /// </summary>
         string ParseTime(string template);
     }
 }
