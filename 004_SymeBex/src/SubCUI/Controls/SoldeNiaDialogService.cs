@@ -32,5 +32,8 @@ namespace SymeBex.SubCUI.Controls
                 ? MessageBox.Show(message, caption, button)
                 : dispatcher.Invoke(() => MessageBox.Show(message, caption, button));
         }
+
+        public MessageBoxResult ShowDialog(string message, string caption, SoldeNiaMessageBoxButtons buttons)
+            => ShowDialog(message, caption, Enum.Parse<MessageBoxButton>(buttons.ToString()));
     }
 }
