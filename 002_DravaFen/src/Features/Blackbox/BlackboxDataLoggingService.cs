@@ -3,6 +3,7 @@ using GalaSoft.MvvmLight.Ioc;
 using SoldeNia.WPF.Infrastructure.Logging;
 using SoldeNia.WPF.Shared.Notifications;
 using SoldeNia.WPF.Shared.TimeSource;
+using System.IO;
 using SymeBex.DVR.ViewModels;
 
 namespace DravaFen.Features.Blackbox

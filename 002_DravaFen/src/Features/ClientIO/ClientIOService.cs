@@ -41,7 +41,7 @@ public class ClientIOService
         this.rayfinDetectionService = rayfinDetectionService;
     }
 
-    public async Task<ClientIO> GetClientIOAsync()
+    public async Task<SoldeNia.Core.Features.Client.ClientIO> GetClientIOAsync()
     {
         var encoders = new Dictionary<TransmissionTypes, IEnumerable<string>>();
         // Dictionary.Add throws if two streamers report the same TransmissionType, so each
@@ -73,6 +73,6 @@ public class ClientIOService
         var inputOpts = new InputOptions(inputConfigurationService.Configurations, ipCameras, windows, rayfinCameras);
         var outputOpts = new OutputOptions(encoders, servers, streamingVM.BitRates, streamingVM.Resolutions,
             streamingVM.FrameRates);
-        return new ClientIO(inputOpts, outputOpts);
+        return new SoldeNia.Core.Features.Client.ClientIO(inputOpts, outputOpts);
     }
 }

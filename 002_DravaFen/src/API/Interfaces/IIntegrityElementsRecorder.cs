@@ -1,0 +1,7 @@
+namespace DravaFen.API.Interfaces
+{
+    public interface IIntegrityElementsRecorder
+    {
+        void SetFilenameIE(string fileName);
+    }
+}
