@@ -60,10 +60,13 @@ namespace Zeroconf
     {
         private static readonly TimeSpan ScanTime = TimeSpan.FromSeconds(2);
 
+        /// <summary>How the queries are sent and the answers gathered; tests hand in answers here instead of sending.</summary>
+        internal static Func<IEnumerable<string>, Task<List<(IPAddress Address, List<ResourceRecord> Records)>>> Query = QueryAsync;
+
         /// <summary>Service types on the link ("_x._tcp.local"), each with the addresses that announced it.</summary>
         public static async Task<ILookup<string, string>> BrowseDomainsAsync()
         {
-            var answers = await QueryAsync(new[] { "_services._dns-sd._udp.local" });
+            var answers = await Query(new[] { "_services._dns-sd._udp.local" });
             return answers
                 .SelectMany(a => a.Records.OfType<PTRRecord>()
                     .Where(r => r.Name == new DomainName("_services._dns-sd._udp.local"))
@@ -76,7 +79,7 @@ namespace Zeroconf
         public static async Task<IReadOnlyList<IZeroconfHost>> ResolveAsync(IEnumerable<string> protocols)
         {
             var types = protocols.ToList();
-            var answers = await QueryAsync(types);
+            var answers = await Query(types);
             var records = answers.SelectMany(a => a.Records).ToList();
             var hosts = new Dictionary<string, ZeroconfHost>();
 

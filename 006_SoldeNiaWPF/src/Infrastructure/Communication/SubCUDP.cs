@@ -81,7 +81,7 @@ namespace SoldeNia.WPF.Infrastructure.Communication
                 {
                     try
                     {
-                        client = new UdpClient(new IPEndPoint(IPAddress.Any, Port));
+                        client = new UdpClient(new IPEndPoint(IPAddress.Any, Port)) { EnableBroadcast = true };
                     }
                     catch (SocketException)
                     {

@@ -1,0 +1,184 @@
+using System;
+using System.IO;
+using System.IO.Ports;
+using System.Text;
+using System.Threading.Tasks;
+using GalaSoft.MvvmLight;
+using SoldeNia.WPF.Shared.Notifications;
+
+namespace SoldeNia.WPF.Infrastructure.Communication
+{
+    /// <summary>
+    /// A serial port connection (a <see cref="SerialAddress"/>). Received text is raised line by
+    /// line; sent text is written with Prepend and Append around it.
+    /// </summary>
+    public class SoldeNiaObservableSerial : ObservableObject, ICommunicator
+    {
+        private readonly object sync = new();
+        private SerialPort port;
+        private bool isConnected;
+        private bool isSending;
+
+        public event EventHandler<string> DataReceived;
+
+        public event EventHandler<bool> IsConnectedChanged;
+
+        public event EventHandler<bool> IsSendingChanged;
+
+#pragma warning disable CS0067 // nothing to notify yet; the interface asks for the event
+        public event EventHandler<NotifyEventArgs> Notify;
+#pragma warning restore CS0067
+
+        public CommunicatorAddress Address { get; set; } = new SerialAddress(string.Empty, 9600);
+
+        public string Append { get; set; } = string.Empty;
+
+        public bool IsConnected
+        {
+            get => isConnected;
+            private set
+            {
+                if (Set(ref isConnected, value))
+                {
+                    RaisePropertyChanged(nameof(Status));
+                    IsConnectedChanged?.Invoke(this, value);
+                }
+            }
+        }
+
+        public bool IsSending
+        {
+            get => isSending;
+            private set
+            {
+                if (Set(ref isSending, value))
+                {
+                    IsSendingChanged?.Invoke(this, value);
+                }
+            }
+        }
+
+        public Func<string, string> Output { get; set; } = s => s;
+
+        public string Prepend { get; set; } = string.Empty;
+
+        public string Status => IsConnected ? $"Open on {PortName}" : "Disconnected";
+
+        private string PortName => (Address as SerialAddress)?.PortName ?? Address?["PortDescription"];
+
+        /// <summary>
+        /// Opens the port; false when it is missing or in use.
+        /// </summary>
+        public async Task<bool> ConnectAsync()
+        {
+            await DisconnectAsync();
+            if (string.IsNullOrEmpty(PortName))
+            {
+                return false;
+            }
+
+            var serial = new SerialPort(PortName, (Address as SerialAddress)?.BaudRate ?? 9600)
+            {
+                Encoding = Encoding.UTF8,
+                NewLine = "\n",
+            };
+            try
+            {
+                serial.Open();
+            }
+            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException || e is ArgumentException || e is InvalidOperationException)
+            {
+                serial.Dispose();
+                return false;
+            }
+
+            lock (sync)
+            {
+                port = serial;
+            }
+
+            IsConnected = true;
+            _ = Task.Run(() => Receive(serial));
+            return true;
+        }
+
+        public Task<bool> ConnectAsync(CommunicatorAddress address)
+        {
+            Address = address ?? Address;
+            return ConnectAsync();
+        }
+
+        public Task DisconnectAsync()
+        {
+            lock (sync)
+            {
+                port?.Dispose();
+                port = null;
+            }
+
+            IsConnected = false;
+            return Task.CompletedTask;
+        }
+
+        public async Task SendAsync(CommunicationData data)
+        {
+            var serial = port;
+            if (serial == null || data == null)
+            {
+                return;
+            }
+
+            IsSending = true;
+            try
+            {
+                await Task.Run(() => serial.Write(Prepend + data.Data + Append));
+            }
+            catch (Exception e) when (e is IOException || e is InvalidOperationException || e is TimeoutException)
+            {
+                await DisconnectAsync();
+            }
+            finally
+            {
+                IsSending = false;
+            }
+        }
+
+        /// <summary>
+        /// Sends and returns the next line received, or an empty string after five seconds.
+        /// </summary>
+        public async Task<string> SendSyncAsync(CommunicationData data)
+        {
+            var reply = new TaskCompletionSource<string>();
+            void Handler(object sender, string e) => reply.TrySetResult(e);
+            DataReceived += Handler;
+            try
+            {
+                await SendAsync(data);
+                var done = await Task.WhenAny(reply.Task, Task.Delay(TimeSpan.FromSeconds(5)));
+                return done == reply.Task ? reply.Task.Result : string.Empty;
+            }
+            finally
+            {
+                DataReceived -= Handler;
+            }
+        }
+
+        public override string ToString() => Address?["PortDescription"] ?? string.Empty;
+
+        private void Receive(SerialPort serial)
+        {
+            while (port == serial)
+            {
+                try
+                {
+                    DataReceived?.Invoke(this, (Output ?? (s => s))(serial.ReadLine().TrimEnd('\r')));
+                }
+                catch (Exception e) when (e is IOException || e is InvalidOperationException || e is OperationCanceledException)
+                {
+                    // Closed, or the device was unplugged.
+                    break;
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,198 @@
+using System;
+using System.IO;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading.Tasks;
+using GalaSoft.MvvmLight;
+using SoldeNia.WPF.Shared.Notifications;
+
+namespace SoldeNia.WPF.Infrastructure.Communication
+{
+    /// <summary>
+    /// A TCP client connection to the address in <see cref="Address"/>. Received text is raised
+    /// line by line; sent text is written as is with Prepend and Append around it.
+    /// </summary>
+    public class SubCTCPClient : ObservableObject, ICommunicator<EthernetAddress>
+    {
+        private readonly object sync = new();
+        private TcpClient client;
+        private bool isConnected;
+        private bool isSending;
+
+        public event EventHandler<string> DataReceived;
+
+        public event EventHandler<bool> IsConnectedChanged;
+
+        public event EventHandler<bool> IsSendingChanged;
+
+#pragma warning disable CS0067 // nothing to notify yet; the interface asks for the event
+        public event EventHandler<NotifyEventArgs> Notify;
+#pragma warning restore CS0067
+
+        public EthernetAddress Address { get; set; }
+
+        CommunicatorAddress ICommunicator.Address
+        {
+            get => Address;
+            set => Address = value as EthernetAddress ?? Address;
+        }
+
+        public string Append { get; set; } = string.Empty;
+
+        public bool IsConnected
+        {
+            get => isConnected;
+            private set
+            {
+                if (Set(ref isConnected, value))
+                {
+                    RaisePropertyChanged(nameof(Status));
+                    IsConnectedChanged?.Invoke(this, value);
+                }
+            }
+        }
+
+        public bool IsSending
+        {
+            get => isSending;
+            private set
+            {
+                if (Set(ref isSending, value))
+                {
+                    IsSendingChanged?.Invoke(this, value);
+                }
+            }
+        }
+
+        public Func<string, string> Output { get; set; } = s => s;
+
+        public string Prepend { get; set; } = string.Empty;
+
+        public string Status => IsConnected ? $"Connected to {Address}" : "Disconnected";
+
+        /// <summary>
+        /// Connects to <see cref="Address"/>; false when there is none or it does not answer.
+        /// </summary>
+        public async Task<bool> ConnectAsync()
+        {
+            await DisconnectAsync();
+            var address = Address;
+            if (address?.Address == null)
+            {
+                return false;
+            }
+
+            var tcp = new TcpClient();
+            try
+            {
+                await tcp.ConnectAsync(address.Address, address.Port);
+            }
+            catch (SocketException)
+            {
+                tcp.Dispose();
+                return false;
+            }
+
+            lock (sync)
+            {
+                client = tcp;
+            }
+
+            IsConnected = true;
+            _ = ReceiveAsync(tcp);
+            return true;
+        }
+
+        public Task<bool> ConnectAsync(EthernetAddress address)
+        {
+            Address = address;
+            return ConnectAsync();
+        }
+
+        public Task<bool> ConnectAsync(CommunicatorAddress address) =>
+            address is EthernetAddress ethernet ? ConnectAsync(ethernet) : Task.FromResult(false);
+
+        public Task DisconnectAsync()
+        {
+            lock (sync)
+            {
+                client?.Dispose();
+                client = null;
+            }
+
+            IsConnected = false;
+            return Task.CompletedTask;
+        }
+
+        /// <summary>
+        /// Nothing is sent while disconnected; a connection that fails while sending is closed.
+        /// </summary>
+        public async Task SendAsync(CommunicationData data)
+        {
+            var tcp = client;
+            if (tcp == null || data == null)
+            {
+                return;
+            }
+
+            var bytes = Encoding.UTF8.GetBytes(Prepend + data.Data + Append);
+            IsSending = true;
+            try
+            {
+                await tcp.GetStream().WriteAsync(bytes);
+            }
+            catch (Exception e) when (e is IOException || e is ObjectDisposedException || e is InvalidOperationException)
+            {
+                await DisconnectAsync();
+            }
+            finally
+            {
+                IsSending = false;
+            }
+        }
+
+        /// <summary>
+        /// Sends and returns the next line received, or an empty string after five seconds.
+        /// </summary>
+        public async Task<string> SendSyncAsync(CommunicationData data)
+        {
+            var reply = new TaskCompletionSource<string>();
+            void Handler(object sender, string e) => reply.TrySetResult(e);
+            DataReceived += Handler;
+            try
+            {
+                await SendAsync(data);
+                var done = await Task.WhenAny(reply.Task, Task.Delay(TimeSpan.FromSeconds(5)));
+                return done == reply.Task ? reply.Task.Result : string.Empty;
+            }
+            finally
+            {
+                DataReceived -= Handler;
+            }
+        }
+
+        public override string ToString() => $"TCP {Address}";
+
+        private async Task ReceiveAsync(TcpClient tcp)
+        {
+            try
+            {
+                using var reader = new StreamReader(tcp.GetStream(), Encoding.UTF8);
+                string line;
+                while ((line = await reader.ReadLineAsync()) != null)
+                {
+                    DataReceived?.Invoke(this, (Output ?? (s => s))(line));
+                }
+            }
+            catch (Exception e) when (e is IOException || e is ObjectDisposedException || e is InvalidOperationException)
+            {
+            }
+
+            // The other end closed the connection.
+            if (client == tcp)
+            {
+                await DisconnectAsync();
+            }
+        }
+    }
+}
