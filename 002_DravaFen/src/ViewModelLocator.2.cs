@@ -444,8 +444,8 @@ namespace DravaFen
                 edgeInputVM = new(
                     id: idToLoad,
                     inputs: dataStreamInputs,
-                    sources: sources,
-                    dialogs: ioc.GetInstance<IDialogService>(),
+                    sourceRepo: sources,
+                    dialog: ioc.GetInstance<IDialogService>(),
                     ioc.GetInstance<IReadOnlyAudioInputState>());
 
                 settingsService.Register(edgeInputVM);
@@ -473,15 +473,15 @@ namespace DravaFen
 
                 EdgeOutputService edgeOutput = new(
                     id: idToLoad,
-                    recordingInputs: recordingInputs,
-                    channelSettingsBase: edgeServerModel,
-                    scalingService: videoScalingService,
-                    modules: cam,
-                    edgeDataOutputService: edgeDataOutputService);
+                    inputs: recordingInputs,
+                    model: edgeServerModel,
+                    scaler: videoScalingService,
+                    outputs: cam,
+                    dataOutput: edgeDataOutputService);
 
                 edgeOutputVM = new(
-                    modules: cam,
-                    service: edgeOutput,
+                    streamers: cam,
+                    edgeOutput: edgeOutput,
                     dialogService: ioc.GetInstance<IDialogService>(),
                     dispatcher: ioc.GetInstance<IDispatcher>(),
                     id: idToLoad);
@@ -829,13 +829,13 @@ namespace DravaFen
                 RecordingTimer = compositeRecordingTimer,
                 SRTOutputVM = new (
                     preview: preview,
-                    fileClass: new MWriterClass(),
-                    outputUri: "srt://127.0.0.1:54321?mode=caller",
-                    filterDescription: "format='mpegts' protocol='srt://' video::codec='n265' video::b='1M' audio::codec='null'"),
+                    writer: new MWriterClass(),
+                    defaultAddress: "srt://127.0.0.1:54321?mode=caller",
+                    defaultParameters: "format='mpegts' protocol='srt://' video::codec='n265' video::b='1M' audio::codec='null'"),
                 SRTInputVM = new (
                     preview: preview,
-                    fileClass: new MFileClass(),
-                    inputUri: "srt://127.0.0.1:54321?mode=listener"),
+                    file: new MFileClass(),
+                    defaultAddress: "srt://127.0.0.1:54321?mode=listener"),
                 ChannelNameVM = channelNameVM,
                 RecordingSelectionService = recordingSelectionService
             };

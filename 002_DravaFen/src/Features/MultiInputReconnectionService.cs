@@ -2,7 +2,6 @@ using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.CommandWpf;
 using GalaSoft.MvvmLight.Threading;
 using DravaFen.Features.Reconnection;
-using static DravaFen.Features.Reconnection.InputChannelChangeService;
 using SymeBex.FenreRia.Abstractions;
 using SymeBex.FenreRia.Models;
 using DravaFen.ViewModels;
@@ -14,6 +13,7 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Collections.ObjectModel;
 using System.Timers;
+using Timer = System.Timers.Timer;
 
 namespace DravaFen.Features
 {

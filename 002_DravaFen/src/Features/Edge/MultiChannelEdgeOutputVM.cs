@@ -4,8 +4,6 @@ using GalaSoft.MvvmLight.CommandWpf;
 using Microsoft.AspNetCore.SignalR.Client;
 using SoldeNia.WPF.Shared.DebugLogging;
 using SoldeNia.WPF.Shared.Unsorted;
-using DravaFen.CapturedUDPForwarding;
-using DravaFen.Settings;
 using SymeBex.DVR.Models;
 using SymeBex.FenreRia.Models;
 using System.Collections.Generic;

@@ -5,8 +5,6 @@ using GalaSoft.MvvmLight.Ioc;
 using MPLATFORMLib;
 using SoldeNia.WPF.Shared.DebugLogging;
 using SoldeNia.WPF.Shared.Unsorted;
-using DravaFen.CapturedUDPForwarding;
-using DravaFen.Settings;
 using SymeBex.DVR.Models;
 using SymeBex.FenreRia.Models;
 using System;

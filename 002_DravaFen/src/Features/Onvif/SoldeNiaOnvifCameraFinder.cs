@@ -116,7 +116,7 @@ namespace DravaFen.Features.Onvif
                 (adapter.Supports(NetworkInterfaceComponent.IPv4));
         }
 
-        private static byte[] NewProbeMessage(Guid messageId)
+        internal static byte[] NewProbeMessage(Guid messageId)
         {
             // The probe needs a distinct message id so replies can be told apart.
             if (messageId == Guid.Empty)
@@ -127,6 +127,25 @@ namespace DravaFen.Features.Onvif
             var probeMessage = string.Format(WSPROBEMESSAGE, messageId.ToString());
 
             return Encoding.ASCII.GetBytes(probeMessage);
+        }
+
+        /// <summary>
+        /// Reads a camera from a WS-Discovery probe match; a reply that does not match gives null.
+        /// </summary>
+        internal static OnvifCamera? ParseProbeMatch(string reply)
+        {
+            var match = Regex.Match(reply, CameraPattern, RegexOptions.None);
+            if (!match.Success)
+            {
+                return null;
+            }
+
+            var model = Uri.UnescapeDataString(match.Groups[1].Value);
+            var name = Uri.UnescapeDataString(match.Groups[2].Value);
+            var ip = Uri.UnescapeDataString(match.Groups[3].Value);
+            // Removes the word Imaging from the reported name before joining it with the model.
+            name = name.Replace("Imaging", string.Empty).Trim();
+            return new OnvifCamera($"{name} {model}", ip);
         }
 
         private async Task RunAsync()
@@ -234,18 +253,10 @@ namespace DravaFen.Features.Onvif
                             return;
                         }
 
-                        var result = Encoding.UTF8.GetString(receiveResult.Buffer);
-
-                        var match = Regex.Match(result, CameraPattern, RegexOptions.None);
-                        if (match.Success)
+                        var camera = ParseProbeMatch(Encoding.UTF8.GetString(receiveResult.Buffer));
+                        if (camera != null)
                         {
-                            var model = Uri.UnescapeDataString(match.Groups[1].Value);
-                            var name = Uri.UnescapeDataString(match.Groups[2].Value);
-                            var ip = Uri.UnescapeDataString(match.Groups[3].Value);
-                            // Removes the word Imaging from the reported name before joining it
-                            // with the model.
-                            name = name.Replace("Imaging", string.Empty).Trim();
-                            CameraFound?.Invoke(this, new OnvifCamera($"{name} {model}", ip));
+                            CameraFound?.Invoke(this, camera);
                         }
                     }
                 }

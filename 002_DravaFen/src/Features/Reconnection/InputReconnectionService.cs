@@ -6,6 +6,7 @@ using DravaFen.ViewModels;
 using SymeBex.FenreRia.ViewModels;
 using System;
 using System.Timers;
+using Timer = System.Timers.Timer;
 using System.Threading.Tasks;
 using System.Linq;
 

@@ -1,0 +1,43 @@
+using System.Net;
+using System.Net.Sockets;
+using DravaFen.Features.Edge;
+using EmbedIO;
+using EmbedIO.WebApi;
+using SoldeNia.WPF.Shared.Unsorted;
+using SymeBex.FenreRia.Interfaces;
+using SymeBex.FenreRia.Services;
+using Xunit;
+
+namespace DravaFen.Tests;
+
+public class EdgeTests
+{
+    [Fact]
+    public async Task TheEdgeApiRefusesToStartWhileNotConnectedAndStopsWithoutCondition()
+    {
+        // One channel's edge output and the sources service, as ViewModelLocator joins them.
+        var dataOutput = new EdgeDataOutputService(new DataRelayService(), connectionProvider: () => null!);
+        var output = new EdgeOutputService(1, Array.Empty<IPreviewInput>(), new EdgeServerModel(), new VideoScalingService(),
+            Array.Empty<ISolsaNor>(), dataOutput);
+        var sources = new EdgeSourcesService(Array.Empty<EdgeSource>(), [(output, () => "Channel 1")], null!);
+
+        // The server as ViewModelLocator.4 builds it (port 13000 there), on a free port of this machine.
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        using var server = new WebServer(o => o.WithUrlPrefix($"http://127.0.0.1:{port}").WithMode(HttpListenerMode.EmbedIO));
+        server.WithCors("*", "*", "*").WithLocalSessionManager()
+            .WithWebApi("/api/edge", m => m.WithController(() => new RestEdgeController([output], sources)));
+        _ = server.RunAsync();
+
+        using var client = new HttpClient();
+        var start = await client.GetAsync($"http://127.0.0.1:{port}/api/edge/startall");
+        var stop = await client.GetAsync($"http://127.0.0.1:{port}/api/edge/stopall");
+
+        Assert.Equal(HttpStatusCode.BadRequest, start.StatusCode);
+        Assert.Equal("Not connected to edge server.", await start.Content.ReadAsStringAsync());
+        Assert.Equal(HttpStatusCode.OK, stop.StatusCode);
+        Assert.False(output.IsStreaming);
+    }
+}
