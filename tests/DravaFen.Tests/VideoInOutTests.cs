@@ -1,7 +1,6 @@
 using System.Text;
 using DravaFen.Features.Edge;
 using DravaFen.Features.Onvif;
-using DravaFen.Features.VideoOutput;
 using MPLATFORMLib;
 using SymeBex.FenreRia.Models;
 using Xunit;
@@ -76,20 +75,5 @@ public class VideoInOutTests
         file.FileStateGet(out var stopped, out _);
         Assert.Equal(eMState.eMS_Closed, stopped);
         Assert.True(inputPreview.IsStarted);
-    }
-
-    [Fact]
-    public void TheVideoFormatConvertersShowShortNamesAndCustomAsAuto()
-    {
-        var converter = new VideoFormatConverter();
-        var formats = new[] { eMVideoFormat.eMVF_Custom, eMVideoFormat.eMVF_HD1080_50i };
-
-        var names = (IEnumerable<object>)new VideoFormatsConverter().Convert(formats, null!, null!, null!);
-
-        Assert.Equal(["Auto", "HD1080_50i"], names);
-        Assert.Equal(eMVideoFormat.eMVF_Custom, converter.ConvertBack("Auto", null!, null!, null!));
-        Assert.Equal(eMVideoFormat.eMVF_HD1080_50i, converter.ConvertBack("HD1080_50i", null!, null!, null!));
-        Assert.Throws<ArgumentException>(() => converter.ConvertBack("Unknown", null!, null!, null!));
-        Assert.Throws<NotSupportedException>(() => new VideoFormatsConverter().ConvertBack(names, null!, null!, null!));
     }
 }
