@@ -33,7 +33,7 @@ namespace SymeBex
         /// Writes control characters, quotes and backslashes as C-style escapes, e.g. a line break
         /// becomes the two characters \n.
         /// </summary>
-        public static string ToLiteral(string input)
+        public static string ToLiteral(this string input)
         {
             if (input == null)
             {

@@ -1,5 +1,6 @@
 using SoldeNia.Core.Desktop.IOC;
 using SoldeNia.WPF.Infrastructure.Communication;
+using SoldeNia.WPF.Shared.Dispatch;
 using SymeBex.Interfaces;
 using SymeBex.Overlay.ViewModels;
 using System;
@@ -58,6 +59,9 @@ namespace SymeBex.Overlay
                             break;
                         case "settings":
                             constructorParams.Add(ioc.GetInstance<ISettingsService>(string.IsNullOrEmpty(id) ? "1" : id));
+                            break;
+                        case "dispatcher":
+                            constructorParams.Add(ioc.GetInstance<IDispatcher>());
                             break;
                         case "timer":
                             constructorParams.Add(ioc.GetInstance<IRecordingTimer>(string.IsNullOrEmpty(id) ? "1" : id));

@@ -33,6 +33,8 @@ namespace SymeBex.Overlay.ViewModels.Overlays
             }
         }
 
+        public override object GetPropertyObject() => new { };
+
         private void Show()
         {
         }
