@@ -8,6 +8,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Timers;
+using Timer = System.Timers.Timer;
 using Tuple = System.Runtime.CompilerServices.ITuple;
 
 namespace DravaFen.Services

@@ -1,5 +1,6 @@
 using SoldeNia.WPF.Features.Eventing.Services;
 using DravaFen.Features.Grid;
+using DravaFen.Features.RDI;
 using System.Threading;
 using System.Threading.Tasks;
 
