@@ -30,6 +30,6 @@ public class OverlayController : WebApiController
         overlayer.OverlayText(line, text);
     }
 
-    [Route(HttpVerbs.Delete, "/")]
+    [Route(HttpVerbs.Post, "/clear")]
     public void ClearOverlays() => overlayer.ClearOverlays();
 }
