@@ -1,6 +1,5 @@
 using SoldeNia.WPF.Features.Eventing.Services;
 using DravaFen.Features.Grid;
-using DravaFen.Features.RDI;
 using System.Threading;
 using System.Threading.Tasks;
 

@@ -13,7 +13,7 @@ using SoldeNia.WPF.Shared.Unsorted;
 using DravaFen.Features.Stills;
 using DravaFen.Services;
 
-namespace DravaFen.Features.RDI;
+namespace DravaFen.Features.Grid;
 
 /// <summary>
 /// Starts and stops RDI and takes frame grabs across all channels, checking that the save folder is
