@@ -4,16 +4,16 @@ using System.Threading.Tasks;
 namespace DravaFen.API.Interfaces
 {
     /// <summary>
-    /// Writes a taken still to disk, as it is or with EXIF added, to a parsed or given path.
+    /// Writes a still to the picture path, or to the path given.
     /// </summary>
     public interface IAsyncPictureSaver
     {
-        Task<FileInfo?> SavePictureAsync(Stream imageStream);
-
-        Task<FileInfo?> SavePictureAsync(Stream imageStream, string path);
-
         Task<FileInfo?> SavePictureAddExifAsync(Stream imageStream);
 
         Task<FileInfo?> SavePictureAddExifAsync(Stream imageStream, string path);
+
+        Task<FileInfo?> SavePictureAsync(Stream imageStream);
+
+        Task<FileInfo?> SavePictureAsync(Stream imageStream, string path);
     }
 }

@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 namespace DravaFen.API.Interfaces
 {
     /// <summary>
-    /// A source of stills: the image stream, and whether it already carries EXIF (JPEG).
+    /// A source of stills; the flag tells whether the picture already carries EXIF.
     /// </summary>
     public interface IAsyncPictureTaker
     {

@@ -4,9 +4,6 @@ using System.Threading.Tasks;
 
 namespace DravaFen.API.Interfaces
 {
-    /// <summary>
-    /// One channel's framegrabber as the inspection API drives it: where stills go, and taking one.
-    /// </summary>
     public interface IInspectionFramegrabService
     {
         event EventHandler<string>? FramegrabTaken;

@@ -1,12 +1,12 @@
 namespace DravaFen.API.Interfaces
 {
     /// <summary>
-    /// Numbered text lines drawn over the framegrab channel's video.
+    /// Lines of text drawn over the picture, by line number.
     /// </summary>
     public interface IIntegrityElementsOverlayer
     {
-        void OverlayText(int line, string text);
-
         void ClearOverlays();
+
+        void OverlayText(int line, string text);
     }
 }

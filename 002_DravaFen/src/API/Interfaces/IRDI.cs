@@ -1,9 +1,14 @@
+using System.Threading.Tasks;
+
 namespace DravaFen.API.Interfaces
 {
     /// <summary>
-    /// The RDI framegrabber as the API layer knows it; no caller reaches it through this type yet.
+    /// Repeated stills at a set rate (RDI).
     /// </summary>
     public interface IRDI
     {
+        Task StartRDI();
+
+        void StopRDI();
     }
 }
