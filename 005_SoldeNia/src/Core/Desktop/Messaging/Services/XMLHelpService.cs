@@ -167,7 +167,7 @@ namespace SoldeNia.Core.Desktop.Messaging.Services
             // again.
             Help = info;
             OnSourceChanged(info1);
-            OnNotify(new NotifyEventArgs(info1, MessageTypes.Info));
+            OnNotify(new NotifyEventArgs(info1.ToString(), MessageTypes.Info));
         }
 
         public event EventHandler<HelpEventArgs> SourceChanged;

@@ -1,0 +1,5 @@
+// MediaCaptureService imports this namespace but uses no type of it; the declaration keeps the
+// using directive valid.
+namespace SoldeNia.Core.Desktop.Extensions
+{
+}

@@ -1,0 +1,5 @@
+// SoldeNiaLanStreamingVM imports this namespace but uses no type of it; the declaration keeps the
+// using directive valid.
+namespace SoldeNia.HTML5
+{
+}
