@@ -1,3 +1,4 @@
+using System.Net.Http;
 using System.Text.RegularExpressions;
 
 namespace DravaFen.Features.Rayfin

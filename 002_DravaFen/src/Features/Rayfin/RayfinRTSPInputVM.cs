@@ -355,7 +355,7 @@ namespace DravaFen.Features.Rayfin
             var match = Regex.Match(address, subNetMatcher);
             if (match.Success)
             {
-                IPAddress.TryParse(match.Groups[1].Value, out ip);
+                System.Net.IPAddress.TryParse(match.Groups[1].Value, out ip);
                 return true;
             }
             return false;

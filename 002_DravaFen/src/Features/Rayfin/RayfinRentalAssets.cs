@@ -103,7 +103,7 @@ namespace DravaFen.Features.Rayfin
       }
       catch
       {
-        EventLogs.EventLogService.WriteEntry("RayfinRentalAssets", $"Failed to retrieve rental assets. Computer may be offline.", EventLogEntryType.Warning, 1);
+        SoldeNia.WPF.Shared.EventLogs.EventLogService.WriteEntry("RayfinRentalAssets", $"Failed to retrieve rental assets. Computer may be offline.", EventLogEntryType.Warning, 1);
       }
 
       // Runs in every case, so the saved list is used when the update fails.

@@ -157,7 +157,9 @@ namespace DravaFen.Features.Rayfin
 
         IsDownloading = true;
         HasDownloadFailed = false;
-        using (HttpClient http = new HttpClient { BaseAddress = new Uri("https://downloads.example") })
+        // The download server is the "UpdateServer" setting, as for the program's own updates.
+        string server = SimpleIoc.Default.IsRegistered<ISettingsService>() && SimpleIoc.Default.GetInstance<ISettingsService>().TryLoad("UpdateServer", out string address) ? address : "https://downloads.example";
+        using (HttpClient http = new HttpClient { BaseAddress = new Uri(server) })
         {
             string? link;
             SoldeNiaVersion maxVer = GetMaximumRayfinVersion();

@@ -318,7 +318,7 @@ namespace DravaFen.Features.Rayfin
             RayfinState state;
             if (hasFullState) //If we have a full state, apply it to the UI
             {
-                var stateDict = await restHelper.RestGetAsync<Dictionary<string, string>>("/state/full", TimeoutMS: 5000);
+                var stateDict = await restHelper.RestGetAsync<Dictionary<string, string>>("/state/full", timeout: 5000);
                 // A null full-state reply, for example on a timeout, skips this cycle without
                 // counting as a failure.
                 if (stateDict == null) return;

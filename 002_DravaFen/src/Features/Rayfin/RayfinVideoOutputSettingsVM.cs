@@ -23,7 +23,7 @@ namespace DravaFen.Features.Rayfin
         /// </summary>
         private int maximum = (10 * (int)UpdateTime.Seconds);
         private string outputFormat;
-        private Timer updateProgressTimer = new()
+        private System.Timers.Timer updateProgressTimer = new()
         {
             Enabled = false,
             Interval = TimeSpan.FromMilliseconds(1000 / UpdateFramerate).Milliseconds
@@ -122,7 +122,7 @@ namespace DravaFen.Features.Rayfin
                     SupportedVideoOutputModes.Clear();
                     if (supportedList != null)
                     {
-                        SupportedVideoOutputModes.Add(supportedList);
+                        SupportedVideoOutputModes.AddRange(supportedList);
                     }
                 });
             }

@@ -37,7 +37,7 @@ namespace DravaFen.Features.Rayfin
             this.dispatcher = dispatcher;
 
             // send a scan immediately
-            var timer = new Timer { Interval = TimeSpan.FromSeconds(30).TotalMilliseconds };
+            var timer = new System.Timers.Timer { Interval = TimeSpan.FromSeconds(30).TotalMilliseconds };
             // Elapsed runs on a thread-pool thread; Task.Run queues the scan again, so a slow scan
             // can overlap the next one.
             timer.Elapsed += (s, e) => Task.Run(FindEthernetCameras);
