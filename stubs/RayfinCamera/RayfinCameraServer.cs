@@ -11,11 +11,12 @@
 //   GET  still/take (the Picture), still/takeandsavewithfeedback (saves the Picture as a file, answers its name)
 //   GET  time (milliseconds since the Unix epoch, UTC), time/{milliseconds} sets the clock
 using System.Globalization;
+using System.IO;
 using System.Net;
 using System.Text;
 using System.Text.Json;
 
-namespace RayfinCamera
+namespace Stubs.RayfinCamera
 {
     public sealed class RayfinCameraServer : IDisposable
     {
