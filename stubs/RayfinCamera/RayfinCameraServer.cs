@@ -58,8 +58,8 @@ namespace Stubs.RayfinCamera
                     return;
                 }
 
-                var route = Uri.UnescapeDataString(context.Request.Url!.AbsolutePath).Trim('/');
-                route = route.Substring("api".Length).Trim('/');
+                // Still escaped here, so an escaped "/" inside a value does not split the route.
+                var route = context.Request.Url!.AbsolutePath.Trim('/').Substring("api".Length).Trim('/');
                 string body = new StreamReader(context.Request.InputStream).ReadToEnd();
                 (int status, byte[] reply) answer;
                 lock (gate)
@@ -75,8 +75,9 @@ namespace Stubs.RayfinCamera
         private (int, byte[]) Get(string route)
         {
             var slash = route.LastIndexOf('/');
-            var parent = slash < 0 ? string.Empty : route[..slash];
-            var last = route[(slash + 1)..];
+            var parent = slash < 0 ? string.Empty : Uri.UnescapeDataString(route[..slash]);
+            var last = Uri.UnescapeDataString(route[(slash + 1)..]);
+            route = Uri.UnescapeDataString(route);
 
             if (route == "state/full")
                 return Json(JsonSerializer.Serialize(State));
@@ -112,6 +113,7 @@ namespace Stubs.RayfinCamera
 
         private (int, byte[]) Post(string route, string body)
         {
+            route = Uri.UnescapeDataString(route);
             if (route == "state/partial")
             {
                 var groups = JsonSerializer.Deserialize<List<string>>(body) ?? new();
