@@ -47,7 +47,6 @@ public class EventsReportGenerator
 		// add to the old one.
 		if (f.Exists) f.Delete();
 
-		ExcelPackage.License.SetNonCommercialOrganization("Example Organization");
 		using var excel = new ExcelPackage(new FileInfo(filename));
 		var sheet = excel.Workbook.Worksheets.Add(format.Name);
 
@@ -114,7 +113,7 @@ public class EventsReportGenerator
 		.GroupBy(v => v.SessionId)
 		.ToDictionary(
 			g => g.Key,
-			g => (Start: g.Min(v => v.Created), End: g.Max(v => v.Ended))
+			g => (Start: g.Min(v => v.Created), End: g.Max(v => v.Created + v.Duration))
 		);
 
 
@@ -150,11 +149,11 @@ public class EventsReportGenerator
 
 			// Every video whose end matches the session end gets a completion record, so several
 			// channels can complete at the same moment.
-			if (video.Ended == boundary.End)
+			if ((video.Created + video.Duration) == boundary.End)
 			{
 				operations.Add(
 					new OperationRecord(
-						video.Ended,
+						(video.Created + video.Duration),
 						$"Recording: Ch{video.ChannelNumber}",
 						"File Completed",
 						video.Path

@@ -1,6 +1,7 @@
 using OfficeOpenXml;
 using SoldeNia.WPF.Features.Eventing.Models;
 using System.Collections.ObjectModel;
+using System.IO;
 
 namespace SoldeNia.WPF.Features.Eventing.Services
 {
@@ -12,9 +13,6 @@ namespace SoldeNia.WPF.Features.Eventing.Services
     {
         public DirectoryTreeExcelService()
         {
-            // EPPlus needs a license context set before any package is opened, so it is set in the
-            // constructor.
-            ExcelPackage.License.SetNonCommercialOrganization("X1A");
         }
 
         /// <summary>

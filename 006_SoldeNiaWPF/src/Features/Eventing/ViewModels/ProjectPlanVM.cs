@@ -32,6 +32,11 @@ namespace SoldeNia.WPF.Features.Eventing.ViewModels
         public Dictionary<string, string> LastNotification { get; } = new() { { "${ProjectPlanItem}", string.Empty } };
         public const string ProjectPlanItem = nameof(ProjectPlanItem);
 
+        /// <summary>
+        /// The selected plan item as last notified, which new events are logged under.
+        /// </summary>
+        public string CurrentSummaryText => LastNotification["${ProjectPlanItem}"];
+
         private readonly IDialogService dialogService;
         private readonly IInspectionDirectoryService recordingService;
         private RelayCommand? createDirectoryCmd;

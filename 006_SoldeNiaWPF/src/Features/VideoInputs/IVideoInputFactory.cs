@@ -1,0 +1,6 @@
+namespace SoldeNia.WPF.Features.VideoInputs;
+
+public interface IVideoInputFactory
+{
+    IVideoInput Create(VideoInputKind kind);
+}

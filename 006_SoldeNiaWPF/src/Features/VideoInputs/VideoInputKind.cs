@@ -1,0 +1,7 @@
+namespace SoldeNia.WPF.Features.VideoInputs;
+
+public enum VideoInputKind
+{
+    None,
+    Rayfin,
+}
