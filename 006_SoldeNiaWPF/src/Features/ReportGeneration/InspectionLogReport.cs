@@ -28,9 +28,9 @@ namespace SoldeNia.WPF.Features.ReportGeneration
         /// </summary>
         private readonly List<int> columnWidths = [22, 30, 26, 12, 12, 14, 16, 16, 12, 30, 100, 12];
 
-        public bool IncludeEvents { get; set; }
-        public bool IncludePhotos { get; set; }
-        public bool IncludeVideos { get; set; }
+        public bool IncludeEvents { get; set; } = true;
+        public bool IncludePhotos { get; set; } = true;
+        public bool IncludeVideos { get; set; } = true;
 
         public string Name { get; set; } = string.Empty;
 

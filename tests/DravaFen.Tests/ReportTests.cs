@@ -1,0 +1,124 @@
+using OfficeOpenXml;
+using SoldeNia.WPF.Features.DataLogging;
+using SoldeNia.WPF.Features.Eventing.Models;
+using SoldeNia.WPF.Features.Eventing.Services;
+using SoldeNia.WPF.Features.ReportGeneration;
+using SoldeNia.WPF.Shared.Projects;
+using SoldeNia.WPF.Shared.Projects.Persistence;
+using Xunit;
+
+namespace DravaFen.Tests;
+
+public sealed class ReportTests : IDisposable
+{
+    private static readonly DateTimeOffset Start = new(2025, 5, 3, 10, 0, 0, TimeSpan.Zero);
+    private const string Gga = "$GPGGA,100000,5230.1,N,00412.5,W,1";
+
+    private readonly DirectoryInfo folder = Directory.CreateTempSubdirectory("r7_reports_");
+
+    public void Dispose() => folder.Delete(true);
+
+    /// <summary>
+    /// Logs an anomaly and an object event and a GPS reading into a project, then writes the
+    /// report from what the project's stores read back, as the report generator does, and opens
+    /// the saved workbook.
+    /// </summary>
+    private async Task<ExcelWorksheet> WriteReportAsync(IReportFormat format, IEnumerable<OperationRecord> operations)
+    {
+        var context = new ProjectContext(new ProjectStoresFactory());
+        await context.InitializeAsync(new DirectoryInfo(Path.Combine(folder.FullName, "Project")));
+        var events = new EventsService(context) { ProjectPlanItem = () => "Site\\Leg A" };
+        await events.LoadAsync();
+        await context.DataLogs.AddAsync(new DataLog(Start.AddSeconds(5), Gga));
+        await events.LogEventAsync(Start.AddSeconds(10), string.Empty, "Corrosion", Severity.Low, "pitting");
+        await events.LogEventAsync(Start.AddSeconds(20), string.Empty, "Anode", Severity.None, "intact");
+
+        var file = new FileInfo(Path.Combine(folder.FullName, format.Name + ".xlsx"));
+        using (var excel = new ExcelPackage(file))
+        {
+            var sheet = excel.Workbook.Worksheets.Add(format.Name);
+            var details = new Dictionary<string, string> { ["Project Name"] = "North Field", ["Client"] = "Acme" };
+            format.Generate(file, sheet, ["Acme", format.Name], details, await context.Events.GetAllAsync(), operations, await context.DataLogs.GetAllAsync());
+            excel.Save();
+        }
+
+        var read = new ExcelPackage(file);
+        return Assert.Single(read.Workbook.Worksheets);
+    }
+
+    private static int HeaderRow(ExcelWorksheet sheet, string firstLabel)
+    {
+        return Enumerable.Range(1, sheet.Dimension.End.Row).First(r => sheet.Cells[r, 1].Text == firstLabel);
+    }
+
+    private static OperationRecord[] VideoOnChannel1 =>
+    [
+        new(Start, "Recording: Ch1", "File Started", "Leg A\\clip.mp4"),
+        new(Start.AddSeconds(30), "Recording: Ch1", "File Completed", "Leg A\\clip.mp4"),
+    ];
+
+    [Fact]
+    public async Task EventsLogListsEveryEventWithItsVideoTimeLinkAndPosition()
+    {
+        var sheet = await WriteReportAsync(new EventsLogReport { Name = ReportNames.EventLog }, VideoOnChannel1);
+
+        Assert.Equal(ReportNames.EventLog, sheet.Name);
+        Assert.Equal(("Acme", ReportNames.EventLog), (sheet.Cells["A1"].Text, sheet.Cells["C1"].Text));
+        Assert.Equal(("Project Name:", "North Field", "Client:", "Acme"), (sheet.Cells["B3"].Text, sheet.Cells["C3"].Text, sheet.Cells["D3"].Text, sheet.Cells["E3"].Text));
+
+        int header = HeaderRow(sheet, "Timestamp");
+        Assert.Equal(["Timestamp", "Surface Plan", "Event/Category", "Time Elapsed", "Video 1"], Enumerable.Range(1, 5).Select(c => sheet.Cells[header, c].Text));
+
+        // Each event takes two merged rows.
+        int first = header + 1;
+        Assert.Equal("2025-05-03 10:00:10", sheet.Cells[first, 1].Text);
+        Assert.Equal("Site\\Leg A", sheet.Cells[first, 2].Text);
+        Assert.Equal("Anomaly / Issue / Corrosion", sheet.Cells[first, 3].Text);
+        Assert.Equal("00:00:10", sheet.Cells[first, 4].Text);
+        Assert.Contains("vid1", sheet.Cells[first, 5].Formula);
+        Assert.Equal("pitting", sheet.Cells[first, 11].Text);
+        Assert.Equal(("5230.1", "-00412.5", Gga), (sheet.Cells[first, 12].Text, sheet.Cells[first, 13].Text, sheet.Cells[first, 14].Text));
+        Assert.Equal("Object Identified / Anode", sheet.Cells[first + 2, 3].Text);
+    }
+
+    [Fact]
+    public async Task AnomalyLogListsOnlyAnomalies()
+    {
+        var sheet = await WriteReportAsync(new AnomalyLogReport { Name = ReportNames.AnomalyLog }, []);
+
+        Assert.Equal(ReportNames.AnomalyLog, sheet.Name);
+        int header = HeaderRow(sheet, "Timestamp");
+        Assert.Equal(["Timestamp", "Event", "Anomaly"], Enumerable.Range(1, 3).Select(c => sheet.Cells[header, c].Text));
+
+        Assert.Equal("2025-05-03 10:00:10", sheet.Cells[header + 1, 1].Text);
+        Assert.Equal("Anomaly / Issue / Corrosion", sheet.Cells[header + 1, 3].Text);
+        Assert.Equal(Gga, sheet.Cells[header + 1, 14].Text);
+        Assert.Equal(string.Empty, sheet.Cells[header + 3, 3].Text);
+    }
+
+    [Fact]
+    public async Task InspectionLogHasOneRowPerEventWithTheDataOfItsMoment()
+    {
+        var sheet = await WriteReportAsync(new InspectionLogReport { Name = ReportNames.InspectionLog }, []);
+
+        Assert.Equal(ReportNames.InspectionLog, sheet.Name);
+        int header = HeaderRow(sheet, "Time");
+        Assert.Equal(["Time", "Project Plan", "Event Type", "Video Time", "Dive Flag", "ID", "Ruler", "Calipers", "Depth", "NDT", "Details", "Data"],
+            Enumerable.Range(1, 12).Select(c => sheet.Cells[header, c].Text));
+
+        Assert.Equal(["Anomaly / Issue / Corrosion", "Object Identified / Anode"], new[] { header + 1, header + 2 }.Select(r => sheet.Cells[r, 3].Text));
+        Assert.Equal(("Site\\Leg A", "pitting", Gga), (sheet.Cells[header + 1, 2].Text, sheet.Cells[header + 1, 11].Text, sheet.Cells[header + 1, 12].Text));
+    }
+
+    [Fact]
+    public async Task DataLogListsTheReadingsInTimeOrder()
+    {
+        var sheet = await WriteReportAsync(new DataLogReport { Name = ReportNames.DataLog }, []);
+
+        Assert.Equal(ReportNames.DataLog, sheet.Name);
+        int header = HeaderRow(sheet, "Log Start");
+        Assert.Equal("GPS", sheet.Cells[header, 2].Text);
+        Assert.Equal(("2025-05-03 10:00:05", Gga), (sheet.Cells[header + 1, 1].Text, sheet.Cells[header + 1, 2].Text));
+        Assert.Equal(string.Empty, sheet.Cells[header + 2, 1].Text);
+    }
+}
