@@ -1,5 +1,5 @@
 using System.IO;
-using SoldeNia.WPF.Features.Recording;
+using DravaFen.Features.Recording;
 
 namespace SoldeNia.WPF.Features.DataLogging
 {

@@ -7,7 +7,7 @@ namespace SoldeNia.WPF.Features.DataLogging
 {
     /// <summary>
     /// Writes every data text the notifier relays to a CSV file, one "time,data" line each, while
-    /// logging. DataLogged gives the path of each file logging starts on.
+    /// logging. DataLogged gives each file logging starts on.
     /// </summary>
     public class DataLoggingService
     {
@@ -21,7 +21,7 @@ namespace SoldeNia.WPF.Features.DataLogging
             notifier.Notify += Notifier_Notify;
         }
 
-        public event EventHandler<string>? DataLogged;
+        public event EventHandler<FileInfo>? DataLogged;
 
         public bool IsLogging => writer is not null;
 
@@ -44,7 +44,7 @@ namespace SoldeNia.WPF.Features.DataLogging
                 writer = new StreamWriter(path, true) { AutoFlush = true };
             }
 
-            DataLogged?.Invoke(this, path);
+            DataLogged?.Invoke(this, new FileInfo(path));
         }
 
         public void StopLogging()

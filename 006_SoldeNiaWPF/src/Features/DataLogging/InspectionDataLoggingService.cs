@@ -1,4 +1,4 @@
-using SoldeNia.WPF.Features.Recording;
+using DravaFen.Features.Recording;
 using SoldeNia.WPF.Shared.Projects;
 using SoldeNia.WPF.Shared.TimeSource;
 using SoldeNia.WPF.Shared.Unsorted;
