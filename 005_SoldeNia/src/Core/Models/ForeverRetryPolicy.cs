@@ -1,17 +1,15 @@
-using System;
 using Microsoft.AspNetCore.SignalR.Client;
 
-namespace SoldeNia.Core.Models
+namespace SoldeNia.Core.Models;
+
+public class ForeverRetryPolicy : IRetryPolicy
 {
     /// <summary>
-    /// A hub reconnect policy that never gives up: quick retries at first, then one every ten
-    /// seconds.
+    /// Never returns null, so the SignalR client keeps reconnecting every 5 seconds and never gives
+    /// up.
     /// </summary>
-    public class ForeverRetryPolicy : IRetryPolicy
+    public TimeSpan? NextRetryDelay(RetryContext retryContext)
     {
-        public TimeSpan? NextRetryDelay(RetryContext retryContext) =>
-            retryContext.PreviousRetryCount < 5
-                ? TimeSpan.FromSeconds(retryContext.PreviousRetryCount * 2)
-                : TimeSpan.FromSeconds(10);
+        return TimeSpan.FromSeconds(5);
     }
 }
