@@ -12,6 +12,7 @@ using SoldeNia.WPF.Shared.TimeSource;
 using SoldeNia.WPF.Shared.Unsorted;
 using DravaFen.Features.Stills;
 using DravaFen.Services;
+using DravaFen.Features.RDI;
 
 namespace DravaFen.Features.Grid;
 
