@@ -342,8 +342,8 @@ namespace DravaFen
                 ioc.GetInstance<IDialogService>());
 
             InputMonitorService inputMonitorService = new InputMonitorService(
-                listInputs: listInputs,
-                firstInput: null);
+                inputs: listInputs,
+                defaultSelected: null);
             ioc.Register(() => inputMonitorService, id);
             PreviewVM previewVm = null;
 
@@ -373,7 +373,7 @@ namespace DravaFen
             };
             RayfinDataDefinitionParsingService exifParsingService = new (
                 rayfinInputVM,
-                ddParser: ioc.GetInstance<IDataDefinitionParsingService>());
+                parsingService: ioc.GetInstance<IDataDefinitionParsingService>());
 
             ExifService exifService = ioc.CreateInstance<ExifService>(exifParsingService, stabilizeStrobeEnabled);
             RayfinInternalStillService rayfinPictureTaker = new(restHelper, exifService, systemInfo);
@@ -395,9 +395,9 @@ namespace DravaFen
                 ioc.GetInstance<IDataDefinitionParsingService>());
 
             PictureSavingService pictureSavingService = new (
-                rdiPicturePathService: picturePathService,
+                pathService: picturePathService,
                 exifService: exifService,
-                timeSource: timeSource);
+                timeSourceService: timeSource);
 
             RDIService rdiService = new(
                 compositePictureTaker,
@@ -409,14 +409,14 @@ namespace DravaFen
 
             RDIVM rdiVM = new(
                 dialogService: ioc.GetInstance<IDialogService>(),
-                rdiService: rdiService,
-                rdiPicturePathService: picturePathService,
-                rayfinPathService: rayfinPathService,
+                service: rdiService,
+                picturePathService: picturePathService,
+                rayfinPicturePathService: rayfinPathService,
                 id: idToLoad,
                 restHelper: restHelper,
-                inputMonitorService: inputMonitorService,
-                previewVM: previewVm,
-                rayfinControlVM: rayfinControl);
+                inputMonitor: inputMonitorService,
+                preview: previewVm,
+                rayfinControl: rayfinControl);
 
             settingsService.Register(rdiVM);
 
@@ -568,9 +568,9 @@ namespace DravaFen
                     i + 1,
                     recordingInputs,
                     ioc.GetInstance<IEnumerable<string>>(),
-                    encoder: encoder,
-                    pSvc: parsingService,
-                    pSvc2: parsingService);
+                    writer: encoder,
+                    pathParsingService: parsingService,
+                    pathTimeParsingService: parsingService);
 
                 recorders.Add(recorder);
 
@@ -626,11 +626,11 @@ namespace DravaFen
 
                 pictureTakingVM = new(
                     previewVM: previewVm,
-                    inputMonitorService: inputMonitorService,
+                    inputMonitor: inputMonitorService,
                     pictureTaker: compositePictureTaker,
-                    pictureSavingSvc: pictureSavingService,
-                    rdiPicturePathService: picturePathService,
-                    rayfinPathService: rayfinPathService,
+                    pictureSaver: pictureSavingService,
+                    picturePathService: picturePathService,
+                    rayfinPicturePathService: rayfinPathService,
                     dialogService: ioc.GetInstance<IDialogService>(),
                     id: idToLoad
                 );
@@ -698,7 +698,7 @@ namespace DravaFen
                 overlaysVM = OverlayVMFactory.Create(
                     id: idToLoad,
                     ioc: ioc,
-                    channelSettingsBase: ioc.GetInstance<IDataDefinitionProvider>()
+                    dataDefinitions: ioc.GetInstance<IDataDefinitionProvider>()
                         .GetDefinitions()
                         .SelectMany(d => d.Definitions.Values)
                 );
@@ -776,11 +776,11 @@ namespace DravaFen
                 RayfinInternalRecorder rayfinInternalRecorder = new(restHelper, recordingInputs, ioc.GetInstance<IDispatcher>());
 
                 recordingSelectionService = new (
-                    recordingService: recorder,
-                    rayfinStorageService: rayfinInternalRecorder,
+                    topsideRecorder: recorder,
+                    rayfinInternalRecorder: rayfinInternalRecorder,
                     dispatcher: ioc.GetInstance<IDispatcher>(),
-                    dialog: ioc.GetInstance<IDialogService>(),
-                    baseDirectoryProvider: () => mediaCaptureService.PathSourceVM.BaseDirectory);
+                    dialogService: ioc.GetInstance<IDialogService>(),
+                    recordingDirectory: () => mediaCaptureService.PathSourceVM.BaseDirectory);
 
                 rayfinStorageService = new (
                     restHelper: restHelper,
