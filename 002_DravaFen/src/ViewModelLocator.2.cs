@@ -69,7 +69,6 @@ using SymeBex.FenreRia.Interfaces;
 using SymeBex.FenreRia.Models;
 using SymeBex.FenreRia.Services;
 using SymeBex.FenreRia.ViewModels;
-using SymeBex.Overlay.Models;
 using SymeBex.Overlay.ViewModels;
 
 namespace DravaFen

@@ -109,7 +109,7 @@ namespace DravaFen
 				{
 					var emailService = new EmailService(new Uri("https://emailrelay.example"), "<email-relay-key>");
 					var ping = new Ping();
-					var replay = await ping.SendPingAsync("8.8.8.8", 5000);
+					var replay = await ping.SendPingAsync(ioc.GetInstance<ISettingsService>().TryLoad("PingAddress", out string pingAddress) ? pingAddress : "8.8.8.8", 5000);
 					if (replay.Status == IPStatus.Success)
 					{
 						// Reduces the failed URL to a host name for ping by removing the scheme
@@ -272,11 +272,12 @@ namespace DravaFen
 
 			settingsService.Register(DataTimeSourceVM);
 
-			// PC time and data-derived time are combined into one time source, and that composite
+			// PC time, data-derived time and survey time are combined into one time source, and that composite
 			// is what gets registered as ITimeSourceService.
 			compositeTimeSource = new CompositeTimeSource(
 					new PCTimeSource(),
-					dataTimeSource
+					dataTimeSource,
+					compositeNexusTimeSource
 				);
 
 			TimeSourceVM = new TimeSourceVM(compositeTimeSource);

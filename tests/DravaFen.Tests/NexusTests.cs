@@ -4,7 +4,10 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
+using DravaFen.Features.Nexus;
 using MLCHARGENLib;
+using SoldeNia.WPF.Shared.Dispatch;
+using SoldeNia.WPF.Shared.TimeSource;
 using SoldeNia.Nexus;
 using SoldeNia.Nexus.Services;
 using Xunit;
@@ -146,6 +149,36 @@ namespace DravaFen.Tests
             finally
             {
                 Directory.Delete(dir, true);
+            }
+        }
+
+        private sealed class DirectDispatcher : IDispatcher
+        {
+            public T Invoke<T>(Func<T> func) => func();
+
+            public void Invoke(Action action) => action();
+        }
+
+        [Fact]
+        public async Task SurveyTimeBecomesTheProgramsTimeWhenTheSurveyProgramSendsIt()
+        {
+            // As ViewModelLocator joins them: the recording service's time in the Nexus composite,
+            // that composite among the program's time sources, the selection service on the servers.
+            var (server, recording, _) = StartServer();
+            var nexusTime = new CompositeNexusTimeSource();
+            nexusTime.Add(recording);
+            var pcTime = new PCTimeSource();
+            var programTime = new CompositeTimeSource(pcTime, nexusTime);
+            _ = new NexusTimeSourceSelectionService(programTime, new[] { server }, new DirectDispatcher());
+            using (server)
+            using (var client = await SurveyClient.ConnectAsync(server))
+            {
+                Assert.Equal("OK,STATUS,STOPPED", await client.AskAsync("STATUS"));
+                Assert.Same(pcTime, programTime.Selected);
+
+                Assert.Equal("OK,TIME", await client.AskAsync("TIME,2020-01-02T03:04:05Z"));
+                Assert.Same(nexusTime, programTime.Selected);
+                Assert.InRange(programTime.Now(), new DateTimeOffset(2020, 1, 2, 3, 4, 5, TimeSpan.Zero), new DateTimeOffset(2020, 1, 2, 3, 5, 5, TimeSpan.Zero));
             }
         }
     }
