@@ -215,7 +215,7 @@ namespace DravaFen {
                         DvrVideo dvrVideo = new(
                             pVideo.Recorder,
                             pVideo.InputMonitorService,
-                            pVideo.Preview,
+                            pVideo.PreviewVM,
                             controlButtons,
                             pVideo.MediaCaptureService.RDIVM,
                             pVideo.MediaCaptureService.PictureTakingVM,
@@ -295,7 +295,7 @@ namespace DravaFen {
             var channelNameVMs = ioc.GetAllCreatedInstances<ChannelNameVM>().OrderBy(v => v.Id).ToArray();
             // First throws if no IPathParsingService is registered.
             var firstPicturePath = picturePaths.First();
-            ioc.Register(() => new InspectorStreamingService(dialogService, channelNameVMs, new FileLoggingService(new FileInfo("./log/InspectorStreaming.log"), true)));
+            ioc.Register(() => new InspectorStreamingService(vidPairs, channelNameVMs));
 
             var eventsService = ioc.CreateInstance<EventsService>();
             ioc.Register<EventsService>(() => eventsService);
@@ -399,7 +399,7 @@ namespace DravaFen {
                     eventsService,
                     ioc.GetInstance<IProjectContext>());
 
-                clipGridRecordingVM = new(clipSyncRecordingService, ioc.GetInstance<IDialogService>(), ioc.GetInstance<SoldeNia.WPF.Shared.Dispatch.IDispatcher>(), 100, MultiRayfinControlVM);
+                clipGridRecordingVM = new(clipSyncRecordingService, ioc.GetInstance<IDialogService>(), ioc.GetInstance<SoldeNia.WPF.Shared.Dispatch.IDispatcher>(), 100, MultiRayfinControlVM, s => -1);
                 // The "Clip" key matches the lookups that tell clip recording apart from the
                 // "Record" registration.
                 ioc.Register<SyncRecordingService>(() => clipSyncRecordingService, "Clip");
@@ -424,7 +424,7 @@ namespace DravaFen {
                 new PhotoLogger(multiChannelFramegrabberVM, new FileLoggingService(new FileInfo("./log/PhotoLogger.log"), true), gridPathSourceService, ioc.GetInstance<ITimeSourceService>());
                 new PhotoLogger(MultiRayfinStillVM, new FileLoggingService(new FileInfo("./log/PhotoLogger.log"), true), gridPathSourceService, ioc.GetInstance<ITimeSourceService>());
 
-                dataLogger = new DataLogger(multiChannelRecorder, () => logAppPath, ioc.CreateInstance<DataLoggingService>());
+                dataLogger = new DataLogger(multiChannelRecorder, () => DataLoggingVM.Directory.FullName, ioc.CreateInstance<DataLoggingService>());
 
                 if (SKUService.ShowInspection) {
                     _ = new InspectionDataLoggingService(multiChannelRecorder, ioc.GetInstance<IProjectContext>(), DataRelayService, ioc.GetInstance<ITimeSourceService>());
