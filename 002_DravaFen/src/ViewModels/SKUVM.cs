@@ -152,7 +152,7 @@ namespace DravaFen.ViewModels
             this.licenseService = licenseService;
         }
 
-        public bool HasValidEdgeLicense(IEnumerable<uint> productCodes)
+        public bool HasValidEdgeLicense(params IEnumerable<uint> productCodes)
         {
             return new LicenseService(trackLicenseTask: true, productCodes).HasValidEdgeLicense();
         }

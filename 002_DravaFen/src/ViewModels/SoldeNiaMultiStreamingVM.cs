@@ -903,7 +903,7 @@ namespace DravaFen.ViewModels
         private string GetAddress()
         {
             string uri = string.Empty;
-            SelectedStreamer?.PropsGet("soldenia:address", ref uri);
+            SelectedStreamer?.PropsGet("soldenia:address", out uri);
             return uri ?? string.Empty;
         }
 

@@ -3,6 +3,7 @@ using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.CommandWpf;
 using MPLATFORMLib;
 using DravaFen.Features.Rayfin;
+using SoldeNia.WPF.Converters;
 using SymeBex.FenreRia.Models;
 using System.Globalization;
 
@@ -62,7 +63,7 @@ public class GridMixerService : ObservableObject
 	/// <summary>
 	/// Represents the converter used to calculate grid column counts based on the number of input video streams.
 	/// </summary>
-	private GridColumnConverter columnConverter = new();
+	private CountToColumns columnConverter = new();
 
 	/// <summary>
 	/// Gets the command that handles preview toggling of the mixing interface.
@@ -79,7 +80,7 @@ public class GridMixerService : ObservableObject
 	/// <summary>
 	/// Represents the converter used to calculate grid row counts based on the number of input video streams.
 	/// </summary>
-	private GridRowConverter rowConverter = new();
+	private CountToRows rowConverter = new();
 
 	#endregion
 

@@ -4,6 +4,7 @@ using SoldeNia.WPF.Features.Eventing.ViewModels;
 using SoldeNia.WPF.Shared.Projects;
 using SoldeNia.WPF.Shared.Projects.Persistence;
 using DravaFen.Services;
+using System.IO;
 
 namespace DravaFen.Features.Projects
 {

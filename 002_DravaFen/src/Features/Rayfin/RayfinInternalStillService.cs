@@ -39,7 +39,7 @@ namespace DravaFen.Features.Rayfin
       this.cameraDevice = cameraDevice;
     }
 
-    public async Task<(Stream stream, bool hasExif)> TakePictureAsync()
+    public async Task<(Stream, bool)> TakePictureAsync()
     {
       bool constructSupportsExif = false;
 
