@@ -7,10 +7,12 @@ using DravaFen.MediaCaptureWizard;
 using DravaFen.Services;
 using SoldeNia.WPF.Shared.Dialogs;
 using SoldeNia.WPF.Shared.Dispatch;
+using SoldeNia.WPF.Features.Eventing.Services;
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 
@@ -21,7 +23,7 @@ namespace DravaFen.Features.Rayfin
 	/// re-raises their capture events as one stream. Only cameras whose view models report
 	/// IsStarted are touched, so cameras that start later are missed until the next mode change.
 	/// </summary>
-	public class MultiRayfinStillVM : ObservableObject
+	public class MultiRayfinStillVM : ObservableObject, IImageCaptureService
 	{
 		private readonly IDialogService dialog;
 		private readonly IDispatcher dispatcher;
@@ -364,6 +366,15 @@ namespace DravaFen.Features.Rayfin
 						                                                 })));
 					       }));
 			}
+		}
+
+		/// <summary>
+		/// The still that goes with a new event: the same as the take picture command.
+		/// </summary>
+		public Task TakeImageAsync(CancellationToken cancellationToken = default)
+		{
+			TakePictureCmd.Execute(null);
+			return Task.CompletedTask;
 		}
 
 		private bool CheckPath()
