@@ -2,6 +2,8 @@ using DravaFen.Features.DataSync;
 using DravaFen.Features.Location;
 using DravaFen.Services;
 using MPLATFORMLib;
+using SoldeNia.Core.Features.DefinedData;
+using SoldeNia.WPF.Features.DataDefinition;
 using SoldeNia.WPF.Infrastructure.Communication;
 using SoldeNia.WPF.Shared.DefinedData;
 using SoldeNia.WPF.Shared.Dispatch;
@@ -166,5 +168,56 @@ public class DataTests
         }
 
         Assert.Throws<ArgumentException>(() => new TimecodeMixer(Input(0, 720), new PCTimeSource()));
+    }
+
+    private sealed class Definitions(params DataDefinition[] definitions) : IDataDefinitionProvider
+    {
+        public IEnumerable<DataDefinition> GetDefinitions() => definitions;
+    }
+
+    [Fact]
+    public void ADataLineIsDefinedIntoFieldsThatReachTheLocationAndTheRepoOfItsSource()
+    {
+        // As ViewModelLocator.3: the relay's lines are defined by the configured definitions.
+        var serial = new RelaySender { Sender = "GPS" };
+        var relay = new DataRelayService();
+        relay.Add(serial);
+        var defining = new DataDefiningService(new Definitions(new DataDefinition
+        {
+            Expression = @"^\$GPGLL,(?<lat>[\d.]+),(?<ns>[NS]),(?<lon>[\d.]+),(?<ew>[EW])",
+            Definitions = { ["lat"] = "Latitude", ["ns"] = "LatitudeRef", ["lon"] = "Longitude", ["ew"] = "LongitudeRef" },
+        }));
+        var parsing = new DataDefinitionParsingService(relay, defining);
+        var repo = new DefinedDataRepo(relay, defining);
+        var location = new LocationService(parsing, new InlineDispatcher());
+        var newFields = 0;
+        repo.FieldsUpdated += (_, _) => newFields++;
+
+        serial.SendAsync("$GPGLL,4807.038,N,01131.000,W");
+
+        Assert.Equal("48.117300, -11.516667", location.Location);
+        Assert.Equal("4807.038", repo.Data[serial].GetData()["Latitude"]);
+        Assert.Equal(1, newFields);
+    }
+
+    [Fact]
+    public void OnlyMatchingDefinitionsDefineAndTheLaterOneWinsAField()
+    {
+        var defining = new DataDefiningService(new Definitions(
+            new DataDefinition { Expression = @"D=(?<d>[\d.]+)", Definitions = { ["d"] = "Depth", ["x"] = "Missing" } },
+            new DataDefinition { Expression = @"H=([\d.]+)", Definitions = { ["1"] = "Heading" } },
+            new DataDefinition { Expression = @"D2=([\d.]+)", Definitions = { ["1"] = "Depth" } }));
+        var relay = new DataRelayService();
+        var serial = new RelaySender { Sender = "Sonar" };
+        relay.Add(serial);
+        var raised = new List<Dictionary<string, string>>();
+        new DataDefinitionParsingService(relay, defining).DataDefined += (_, e) => raised.Add(e);
+
+        Assert.Equal(new Dictionary<string, string> { ["Depth"] = "12.5" }, defining.Define("D=12.5;"));
+        Assert.Equal(new Dictionary<string, string> { ["Depth"] = "7", ["Heading"] = "90" }, defining.Define("D=12.5;H=90;D2=7"));
+        Assert.Empty(defining.Define(""));
+
+        serial.SendAsync("nothing defined here");
+        Assert.Empty(raised);
     }
 }

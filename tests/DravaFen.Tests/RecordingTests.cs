@@ -1,4 +1,9 @@
 using System.Drawing;
+using System.Net;
+using System.Net.Sockets;
+using DravaFen.API.Controllers;
+using EmbedIO;
+using EmbedIO.WebApi;
 using System.Reflection;
 using DravaFen.Features.Recording;
 using MPLATFORMLib;
@@ -45,9 +50,10 @@ public sealed class RecordingTests : IDisposable
     /// <summary>
     /// Starts and raises the writer's "start" until the start returns.
     /// </summary>
-    private static async Task StartAsync(SoldeNiaRecorder recorder, SoldeNiaWriter writer)
+    private static Task StartAsync(SoldeNiaRecorder recorder, SoldeNiaWriter writer) => WhileStartingAsync(recorder.StartAsync(), writer);
+
+    private static async Task WhileStartingAsync(Task start, SoldeNiaWriter writer)
     {
-        var start = recorder.StartAsync();
         var handler = typeof(SoldeNiaWriter).GetMethod("SoldeNiaMultiTransportWriter_OnEventSafe", BindingFlags.Instance | BindingFlags.NonPublic)!;
         var until = DateTime.Now.AddSeconds(10);
         while (!start.IsCompleted && DateTime.Now < until)
@@ -120,5 +126,33 @@ public sealed class RecordingTests : IDisposable
         recorder.Bitrate = set;
 
         Assert.Equal(kept, recorder.Bitrate);
+    }
+
+    [Fact]
+    public async Task TheIntegrityElementsNameTheFileAndStartAndStopThroughTheRecordingApi()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        var (recorder, writer) = NewRecorder();
+        recorder.DirectoryTemplate = "${channelname}";
+        // As ViewModelLocator.4 serves /api/recording on port 8088, here on 127.0.0.1.
+        using var server = new WebServer(o => o.WithUrlPrefix($"http://127.0.0.1:{port}").WithMode(HttpListenerMode.EmbedIO));
+        server.WithWebApi("/api/recording", m => m.WithController(() => new RecordingController(recorder)));
+        _ = server.RunAsync();
+        using var client = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}/api/recording/") };
+        var file = Path.Combine(folder, "ie", "dive 4.mp4");
+
+        var named = await client.PutAsync($"filename?filename={Uri.EscapeDataString(file)}", null);
+        await WhileStartingAsync(client.PostAsync("start", null), writer);
+
+        Assert.Equal(HttpStatusCode.OK, named.StatusCode);
+        // The file's folder becomes the base; the directory template still applies beneath it.
+        Assert.Equal(Path.Combine(folder, "ie", "Cam A", "dive 4.mp4"), recorder.Path);
+        Assert.Equal("\"Recording\"", await client.GetStringAsync("status"));
+
+        await client.PostAsync("stop", null);
+        Assert.Equal("\"Stopped\"", await client.GetStringAsync("status"));
     }
 }
