@@ -34,13 +34,25 @@ public class ServicesTests : IDisposable
         var saving = new TimedSettingsService(TimeSpan.FromMilliseconds(100), file);
         saving.Register(new Channel { Id = 1, Name = "Port camera" });
 
-        for (int i = 0; i < 50 && !File.Exists(file.FullName); i++)
+        // The timer goes on writing the file, so a whole written copy of it is taken to load from.
+        string saved = null;
+        for (int i = 0; i < 50 && saved == null; i++)
         {
             await Task.Delay(100);
+            try
+            {
+                var text = File.ReadAllText(file.FullName);
+                saved = text.Contains("Port camera") && text.TrimEnd().EndsWith(']') ? text : null;
+            }
+            catch (IOException)
+            {
+            }
         }
 
+        var copy = new FileInfo(Path.Combine(folder, "saved.json"));
+        File.WriteAllText(copy.FullName, saved);
         var loaded = new Channel { Id = 1 };
-        var loading = new TimedSettingsService(TimeSpan.FromHours(1), file);
+        var loading = new TimedSettingsService(TimeSpan.FromHours(1), copy);
         loading.Register(loaded);
         bool raised = false;
         loading.SettingsLoaded += (_, _) => raised = true;
