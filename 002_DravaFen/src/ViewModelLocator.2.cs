@@ -648,14 +648,14 @@ namespace DravaFen
                 // and tilt and the picture taking VM used here.
                 mediaCaptureService = new (
                     rayfinControlVM: rayfinControl,
-                    recordingParentVM: recordingVM,
+                    soldeNiaRecordingVM: recordingVM,
                     dispatcher: ioc.GetInstance<IDispatcher>(),
                     windowGrabber: (ForegroundWindowService)ioc.GetInstance<IWindowGrabber>(),
-                    numChannels: SKUVM.NumberOfChannels,
+                    numberOfChannels: SKUVM.NumberOfChannels,
                     pictureSavingService: pictureSavingService,
                     pictureTakingVM: pictureTakingVM,
-                    picCollage: compositePictureTaker,
-                    picPathVM: picturePathVM,
+                    pictureSourceSelectionService: compositePictureTaker,
+                    picturePathVM: picturePathVM,
                     rdiVM: rdiVM,
                     hotKeyService: new HotKeyService(
                         restHelper: restHelper,

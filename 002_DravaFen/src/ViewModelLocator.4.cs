@@ -262,7 +262,7 @@ namespace DravaFen
                         .WithController(() => new StatsController())
                         )
                     .WithWebApi("/api/recordersettings", m => m
-                        .WithController(() => new RecorderSettingsController(recorders.ToArray()))
+                        .WithController(() => new Features.Inspector.API.RecorderSettingsController(recorders.ToArray()))
                         )
                     .WithWebApi("/api/still", m => m
                         .WithController(() => new Services.Rayfin.StillController(pictureVMs.Select(p => p.Item2).ToArray()))

@@ -213,7 +213,7 @@ namespace DravaFen {
                     foreach (PriorityVideo pVideo in priorityVideos) {
                         ControlButtonVM controlButtons = new(pVideo.EdgeOutputVM, pVideo.InputMonitorService);
                         DvrVideo dvrVideo = new(
-                            pVideo.Recorder,
+                            pVideo.MediaCaptureService.SoldeNiaRecordingVM,
                             pVideo.InputMonitorService,
                             pVideo.PreviewVM,
                             controlButtons,
@@ -521,7 +521,7 @@ namespace DravaFen {
             if (SKUService.ShowStreaming) {
                 var streaming = ioc.GetAllInstances<SoldeNiaMultiStreamingVM>().OrderBy(v => v.Id).First();
                 var rx = new SignalRReceivingService(rxHubConnection);
-                var tx = new SignalRSendingService(txHubConnection, streaming, DataRelayService);
+                var tx = new DataStreamingService(streaming, DataRelayService, txHubConnection);
                 var rxDataIDController = new DataIdentityController(rxHubConnection, () => (string)DataRoutingVM.RawValue!);
                 compositeRx.Add(rx);
                 // The send identity is an empty string unless streaming is active and a
@@ -556,7 +556,7 @@ namespace DravaFen {
             }
 
             if (SKUService.ShowInspection) {
-                var framegrabFilterPairs = pictureVMs.Select(p => (new InspectionFramegrabService(p.Item1, p.Item2), p.Item3));
+                var framegrabFilterPairs = pictureVMs.Select(p => ((DravaFen.API.Interfaces.IInspectionFramegrabService)new InspectionFramegrabService(p.Item1, p.Item2), p.Item3));
                 var multiFramegrab = new MultiFramegrabService(framegrabFilterPairs);
                 ioc.Register(() => multiFramegrab);
             }
@@ -587,6 +587,11 @@ namespace DravaFen {
 
             // These registrations capture the collections as they are now. priorityVideos is
             // sorted again each time it is enumerated.
+            var inputMonitors = priorityVideos.Select(p => p.InputMonitorService).ToArray();
+            var liveSources = ioc.GetAllInstances<ILiveSource>().ToArray();
+            var mpLinkInputs = priorityVideos.Select(p => p.EthernetInputVM).ToArray();
+            var captureSources = inputMonitors.SelectMany(m => m.Inputs.OfType<CaptureSourceVM>()).ToArray();
+            var mpLinksToRegister = ioc.GetAllInstances<MPLink>().ToArray();
             ioc.Register(() => priorityVideos.AsEnumerable());
             ioc.Register(() => inputMonitors.AsEnumerable());
             ioc.Register(() => liveSources);

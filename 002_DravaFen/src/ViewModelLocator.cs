@@ -153,6 +153,9 @@ namespace DravaFen
         /// </summary>
         private List<SoldeNiaRecorder> clipRecorders = new List<SoldeNiaRecorder>();
         private CompositeNexusTimeSource compositeNexusTimeSource = new CompositeNexusTimeSource();
+        // The DVR layout's channels, and the preview it shows large (none chosen yet).
+        private readonly System.Collections.ObjectModel.ObservableCollection<DvrVideo> dvrVideoVMs = new();
+        private PreviewVM dvrVideoSource;
 
         /// <summary>
         /// Starts true so bindings see the initializing state before Start has finished.

@@ -102,6 +102,11 @@ namespace SymeBex.ViewModels
         /// </remarks>
         public string InputToAddType { get; set; }
         public string HintText { get; } = "Add a data destination.";
+
+        /// <summary>
+        /// The identity under which this station receives routed data from the data-routing hub.
+        /// </summary>
+        public object RawValue { get; set; }
         
         /// <summary>
         /// Lazily initializes and returns the <see cref="RelayCommand{T}"/> instance 
