@@ -6,6 +6,9 @@ using System.Text;
 using System.Text.Json;
 using DravaFen.Features.Channels;
 using DravaFen.Features.Clients;
+using DravaFen.Features.LocalAPI;
+using EmbedIO;
+using EmbedIO.WebApi;
 using DravaFen.Features.Profiles;
 using DravaFen.ViewModels;
 using Microsoft.AspNetCore.Http.Connections;
@@ -153,5 +156,31 @@ public class ChannelTests : IDisposable
         Assert.False(state.IsExecutingProfile);
         Assert.Equal(saved.Id, state.LastExecutedProfile.Item1);
         Assert.Equal("Dive", Assert.Single(state.Profiles).Name);
+    }
+
+    [Fact]
+    public async Task AProfileSavedThroughTheProfileApiIsReadBackAndAnUnknownOneIsRefused()
+    {
+        // The profile server as ViewModelLocator.StartProfileAPI builds it, on a free port of this machine.
+        var crud = new AutoIncrementCRUD<Profile>(new FileInfo(Path.Combine(folder.FullName, "profiles.json")));
+        var (channels, _) = TwoChannels();
+        var profiles = new ProfileService(channels, crud, null, 2);
+        var url = $"http://127.0.0.1:{FreePort()}";
+        using var server = new WebServer(o => o.WithUrlPrefix(url).WithMode(HttpListenerMode.EmbedIO));
+        server.WithCors("*", "*", "*").WithLocalSessionManager()
+            .WithWebApi("/api/profile", m => m.WithController(() => new RestProfileController(profiles, crud, null, channels)));
+        _ = server.RunAsync();
+        using var client = new HttpClient();
+
+        var created = await client.PostAsync($"{url}/api/profile/create", new StringContent("{\"Name\":\"Survey\",\"Channels\":[]}"));
+        var all = JsonDocument.Parse(await client.GetStringAsync($"{url}/api/profile/getallsimple")).RootElement;
+        var unknown = await client.GetAsync($"{url}/api/profile/start/99");
+        var badDelete = await client.PostAsync($"{url}/api/profile/delete", new StringContent("{}"));
+
+        Assert.Equal(HttpStatusCode.OK, created.StatusCode);
+        Assert.Equal("Survey", Assert.Single(all.EnumerateObject()).Value.GetString());
+        Assert.Equal(HttpStatusCode.BadRequest, unknown.StatusCode);
+        Assert.Equal("Profile id is invalid.", await unknown.Content.ReadAsStringAsync());
+        Assert.Equal(HttpStatusCode.BadRequest, badDelete.StatusCode);
     }
 }
