@@ -12,55 +12,11 @@ namespace SoldeNia.WPF.Infrastructure.Communication
     /// A serial port connection (a <see cref="SerialAddress"/>). Received text is raised line by
     /// line; sent text is written with Prepend and Append around it.
     /// </summary>
-    public class SoldeNiaObservableSerial : ObservableObject, ICommunicator
+    public class SoldeNiaObservableSerial : CommunicatorBase, ICommunicator
     {
-        private readonly object sync = new();
         private SerialPort port;
-        private bool isConnected;
-        private bool isSending;
-
-        public event EventHandler<string> DataReceived;
-
-        public event EventHandler<bool> IsConnectedChanged;
-
-        public event EventHandler<bool> IsSendingChanged;
-
-#pragma warning disable CS0067 // nothing to notify yet; the interface asks for the event
-        public event EventHandler<NotifyEventArgs> Notify;
-#pragma warning restore CS0067
 
         public CommunicatorAddress Address { get; set; } = new SerialAddress(string.Empty, 9600);
-
-        public string Append { get; set; } = string.Empty;
-
-        public bool IsConnected
-        {
-            get => isConnected;
-            private set
-            {
-                if (Set(ref isConnected, value))
-                {
-                    RaisePropertyChanged(nameof(Status));
-                    IsConnectedChanged?.Invoke(this, value);
-                }
-            }
-        }
-
-        public bool IsSending
-        {
-            get => isSending;
-            private set
-            {
-                if (Set(ref isSending, value))
-                {
-                    IsSendingChanged?.Invoke(this, value);
-                }
-            }
-        }
-
-        public Func<string, string> Output { get; set; } = s => s;
-
-        public string Prepend { get; set; } = string.Empty;
 
         public string Status => IsConnected ? $"Open on {PortName}" : "Disconnected";
 
@@ -171,7 +127,7 @@ namespace SoldeNia.WPF.Infrastructure.Communication
             {
                 try
                 {
-                    DataReceived?.Invoke(this, (Output ?? (s => s))(serial.ReadLine().TrimEnd('\r')));
+                    OnDataReceived(serial.ReadLine().TrimEnd('\r'));
                 }
                 catch (Exception e) when (e is IOException || e is InvalidOperationException || e is OperationCanceledException)
                 {

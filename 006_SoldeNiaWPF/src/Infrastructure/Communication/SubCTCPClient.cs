@@ -12,22 +12,9 @@ namespace SoldeNia.WPF.Infrastructure.Communication
     /// A TCP client connection to the address in <see cref="Address"/>. Received text is raised
     /// line by line; sent text is written as is with Prepend and Append around it.
     /// </summary>
-    public class SubCTCPClient : ObservableObject, ICommunicator<EthernetAddress>
+    public class SubCTCPClient : CommunicatorBase, ICommunicator<EthernetAddress>
     {
-        private readonly object sync = new();
         private TcpClient client;
-        private bool isConnected;
-        private bool isSending;
-
-        public event EventHandler<string> DataReceived;
-
-        public event EventHandler<bool> IsConnectedChanged;
-
-        public event EventHandler<bool> IsSendingChanged;
-
-#pragma warning disable CS0067 // nothing to notify yet; the interface asks for the event
-        public event EventHandler<NotifyEventArgs> Notify;
-#pragma warning restore CS0067
 
         public EthernetAddress Address { get; set; }
 
@@ -36,37 +23,6 @@ namespace SoldeNia.WPF.Infrastructure.Communication
             get => Address;
             set => Address = value as EthernetAddress ?? Address;
         }
-
-        public string Append { get; set; } = string.Empty;
-
-        public bool IsConnected
-        {
-            get => isConnected;
-            private set
-            {
-                if (Set(ref isConnected, value))
-                {
-                    RaisePropertyChanged(nameof(Status));
-                    IsConnectedChanged?.Invoke(this, value);
-                }
-            }
-        }
-
-        public bool IsSending
-        {
-            get => isSending;
-            private set
-            {
-                if (Set(ref isSending, value))
-                {
-                    IsSendingChanged?.Invoke(this, value);
-                }
-            }
-        }
-
-        public Func<string, string> Output { get; set; } = s => s;
-
-        public string Prepend { get; set; } = string.Empty;
 
         public string Status => IsConnected ? $"Connected to {Address}" : "Disconnected";
 
@@ -181,7 +137,7 @@ namespace SoldeNia.WPF.Infrastructure.Communication
                 string line;
                 while ((line = await reader.ReadLineAsync()) != null)
                 {
-                    DataReceived?.Invoke(this, (Output ?? (s => s))(line));
+                    OnDataReceived(line);
                 }
             }
             catch (Exception e) when (e is IOException || e is ObjectDisposedException || e is InvalidOperationException)

@@ -13,63 +13,19 @@ namespace SoldeNia.WPF.Infrastructure.Communication
     /// text goes to the address set in <see cref="Address"/> ("IP" and "Port"), or, when none is
     /// set, back to whoever sent the last datagram.
     /// </summary>
-    public class SubCUDP : ObservableObject, ICommunicator
+    public class SubCUDP : CommunicatorBase, ICommunicator
     {
-        private readonly object sync = new();
         private UdpClient client;
         private IPEndPoint lastRemote;
-        private bool isConnected;
-        private bool isSending;
 
         public SubCUDP(int port)
         {
             Port = port;
         }
 
-        public event EventHandler<string> DataReceived;
-
-        public event EventHandler<bool> IsConnectedChanged;
-
-        public event EventHandler<bool> IsSendingChanged;
-
-#pragma warning disable CS0067 // nothing to notify yet; the interface asks for the event
-        public event EventHandler<NotifyEventArgs> Notify;
-#pragma warning restore CS0067
-
         public CommunicatorAddress Address { get; set; } = new();
 
-        public string Append { get; set; } = string.Empty;
-
-        public bool IsConnected
-        {
-            get => isConnected;
-            private set
-            {
-                if (Set(ref isConnected, value))
-                {
-                    RaisePropertyChanged(nameof(Status));
-                    IsConnectedChanged?.Invoke(this, value);
-                }
-            }
-        }
-
-        public bool IsSending
-        {
-            get => isSending;
-            private set
-            {
-                if (Set(ref isSending, value))
-                {
-                    IsSendingChanged?.Invoke(this, value);
-                }
-            }
-        }
-
-        public Func<string, string> Output { get; set; } = s => s;
-
         public int Port { get; }
-
-        public string Prepend { get; set; } = string.Empty;
 
         public string Status => IsConnected ? $"Listening on {Port}" : "Disconnected";
 
@@ -199,7 +155,7 @@ namespace SoldeNia.WPF.Infrastructure.Communication
                 }
 
                 lastRemote = result.RemoteEndPoint;
-                DataReceived?.Invoke(this, (Output ?? (s => s))(Encoding.UTF8.GetString(result.Buffer)));
+                OnDataReceived(Encoding.UTF8.GetString(result.Buffer));
             }
         }
     }
