@@ -1,4 +1,5 @@
 using OnvifDiscovery;
+using SoldeNia.WPF.Shared.Dispatch;
 using SoldeNia.Core.Desktop.Interfaces;
 using SoldeNia.WPF.Shared.EventLogs;
 using SymeBex.FenreRia.Models;
@@ -92,5 +93,76 @@ public class OnvifCameraTests : IDisposable
         Assert.Equal(version, camera.Version);
         Assert.False(camera.IsLegacy);
         Assert.True(new RayfinCamera(name, "127.0.0.1", false, true).IsLegacy);
+    }
+    private sealed class InlineDispatcher : IDispatcher
+    {
+        public T Invoke<T>(Func<T> func) => func();
+
+        public void Invoke(Action action) => action();
+    }
+
+    [Fact]
+    public async Task TheFilteredListKeepsMatchingCamerasOncePerAddressAndDropsThoseASearchMisses()
+    {
+        DiscoveryDevice Device(string model, string address) => new() { Mfr = "SoldeNia", Model = model, Address = address };
+        var dome = new DiscoveryDevice { Mfr = "Acme", Model = "Dome", Address = "127.0.0.11" };
+        var first = Device("Rayfin%20#1%20v2.0", "127.0.0.12");
+        var again = Device("Rayfin%20#1%20v2.1", "127.0.0.12");
+        var second = Device("RAYFIN%20#2%20v2.0", "127.0.0.13");
+        DiscoveryDevice[] devices = [dome, first, again, second];
+        lock (Discovery.Devices)
+        {
+            Discovery.Devices.AddRange(devices);
+        }
+
+        var finder = new OnvifCameraFinder();
+        var service = new FilteredOnvifCameraService(finder, new OnvifCoreRTSPGrabber(), new InlineDispatcher(), "rayfin");
+        var seen = 0;
+        TaskCompletionSource allSeen = null, completed = null;
+        var expected = 0;
+        finder.CameraFound += (_, _) =>
+        {
+            if (Interlocked.Increment(ref seen) == expected)
+                allSeen.TrySetResult();
+        };
+        finder.SearchComplete += (_, _) => completed.TrySetResult();
+
+        async Task SearchAsync(int count)
+        {
+            seen = 0;
+            expected = count;
+            allSeen = new(TaskCreationOptions.RunContinuationsAsynchronously);
+            completed = new(TaskCreationOptions.RunContinuationsAsynchronously);
+            var search = finder.StartAsync();
+            await allSeen.Task.WaitAsync(TimeSpan.FromSeconds(5));
+            // Stopping ends the pass, which reports the search complete.
+            finder.Stop();
+            await search.WaitAsync(TimeSpan.FromSeconds(5));
+            await completed.Task.WaitAsync(TimeSpan.FromSeconds(5));
+        }
+
+        try
+        {
+            await SearchAsync(4);
+            // The filter is matched without regard to case; a second sighting at one address adds nothing.
+            Assert.Equal(["127.0.0.12", "127.0.0.13"], service.Cameras.Select(c => c.Camera.IPAddress));
+            Assert.Equal("SoldeNia Rayfin #1 v2.0", service.Cameras[0].Camera.CameraName);
+
+            lock (Discovery.Devices)
+            {
+                Discovery.Devices.Remove(second);
+            }
+            await SearchAsync(3);
+            Assert.Equal("127.0.0.12", Assert.Single(service.Cameras).Camera.IPAddress);
+        }
+        finally
+        {
+            finder.Stop();
+            lock (Discovery.Devices)
+            {
+                foreach (var device in devices)
+                    Discovery.Devices.Remove(device);
+            }
+        }
     }
 }

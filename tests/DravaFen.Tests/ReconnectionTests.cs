@@ -1,5 +1,16 @@
 using System.Reflection;
+using DravaFen.Features;
+using DravaFen.Features.Channels;
+using DravaFen.Features.Clients;
 using DravaFen.Features.Reconnection;
+using DravaFen.ViewModels;
+using Microsoft.AspNetCore.SignalR.Client;
+using SoldeNia.Core.Features.Client;
+using SoldeNia.Core.Features.Identity;
+using SoldeNia.Core.Features.MAPI;
+using SoldeNia.Standard.Models;
+using SoldeNia.WPF.Shared.Dispatch;
+using SymeBex.FenreRia.ViewModels;
 using SymeBex.FenreRia.Models;
 using Xunit;
 
@@ -26,5 +37,108 @@ public class ReconnectionTests
         Assert.Equal(3, counter.Dropouts);
         counter.ResetDropoutCmd.Execute(null);
         Assert.Equal(0, counter.Dropouts);
+    }
+    private sealed class InlineDispatcher : IDispatcher
+    {
+        public T Invoke<T>(Func<T> func) => func();
+
+        public void Invoke(Action action) => action();
+    }
+
+    // Nothing is asked of the sources service here: the 15-second poll is never let run.
+    private static readonly PresentationSourcesService Sources = NewSources();
+
+    private static PresentationSourcesService NewSources()
+    {
+        var hub = new HubConnectionBuilder().WithUrl("http://127.0.0.1:9/ClientHub").Build();
+        return new PresentationSourcesService(new MAPIService(new Uri("http://127.0.0.1:9/")), new PeerService(hub), new IdentityService(hub));
+    }
+
+    /// <summary>
+    /// The presentation input as its settings file restores it (the constructor that needs no WPF
+    /// resources), on a chosen presentation and channel unless told otherwise.
+    /// </summary>
+    private static PresentationInputVM Input(Channel channel, bool withPresentation = true) => new(1)
+    {
+        SelectedPresentation = withPresentation ? new PresentationSources { Presentation = new Presentation { Id = 4 }, Channels = [channel] } : null,
+        Channel = channel,
+    };
+
+    private static Channel NewChannel(string key) => new() { Name = key, Output = new ChannelOutput { StreamKey = key } };
+
+    // The input raises these when its stream input drops or comes back.
+    private static void Raise(PresentationInputVM input, string name) =>
+        ((EventHandler)typeof(PresentationInputVM).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(input))?.Invoke(input, EventArgs.Empty);
+
+    [Fact]
+    public void ADroppedInputReconnectsUntilItConnectsOrIsStopped()
+    {
+        var input = Input(NewChannel("key-1"));
+        var service = new InputReconnectionService(input, Sources);
+        var changes = new List<bool>();
+        service.IsReconnectingChanged += (_, e) => changes.Add(e);
+        try
+        {
+            Raise(input, "Disconnected");
+            Assert.True(service.IsReconnecting);
+            Raise(input, "Connected");
+            Assert.False(service.IsReconnecting);
+
+            // Only an input stopped outright ends the reconnection; one still starting does not.
+            Raise(input, "Disconnected");
+            input.IsStarted = null;
+            Assert.True(service.IsReconnecting);
+            input.IsStarted = false;
+            Assert.False(service.IsReconnecting);
+            Assert.Equal([true, false, true, false], changes);
+
+            // Without a presentation and channel there is no stream to look for.
+            var unchosen = Input(NewChannel("key-2"), withPresentation: false);
+            var idle = new InputReconnectionService(unchosen, Sources);
+            Raise(unchosen, "Disconnected");
+            idle.StartReconnection();
+            Assert.False(idle.IsReconnecting);
+        }
+        finally
+        {
+            service.StopReconnection();
+        }
+    }
+
+    [Fact]
+    public void TheOverallServiceListsEachReconnectingChannelOnce()
+    {
+        var shared = NewChannel("key-1");
+        var a = Input(shared);
+        var b = Input(shared);
+        var c = Input(NewChannel("key-3"));
+        var unchosen = Input(NewChannel("key-4"), withPresentation: false);
+        InputReconnectionService[] services = [new(a, Sources), new(b, Sources), new(c, Sources), new(unchosen, Sources)];
+        var multi = new MultiInputReconnectionService(services, new InlineDispatcher());
+        try
+        {
+            multi.Start();
+
+            // The later service for a channel takes the earlier one's place; an input without a
+            // chosen channel does not reconnect.
+            Assert.True(multi.IsReconnecting);
+            Assert.Equal([services[1], services[2]], multi.ReconnectingInputs);
+
+            Raise(b, "Connected");
+            Raise(c, "Connected");
+            Assert.Empty(multi.ReconnectingInputs);
+            // The first service still reconnects though it is no longer listed.
+            Assert.True(multi.IsReconnecting);
+
+            multi.ShowAdditionalHelp = true;
+            Raise(a, "Connected");
+            Assert.False(multi.IsReconnecting);
+            Assert.False(multi.ShowAdditionalHelp);
+        }
+        finally
+        {
+            foreach (var service in services)
+                service.StopReconnection();
+        }
     }
 }
