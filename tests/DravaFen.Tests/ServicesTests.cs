@@ -42,9 +42,10 @@ public class ServicesTests : IDisposable
             try
             {
                 var text = File.ReadAllText(file.FullName);
-                saved = text.Contains("Port camera") && text.TrimEnd().EndsWith(']') ? text : null;
+                using var whole = System.Text.Json.JsonDocument.Parse(text);
+                saved = text.Contains("Port camera") ? text : null;
             }
-            catch (IOException)
+            catch (Exception e) when (e is IOException || e is System.Text.Json.JsonException)
             {
             }
         }
