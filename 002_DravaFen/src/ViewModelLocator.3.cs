@@ -44,6 +44,17 @@ namespace DravaFen
 {
 	public partial class ViewModelLocator : ObservableObject
 	{
+		/// <summary>
+		/// The toaster whose Messages the main window lists.
+		/// </summary>
+		public ToasterService ToasterService
+		{
+			get => toasterService;
+			private set => Set(ref toasterService, value);
+		}
+
+		private ToasterService toasterService;
+
 		private async Task RegisterBaseServicesAsync()
 		{
 			ioc.Register<IDispatcher>(() =>  new DVRODispatcher());
@@ -92,6 +103,7 @@ namespace DravaFen
 			var toaster = new ToasterService(toasterOptions, ioc.GetInstance<IUiDispatcher>());
 			ioc.Register<ToasterService>(() => toaster);
 			ioc.Register<IToasterService>(() => toaster);
+			ToasterService = toaster;
 
 			// The update container name is built from the SKU container plus a suffix for the
 			// deployment environment.
