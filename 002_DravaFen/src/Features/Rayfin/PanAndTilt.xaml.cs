@@ -38,4 +38,14 @@ public partial class PanAndTilt : UserControl
         DependencyProperty.Register( "ShowKeyboard", typeof(bool), typeof(PanAndTilt), new PropertyMetadata( false ) );
 
     #endregion
+
+    #region Methods
+
+    // The keypad's buttons move the head one step through the view model's direction methods.
+    private void MoveUp_Click( object sender, RoutedEventArgs e ) => ( DataContext as PanAndTiltVM )?.MoveUp();
+    private void MoveDown_Click( object sender, RoutedEventArgs e ) => ( DataContext as PanAndTiltVM )?.MoveDown();
+    private void MoveLeft_Click( object sender, RoutedEventArgs e ) => ( DataContext as PanAndTiltVM )?.MoveLeft();
+    private void MoveRight_Click( object sender, RoutedEventArgs e ) => ( DataContext as PanAndTiltVM )?.MoveRight();
+
+    #endregion
 }

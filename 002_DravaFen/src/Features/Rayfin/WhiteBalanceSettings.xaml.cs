@@ -100,5 +100,14 @@ namespace DravaFen.Features.Rayfin
         {
             InitializeComponent();
         }
+
+        /// <summary>
+        /// Hands the preset list to the view model's SelectionChangedCmd, which acts only while the
+        /// list is open, that is when the user picks a preset.
+        /// </summary>
+        private void Presets_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            (DataContext as WhiteBalanceVM)?.SelectionChangedCmd.Execute(sender);
+        }
     }
 }
