@@ -1,4 +1,5 @@
 using SymeBex.FenreRia.ViewModels;
+using SymeBex.Overlay.ViewModels.Overlays;
 using System.Windows;
 using System.Windows.Controls;
 
@@ -26,4 +27,13 @@ public partial class OverlayPage : UserControl
 
     public static readonly DependencyProperty PreviewVMProperty =
         DependencyProperty.Register("PreviewVM", typeof(PreviewVM), typeof(OverlayPage), new PropertyMetadata(null));
+
+    /// <summary>
+    /// Hands the data input change to the selected data overlay, which moves its subscription to
+    /// the newly selected input.
+    /// </summary>
+    private void DataInput_SelectionChanged(object sender, SelectionChangedEventArgs e)
+    {
+        ((sender as FrameworkElement)?.DataContext as DataVM)?.SelectionChangedCmd.Execute(e);
+    }
 }
