@@ -1,9 +1,11 @@
 // Stand-in for MaterialDesignThemes.Wpf.DialogHost (MaterialDesignThemes package): a plain ContentControl
-// that shows a dialog's content in place of its own while open. Only Show(content, identifier) is called.
+// that shows a dialog's content in place of its own while open. Show(content, identifier) opens a dialog;
+// the dialog's own buttons close it through CloseDialogCommand.
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
 
 namespace MaterialDesignThemes.Wpf
 {
@@ -11,11 +13,20 @@ namespace MaterialDesignThemes.Wpf
     {
         private static readonly List<DialogHost> LoadedHosts = new List<DialogHost>();
 
+        /// <summary>Closes the dialog that the command is raised in, with the command's parameter as the result.</summary>
+        public static readonly RoutedCommand CloseDialogCommand = new RoutedCommand(nameof(CloseDialogCommand), typeof(DialogHost));
+
         public static readonly DependencyProperty IdentifierProperty = DependencyProperty.Register(
             nameof(Identifier), typeof(object), typeof(DialogHost), new PropertyMetadata(null));
 
         private object hostContent;
         private TaskCompletionSource<object> closed;
+
+        static DialogHost()
+        {
+            CommandManager.RegisterClassCommandBinding(typeof(DialogHost), new CommandBinding(CloseDialogCommand,
+                (s, e) => ((DialogHost)s).Close(e.Parameter)));
+        }
 
         public DialogHost()
         {

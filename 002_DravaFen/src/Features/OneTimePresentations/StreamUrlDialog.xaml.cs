@@ -15,10 +15,5 @@ namespace DravaFen.Features.OneTimePresentations
         {
             InitializeComponent();
         }
-
-        /// <summary>
-        /// Closes the dialog in the DialogHost that shows it.
-        /// </summary>
-        private void Close_Click(object sender, RoutedEventArgs e) => ((MaterialDesignThemes.Wpf.DialogHost)Parent).Close(null);
     }
 }
