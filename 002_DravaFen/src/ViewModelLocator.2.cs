@@ -835,6 +835,10 @@ namespace DravaFen
                     preview: preview,
                     file: new MFileClass(),
                     defaultAddress: "srt://127.0.0.1:54321?mode=listener"),
+                NDIInputVM = new (preview, new MLiveClass()),
+                NDIOutputVM = new (preview, new MRendererClass(), i + 1),
+                UDPInputVM = new (preview, new MFileClass(), "udp://127.0.0.1:12345"),
+                UDPOutputVM = new (preview, new MWriterClass(), "udp://127.0.0.1:12345"),
                 ChannelNameVM = channelNameVM,
                 RecordingSelectionService = recordingSelectionService
             };

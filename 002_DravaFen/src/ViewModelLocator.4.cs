@@ -267,6 +267,12 @@ namespace DravaFen
                     .WithWebApi("/api/still", m => m
                         .WithController(() => new Services.Rayfin.StillController(pictureVMs.Select(p => p.Item2).ToArray()))
                         )
+                    .WithWebApi("/api/streamdeck", m => m
+                        .WithController(() => new Features.StreamDeck.RESTStreamDeckController(pictureVMs.First().Item2))
+                        )
+                    .WithWebApi("/api/audio", m => m
+                        .WithController(() => new Features.AudioInput.RemoteAudioController((SymeBex.FenreRia.Models.MPLink)audioService.AudioInput))
+                        )
                     .WithWebApi("/api/edge", m => m
                         .WithController(() => new RestEdgeController(PriorityVideoService.Videos.Select(p => p.EdgeOutputVM.EdgeOutput), edgeSourcesService))
                         );

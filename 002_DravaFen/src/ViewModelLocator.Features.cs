@@ -521,6 +521,7 @@ namespace DravaFen {
             if (SKUService.ShowStreaming) {
                 var streaming = ioc.GetAllInstances<SoldeNiaMultiStreamingVM>().OrderBy(v => v.Id).First();
                 var rx = new SignalRReceivingService(rxHubConnection);
+                _ = new HubConnectionService(presentationInput, rxHubConnection, streaming);
                 var tx = new DataStreamingService(streaming, DataRelayService, txHubConnection);
                 var rxDataIDController = new DataIdentityController(rxHubConnection, () => (string)DataRoutingVM.RawValue!);
                 compositeRx.Add(rx);

@@ -27,6 +27,7 @@ using DravaFen.Features.Identity;
 using DravaFen.Features.Location;
 using DravaFen.Features.Output;
 using DravaFen.Features.Rayfin;
+using DravaFen.Features.VideoSync;
 using DravaFen.Services;
 using DravaFen.ViewModels;
 
@@ -162,6 +163,9 @@ namespace DravaFen
                 // Startup client IO feature
                 ClientIOService clientIoService = ioc.CreateInstance<ClientIOService>(ioc.GetAllInstances<IEnumerable<ISolsaNor>>().First());
                 ioc.Register(() => clientIoService);
+
+                StreamSyncVM streamSyncVM = new(ioc.GetAllInstances<SoldeNiaPreview>(), ioc.GetAllInstances<IEnumerable<ISolsaNor>>().First());
+                ioc.Register(() => streamSyncVM);
 
                 LocationService = ioc.CreateInstance<LocationService>();
                 ioc.Register(() => LocationService);

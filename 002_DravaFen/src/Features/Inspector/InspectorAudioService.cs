@@ -6,6 +6,7 @@ using GalaSoft.MvvmLight.CommandWpf;
 using MPLATFORMLib;
 
 using SoldeNia.WPF.Shared.TimeSource;
+using SymeBex.FenreRia.Models;
 using System.IO;
 using System.Text.Json;
 using System.Text.Json.Serialization;
@@ -17,6 +18,18 @@ namespace DravaFen.Features.Inspector
         private readonly ITimeSourceService timeSource;
         private MWriterClass audioWriter;
         private RelayCommand<bool> toggleSaveCmd;
+
+        /// <summary>
+        /// The audio input is a link, so the remote audio API can start it on an address.
+        /// </summary>
+        public InspectorAudioService(ITimeSourceService timeSource)
+        {
+            this.timeSource = timeSource;
+            AudioInput = new MPLink();
+            AudioInput.OnEvent += AudioInput_OnEventSafe;
+            audioWriter = new MWriterClass();
+            audioWriter.OnEvent += AudioWriter_OnEventSafe;
+        }
 
         public MFileClass AudioInput { get; }
 

@@ -43,6 +43,16 @@ namespace DravaFen.Features.VideoOutput
             Id = id;
         }
 
+        public VideoOutputVM(IEnumerable<string> outputs, int id, MRendererClass renderer, SoldeNiaPreview preview, IDialogService dialogService) : this(id)
+        {
+            Outputs = outputs;
+            this.renderer = renderer;
+            this.preview = preview;
+            this.dialogService = dialogService;
+            VideoFormats = Enum.GetValues<eMVideoFormat>();
+            preview.IsStartedChanged += Preview_IsStartedChanged;
+        }
+
         public eMVideoFormat InputFormat
         {
             get => this.inputFormat;

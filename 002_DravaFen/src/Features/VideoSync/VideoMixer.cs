@@ -5,7 +5,7 @@ using System.Collections.Generic;
 namespace DravaFen.Features.VideoSync
 {
     /// <summary>
-    /// Exposes a new MPlatform mixer; the previews passed in are not used.
+    /// Exposes a new MPlatform mixer holding the source of each preview passed in as a stream.
     /// </summary>
     public class VideoMixer
     {
@@ -13,6 +13,11 @@ namespace DravaFen.Features.VideoSync
 
         public VideoMixer(IEnumerable<SoldeNiaPreview> previews)
         {
+            var i = 0;
+            foreach (var preview in previews)
+            {
+                Mixer.StreamsAdd($"stream_{i++}", preview.GetSource(), "live_src", string.Empty, out MItem _);
+            }
         }
     }
 }
