@@ -5,8 +5,10 @@ using System.Text;
 using Makaretu.Dns;
 using SoldeNia.Core.Desktop.IOC;
 using SoldeNia.WPF.Infrastructure.Communication;
+using SoldeNia.WPF.Infrastructure.Settings;
 using SoldeNia.WPF.Infrastructure.Versioning;
 using SoldeNia.WPF.Shared.Unsorted;
+using SymeBex.SubCUI.Services;
 using SymeBex.Zeroconf;
 using Xunit;
 using Zeroconf;
@@ -95,6 +97,35 @@ public class CommunicationTests : IDisposable
             await sensor.DisconnectAsync();
             await output.DisconnectAsync();
         }
+    }
+
+    [Fact]
+    public async Task ADataInputAddedThroughTheWizardIsKeptInTheSettingsAndRestored()
+    {
+        var port = await Ethernet.GetOpenUDPPortAsync(40000, 60000);
+        var wizard = new DataWizardService(new DataIOCollectionVM(new DataRelayService(), 0), null, "Input") { Name = "GPS" };
+        wizard.Address["Port"] = port.ToString();
+        var added = await wizard.AddAsync(new(typeof(NamedUDPCommunicator), "UDP", null));
+        Assert.True(added.IsConnected);
+        Assert.Same(added, Assert.Single(wizard.Collection.Communicators));
+        await added.DisconnectAsync();
+        var file = new FileInfo(Path.Combine(folder.FullName, "settings.json"));
+        var saving = new SettingsService();
+        saving.Register(wizard.Collection);
+        saving.Save(new JSONFileCRUD(file));
+
+        var crud = new JSONFileCRUD(file);
+        crud.Load();
+        var restored = new DataIOCollectionVM(new DataRelayService(), 0);
+        var loading = new SettingsService();
+        loading.Register(restored);
+        await loading.LoadAsync(crud);
+
+        var input = Assert.IsType<NamedUDPCommunicator>(Assert.Single(restored.Communicators));
+        var connected = input.IsConnected;
+        await input.DisconnectAsync();
+        Assert.Equal(("GPS", port, true), (input.Name, input.Port, connected));
+        Assert.Single(restored.Inputs);
     }
 
     [Fact]

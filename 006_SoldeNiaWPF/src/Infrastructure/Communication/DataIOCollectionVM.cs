@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Net;
 using System.Text.Json.Serialization;
 using System.Threading.Tasks;
 using GalaSoft.MvvmLight;
@@ -59,6 +61,35 @@ namespace SoldeNia.WPF.Infrastructure.Communication
         public int Id { get; set; }
 
         /// <summary>
+        /// The sources added through <see cref="AddAsync"/>, kept between runs.
+        /// </summary>
+        public List<DataInputSetting> Inputs { get; set; } = new();
+
+        /// <summary>
+        /// Creates the named communicator of <paramref name="type"/> on the address, adds it and
+        /// connects it.
+        /// </summary>
+        public async Task<ICommunicator> AddAsync(Type type, string name, CommunicatorAddress address)
+        {
+            int.TryParse(address["Port"], out var port);
+            ICommunicator communicator = type == typeof(NamedTCPCommunicator)
+                ? new NamedTCPCommunicator(name) { Address = new EthernetAddress(IPAddress.TryParse(address["IP"], out var ip) ? ip : null, port, name) }
+                : type == typeof(NamedSerialCommunicator)
+                    ? new NamedSerialCommunicator(name) { Address = new SerialAddress(address["PortDescription"], int.TryParse(address["BaudRate"], out var baud) ? baud : 9600) }
+                    : (ICommunicator)Activator.CreateInstance(type, name, port);
+            var setting = new DataInputSetting { Type = type.FullName, Name = name, Communicator = communicator };
+            foreach (var part in address)
+            {
+                setting.Address[part.Key] = part.Value;
+            }
+
+            Inputs.Add(setting);
+            Add(communicator);
+            await communicator.ConnectAsync();
+            return communicator;
+        }
+
+        /// <summary>
         /// Adds the source, once, and relays its data.
         /// </summary>
         public void Add(ISenderReceiver<CommunicationData> communicator)
@@ -72,12 +103,23 @@ namespace SoldeNia.WPF.Infrastructure.Communication
             relayService?.Add(communicator);
         }
 
-        public void Remove(ISenderReceiver<CommunicationData> communicator) => Communicators.Remove(communicator);
-
-        public Task ApplySettingsAsync(object clone)
+        public void Remove(ISenderReceiver<CommunicationData> communicator)
         {
+            Communicators.Remove(communicator);
+            Inputs.RemoveAll(i => i.Communicator == communicator);
+        }
+
+        /// <summary>
+        /// Creates again the sources that the saved copy keeps.
+        /// </summary>
+        public async Task ApplySettingsAsync(object clone)
+        {
+            foreach (var input in ((DataIOCollectionVM)clone).Inputs)
+            {
+                await AddAsync(Type.GetType(input.Type), input.Name, input.Address);
+            }
+
             SettingsApplied?.Invoke(this, EventArgs.Empty);
-            return Task.CompletedTask;
         }
     }
 }
