@@ -64,6 +64,23 @@ namespace DravaFen.Tests
         }
 
         [Fact]
+        public async Task ActivationIsAskedOfTheActivationServerAndRefused()
+        {
+            var port = FreePort();
+            using var server = new ActivationServer($"http://127.0.0.1:{port}/");
+            var service = new ActivationService(2, new Uri($"http://127.0.0.1:{port}/"));
+            ActivationResult raised = null;
+            service.Activated += (_, e) => raised = e;
+
+            var result = await service.ActivateAsync(Device.Username, Device.Password);
+
+            Assert.Equal(1, server.Requests);
+            Assert.False(result.IsSuccess);
+            Assert.Empty(result.ClientInfo);
+            Assert.Same(result, raised);
+        }
+
+        [Fact]
         public async Task PresentationSourcesListOnlyUnarchivedVideoPresentationsOfTheGroup()
         {
             var port = FreePort();
