@@ -201,6 +201,19 @@ public class DataTests
     }
 
     [Fact]
+    public void TheShippedDefinitionsFileDefinesTheFieldsOfAGgaSentence()
+    {
+        // The build copies Settings/DataDefinitions.json beside the program, where the provider reads it.
+        var defining = new DataDefiningService(new FileDataDefinitionProvider());
+
+        var defined = defining.Define("$GPGGA,123519,4807.038,N,01131.000,E,1,08,0.9,545.4,M,46.9,M,,*47");
+
+        Assert.Equal(("4807.038", "N", "01131.000", "E", "545.4"), (defined["Latitude"], defined["LatitudeRef"], defined["Longitude"], defined["LongitudeRef"], defined["OrthometricHeight"]));
+        // A sentence without a fix defines nothing.
+        Assert.Empty(defining.Define("$GPGGA,123519,,,,,0,00,,,M,,M,,*66"));
+    }
+
+    [Fact]
     public void OnlyMatchingDefinitionsDefineAndTheLaterOneWinsAField()
     {
         var defining = new DataDefiningService(new Definitions(

@@ -262,7 +262,8 @@ namespace DravaFen.Features.RTSPOutput
         private bool TryParsePort()
         {
             // first get the port number
-            string configPath = "./Utilities/rtsp-simple-server.yml";
+            // The same file App hands to the server it starts, in the program's folder.
+            string configPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Utilities", "rtsp-simple-server.yml");
             if (!File.Exists(configPath))
             {
                 return false;
