@@ -1,5 +1,13 @@
 using System.Drawing;
+using System.Net;
+using System.Net.Http.Json;
+using System.Net.Sockets;
+using DravaFen.Features.AudioInput;
+using DravaFen.Features.Inspector;
+using EmbedIO;
+using EmbedIO.WebApi;
 using MPLATFORMLib;
+using SoldeNia.WPF.Shared.TimeSource;
 using SymeBex.FenreRia.Enums;
 using SymeBex.FenreRia.Extensions;
 using SymeBex.FenreRia.Models;
@@ -132,5 +140,32 @@ public class LiveInputTests
         await link.StartAsync();
         Assert.Equal("rtsp://127.0.0.1:5540/ch0", link.GetAddress());
         Assert.Equal([true, false, true], states);
+    }
+
+    [Fact]
+    public async Task TheRemoteAudioApiOpensTheInspectionAudioInputOnTheAddressItIsSent()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        var audio = new InspectorAudioService(new PCTimeSource());
+        // As ViewModelLocator.4 serves /api/audio on the 13000 inspection server, here on 127.0.0.1.
+        using var server = new WebServer(o => o.WithUrlPrefix($"http://127.0.0.1:{port}").WithMode(HttpListenerMode.EmbedIO));
+        server.WithWebApi("/api/audio", m => m.WithController(() => new RemoteAudioController((MPLink)audio.AudioInput)));
+        _ = server.RunAsync();
+        Assert.False(audio.IsConnected());
+
+        using var client = new HttpClient();
+        var response = await client.PostAsJsonAsync($"http://127.0.0.1:{port}/api/audio/start", new Dictionary<string, string> { ["Address"] = "udp://127.0.0.1:55555" });
+        // The controller starts the input without waiting for it.
+        for (var i = 0; i < 50 && !audio.IsConnected(); i++)
+        {
+            await Task.Delay(100);
+        }
+
+        Assert.True(response.IsSuccessStatusCode);
+        Assert.True(audio.IsConnected());
+        Assert.Equal("udp://127.0.0.1:55555", ((MPLink)audio.AudioInput).GetAddress());
     }
 }
