@@ -7,6 +7,7 @@ using SoldeNia.WPF.Features.DataDefinition;
 using SoldeNia.WPF.Features.DataLogging;
 using SoldeNia.WPF.Features.Eventing.Services;
 using SoldeNia.WPF.Features.Eventing.ViewModels;
+using SoldeNia.WPF.Features.ReportGeneration;
 using SoldeNia.WPF.Infrastructure.Communication;
 using SoldeNia.WPF.Shared.AudioInput;
 using SoldeNia.WPF.Shared.DefinedData;
@@ -57,6 +58,13 @@ using System.Threading.Tasks;
 
 namespace DravaFen {
     public partial class ViewModelLocator : ObservableObject {
+        private ReportsVM reportsVM;
+
+        public ReportsVM ReportsVM {
+            get { return reportsVM; }
+            private set { Set(ref reportsVM, value); }
+        }
+
         private async Task RegisterVideoServices() {
             audioService = ioc.CreateInstance<InspectorAudioService>();
             ioc.Register<InspectorAudioService>(() => audioService);
@@ -437,6 +445,7 @@ namespace DravaFen {
                     EventFilteringVM = ioc.CreateInstance<EventFilteringVM>(EventsVM);
                     EventCreationVM = ioc.CreateInstance<EventCreationVM>(EventsVM);
                     ProjectDirectoryVM = ioc.CreateInstance<ProjectDirectoryVM>(DivePlanVM);
+                    ReportsVM = ioc.CreateInstance<ReportsVM>(new FileDialogService());
 
                     settingsService.Register(EventsVM);
 

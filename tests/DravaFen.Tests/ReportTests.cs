@@ -3,6 +3,7 @@ using SoldeNia.WPF.Features.DataLogging;
 using SoldeNia.WPF.Features.Eventing.Models;
 using SoldeNia.WPF.Features.Eventing.Services;
 using SoldeNia.WPF.Features.ReportGeneration;
+using SoldeNia.WPF.Shared.Dialogs;
 using SoldeNia.WPF.Shared.Projects;
 using SoldeNia.WPF.Shared.Projects.Persistence;
 using Xunit;
@@ -120,5 +121,46 @@ public sealed class ReportTests : IDisposable
         Assert.Equal("GPS", sheet.Cells[header, 2].Text);
         Assert.Equal(("2025-05-03 10:00:05", Gga), (sheet.Cells[header + 1, 1].Text, sheet.Cells[header + 1, 2].Text));
         Assert.Equal(string.Empty, sheet.Cells[header + 2, 1].Text);
+    }
+
+    /// <summary>
+    /// The reports screen's job: the chosen report for the client is written to the file the save
+    /// dialog answers, in a folder it creates.
+    /// </summary>
+    [Fact]
+    public async Task ReportsVMSavesTheChosenReportWhereTheFileDialogAnswers()
+    {
+        var context = new ProjectContext(new ProjectStoresFactory());
+        await context.InitializeAsync(new DirectoryInfo(Path.Combine(folder.FullName, "Project")));
+        context.Project.ProjectDetails.Name = "North Field";
+        var dialog = new AnsweringFileDialog(Path.Combine(folder.FullName, "Reports", "log.xlsx"));
+        var reports = new ReportsVM(context, dialog) { Client = "Acme" };
+        reports.SelectedFormat = reports.ReportFormats.Single(f => f.Name == ReportNames.AnomalyLog);
+
+        reports.GenerateReportCmd.Execute(null);
+
+        ExcelWorksheet? sheet = null;
+        for (var end = DateTime.Now.AddSeconds(15); sheet is null && DateTime.Now < end; await Task.Delay(100))
+        {
+            try { sheet = new ExcelPackage(new FileInfo(dialog.Answer)).Workbook.Worksheets.SingleOrDefault(); } catch (Exception) { }
+        }
+
+        Assert.Equal(ReportNames.AnomalyLog, dialog.DefaultFileName);
+        Assert.NotNull(sheet);
+        Assert.Equal((ReportNames.AnomalyLog, "Acme", "North Field"), (sheet.Name, sheet.Cells["A1"].Text, sheet.Cells["C3"].Text));
+    }
+
+    private sealed class AnsweringFileDialog(string answer) : IFileDialogService
+    {
+        public string Answer { get; } = answer;
+
+        public string? DefaultFileName { get; private set; }
+
+        public bool SaveFileDialog(out string fileName, string title, string defaultFileName, string filter, string defaultExtension)
+        {
+            DefaultFileName = defaultFileName;
+            fileName = Answer;
+            return true;
+        }
     }
 }
