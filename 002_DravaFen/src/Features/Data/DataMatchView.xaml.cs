@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
+using SymeBex.Overlay.ViewModels.Overlays;
 
 namespace DravaFen.Features.Data
 {
@@ -15,6 +16,11 @@ namespace DravaFen.Features.Data
         {
             InitializeComponent();
         }
+
+        /// <summary>
+        /// Hands the change to the view model, which stops listening to the source left.
+        /// </summary>
+        private void Source_SelectionChanged(object sender, SelectionChangedEventArgs e) => (DataContext as DataMatchVM)?.SelectionChangedCmd.Execute(e);
 
         public bool ShowDataPreview
         {
