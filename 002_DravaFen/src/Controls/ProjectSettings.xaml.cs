@@ -3,6 +3,7 @@ using System.Windows.Controls;
 using SymeBex.Extensions;
 using SymeBex.FenreRia.Models;
 using MPLATFORMLib;
+using SoldeNia.WPF.Features.Eventing.Models;
 
 
 namespace DravaFen.Controls
@@ -32,6 +33,14 @@ namespace DravaFen.Controls
         {
             int index = lastCaretIndex.Clamp(0, lastFocus.Text.Length);
             var text = lastFocus;
+        }
+
+        /// <summary>
+        /// The project plan item picked in the tree becomes the plan's selected node.
+        /// </summary>
+        private void ProjectPlan_SelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
+        {
+            (DataContext as ViewModelLocator)?.DivePlanVM?.SelectedNode = e.NewValue as DirectoryNode;
         }
 
         private void TextBox_LostFocus(object sender, RoutedEventArgs e)
