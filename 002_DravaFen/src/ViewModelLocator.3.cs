@@ -55,6 +55,17 @@ namespace DravaFen
 
 		private ToasterService toasterService;
 
+		/// <summary>
+		/// Matches the data of an input chosen in the data area.
+		/// </summary>
+		public SymeBex.Overlay.ViewModels.Overlays.DataMatchVM DataMatchVM
+		{
+			get => dataMatchVM;
+			private set => Set(ref dataMatchVM, value);
+		}
+
+		private SymeBex.Overlay.ViewModels.Overlays.DataMatchVM dataMatchVM;
+
 		private async Task RegisterBaseServicesAsync()
 		{
 			ioc.Register<IDispatcher>(() =>  new DVRODispatcher());
@@ -226,6 +237,7 @@ namespace DravaFen
 
 			// The 0 is passed to the constructor together with the relay service.
 			DataIOCollectionVM = ioc.CreateInstance<DataIOCollectionVM>([ioc.GetInstance<DataRelayService>(), 0]);
+			DataMatchVM = new SymeBex.Overlay.ViewModels.Overlays.DataMatchVM(0, DataIOCollectionVM);
 
 			var forServices = new List<string>();
 			if (SKUService.ShowOverlay)

@@ -12,10 +12,5 @@ namespace DravaFen.Features.Eventing
         {
             InitializeComponent();
         }
-
-        /// <summary>
-        /// Closes the dialog host that shows this dialog.
-        /// </summary>
-        private void Close_Click(object sender, RoutedEventArgs e) => (Parent as MaterialDesignThemes.Wpf.DialogHost)?.Close(null);
     }
 }

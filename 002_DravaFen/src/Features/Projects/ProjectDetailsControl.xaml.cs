@@ -1,4 +1,3 @@
-using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 
@@ -13,11 +12,6 @@ namespace DravaFen.Features.Projects
         {
             InitializeComponent();
         }
-
-        /// <summary>
-        /// Closes the dialog host that shows this dialog.
-        /// </summary>
-        private void Close_Click(object sender, RoutedEventArgs e) => (Parent as MaterialDesignThemes.Wpf.DialogHost)?.Close(null);
 
         private void StackPanel_PreviewKeyDown(object sender, KeyEventArgs e)
         {
