@@ -2,10 +2,13 @@
 // by any registry): a graphics overlay plug-in of a renderer layer, so this is a plain stand-in with
 // only the members the program uses. It keeps the items it is given (description, position, size,
 // alpha, anchor, z-order, visibility, text props, named properties, groups, loaded compositions)
-// and hands them back; nothing is drawn and no image data is made. Methods return 0. Asking for the
-// text or base props of an item that was never added throws ArgumentException.
+// and hands them back; nothing is drawn and no image data is made. Methods return 0. An item added
+// from a text description (<text ... font-size='N'>text</text>) has those text props. Asking for the
+// text props of an item without text, or the base props of an item never added, throws
+// ArgumentException.
 using System;
 using System.Collections.Generic;
+using System.Text.RegularExpressions;
 
 namespace MLCHARGENLib
 {
@@ -84,6 +87,13 @@ namespace MLCHARGENLib
             item.Description = bsItemDesc;
             item.BaseProps.ptPos = new tagPOINT { x = (int)dblPosX, y = (int)dblPosY };
             item.BaseProps.bShowItem = bShow;
+            var text = Regex.Match(bsItemDesc ?? string.Empty, @"^\s*<text\b([^>]*?)(?:/>|>(.*)</text>)\s*$", RegexOptions.Singleline);
+            if (text.Success)
+            {
+                var fontSize = Regex.Match(text.Groups[1].Value, @"font-size='(\d+)");
+                item.TextProps = new CG_TEXT_PROPS { bsTextString = text.Groups[2].Value, nFontHeight = fontSize.Success ? int.Parse(fontSize.Groups[1].Value) : 0 };
+            }
+
             return 0;
         }
 

@@ -2,12 +2,31 @@
 // renderer and device layer, so this is a plain stand-in with only the members the program uses.
 // Objects keep what they are given and hand it back: props by name, object and file names, device
 // choices, video formats, state after start/stop/close, plug-ins, mixer streams and elements,
-// playlist entries and writer settings. Events exist so handlers can attach; none is raised.
-// No video, audio or frame data is made: there are no devices, codecs, formats or audio tracks to
-// list (counts are 0), ObjectFrameGet gives no frame (null), and out MItem handles are null.
+// playlist entries and writer settings. From their own calls they raise, on a worker in order, the
+// events the SDK raises: "start" and "stop" when an object starts and stops (a writer's carry its
+// file name), a writer's "file-close" and "file-close-info" (name='...' start='...' len='...') when
+// a file ends on a split (then "switch" with the next file) or on close, and a started preview's
+// "wpf_nextframe" once a frame. These are plain .NET objects, not COM objects, so
+// Marshal.ReleaseComObject refuses them (ArgumentException).
+// Devices are listed from the environment variable MPLATFORM_STANDIN_DEVICES (none when unset):
+// entries split by ';', each "type=name|input,input|format,format" (inputs and formats optional),
+// e.g. "video=Capture 1|SDI,HDMI|1920x1080@25.00p,1280x720@50.00p;ext_audio=Microphone". A format
+// gives its size and rate in its name (WxH@rate). A live object refuses (COMException) a video,
+// audio, ext_audio or renderer name not listed ("<None>" chooses none), and an input not listed for
+// the chosen video device when that device lists inputs.
+// No video, audio or codec is made: ObjectFrameGet gives a blank frame of the object's format (an
+// object without one has the SDK's default 1920x1080 at 25 frames), a writer's statistics
+// ("stat::...") are counted from the time since its start at its source's frame rate (nothing
+// buffered, skipped or dropped), "writer.buffers" is 200 until set, there are no codecs or audio
+// tracks to list (counts are 0), and out MItem handles are null.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
+using System.Runtime.InteropServices;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Threading.Tasks;
 
 namespace MPLATFORMLib
 {
@@ -136,9 +155,58 @@ namespace MPLATFORMLib
         void FrameRelease();
     }
 
-    /// <summary>A video frame. The stand-in never makes one.</summary>
+    /// <summary>A video frame.</summary>
     public interface MFrame : IMFrame
     {
+    }
+
+    /// <summary>A blank 32-bit frame (top row first) of the given format, in memory of its own until released.</summary>
+    public class MFrameClass : MFrame
+    {
+        private readonly M_VID_PROPS props;
+        private IntPtr bytes;
+
+        public MFrameClass(M_VID_PROPS format)
+        {
+            props = format;
+            props.nRowBytes = props.nWidth * 4;
+            bytes = Marshal.AllocHGlobal(props.nRowBytes * props.nHeight);
+            Marshal.Copy(new byte[props.nRowBytes * props.nHeight], 0, bytes, props.nRowBytes * props.nHeight);
+        }
+
+        ~MFrameClass() => FrameRelease();
+
+        public void FrameVideoGetBytes(out int pnSize, out long ppbVideo)
+        {
+            pnSize = bytes == IntPtr.Zero ? 0 : props.nRowBytes * props.nHeight;
+            ppbVideo = bytes;
+        }
+
+        public void FrameAVPropsGet(out M_AV_PROPS pProps)
+        {
+            pProps = new M_AV_PROPS { vidProps = props };
+        }
+
+        public void FrameVideoGetHbitmap(out long phBitmap)
+        {
+            using var bitmap = new System.Drawing.Bitmap(props.nWidth, props.nHeight);
+            phBitmap = bitmap.GetHbitmap();
+        }
+
+        public void FrameVideoSaveToFile(string bsFileName)
+        {
+            using var bitmap = new System.Drawing.Bitmap(props.nWidth, props.nHeight);
+            bitmap.Save(bsFileName);
+        }
+
+        public void FrameRelease()
+        {
+            var held = Interlocked.Exchange(ref bytes, IntPtr.Zero);
+            if (held != IntPtr.Zero)
+            {
+                Marshal.FreeHGlobal(held);
+            }
+        }
     }
 
     /// <summary>A playlist or mixer item handle. The stand-in hands back none (null).</summary>
@@ -212,6 +280,61 @@ namespace MPLATFORMLib
     }
 
     /// <summary>
+    /// The devices named in MPLATFORM_STANDIN_DEVICES (see the top of this file), read at each call.
+    /// </summary>
+    internal static class StandInDevices
+    {
+        internal static readonly string[] ListedTypes = { "video", "audio", "ext_audio", "renderer" };
+
+        internal static List<(string Type, string Name, string[] Inputs, string[] Formats)> Read()
+        {
+            var list = new List<(string, string, string[], string[])>();
+            foreach (var entry in (Environment.GetEnvironmentVariable("MPLATFORM_STANDIN_DEVICES") ?? string.Empty).Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+            {
+                var typeAndRest = entry.Split('=', 2);
+                var parts = typeAndRest.Length == 2 ? typeAndRest[1].Split('|') : Array.Empty<string>();
+                if (parts.Length > 0)
+                {
+                    list.Add((typeAndRest[0].Trim(), parts[0].Trim(), Items(parts, 1), Items(parts, 2)));
+                }
+            }
+
+            return list;
+        }
+
+        /// <summary>Names listed for the type; "type::line-in" lists the inputs of the chosen device.</summary>
+        internal static List<string> Names(string type, string chosenDevice)
+        {
+            var devices = Read();
+            if (type.EndsWith("::line-in", StringComparison.Ordinal))
+            {
+                return devices.Where(d => d.Type == type[..^"::line-in".Length] && d.Name == chosenDevice).SelectMany(d => d.Inputs).ToList();
+            }
+
+            return devices.Where(d => d.Type == type).Select(d => d.Name).ToList();
+        }
+
+        internal static string[] Formats(string chosenDevice) =>
+            Read().Where(d => d.Type == "video" && d.Name == chosenDevice).SelectMany(d => d.Formats).ToArray();
+
+        /// <summary>The size and rate a format name gives ("1920x1080@25.00p").</summary>
+        internal static M_VID_PROPS Props(string format)
+        {
+            var match = Regex.Match(format, @"(\d+)x(\d+)@(\d+(?:\.\d+)?)");
+            return !match.Success ? default : new M_VID_PROPS
+            {
+                nWidth = int.Parse(match.Groups[1].Value, CultureInfo.InvariantCulture),
+                nHeight = int.Parse(match.Groups[2].Value, CultureInfo.InvariantCulture),
+                nRowBytes = int.Parse(match.Groups[1].Value, CultureInfo.InvariantCulture) * 4,
+                dblRate = double.Parse(match.Groups[3].Value, CultureInfo.InvariantCulture),
+            };
+        }
+
+        private static string[] Items(string[] parts, int index) =>
+            parts.Length > index ? parts[index].Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries) : Array.Empty<string>();
+    }
+
+    /// <summary>
     /// What every stand-in object shares: props, name, state and source, plug-ins, video formats,
     /// the event and (for devices and files) the chosen device and file name.
     /// </summary>
@@ -227,10 +350,14 @@ namespace MPLATFORMLib
         private string fileParams = string.Empty;
         private eMState state = eMState.eMS_Closed;
         private object startSource;
+        private Task events = Task.CompletedTask;
 
-#pragma warning disable CS0067 // the stand-in raises no events
         public event IMEvents_OnEventEventHandler OnEvent;
-#pragma warning restore CS0067
+
+        /// <summary>The SDK's default format, for an object that has none: 1920x1080 at 25 frames.</summary>
+        internal static readonly M_VID_PROPS DefaultFormat = new() { eVideoFormat = eMVideoFormat.eMVF_HD1080_50i, nWidth = 1920, nHeight = 1080, nRowBytes = 1920 * 4, dblRate = 25 };
+
+        internal DateTime StartedAt { get; private set; }
 
         // IMObject
 
@@ -251,26 +378,20 @@ namespace MPLATFORMLib
 
         public void ObjectStart(object pSource)
         {
-            lock (sync)
-            {
-                startSource = pSource;
-                state = eMState.eMS_Running;
-            }
+            lock (sync) startSource = pSource;
+            SetState(eMState.eMS_Running);
         }
 
         public void ObjectClose()
         {
-            lock (sync)
-            {
-                startSource = null;
-                state = eMState.eMS_Closed;
-            }
+            lock (sync) startSource = null;
+            SetState(eMState.eMS_Closed);
         }
 
-        /// <summary>No frame is made: always gives null.</summary>
+        /// <summary>A blank frame of the object's format.</summary>
         public void ObjectFrameGet(out MFrame ppFrame, string bsPropsList)
         {
-            ppFrame = null;
+            ppFrame = new MFrameClass(FrameFormat(this));
         }
 
         // IMProps
@@ -280,11 +401,14 @@ namespace MPLATFORMLib
             lock (sync) props[bsName] = bsValue;
         }
 
-        /// <summary>Gives the value last set under the name, or null when none was set.</summary>
+        /// <summary>Gives the value last set under the name, or null when none was set (a writer counts its statistics).</summary>
         public void PropsGet(string bsName, out string pbsValue)
         {
             lock (sync) props.TryGetValue(bsName, out pbsValue);
+            pbsValue ??= Counted(bsName);
         }
+
+        internal virtual string Counted(string name) => null;
 
         /// <summary>Counts the props set directly under the node ("node::name").</summary>
         public void PropsGetCount(string bsNodeName, out int pnCount)
@@ -353,12 +477,14 @@ namespace MPLATFORMLib
 
         // IMFormat
 
-        /// <summary>Gives the props last set for the type (default when none); no named formats exist.</summary>
+        /// <summary>Gives the props last set for the type (default when none), with the name and index of the listed format they are.</summary>
         public void FormatVideoGet(eMFormatType eType, out M_VID_PROPS pProps, out int pnIndex, out string pbsName)
         {
             lock (sync) videoFormats.TryGetValue(eType, out pProps);
-            pnIndex = -1;
-            pbsName = string.Empty;
+            var props = pProps;
+            var formats = StandInDevices.Formats(GetDevice("video").Device);
+            pnIndex = Array.FindIndex(formats, f => StandInDevices.Props(f).Equals(props));
+            pbsName = pnIndex < 0 ? string.Empty : formats[pnIndex];
         }
 
         public void FormatVideoSet(eMFormatType eType, ref M_VID_PROPS pProps)
@@ -371,15 +497,16 @@ namespace MPLATFORMLib
             FormatVideoSet(eType, ref props);
         }
 
-        /// <summary>No device formats are listed: always 0.</summary>
+        /// <summary>Counts the formats listed for the chosen video device.</summary>
         public void FormatVideoGetCount(eMFormatType eType, out int pnCount)
         {
-            pnCount = 0;
+            pnCount = StandInDevices.Formats(GetDevice("video").Device).Length;
         }
 
         public void FormatVideoGetByIndex(eMFormatType eType, int nIndex, out M_VID_PROPS pProps, out string pbsName)
         {
-            throw new ArgumentOutOfRangeException(nameof(nIndex), "No video formats are listed.");
+            pbsName = StandInDevices.Formats(GetDevice("video").Device)[nIndex];
+            pProps = StandInDevices.Props(pbsName);
         }
 
         // IMAudio
@@ -398,9 +525,62 @@ namespace MPLATFORMLib
 
         // Shared keeping for devices and files (used by the classes that have them).
 
+        /// <summary>Sets the state; a start raises "start" and the end of a run "stop".</summary>
         internal void SetState(eMState newState)
         {
-            lock (sync) state = newState;
+            eMState old;
+            lock (sync)
+            {
+                old = state;
+                state = newState;
+                if (newState == eMState.eMS_Running && old != newState)
+                {
+                    StartedAt = DateTime.Now;
+                }
+            }
+
+            if (newState == eMState.eMS_Running && old != newState)
+            {
+                Started();
+            }
+            else if (old == eMState.eMS_Running && newState != old)
+            {
+                Stopping();
+            }
+        }
+
+        internal virtual void Started() => Raise("start", GetFileName());
+
+        internal virtual void Stopping() => Raise("stop", GetFileName());
+
+        /// <summary>Raises the event on a worker, after the events raised before it.</summary>
+        internal void Raise(string name, string param, object eventObject = null)
+        {
+            lock (sync)
+            {
+                events = events.ContinueWith(_ => OnEvent?.Invoke(objectName, name, param, eventObject), TaskScheduler.Default);
+            }
+        }
+
+        internal object GetSource()
+        {
+            lock (sync) return startSource;
+        }
+
+        /// <summary>The object's input format, else its source's, else the SDK's default.</summary>
+        internal static M_VID_PROPS FrameFormat(object mObject)
+        {
+            for (var o = mObject as MObjectBase; o != null; o = o.GetSource() as MObjectBase)
+            {
+                M_VID_PROPS props;
+                lock (o.sync) o.videoFormats.TryGetValue(eMFormatType.eMFT_Input, out props);
+                if (props.nWidth > 0 && props.nHeight > 0)
+                {
+                    return props;
+                }
+            }
+
+            return DefaultFormat;
         }
 
         internal void KeepDevice(string type, string device, string parameters)
@@ -462,9 +642,18 @@ namespace MPLATFORMLib
 
     public class MLiveClass : MObjectBase
     {
-        /// <summary>Keeps the device chosen for the type ("video", "ext_audio", "video::line-in", ...).</summary>
+        /// <summary>
+        /// Keeps the device chosen for the type ("video", "ext_audio", "video::line-in", ...); a
+        /// name that is not listed for a listed type is refused.
+        /// </summary>
         public void DeviceSet(string bsDeviceType, string bsName, string bsParam)
         {
+            var listed = StandInDevices.Names(bsDeviceType, GetDevice("video").Device);
+            if (bsName != "<None>" && !listed.Contains(bsName) && (StandInDevices.ListedTypes.Contains(bsDeviceType) || (bsDeviceType == "video::line-in" && listed.Count > 0)))
+            {
+                throw new COMException($"No {bsDeviceType} device '{bsName}'.");
+            }
+
             KeepDevice(bsDeviceType, bsName, bsParam);
         }
 
@@ -475,15 +664,16 @@ namespace MPLATFORMLib
             pnIndex = -1;
         }
 
-        /// <summary>No devices exist: always 0.</summary>
+        /// <summary>Counts the devices listed for the type (the chosen video device's inputs for "video::line-in").</summary>
         public void DeviceGetCount(int nAdditionalData, string bsDeviceType, out int pnCount)
         {
-            pnCount = 0;
+            pnCount = StandInDevices.Names(bsDeviceType, GetDevice("video").Device).Count;
         }
 
         public void DeviceGetByIndex(int nAdditionalData, string bsDeviceType, int nIndex, out string pbsName, out string pbsDesc)
         {
-            throw new ArgumentOutOfRangeException(nameof(nIndex), "No devices are listed.");
+            pbsName = StandInDevices.Names(bsDeviceType, GetDevice("video").Device)[nIndex];
+            pbsDesc = pbsName;
         }
     }
 
@@ -498,6 +688,22 @@ namespace MPLATFORMLib
     public class MPreviewClass : MObjectBase
     {
         private readonly Dictionary<(string, int), int> enabled = new();
+        private Timer frames;
+
+        /// <summary>While started, "wpf_nextframe" comes once a frame of the source's format; its event object (the SDK's DX surface) is the preview itself.</summary>
+        internal override void Started()
+        {
+            base.Started();
+            var format = FrameFormat(this);
+            var period = TimeSpan.FromSeconds(1 / (format.dblRate > 0 ? format.dblRate : DefaultFormat.dblRate));
+            Interlocked.Exchange(ref frames, new Timer(_ => Raise("wpf_nextframe", string.Empty, this), null, period, period))?.Dispose();
+        }
+
+        internal override void Stopping()
+        {
+            Interlocked.Exchange(ref frames, null)?.Dispose();
+            base.Stopping();
+        }
 
         /// <summary>Keeps the prop like every object; returns 0 because a caller takes a result from it.</summary>
         public new int PropsSet(string bsName, string bsValue)
@@ -518,15 +724,96 @@ namespace MPLATFORMLib
         private readonly Dictionary<int, string> outputs = new();
         private string writerName = string.Empty;
         private string writerProps = string.Empty;
+        private string file = string.Empty;
+        private DateTime fileStart;
+        private double lastFileLength;
+
+        /// <summary>Starts writing the named file: "start" with its name.</summary>
+        internal override void Started()
+        {
+            lock (configs)
+            {
+                file = writerName;
+                fileStart = DateTime.Now;
+            }
+
+            Raise("start", file);
+        }
+
+        internal override void Stopping()
+        {
+            CloseFile();
+            Raise("stop", file);
+        }
+
+        /// <summary>Ends the file being written: "file-close" and "file-close-info" with its name, start and length in seconds.</summary>
+        private void CloseFile()
+        {
+            lock (configs)
+            {
+                lastFileLength = (DateTime.Now - fileStart).TotalSeconds;
+                Raise("file-close", file);
+                Raise("file-close-info", string.Format(CultureInfo.InvariantCulture, "name='{0}' start='{1:o}' len='{2:0.###}'", file, fileStart, lastFileLength));
+            }
+        }
+
+        /// <summary>The writer's statistics, counted from its start at its source's frame rate.</summary>
+        internal override string Counted(string name)
+        {
+            var format = FrameFormat(this);
+            double total, current, last;
+            lock (configs)
+            {
+                total = (DateTime.Now - StartedAt).TotalSeconds;
+                current = (DateTime.Now - fileStart).TotalSeconds;
+                last = lastFileLength;
+            }
+
+            ObjectStateGet(out var state);
+            if (state != eMState.eMS_Running && name.StartsWith("stat::", StringComparison.Ordinal))
+            {
+                total = current = 0;
+            }
+
+            var frames = Math.Floor(total * format.dblRate);
+            object value = name switch
+            {
+                "writer.buffers" => 200,
+                "stat::writer_config" => writerProps,
+                "stat::video_time" or "stat::video_len" => current,
+                "stat::last::video_len" => last,
+                "stat::total::video_time" or "stat::total::video_len" => total,
+                "stat::total::fps" or "stat::fps_desired" => format.dblRate,
+                "stat::fps_avg" => total > 0 ? frames / total : 0,
+                "stat::total::frames" => frames,
+                "stat::vt_sync" or "stat::skipped" or "stat::dups" or "stat::buffered" or "stat::breaks" => 0,
+                _ => null,
+            };
+            return value == null ? null : Convert.ToString(value, CultureInfo.InvariantCulture);
+        }
 
         public int TimeUpdateInterval { get; set; }
 
+        /// <summary>Keeps the name; while writing, the file ends and the next ("switch") takes the name (an empty one keeps the file's).</summary>
         public void WriterNameSet(string bsName, string bsProps)
         {
             lock (configs)
             {
                 writerName = bsName;
                 writerProps = bsProps;
+            }
+
+            ObjectStateGet(out var state);
+            if (state == eMState.eMS_Running)
+            {
+                CloseFile();
+                lock (configs)
+                {
+                    file = string.IsNullOrEmpty(bsName) ? file : bsName;
+                    fileStart = DateTime.Now;
+                }
+
+                Raise("switch", file);
             }
         }
 

@@ -1,5 +1,6 @@
 // Stand-in for the Onvif.Core client (ONVIF network camera control): network cameras are devices, so the
-// client talks to none; the Account keeps what it is given, and a Camera's Media keeps the profiles and stream
+// client talks to none; the Account keeps what it is given, a Camera takes only the user name and password
+// of the camera put in Camera.Devices under its host, and a Camera's Media keeps the profiles and stream
 // address it is set to and hands them back.
 using System;
 using System.Collections.Generic;
@@ -36,8 +37,15 @@ namespace Onvif.Core.Client
 
         public static Camera Create(Account account, Action<Exception> exceptionHandler) => new Camera(account);
 
-        /// <summary>Nothing to reach: the account is taken as valid.</summary>
-        public Task<bool> Testing(Account account, Action<Exception> exceptionHandler) => Task.FromResult(true);
+        /// <summary>The cameras there are, each as its host with its own user name and password.</summary>
+        public static Dictionary<string, Account> Devices { get; } = new Dictionary<string, Account>();
+
+        /// <summary>True when a camera is at the host and the user name and password are its own.</summary>
+        public Task<bool> Testing(Account account, Action<Exception> exceptionHandler)
+        {
+            lock (Devices)
+                return Task.FromResult(Devices.TryGetValue(account.Host, out var own) && own.UserName == account.UserName && own.Password == account.Password);
+        }
     }
 
     public class MediaClient

@@ -60,9 +60,13 @@ public class OnvifCameraTests : IDisposable
     public async Task TheRtspAddressCarriesTheLoginAndRayfinsGetTheirFixedStream()
     {
         var grabber = new OnvifCoreRTSPGrabber();
+        lock (Onvif.Core.Client.Camera.Devices)
+            Onvif.Core.Client.Camera.Devices["127.0.0.1"] = new Onvif.Core.Client.Account("127.0.0.1", "admin", "secret");
 
         var address = await grabber.GetRTSPUriAsync("admin", "secret", "127.0.0.1");
         Assert.Equal("rtsp://admin:secret@127.0.0.1/", address.ToString());
+        // A wrong password gives no address, which the connect command reports as an invalid login.
+        Assert.Null(await grabber.GetRTSPUriAsync("admin", "wrong", "127.0.0.1"));
 
         var onvif = new OnvifCameraControlVM(new OnvifCamera("Acme Dome", "127.0.0.1"), grabber)
         {

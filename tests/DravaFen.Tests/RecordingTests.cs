@@ -4,10 +4,10 @@ using System.Net.Sockets;
 using DravaFen.API.Controllers;
 using EmbedIO;
 using EmbedIO.WebApi;
-using System.Reflection;
 using DravaFen.Features.Recording;
 using MPLATFORMLib;
 using SoldeNia.WPF.Features.Recording;
+using SoldeNia.WPF.Shared.Abstractions;
 using SoldeNia.WPF.Shared.Paths;
 using SoldeNia.WPF.Shared.TimeSource;
 using SymeBex.DVR.Features.Encoding;
@@ -19,8 +19,8 @@ namespace DravaFen.Tests;
 
 /// <summary>
 /// A channel's recorder: where a recording goes (base folder, directory and filename templates),
-/// splitting to the next file, and what stops a start. The Medialooks writer is the stand-in, so
-/// its "start" event is raised the way the writer would.
+/// splitting to the next file, and what stops a start. The Medialooks writer is the stand-in, which
+/// raises the writer's events itself.
 /// </summary>
 public sealed class RecordingTests : IDisposable
 {
@@ -47,35 +47,26 @@ public sealed class RecordingTests : IDisposable
         return (recorder, writer);
     }
 
-    /// <summary>
-    /// Starts and raises the writer's "start" until the start returns.
-    /// </summary>
-    private static Task StartAsync(SoldeNiaRecorder recorder, SoldeNiaWriter writer) => WhileStartingAsync(recorder.StartAsync(), writer);
-
-    private static async Task WhileStartingAsync(Task start, SoldeNiaWriter writer)
+    private static async Task<T> WithinAsync<T>(TaskCompletionSource<T> done)
     {
-        var handler = typeof(SoldeNiaWriter).GetMethod("SoldeNiaMultiTransportWriter_OnEventSafe", BindingFlags.Instance | BindingFlags.NonPublic)!;
-        var until = DateTime.Now.AddSeconds(10);
-        while (!start.IsCompleted && DateTime.Now < until)
-        {
-            handler.Invoke(writer, ["0", "start", writer.Path ?? string.Empty, null]);
-            await Task.Delay(50);
-        }
-        await start;
+        Assert.Same(done.Task, await Task.WhenAny(done.Task, Task.Delay(10000)));
+        return done.Task.Result;
     }
 
     [Fact]
     public async Task ARecordingIsNamedByTheTemplatesAndASplitNeverOverwritesTheFileBefore()
     {
-        var (recorder, writer) = NewRecorder();
+        var (recorder, _) = NewRecorder();
         var states = new List<bool>();
         recorder.IsRecordingChanged += (_, e) => states.Add(e);
+        var closed = new TaskCompletionSource<VideoInfo>(TaskCreationOptions.RunContinuationsAsynchronously);
+        recorder.VideoCompleted += (_, e) => closed.TrySetResult(e);
         recorder.SetDirectory(new DirectoryInfo(folder));
         recorder.DirectoryTemplate = "${channelname}";
         recorder.FilenameTemplate = "dive_${channel}";
         recorder.ReevaluateTagsOnSplit = true;
 
-        await StartAsync(recorder, writer);
+        await recorder.StartAsync();
 
         var first = Path.Combine(folder, "Cam A", "dive_1.mp4");
         Assert.Equal(first, recorder.Path);
@@ -90,10 +81,45 @@ public sealed class RecordingTests : IDisposable
 
         Assert.StartsWith(Path.Combine(folder, "Cam A", "dive_1_"), recorder.Path);
         Assert.EndsWith(".mp4", recorder.Path);
+        // The writer closes the first file on the split and tells its name and channel.
+        var video = await WithinAsync(closed);
+        Assert.Equal((first, 1), (video.Path, video.ChannelNumber));
 
         await recorder.StopAsync();
         Assert.Equal([true, false], states);
         Assert.Equal(RecordingStates.Stopped, recorder.RecordingState);
+    }
+
+    [Fact]
+    public async Task ASplitByTimeClosesTheFileWithoutHelp()
+    {
+        var (recorder, writer) = NewRecorder();
+        recorder.SetDirectory(new DirectoryInfo(folder));
+        var closed = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+        recorder.FileCompleted += (_, e) => closed.TrySetResult(e);
+        writer.SetSplitTime(TimeSpan.FromMilliseconds(300));
+
+        await recorder.StartAsync();
+        var first = recorder.Path;
+
+        Assert.Equal(first, await WithinAsync(closed));
+        await recorder.StopAsync();
+    }
+
+    [Fact]
+    public async Task TheStartCommandsStateHoldsBeforeAndAfterARecording()
+    {
+        // SoldeNiaRecorderVM.StartCmd runs only in the state NotRecording, which it takes from the recorder.
+        var (recorder, _) = NewRecorder();
+        recorder.SetDirectory(new DirectoryInfo(folder));
+        Assert.Equal(RecordingStates.NotRecording, recorder.RecordingState);
+        Assert.Equal(RecordingStates.NotRecording, default(RecordingStates));
+
+        await recorder.StartAsync();
+        Assert.NotEqual(RecordingStates.NotRecording, recorder.RecordingState);
+        await recorder.StopAsync();
+
+        Assert.Equal(RecordingStates.NotRecording, recorder.RecordingState);
     }
 
     [Fact]
@@ -135,7 +161,7 @@ public sealed class RecordingTests : IDisposable
         listener.Start();
         var port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
-        var (recorder, writer) = NewRecorder();
+        var (recorder, _) = NewRecorder();
         recorder.DirectoryTemplate = "${channelname}";
         // As ViewModelLocator.4 serves /api/recording on port 8088, here on 127.0.0.1.
         using var server = new WebServer(o => o.WithUrlPrefix($"http://127.0.0.1:{port}").WithMode(HttpListenerMode.EmbedIO));
@@ -145,7 +171,7 @@ public sealed class RecordingTests : IDisposable
         var file = Path.Combine(folder, "ie", "dive 4.mp4");
 
         var named = await client.PutAsync($"filename?filename={Uri.EscapeDataString(file)}", null);
-        await WhileStartingAsync(client.PostAsync("start", null), writer);
+        await client.PostAsync("start", null);
 
         Assert.Equal(HttpStatusCode.OK, named.StatusCode);
         // The file's folder becomes the base; the directory template still applies beneath it.

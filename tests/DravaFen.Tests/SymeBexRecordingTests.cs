@@ -10,7 +10,7 @@ namespace DravaFen.Tests;
 /// <summary>
 /// Recording to file (the writer's file naming and splitting rules), recording statistics, the
 /// folder watcher, and the bitrate rule they rest on. The Medialooks writer is the stand-in, which
-/// raises no events, so the writer's own event handlers are called the way the writer would.
+/// raises the writer's events itself.
 /// </summary>
 public class SymeBexRecordingTests : IDisposable
 {
@@ -86,27 +86,23 @@ public class SymeBexRecordingTests : IDisposable
     public async Task StatsArePolledWhileTheWriterRunsAndGiveDurationAndBuffer()
     {
         var writer = new MWriterClass();
-        writer.PropsSet("writer.buffers", "200");
-        writer.PropsSet("stat::total::video_time", "12.5");
         writer.PropsSet("stat::buffered", "7");
-        writer.PropsSet("stat::last::video_len", "3");
-        writer.ObjectStart(null);
         var stats = new RecordingStatsService(writer);
         var updated = new TaskCompletionSource<string>();
         stats.RecordingStatsUpdated += (_, text) => updated.TrySetResult(text);
         TimeSpan? duration = null;
         stats.RecordingDurationChanged += (_, d) => duration = d;
 
-        RaiseWriterEvent(stats, "MWriter_OnEventSafe", "start");
+        writer.ObjectStart(null);
 
         Assert.Same(updated.Task, await Task.WhenAny(updated.Task, Task.Delay(10000)));
-        Assert.Contains("Total Video Time: 12.5", updated.Task.Result);
+        Assert.Contains("Total Video Time: ", updated.Task.Result);
         await Task.Delay(200);
-        Assert.Equal(TimeSpan.FromSeconds(12.5), duration);
-        Assert.Equal(TimeSpan.FromSeconds(12.5), stats.RecordingDuration);
+        Assert.InRange(duration.Value, TimeSpan.FromSeconds(0.5), TimeSpan.FromSeconds(10));
+        Assert.Equal(duration, stats.RecordingDuration);
         Assert.Equal(7, stats.Buffer);
-        Assert.Equal(200, stats.GetMaxBuffer());
-        RaiseWriterEvent(stats, "MWriter_OnEventSafe", "stop");
+        Assert.True(stats.GetMaxBuffer() > 7);
+        writer.ObjectClose();
     }
 
     [Fact]
@@ -115,12 +111,11 @@ public class SymeBexRecordingTests : IDisposable
         var writer = new MWriterClass();
         writer.PropsSet("writer.buffers", "10");
         writer.PropsSet("stat::buffered", "10");
-        writer.ObjectStart(null);
         var stats = new RecordingStatsService(writer);
         var exceeded = 0;
         stats.BufferExceeded += (_, _) => Interlocked.Increment(ref exceeded);
 
-        RaiseWriterEvent(stats, "MWriter_OnEventSafe", "start");
+        writer.ObjectStart(null);
         await Task.Delay(3500);
 
         Assert.Equal(1, exceeded);
@@ -144,10 +139,33 @@ public class SymeBexRecordingTests : IDisposable
     private (SoldeNiaWriter Writer, MWriterClass Inner, List<string> Completed) NewWriter()
     {
         var inner = new MWriterClass();
-        var writer = new SoldeNiaWriter("mp4", "", "test", null, inner, new RecordingStatsService(inner), null);
+        var writer = new SoldeNiaWriter("mp4", "", "test", null, inner, new RecordingStatsService(inner), new SoldeNia.WPF.Shared.TimeSource.PCTimeSource());
         var completed = new List<string>();
-        writer.FileCompleted += (_, f) => completed.Add(f);
+        writer.FileCompleted += (_, f) => { lock (completed) completed.Add(f); };
         return (writer, inner, completed);
+    }
+
+    /// <summary>Writes the file through the writer, splits it to the next files and stops; each waits for the file it closes.</summary>
+    private static async Task RecordAsync(SoldeNiaWriter writer, List<string> completed, string file, params string[] splits)
+    {
+        await writer.StartAsync(() => file, new MLiveClass(), "mpeg4", "4M", default, 0, string.Empty);
+        foreach (var split in splits)
+        {
+            var count = completed.Count;
+            writer.Split(split);
+            await CompletedAsync(completed, count + 1);
+        }
+
+        await writer.StopAsync();
+        await CompletedAsync(completed, splits.Length + 1);
+    }
+
+    private static async Task CompletedAsync(List<string> completed, int count)
+    {
+        for (var i = 0; i < 200 && completed.Count < count; i++)
+        {
+            await Task.Delay(50);
+        }
     }
 
     private string Touch(string name)
@@ -158,12 +176,12 @@ public class SymeBexRecordingTests : IDisposable
     }
 
     [Fact]
-    public void AFirstSegmentLosesItsNumberWhenItCloses()
+    public async Task AFirstSegmentLosesItsNumberWhenItCloses()
     {
         var (writer, _, completed) = NewWriter();
         var closed = Touch("dive_0001.mp4");
 
-        RaiseWriterEvent(writer, "SoldeNiaMultiTransportWriter_OnEventSafe", "file-close", closed);
+        await RecordAsync(writer, completed, closed);
 
         var expected = Path.Combine(folder, "dive.mp4");
         Assert.Equal([expected], completed);
@@ -172,43 +190,42 @@ public class SymeBexRecordingTests : IDisposable
     }
 
     [Fact]
-    public void ASplitSegmentIsRenumberedFromTheDoubledSuffix()
+    public async Task ASplitSegmentIsRenumberedFromTheDoubledSuffix()
     {
         var (writer, inner, completed) = NewWriter();
-        writer.Split("next.mp4");
-        writer.Split("after.mp4");
-        inner.WriterNameGet(out var name);
-        Assert.Equal("after.mp4", name);
-        // Two splits: the closing segment is number 1, which the writer wrote as _0002.
+        var first = Touch("first.mov");
+        // Two splits: the segment closed at the second is number 1, which the writer wrote as _0002.
         var closed = Touch("dive_0002.mp4");
 
-        RaiseWriterEvent(writer, "SoldeNiaMultiTransportWriter_OnEventSafe", "file-close", closed);
+        await RecordAsync(writer, completed, first, closed, Path.Combine(folder, "after.mov"));
 
+        inner.WriterNameGet(out var name);
+        Assert.Equal(Path.Combine(folder, "after.mov"), name);
         var expected = Path.Combine(folder, "dive_0001.mp4");
-        Assert.Equal([expected], completed);
+        Assert.Equal([first, expected, Path.Combine(folder, "after.mov")], completed);
         Assert.True(File.Exists(expected));
     }
 
     [Fact]
-    public void AFileWithoutASegmentNumberIsReportedAsItIs()
+    public async Task AFileWithoutASegmentNumberIsReportedAsItIs()
     {
         var (writer, _, completed) = NewWriter();
         var closed = Touch("dive.mov");
 
-        RaiseWriterEvent(writer, "SoldeNiaMultiTransportWriter_OnEventSafe", "file-close", closed);
+        await RecordAsync(writer, completed, closed);
 
         Assert.Equal([closed], completed);
         Assert.True(File.Exists(closed));
     }
 
     [Fact]
-    public void ASegmentIsNotRenamedOverAnExistingFile()
+    public async Task ASegmentIsNotRenamedOverAnExistingFile()
     {
         var (writer, _, completed) = NewWriter();
         var existing = Touch("dive.mp4");
         var closed = Touch("dive_0001.mp4");
 
-        RaiseWriterEvent(writer, "SoldeNiaMultiTransportWriter_OnEventSafe", "file-close", closed);
+        await RecordAsync(writer, completed, closed);
 
         Assert.Equal([closed], completed);
         Assert.True(File.Exists(existing));
@@ -248,8 +265,8 @@ public class SymeBexRecordingTests : IDisposable
     }
 
     /// <summary>
-    /// The stand-in writer raises no events, so the handler the object attached to it is called
-    /// with what the writer would pass.
+    /// A full disk is a condition the stand-in writer never meets (it writes nothing), so the
+    /// handler the object attached to it is called with what the writer would pass.
     /// </summary>
     private static void RaiseWriterEvent(object target, string handler, string name, string param = "")
     {

@@ -72,6 +72,7 @@ namespace SymeBex.FenreRia.ViewModels
             // through MPreview_OnEvent instead of being drawn by the preview itself.
             preview.PropsSet("wpf_preview", true.ToString());
             preview.PropsSet("wpf_preview.update", "0");
+            preview.OnEvent += MPreview_OnEvent;
             SetPreviewIsEnabled(true);
 
             // An input that is already running when this is built starts the preview straight

@@ -601,6 +601,7 @@ namespace DravaFen.Features.Recording
                 // Cleared before the writer starts so GetStatus stops reporting the earlier
                 // failure once a new attempt begins.
                 didPreviouslyFail = false;
+                writer.IsSplittingEnabled = isSplittingEnabled;
                 if (IsSmartEncoding)
                 {
                     // app is passed as a method group, so the writer asks for the output path
@@ -620,9 +621,8 @@ namespace DravaFen.Features.Recording
                 return;
             }
 
-            // Applied only after the writer has started, and splitting is switched off only when
-            // it was disabled; a writer that was told to disable splitting is never re-enabled
-            // here.
+            // Applied only after the writer has started; the split setting was handed to the
+            // writer before its start, which starts the split timer only when it is on.
             writer.ReevaluateTagsOnSplit = ReevaluateTagsOnSplit;
             if (!isSplittingEnabled)
             {

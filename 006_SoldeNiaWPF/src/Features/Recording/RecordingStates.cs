@@ -1,7 +1,8 @@
 namespace SoldeNia.WPF.Features.Recording
 {
     /// <summary>
-    /// The states a recorder passes through.
+    /// The states a recorder passes through. None, Stopped and NotRecording are one state: not
+    /// recording.
     /// </summary>
     public enum RecordingStates
     {
@@ -12,7 +13,7 @@ namespace SoldeNia.WPF.Features.Recording
         Recording,
         Paused,
         Stopping,
-        Stopped,
-        NotRecording,
+        Stopped = None,
+        NotRecording = None,
     }
 }

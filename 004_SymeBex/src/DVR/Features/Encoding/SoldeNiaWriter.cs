@@ -280,13 +280,11 @@ namespace SymeBex.DVR.Features.Encoding
                 // splitNumber is reset before ObjectStart so the first segment's file-close events
                 // are numbered from zero.
                 splitNumber = 0;
-                writer.ObjectStart(input);
                 // Waits until the writer raises its "start" event; the event handler completes
-                // this task and replaces it with a fresh one.
-                if (!encodingStarted.Task.IsCompleted)
-                {
-                    await encodingStarted.Task;
-                }
+                // this task and replaces it with a fresh one, so it is taken before the start.
+                var started = encodingStarted.Task;
+                writer.ObjectStart(input);
+                await started;
             });
 
             if (IsSplittingEnabled)
