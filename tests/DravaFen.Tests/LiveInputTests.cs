@@ -8,11 +8,17 @@ using Xunit;
 
 namespace DravaFen.Tests;
 
-public class LiveInputTests
+public class LiveInputTests : IDisposable
 {
+    // The devices the Medialooks stand-in lists (a DeckLink card lists "Auto" first); tests that name devices set them.
+    private const string Devices = "video=DeckLink Mini Recorder|SDI,HDMI|Auto,HD1080 59.94i 1920x1080@29.97i 16:9,HD720 59.94p 1280x720@59.94p 16:9;video=USB Capture|HDMI|1920x1080@30.00p;ext_audio=Line In;ext_audio=USB Microphone";
+
+    public void Dispose() => Environment.SetEnvironmentVariable("MPLATFORM_STANDIN_DEVICES", null);
+
     [Fact]
     public void DeviceInputAndAudioChoicesReachTheLiveSource()
     {
+        Environment.SetEnvironmentVariable("MPLATFORM_STANDIN_DEVICES", Devices);
         var source = new FenreRiaSource();
         var devices = new List<string>();
         source.DeviceChanged += (_, d) => devices.Add(d);
@@ -52,6 +58,24 @@ public class LiveInputTests
         await source.StartAsync();
         await source.StopAsync();
         Assert.Equal([true, false], states);
+    }
+
+    [Fact]
+    public void TheCaptureCardsInputsAndFormatsAreListedAndAnUnknownCardRefused()
+    {
+        // As LiveSourceVM lists the cards, chooses one (SetVideoDevice) and lists its inputs and formats.
+        Environment.SetEnvironmentVariable("MPLATFORM_STANDIN_DEVICES", Devices);
+        var source = new FenreRiaSource();
+
+        Assert.Equal(["DeckLink Mini Recorder", "USB Capture"], source.GetCaptureDevices());
+        Assert.Throws<System.Runtime.InteropServices.COMException>(() => source.DeviceSet(DeviceTypes.Video, "Missing Card"));
+
+        source.DeviceSet(DeviceTypes.Video, "DeckLink Mini Recorder");
+        Assert.Equal(["SDI", "HDMI"], source.GetVideoInputs());
+        Assert.Equal(["HD1080 59.94i 1920x1080@29.97i 16:9", "HD720 59.94p 1280x720@59.94p 16:9"], source.GetVideoFormats());
+        source.FormatVideoSet("HD720 59.94p 1280x720@59.94p 16:9");
+        Assert.Equal(new Size(1280, 720), source.GetResolution());
+        Assert.Equal("HD720 59.94p 1280x720@59.94p 16:9", source.GetFormat());
     }
 
     [Fact]
