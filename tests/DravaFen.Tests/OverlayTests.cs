@@ -59,6 +59,20 @@ public class OverlayTests : IDisposable
     }
 
     [Fact]
+    public async Task AnAddedTextOverlaysTextIsChanged()
+    {
+        var charGen = new CoMLCharGenClass();
+        var settings = Settings();
+        var editor = new SoldeNiaOverlayVM(charGen, settings, "Overlay1", Array.Empty<IMPlugins>(), Array.Empty<IPreviewInput>(), dispatcher, null, Array.Empty<string>());
+        await editor.AddAsync(new TextVM(editor.GetID(), settings, dispatcher) { TextOverlay = "Dive 7" });
+
+        editor.UpdateText("Overlay000", "Dive 8");
+
+        charGen.TextGetProps("Overlay000", out var text);
+        Assert.Equal("Dive 8", text.bsTextString);
+    }
+
+    [Fact]
     public async Task TheEditorGivesTheFirstFreeIdAndRefusesOneInUse()
     {
         var settings = Settings();

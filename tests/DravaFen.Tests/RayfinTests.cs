@@ -223,6 +223,33 @@ namespace DravaFen.Tests
         }
 
         [Fact]
+        public async Task TheCameraKeepsWhatIsSetStepsItsValuesAndReportsThemInItsState()
+        {
+            camera.State["iso.ISOValue"] = "400";
+
+            await restHelper.RestGetAsync("/lens/focus/2.5");
+            Assert.Equal(System.Net.HttpStatusCode.NotFound, (await restHelper.RestGetResponseAsync("/lens/focus/islocked")).StatusCode);
+            Assert.Equal(System.Net.HttpStatusCode.NotFound, (await restHelper.RestGetResponseAsync("/lens/sharpness/3")).StatusCode);
+            Assert.Equal(2.5f, await restHelper.RestGetAsync<float>("/lens/focus"));
+            // As the camera control's ISO and zoom buttons step them.
+            Assert.Equal(401, await restHelper.RestGetAsync<int>("/exposure/iso/up"));
+            Assert.Equal(1f, await restHelper.RestGetAsync<float>("/lens/zoom/in"));
+
+            var state = new RayfinState(await restHelper.RestGetAsync<Dictionary<string, string>>("/state/full"));
+            Assert.True(state.TryGetValue("iso.ISOValue", out int iso) && iso == 401);
+            Assert.True(state.TryGetValue("focus.FocusValue", out float focus) && focus == 2.5f);
+            Assert.True(state.TryGetValue("lens.ZoomLevel", out float zoom) && zoom == 1f);
+
+            // As the pan and tilt joystick moves the head and reads where it is.
+            await restHelper.RestGetAsync("pantilt/move/40/0");
+            await Task.Delay(500);
+            await restHelper.RestGetAsync("pantilt/stop");
+            var head = await restHelper.RestGetAsync<Dictionary<string, string>>("pantilt/state");
+            Assert.InRange(int.Parse(head["pan"]), 10, 200);
+            Assert.Equal("0", head["tilt"]);
+        }
+
+        [Fact]
         public async Task WithoutACameraCallsGiveDefaults()
         {
             var noCamera = new RestHelper(new RayfinIPService());
