@@ -85,7 +85,9 @@ public sealed class RecordingTests : IDisposable
         var video = await WithinAsync(closed);
         Assert.Equal((first, 1), (video.Path, video.ChannelNumber));
 
-        await recorder.StopAsync();
+        // A stop that asks for the recorded file (as the anomaly API does) gets the one just closed.
+        var last = recorder.Path;
+        Assert.Equal(last, await recorder.StopRecordingAsync());
         Assert.Equal([true, false], states);
         Assert.Equal(RecordingStates.Stopped, recorder.RecordingState);
     }
