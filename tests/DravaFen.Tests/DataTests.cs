@@ -201,6 +201,22 @@ public class DataTests
     }
 
     [Fact]
+    public void TheTimeOfADataLineFromTheSelectedInputIsTakenByTheDataTimeSource()
+    {
+        // As ViewModelLocator.3: the data time source listens to the parsing service, and the
+        // input chosen in DataTimeSourceVM is its source.
+        var serial = new RelaySender { Sender = "Survey" };
+        var relay = new DataRelayService();
+        relay.Add(serial);
+        var defining = new DataDefiningService(new Definitions(new DataDefinition { Expression = @"^ZDA,(?<t>[\d: -]+)", Definitions = { ["t"] = "DateTime" } }));
+        var time = new DataTimeSource(new DataDefinitionParsingService(relay, defining)) { DataSource = serial };
+
+        serial.SendAsync("ZDA,2001-02-03 04:05:06");
+
+        Assert.InRange(time.Now(), new DateTimeOffset(new DateTime(2001, 2, 3, 4, 5, 6)), new DateTimeOffset(new DateTime(2001, 2, 3, 4, 5, 16)));
+    }
+
+    [Fact]
     public void OnlyMatchingDefinitionsDefineAndTheLaterOneWinsAField()
     {
         var defining = new DataDefiningService(new Definitions(

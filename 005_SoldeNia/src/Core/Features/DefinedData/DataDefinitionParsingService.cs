@@ -4,8 +4,8 @@ using SoldeNia.WPF.Shared.Unsorted;
 namespace SoldeNia.Core.Features.DefinedData
 {
     /// <summary>
-    /// Defines every text the relay receives and raises the values, with this service as sender;
-    /// a text that defines nothing raises nothing.
+    /// Defines every text the relay receives and raises the values, with the text's source as
+    /// sender; a text that defines nothing raises nothing.
     /// </summary>
     public class DataDefinitionParsingService : IDataDefinitionParsingService
     {
@@ -24,7 +24,7 @@ namespace SoldeNia.Core.Features.DefinedData
             var values = dataDefiningService.Define(e);
             if (values.Count > 0)
             {
-                DataDefined?.Invoke(this, values);
+                DataDefined?.Invoke(sender, values);
             }
         }
     }
