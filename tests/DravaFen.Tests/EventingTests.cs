@@ -141,6 +141,26 @@ public sealed class EventingTests : IDisposable
         Assert.True(Directory.Exists(Path.Combine(target.FullName, "Leg A", "Clamps")));
     }
 
+    private sealed class InspectionDirectory : SoldeNia.WPF.Features.Eventing.Interfaces.IInspectionDirectoryService
+    {
+        public event EventHandler<SoldeNia.WPF.Features.Recording.RecordingStates> RecordingStateChanged { add { } remove { } }
+        public event EventHandler<DirectoryInfo> DirectorySet { add { } remove { } }
+        public Task SetInspectionDirectoryAsync(string directory) => Task.CompletedTask;
+    }
+
+    [Fact]
+    public void ADirectoryDeletedFromThePlanIsRemovedFromDisk()
+    {
+        var riser = Directory.CreateDirectory(Path.Combine(folder.FullName, "Riser A", "Clamps")).Parent!;
+        var plan = new SoldeNia.WPF.Features.Eventing.ViewModels.ProjectPlanVM(new InspectionDirectory(), null!);
+
+        // DeleteDirectoryCmd is a WPF command, so the method it runs is called.
+        typeof(SoldeNia.WPF.Features.Eventing.ViewModels.ProjectPlanVM).GetMethod("DeleteDirectory", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!
+            .Invoke(plan, [new DirectoryNode(riser)]);
+
+        Assert.False(Directory.Exists(riser.FullName));
+    }
+
     [Fact]
     public void AnEmptyPlanSheetIsRejected()
     {

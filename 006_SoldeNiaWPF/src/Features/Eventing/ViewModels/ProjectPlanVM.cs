@@ -242,8 +242,7 @@ namespace SoldeNia.WPF.Features.Eventing.ViewModels
             if (d is null) return;
             d.Children.Clear();
             foreach (var childNode in RootNodes) childNode.RefreshChildren();  // Runs GUi Refresh
-            var directoryName = d.Name.Trim();
-            var fullPath = Path.Combine(d.Directory.FullName, directoryName);
+            var fullPath = d.Directory.FullName;
             if (Directory.Exists(fullPath)) Directory.Delete(fullPath, true);  // Deletes from FileSystem
         }
 
