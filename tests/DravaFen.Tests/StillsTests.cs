@@ -7,6 +7,7 @@ using EmbedIO;
 using EmbedIO.WebApi;
 using ExifLibrary;
 using SoldeNia.WPF.Shared.DefinedData;
+using SoldeNia.WPF.Shared.TimeSource;
 using Xunit;
 
 namespace DravaFen.Tests;
@@ -69,6 +70,21 @@ public class StillsTests : IDisposable
         // The altitude reference keeps its default "1" (below sea level) and is written.
         Assert.Contains(ExifTag.GPSAltitudeRef, tags);
         await Assert.ThrowsAsync<InvalidDataException>(() => exif.WriteFileWithExifAsync(Path.Combine(folder, "bad.jpg"), new MemoryStream([1, 2, 3, 4]), DateTimeOffset.Now));
+    }
+
+    [Fact]
+    public async Task AStillSavedThroughTheSaverThatAddsExifCarriesExif()
+    {
+        // As the take-picture command for a picture without EXIF: the saver picks the path and
+        // the file type from the stream.
+        var parsing = new SoldeNia.WPF.Shared.Paths.PathParsingService(1, () => "Cam A", new PCTimeSource(), "Stills", null, null);
+        var path = new DravaFen.Features.Stills.PathService(1, parsing) { PathTemplate = Path.Combine(folder, "still") };
+        var saver = new DravaFen.Features.Stills.PictureSavingService(path, new ExifService(new ParsedData(), () => true), new PCTimeSource());
+
+        var saved = await saver.SavePictureAddExifAsync(new MemoryStream(Jpeg));
+
+        var tags = (await ImageFile.FromStreamAsync(File.OpenRead(saved!.FullName))).Properties.Select(p => p.Tag);
+        Assert.Contains(ExifTag.DateTimeOriginal, tags);
     }
 
     private sealed class Framegrabber(bool succeeds) : IInspectionFramegrabService

@@ -92,8 +92,6 @@ namespace DravaFen.Features.Stills
         /// </summary>
         public async Task<FileInfo?> SavePictureAddExifAsync(Stream imageStream)
         {
-            // IsDng advances the stream by four bytes, and the JPEG branch reads on from there
-            // without rewinding.
             if (IsDng(imageStream))
             {
                 string path = pathService.GetParsedPath("dng");
@@ -116,6 +114,7 @@ namespace DravaFen.Features.Stills
             {
                 var jpg = await ImageFile.FromStreamAsync(imageStream);
                 string path = pathService.GetParsedPath(jpg.Format.ToString().ToLower());
+                imageStream.Position = 0;
                 return await SavePictureAddExifAsync(imageStream, path);
             }
             catch (Exception ex)
@@ -219,12 +218,13 @@ namespace DravaFen.Features.Stills
         private bool IsDng(Stream stream)
         {
             // Reads the first four bytes: "II*\0" for little-endian or "MM\0*" for big-endian
-            // TIFF. Stream position is not restored.
+            // TIFF, then rewinds the stream.
             if (stream == null || !stream.CanRead)
                 return false;
 
             Span<byte> header = stackalloc byte[4];
             stream.Read(header);
+            stream.Position = 0;
 
             return (header[0] == 0x49 && header[1] == 0x49 && header[2] == 0x2A && header[3] == 0x00) || // little
                    (header[0] == 0x4D && header[1] == 0x4D && header[2] == 0x00 && header[3] == 0x2A);   // big
