@@ -41,13 +41,13 @@ namespace DravaFen.Services
         }
 
         /// <summary>
-        /// The stream holds the grabbed frame; the flag tells whether it is a JPEG (so EXIF can be
-        /// added to it).
+        /// The stream holds the grabbed frame; the flag is false, as a grabbed frame carries no
+        /// EXIF yet.
         /// </summary>
         public async Task<(Stream, bool)> TakePictureAsync()
         {
             byte[] bytes = await Preview.TakeFramegrabAsync(IsJpeg ? ImageFileTypes.Jpg : ImageFileTypes.Png);
-            return (new MemoryStream(bytes), IsJpeg);
+            return (new MemoryStream(bytes), false);
         }
     }
 }
