@@ -51,9 +51,16 @@ public sealed class ReportTests : IDisposable
         return Enumerable.Range(1, sheet.Dimension.End.Row).First(r => sheet.Cells[r, 1].Text == firstLabel);
     }
 
+    private static string Under(ExcelWorksheet sheet, int header, string label, int row)
+    {
+        var column = Enumerable.Range(1, sheet.Dimension.End.Column).First(c => sheet.Cells[header, c].Text == label);
+        return sheet.Cells[row, column].Text + sheet.Cells[row, column].Formula;
+    }
+
     private static OperationRecord[] VideoOnChannel1 =>
     [
         new(Start, "Recording: Ch1", "File Started", "Leg A\\clip.mp4"),
+        new(Start.AddSeconds(12), "Still: Ch1", "Picture Saved", "Leg A\\still.jpg"),
         new(Start.AddSeconds(30), "Recording: Ch1", "File Completed", "Leg A\\clip.mp4"),
     ];
 
@@ -75,16 +82,17 @@ public sealed class ReportTests : IDisposable
         Assert.Equal("Site\\Leg A", sheet.Cells[first, 2].Text);
         Assert.Equal("Anomaly / Issue / Corrosion", sheet.Cells[first, 3].Text);
         Assert.Equal("00:00:10", sheet.Cells[first, 4].Text);
-        Assert.Contains("vid1", sheet.Cells[first, 5].Formula);
-        Assert.Equal("pitting", sheet.Cells[first, 11].Text);
-        Assert.Equal(("5230.1", "-00412.5", Gga), (sheet.Cells[first, 12].Text, sheet.Cells[first, 13].Text, sheet.Cells[first, 14].Text));
+        Assert.Contains("vid1", Under(sheet, header, "Video 1", first));
+        // A still is linked on the second row of the event before it.
+        Assert.Contains("ph1", Under(sheet, header, "Photo 1", first + 1));
+        Assert.Equal(("pitting", "5230.1", "-00412.5"), (Under(sheet, header, "Notes", first), Under(sheet, header, "Lat", first), Under(sheet, header, "Long", first)));
         Assert.Equal("Object Identified / Anode", sheet.Cells[first + 2, 3].Text);
     }
 
     [Fact]
-    public async Task AnomalyLogListsOnlyAnomalies()
+    public async Task AnomalyLogListsOnlyAnomaliesWithEachValueUnderItsHeader()
     {
-        var sheet = await WriteReportAsync(new AnomalyLogReport { Name = ReportNames.AnomalyLog }, []);
+        var sheet = await WriteReportAsync(new AnomalyLogReport { Name = ReportNames.AnomalyLog }, VideoOnChannel1);
 
         Assert.Equal(ReportNames.AnomalyLog, sheet.Name);
         int header = HeaderRow(sheet, "Timestamp");
@@ -92,7 +100,8 @@ public sealed class ReportTests : IDisposable
 
         Assert.Equal("2025-05-03 10:00:10", sheet.Cells[header + 1, 1].Text);
         Assert.Equal("Anomaly / Issue / Corrosion", sheet.Cells[header + 1, 3].Text);
-        Assert.Equal(Gga, sheet.Cells[header + 1, 14].Text);
+        Assert.Contains("ph1", Under(sheet, header, "Photo 1", header + 2));
+        Assert.Equal(("pitting", "5230.1", "-00412.5", Gga), (Under(sheet, header, "Notes", header + 1), Under(sheet, header, "Latitude", header + 1), Under(sheet, header, "Longitude", header + 1), Under(sheet, header, "GPS", header + 1)));
         Assert.Equal(string.Empty, sheet.Cells[header + 3, 3].Text);
     }
 

@@ -33,14 +33,14 @@ namespace SoldeNia.WPF.Features.ReportGeneration
             "Photo 3",
             "Photo 4",
             "Photo 5",
+            "Notes",
             "Latitude",
             "Longitude",
             "GPS"
         };
 
         /// <summary>
-        /// One width per column from A onward; this list holds one more entry than columnLabels, so
-        /// the last width lands on a column with no label.
+        /// One width per column from A onward.
         /// </summary>
         private readonly List<int> columnWidths = new()
         {
@@ -130,7 +130,7 @@ namespace SoldeNia.WPF.Features.ReportGeneration
                 // row, so the gap above the header is one row shorter than for an even count.
                 rowStart += 2;
 
-                // Header styling covers A to N only, while the labels below run across eighteen
+                // Header styling covers A to N only, while the labels below run across nineteen
                 // columns.
                 ReportPalette.ApplyColumnHeader(sheet.Cells[$"A{rowStart}:N{rowStart}"]);
                 sheet.Row(rowStart).Height = 25;
@@ -279,20 +279,20 @@ namespace SoldeNia.WPF.Features.ReportGeneration
                             }
                         }
 
-                        XMerge(sheet.Cells[rowStart, 11, rowStart + 1, 11], eventEnumerator?.Current.Data);
+                        XMerge(sheet.Cells[rowStart, 16, rowStart + 1, 16], eventEnumerator?.Current.Data);
 
                         string gpsData = getDataValue(eventEnumerator?.Current.Timestamp ?? DateTimeOffset.MinValue);
-                        XMerge(sheet.Cells[rowStart, 14, rowStart + 1, 14], gpsData);
+                        XMerge(sheet.Cells[rowStart, 19, rowStart + 1, 19], gpsData);
 
-                        sheet.Cells[rowStart, 12, rowStart + 1, 12].Merge = true;
-                        sheet.Cells[rowStart, 13, rowStart + 1, 13].Merge = true;
+                        sheet.Cells[rowStart, 17, rowStart + 1, 17].Merge = true;
+                        sheet.Cells[rowStart, 18, rowStart + 1, 18].Merge = true;
 
                         // example: $GPGGA,213440.800,5150.2576,S,06007.5978,E,1,,,16.7,M,,,,*69
                         var match = Regex.Match(gpsData, @"(\$\w\wGGA),([^,]+),([^,]+),([^,]+),([^,]+),([^,]+),([^,]+)");
                         if (match.Success)
                         {
-                            XMerge(sheet.Cells[rowStart, 12, rowStart + 1, 12], $"{(match.Groups[4].Value == "S" ? "-" : string.Empty)}{match.Groups[3].Value}");
-                            XMerge(sheet.Cells[rowStart, 13, rowStart + 1, 13], $"{(match.Groups[6].Value == "W" ? "-" : string.Empty)}{match.Groups[5].Value}");
+                            XMerge(sheet.Cells[rowStart, 17, rowStart + 1, 17], $"{(match.Groups[4].Value == "S" ? "-" : string.Empty)}{match.Groups[3].Value}");
+                            XMerge(sheet.Cells[rowStart, 18, rowStart + 1, 18], $"{(match.Groups[6].Value == "W" ? "-" : string.Empty)}{match.Groups[5].Value}");
                         }
 
                         eventEnumerator?.MoveNext();
@@ -342,7 +342,7 @@ namespace SoldeNia.WPF.Features.ReportGeneration
                         // the column matching their channel.
                         if (serviceType == "Image" && channelNumber > 0 && operationEnumerator?.Current.Data != null)
                         {
-                            xSetHyperlink(rowStart - 1, 4 + channelNumber, absolutePath, serviceType, $"ph{channelNumber}");
+                            xSetHyperlink(rowStart - 1, 10 + channelNumber, absolutePath, serviceType, $"ph{channelNumber}");
                         }
 
                         operationEnumerator?.MoveNext();

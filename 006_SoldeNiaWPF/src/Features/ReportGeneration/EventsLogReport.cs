@@ -203,21 +203,20 @@ public class EventsLogReport : IReportFormat
 						}
 					}
 
-					SetRange(localConstraint.sheet.Cells[contentRow, 11, contentRow + 1, 11], evt?.Current.Data, ref localConstraint);
+					SetRange(localConstraint.sheet.Cells[contentRow, 14, contentRow + 1, 14], evt?.Current.Data, ref localConstraint);
 
 					var logData = FindData(evt?.Current.Timestamp ?? DateTimeOffset.MinValue, ref localConstraint);
 
-					SetRange(localConstraint.sheet.Cells[contentRow, 14, contentRow + 1, 14], logData, ref localConstraint);
-					localConstraint.sheet.Cells[contentRow, 12, contentRow + 1, 12].Merge = true;
-					localConstraint.sheet.Cells[contentRow, 13, contentRow + 1, 13].Merge = true;
+					localConstraint.sheet.Cells[contentRow, 15, contentRow + 1, 15].Merge = true;
+					localConstraint.sheet.Cells[contentRow, 16, contentRow + 1, 16].Merge = true;
 					// Takes latitude and longitude from a GGA sentence in the log data. Groups 3
 					// and 5 are the values, and groups 4 and 6 are the hemispheres, where S or W
 					// adds a minus sign.
 					var gps = Regex.Match(logData, @"(\$\w\wGGA),([^,]+),([^,]+),([^,]+),([^,]+),([^,]+),([^,]+)");
 					if (gps.Success)
 					{
-						SetRange(localConstraint.sheet.Cells[contentRow, 12, contentRow + 1, 12], (gps.Groups[4].Value == "S" ? "-" : "") + gps.Groups[3].Value, ref localConstraint);
-						SetRange(localConstraint.sheet.Cells[contentRow, 13, contentRow + 1, 13], (gps.Groups[6].Value == "W" ? "-" : "") + gps.Groups[5].Value, ref localConstraint);
+						SetRange(localConstraint.sheet.Cells[contentRow, 15, contentRow + 1, 15], (gps.Groups[4].Value == "S" ? "-" : "") + gps.Groups[3].Value, ref localConstraint);
+						SetRange(localConstraint.sheet.Cells[contentRow, 16, contentRow + 1, 16], (gps.Groups[6].Value == "W" ? "-" : "") + gps.Groups[5].Value, ref localConstraint);
 					}
 
 					//move to next value
@@ -258,7 +257,7 @@ public class EventsLogReport : IReportFormat
 					// M for channels 1 to 4.
 					if (type == "Image" && chan > 0 && ops is { Current.Data: not null })
 					{
-						SoldeNia.WPF.Features.ReportGeneration.EventsLogReport.SetLink(contentRow - 1, 4 + chan, @in, String.IsNullOrEmpty(type) ? String.Empty : type, $"ph{chan}", ref localConstraint);
+						SoldeNia.WPF.Features.ReportGeneration.EventsLogReport.SetLink(contentRow - 1, 9 + chan, @in, String.IsNullOrEmpty(type) ? String.Empty : type, $"ph{chan}", ref localConstraint);
 					}
 
 					if (ops != null)
