@@ -141,6 +141,39 @@ public sealed class EventingTests : IDisposable
         Assert.True(Directory.Exists(Path.Combine(target.FullName, "Leg A", "Clamps")));
     }
 
+    [Fact]
+    public async Task TheInspectorApiAnswersAnEventsStoredDataAndCsv()
+    {
+        var events = new EventsService(await OpenProjectAsync());
+        await events.LoadAsync();
+        var taken = new DateTimeOffset(2025, 5, 3, 14, 5, 9, TimeSpan.Zero);
+        var stored = await events.LogEventAsync(taken, string.Empty, "Corrosion", Severity.Low, "pitting");
+        await events.LogEventAsync(taken, string.Empty, "Anode", Severity.Low, "intact");
+        // The constructor's other services load WPF, which the test host lacks, so the two that
+        // these routes read are set into a bare instance.
+        var inspector = (DravaFen.Features.Inspector.InspectorService)System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(typeof(DravaFen.Features.Inspector.InspectorService));
+        foreach (var (field, value) in new (string, object)[] { ("eventsService", events), ("timeSourceService", new SoldeNia.WPF.Shared.TimeSource.PCTimeSource()) })
+        {
+            typeof(DravaFen.Features.Inspector.InspectorService).GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.SetValue(inspector, value);
+        }
+
+        // As ViewModelLocator.4 serves /api/inspector on 13000, on a free port of 127.0.0.1.
+        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        using var server = new EmbedIO.WebServer(o => o.WithUrlPrefix($"http://127.0.0.1:{port}").WithMode(EmbedIO.HttpListenerMode.EmbedIO));
+        server.WithWebApi("/api/inspector", m => m.WithController(() => new DravaFen.Features.Inspector.RestInspectorController(inspector)));
+        _ = server.RunAsync();
+
+        using var client = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
+        var info = await client.GetStringAsync($"http://127.0.0.1:{port}/api/inspector/events/Corrosion");
+        var csv = await client.GetStringAsync($"http://127.0.0.1:{port}/api/inspector/events/Corrosion/csv");
+
+        Assert.Equal(new Dictionary<string, string> { ["Timestamp"] = "2025-05-03 140509.000", ["Data"] = "pitting" }, System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, string>>(info));
+        Assert.Equal(stored!.ToString(), System.Text.Json.JsonSerializer.Deserialize<string>(csv));
+    }
+
     private sealed class InspectionDirectory : SoldeNia.WPF.Features.Eventing.Interfaces.IInspectionDirectoryService
     {
         public event EventHandler<SoldeNia.WPF.Features.Recording.RecordingStates> RecordingStateChanged { add { } remove { } }

@@ -192,7 +192,7 @@ namespace DravaFen.Features.Inspector
 
         public string GetDataForEventCSV(string eventName)
         {
-            return string.Empty;
+            return string.Join(Environment.NewLine, this.eventsService.Events.Where(e => e.EventName == eventName));
         }
 
         public Dictionary<string, IEnumerable<string>> GetDirectories(string directory)
@@ -257,12 +257,13 @@ namespace DravaFen.Features.Inspector
 
         public Dictionary<string, string> GetEventInfo(string eventName)
         {
-            var timestamp = this.timeSourceService.Now().ToString("yyyy-MM-dd HHmmss.fff");
+            var eventRecord = this.eventsService.Events.LastOrDefault(e => e.EventName == eventName);
+            var timestamp = (eventRecord?.Timestamp ?? this.timeSourceService.Now()).ToString("yyyy-MM-dd HHmmss.fff");
 
             return new Dictionary<string, string>
             {
                 { "Timestamp", timestamp },
-                { "Data", string.Empty },
+                { "Data", eventRecord?.Data ?? string.Empty },
             };
         }
 
