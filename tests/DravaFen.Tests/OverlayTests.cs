@@ -120,6 +120,38 @@ public class OverlayTests : IDisposable
     }
 
     [Fact]
+    public void TheFactoryBuildsAChannelsOverlayViewModelThroughTheContainer()
+    {
+        // As CreateVideoAsync with ShowOverlay: the channel's plugins and inputs are registered
+        // under its key, the data inputs under "datainput".
+        const string key = "97";
+        Ioc.Default.Register(() => Array.Empty<IMPlugins>().AsEnumerable(), key);
+        Ioc.Default.Register(() => Array.Empty<IPreviewInput>().AsEnumerable(), key);
+        if (!Ioc.Default.IsRegistered<DataIOCollectionVM>("datainput"))
+        {
+            Ioc.Default.Register(() => new DataIOCollectionVM(0), "datainput");
+        }
+
+        if (!Ioc.Default.IsRegistered<IDispatcher>())
+        {
+            Ioc.Default.Register<IDispatcher>(() => new InlineDispatcher());
+        }
+
+        try
+        {
+            var overlay = DravaFen.Factories.OverlayVMFactory.Create(97, Ioc.Default, Array.Empty<string>());
+
+            Assert.Equal("Overlay97", overlay.ID);
+        }
+        finally
+        {
+            Ioc.Default.Unregister<IEnumerable<IMPlugins>>(key);
+            Ioc.Default.Unregister<IEnumerable<IPreviewInput>>(key);
+            Ioc.Default.Unregister<ISettingsService>("Overlay97");
+        }
+    }
+
+    [Fact]
     public void TheOverlayParserRebuildsALoggedOverlayWithItsValues()
     {
         var owner = Guid.NewGuid().ToString("N");

@@ -24,9 +24,12 @@ namespace SoldeNia.Core.Desktop.IOC
 
         /// <summary>
         /// Builds a <typeparamref name="T"/>; see <see cref="CreateInstance(string, Type, object[])"/>.
-        /// A string argument that no constructor parameter takes is the key.
+        /// A string given first is the key, which a string parameter takes only when no other
+        /// argument fills it; else a string argument that no constructor parameter takes is the key.
         /// </summary>
-        public T CreateInstance<T>(params object[] args) => (T)CreateInstance(null, typeof(T), args);
+        public T CreateInstance<T>(params object[] args) => args is [string key, .. var rest]
+            ? (T)CreateInstance(key, typeof(T), [.. rest, key])
+            : (T)CreateInstance(null, typeof(T), args);
 
         /// <summary>
         /// Builds <paramref name="type"/> with its preferred constructor, else the longest one
