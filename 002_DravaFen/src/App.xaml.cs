@@ -81,8 +81,9 @@ public partial class App : Application
     {
         foreach (var file in Directory.GetFiles(path, "*.xml"))
         {
-            // Files whose names contain "Overlay" keep their own settings and are not merged.
-            if (!file.Contains("Overlay") && !file.Contains("DVROverlay"))
+            // The settings file itself and files whose names contain "Overlay" (which keep their
+            // own settings) are not merged.
+            if (Path.GetFullPath(file) != settings.FileName && !file.Contains("Overlay") && !file.Contains("DVROverlay"))
             {
                 var xOverlaySettings = new SubCXDoc(file, false);
                 var xDocument = xOverlaySettings.LoadAll("SoldeNia");
