@@ -191,6 +191,8 @@ namespace DravaFen
 
         private async Task StartInspectionWebServers()
         {
+            var channelRecorders = recorders.OrderBy(r => recordingVMs.First(vm => vm.HasThisRecorder(r)).Id).ToArray();
+            var channelPictureVMs = pictureVMs.OrderBy(p => p.Item2.Id).ToArray();
             _ = Task.Run(async () =>
             {
                 using var server = new WebServer(o => o
@@ -206,11 +208,11 @@ namespace DravaFen
                     .WithCors("*", "*", "*")
                     .WithLocalSessionManager()
                     .WithWebApi("/api/recording", m => m
-                        .WithController(() => new RecordingController(recorders.ToArray()[0])))
+                        .WithController(() => new RecordingController(channelRecorders[0])))
                     .WithWebApi("/api/framegrabs", m => m
                         .WithController(() =>
                         {
-                            var firstPictureVM = pictureVMs.First();
+                            var firstPictureVM = channelPictureVMs[0];
                             return new PictureController(new InspectionFramegrabService(firstPictureVM.Item1, firstPictureVM.Item2));
                         }))
                     .WithWebApi("/api/anomalies", m => m
@@ -262,10 +264,10 @@ namespace DravaFen
                         .WithController(() => new StatsController())
                         )
                     .WithWebApi("/api/recordersettings", m => m
-                        .WithController(() => new Features.Inspector.API.RecorderSettingsController(recorders.ToArray()))
+                        .WithController(() => new Features.Inspector.API.RecorderSettingsController(channelRecorders))
                         )
                     .WithWebApi("/api/still", m => m
-                        .WithController(() => new Services.Rayfin.StillController(pictureVMs.Select(p => p.Item2).ToArray()))
+                        .WithController(() => new Services.Rayfin.StillController(channelPictureVMs.Select(p => p.Item2).ToArray()))
                         )
                     .WithWebApi("/api/edge", m => m
                         .WithController(() => new RestEdgeController(PriorityVideoService.Videos.Select(p => p.EdgeOutputVM.EdgeOutput), edgeSourcesService))
