@@ -270,7 +270,7 @@ namespace DravaFen
                         .WithController(() => new Services.Rayfin.StillController(channelPictureVMs.Select(p => p.Item2).ToArray()))
                         )
                     .WithWebApi("/api/streamdeck", m => m
-                        .WithController(() => new Features.StreamDeck.RESTStreamDeckController(pictureVMs.OrderBy(p => p.Item2.Id).First().Item2))
+                        .WithController(() => new Features.StreamDeck.RESTStreamDeckController(channelPictureVMs[0].Item2))
                         )
                     .WithWebApi("/api/audio", m => m
                         .WithController(() => new Features.AudioInput.RemoteAudioController((SymeBex.FenreRia.Models.MPLink)audioService.AudioInput))
