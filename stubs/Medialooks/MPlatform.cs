@@ -12,8 +12,9 @@
 // entries split by ';', each "type=name|input,input|format,format" (inputs and formats optional),
 // e.g. "video=Capture 1|SDI,HDMI|1920x1080@25.00p,1280x720@50.00p;ext_audio=Microphone". A format
 // gives its size and rate in its name (WxH@rate). A live object refuses (COMException) a video,
-// audio, ext_audio or renderer name not listed ("<None>" chooses none), and an input not listed for
-// the chosen video device when that device lists inputs.
+// audio, ext_audio or renderer name not listed ("<None>" chooses none; the SDK's own network
+// receivers "NDI Receiver" and "WebRTC" are no devices and are always taken), and an input not
+// listed for the chosen video device when that device lists inputs.
 // No video, audio or codec is made: ObjectFrameGet gives a blank frame of the object's format (an
 // object without one has the SDK's default 1920x1080 at 25 frames), a writer's statistics
 // ("stat::...") are counted from the time since its start at its source's frame rate (nothing
@@ -285,6 +286,9 @@ namespace MPLATFORMLib
     internal static class StandInDevices
     {
         internal static readonly string[] ListedTypes = { "video", "audio", "ext_audio", "renderer" };
+
+        /// <summary>The SDK's own network receivers: no device, so always taken.</summary>
+        internal static readonly string[] SoftwareReceivers = { "NDI Receiver", "WebRTC" };
 
         internal static List<(string Type, string Name, string[] Inputs, string[] Formats)> Read()
         {
@@ -649,7 +653,7 @@ namespace MPLATFORMLib
         public void DeviceSet(string bsDeviceType, string bsName, string bsParam)
         {
             var listed = StandInDevices.Names(bsDeviceType, GetDevice("video").Device);
-            if (bsName != "<None>" && !listed.Contains(bsName) && (StandInDevices.ListedTypes.Contains(bsDeviceType) || (bsDeviceType == "video::line-in" && listed.Count > 0)))
+            if (bsName != "<None>" && !listed.Contains(bsName) && !StandInDevices.SoftwareReceivers.Contains(bsName) && (StandInDevices.ListedTypes.Contains(bsDeviceType) || (bsDeviceType == "video::line-in" && listed.Count > 0)))
             {
                 throw new COMException($"No {bsDeviceType} device '{bsName}'.");
             }
