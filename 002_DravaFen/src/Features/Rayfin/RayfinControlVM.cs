@@ -225,7 +225,7 @@ public class RayfinControlVM : ObservableObject, ISetting, IId
     public string FocusLimit
     {
         get => focusLimit;
-        set => Set(nameof(focusLimit), ref focusLimit, value);
+        set => Set(nameof(FocusLimit), ref focusLimit, value);
     }
 
     [JsonIgnore]
