@@ -1,4 +1,5 @@
 using System;
+using System.Threading.Tasks;
 using GalaSoft.MvvmLight;
 using SoldeNia.WPF.Shared.Notifications;
 
@@ -54,6 +55,28 @@ namespace SoldeNia.WPF.Infrastructure.Communication
         public Func<string, string> Output { get; set; } = s => s;
 
         public string Prepend { get; set; } = string.Empty;
+
+        public abstract Task SendAsync(CommunicationData data);
+
+        /// <summary>
+        /// Sends and returns the next text received, or an empty string after five seconds.
+        /// </summary>
+        public async Task<string> SendSyncAsync(CommunicationData data)
+        {
+            var reply = new TaskCompletionSource<string>();
+            void Handler(object sender, string e) => reply.TrySetResult(e);
+            DataReceived += Handler;
+            try
+            {
+                await SendAsync(data);
+                var done = await Task.WhenAny(reply.Task, Task.Delay(TimeSpan.FromSeconds(5)));
+                return done == reply.Task ? reply.Task.Result : string.Empty;
+            }
+            finally
+            {
+                DataReceived -= Handler;
+            }
+        }
 
         /// <summary>
         /// Raises what was received, after <see cref="Output"/>.

@@ -76,7 +76,7 @@ namespace SoldeNia.WPF.Infrastructure.Communication
             return Task.CompletedTask;
         }
 
-        public async Task SendAsync(CommunicationData data)
+        public override async Task SendAsync(CommunicationData data)
         {
             var serial = port;
             if (serial == null || data == null)
@@ -96,26 +96,6 @@ namespace SoldeNia.WPF.Infrastructure.Communication
             finally
             {
                 IsSending = false;
-            }
-        }
-
-        /// <summary>
-        /// Sends and returns the next line received, or an empty string after five seconds.
-        /// </summary>
-        public async Task<string> SendSyncAsync(CommunicationData data)
-        {
-            var reply = new TaskCompletionSource<string>();
-            void Handler(object sender, string e) => reply.TrySetResult(e);
-            DataReceived += Handler;
-            try
-            {
-                await SendAsync(data);
-                var done = await Task.WhenAny(reply.Task, Task.Delay(TimeSpan.FromSeconds(5)));
-                return done == reply.Task ? reply.Task.Result : string.Empty;
-            }
-            finally
-            {
-                DataReceived -= Handler;
             }
         }
 

@@ -83,7 +83,7 @@ namespace SoldeNia.WPF.Infrastructure.Communication
         /// <summary>
         /// Nothing is sent while disconnected; a connection that fails while sending is closed.
         /// </summary>
-        public async Task SendAsync(CommunicationData data)
+        public override async Task SendAsync(CommunicationData data)
         {
             var tcp = client;
             if (tcp == null || data == null)
@@ -104,26 +104,6 @@ namespace SoldeNia.WPF.Infrastructure.Communication
             finally
             {
                 IsSending = false;
-            }
-        }
-
-        /// <summary>
-        /// Sends and returns the next line received, or an empty string after five seconds.
-        /// </summary>
-        public async Task<string> SendSyncAsync(CommunicationData data)
-        {
-            var reply = new TaskCompletionSource<string>();
-            void Handler(object sender, string e) => reply.TrySetResult(e);
-            DataReceived += Handler;
-            try
-            {
-                await SendAsync(data);
-                var done = await Task.WhenAny(reply.Task, Task.Delay(TimeSpan.FromSeconds(5)));
-                return done == reply.Task ? reply.Task.Result : string.Empty;
-            }
-            finally
-            {
-                DataReceived -= Handler;
             }
         }
 

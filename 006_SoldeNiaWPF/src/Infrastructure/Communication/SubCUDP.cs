@@ -75,7 +75,7 @@ namespace SoldeNia.WPF.Infrastructure.Communication
         /// Sends the text with Prepend and Append around it. Nothing is sent while disconnected
         /// or when there is nowhere to send to.
         /// </summary>
-        public async Task SendAsync(CommunicationData data)
+        public override async Task SendAsync(CommunicationData data)
         {
             var udp = client;
             var remote = Destination();
@@ -96,26 +96,6 @@ namespace SoldeNia.WPF.Infrastructure.Communication
             finally
             {
                 IsSending = false;
-            }
-        }
-
-        /// <summary>
-        /// Sends and returns the next text received, or an empty string after five seconds.
-        /// </summary>
-        public async Task<string> SendSyncAsync(CommunicationData data)
-        {
-            var reply = new TaskCompletionSource<string>();
-            void Handler(object sender, string e) => reply.TrySetResult(e);
-            DataReceived += Handler;
-            try
-            {
-                await SendAsync(data);
-                var done = await Task.WhenAny(reply.Task, Task.Delay(TimeSpan.FromSeconds(5)));
-                return done == reply.Task ? reply.Task.Result : string.Empty;
-            }
-            finally
-            {
-                DataReceived -= Handler;
             }
         }
 
