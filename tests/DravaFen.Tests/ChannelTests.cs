@@ -46,15 +46,6 @@ public class ChannelTests : IDisposable
         return (new ChannelService(2, names, [new SoldeNiaMultiStreamingVM(1), new SoldeNiaMultiStreamingVM(2)], null), names);
     }
 
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
-
     private static Task SendAsync(WebSocket socket, string message)
         => socket.SendAsync(Encoding.UTF8.GetBytes(message + Separator), WebSocketMessageType.Text, true, CancellationToken.None);
 
@@ -98,7 +89,7 @@ public class ChannelTests : IDisposable
     [Fact]
     public async Task ChannelRequestsFromTheHubAreAnsweredThroughTheChannelController()
     {
-        var port = FreePort();
+        var port = Loopback.FreePort();
         using var http = new HttpListener();
         http.Prefixes.Add($"http://127.0.0.1:{port}/");
         http.Start();
@@ -165,7 +156,7 @@ public class ChannelTests : IDisposable
         var crud = new AutoIncrementCRUD<Profile>(new FileInfo(Path.Combine(folder.FullName, "profiles.json")));
         var (channels, _) = TwoChannels();
         var profiles = new ProfileService(channels, crud, null, 2);
-        var url = $"http://127.0.0.1:{FreePort()}";
+        var url = $"http://127.0.0.1:{Loopback.FreePort()}";
         using var server = new WebServer(o => o.WithUrlPrefix(url).WithMode(HttpListenerMode.EmbedIO));
         server.WithCors("*", "*", "*").WithLocalSessionManager()
             .WithWebApi("/api/profile", m => m.WithController(() => new RestProfileController(profiles, crud, null, channels)));

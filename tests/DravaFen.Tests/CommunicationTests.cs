@@ -21,15 +21,6 @@ public class CommunicationTests : IDisposable
 
     public void Dispose() => folder.Delete(true);
 
-    private static int FreeTcpPort()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
-    }
-
     [Fact]
     public async Task TheBrowserMakesCamerasOfTheRayfinServicesItIsHanded()
     {
@@ -131,7 +122,7 @@ public class CommunicationTests : IDisposable
     [Fact]
     public async Task TheUpdateCheckAsksTheServerInTheSettings()
     {
-        var port = FreeTcpPort();
+        var port = Loopback.FreePort();
         var server = $"http://127.0.0.1:{port}/";
         var links = new Dictionary<string, string>
         {

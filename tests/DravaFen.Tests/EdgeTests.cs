@@ -22,10 +22,7 @@ public class EdgeTests
         var sources = new EdgeSourcesService(Array.Empty<EdgeSource>(), [(output, () => "Channel 1")], null!);
 
         // The server as ViewModelLocator.4 builds it (port 13000 there), on a free port of this machine.
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
+        var port = Loopback.FreePort();
         using var server = new WebServer(o => o.WithUrlPrefix($"http://127.0.0.1:{port}").WithMode(HttpListenerMode.EmbedIO));
         server.WithCors("*", "*", "*").WithLocalSessionManager()
             .WithWebApi("/api/edge", m => m.WithController(() => new RestEdgeController([output], sources)));

@@ -169,10 +169,7 @@ public class LiveInputTests : IDisposable
     [Fact]
     public async Task TheRemoteAudioApiOpensTheInspectionAudioInputOnTheAddressItIsSent()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
+        var port = Loopback.FreePort();
         var audio = new InspectorAudioService(new PCTimeSource());
         // As ViewModelLocator.4 serves /api/audio on the 13000 inspection server, here on 127.0.0.1.
         using var server = new WebServer(o => o.WithUrlPrefix($"http://127.0.0.1:{port}").WithMode(HttpListenerMode.EmbedIO));

@@ -13,10 +13,7 @@ public class LocalApiTests
     public async Task TheAdbApiRefusesAnAddressWithShellCharacters()
     {
         // The server as ViewModelLocator.StartAdbServer builds it, on a free port of this machine.
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
+        var port = Loopback.FreePort();
         using var server = new WebServer(o => o.WithUrlPrefix($"http://127.0.0.1:{port}").WithMode(HttpListenerMode.EmbedIO));
         server.WithCors("*", "*", "*").WithLocalSessionManager().WithWebApi("/api/adb", m => m.WithController(() => new AdbController()));
         _ = server.RunAsync();

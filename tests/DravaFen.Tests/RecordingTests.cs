@@ -159,10 +159,7 @@ public sealed class RecordingTests : IDisposable
     [Fact]
     public async Task TheIntegrityElementsNameTheFileAndStartAndStopThroughTheRecordingApi()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
+        var port = Loopback.FreePort();
         var (recorder, _) = NewRecorder();
         recorder.DirectoryTemplate = "${channelname}";
         // As ViewModelLocator.4 serves /api/recording on port 8088, here on 127.0.0.1.

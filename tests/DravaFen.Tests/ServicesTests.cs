@@ -65,10 +65,7 @@ public class ServicesTests : IDisposable
 
     private static (HttpListener, string) Serve(Action<HttpListenerContext> answer)
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        var port = Loopback.FreePort();
         var listener = new HttpListener();
         var prefix = $"http://127.0.0.1:{port}/";
         listener.Prefixes.Add(prefix);

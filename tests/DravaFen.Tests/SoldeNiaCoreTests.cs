@@ -24,21 +24,12 @@ namespace DravaFen.Tests
 
         public void Dispose() => folder.Delete(true);
 
-        private static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            var port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
-        }
-
         private static readonly ValidationCredentials Device = new() { Username = "00:11:22:33:44:55", Password = "00:11:22:33:44:55", NumberOfInputs = 2 };
 
         [Fact]
         public async Task SigningInIsRefusedByTheActivationServerAndWithoutOne()
         {
-            var port = FreePort();
+            var port = Loopback.FreePort();
             using (var server = new ActivationServer($"http://127.0.0.1:{port}/"))
             {
                 var service = new ValidationService(new Uri($"http://127.0.0.1:{port}/"));
@@ -66,7 +57,7 @@ namespace DravaFen.Tests
         [Fact]
         public async Task ActivationIsAskedOfTheActivationServerAndRefused()
         {
-            var port = FreePort();
+            var port = Loopback.FreePort();
             using var server = new ActivationServer($"http://127.0.0.1:{port}/");
             var service = new ActivationService(2, new Uri($"http://127.0.0.1:{port}/"));
             ActivationResult raised = null;
@@ -83,7 +74,7 @@ namespace DravaFen.Tests
         [Fact]
         public async Task PresentationSourcesListOnlyUnarchivedVideoPresentationsOfTheGroup()
         {
-            var port = FreePort();
+            var port = Loopback.FreePort();
             using var api = new HttpListener();
             api.Prefixes.Add($"http://127.0.0.1:{port}/");
             api.Start();
@@ -102,7 +93,7 @@ namespace DravaFen.Tests
             });
 
             // The hub is never started, so no peer reports a channel.
-            var hub = new HubConnectionBuilder().WithUrl($"http://127.0.0.1:{FreePort()}/ClientHub").Build();
+            var hub = new HubConnectionBuilder().WithUrl($"http://127.0.0.1:{Loopback.FreePort()}/ClientHub").Build();
             var sources = new PresentationSourcesService(new MAPIService(new Uri($"http://127.0.0.1:{port}/")), new PeerService(hub), new IdentityService(hub));
 
             var result = (await sources.GetPresentationSourcesAsync("group-7")).ToList();

@@ -108,10 +108,7 @@ public class StillsTests : IDisposable
     [InlineData(false, "false")]
     public async Task AFramegrabRequestedThroughTheApiIsTakenAndItsResultAnswered(bool succeeds, string answer)
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
+        var port = Loopback.FreePort();
         var framegrabber = new Framegrabber(succeeds);
         // As ViewModelLocator.StartInspectionWebServers serves /api/framegrabs, on 127.0.0.1.
         using var server = new WebServer(o => o.WithUrlPrefix($"http://127.0.0.1:{port}").WithMode(HttpListenerMode.EmbedIO));
