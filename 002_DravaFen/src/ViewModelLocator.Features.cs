@@ -432,7 +432,7 @@ namespace DravaFen {
                 new PhotoLogger(multiChannelFramegrabberVM, new FileLoggingService(new FileInfo("./log/PhotoLogger.log"), true), gridPathSourceService, ioc.GetInstance<ITimeSourceService>());
                 new PhotoLogger(MultiRayfinStillVM, new FileLoggingService(new FileInfo("./log/PhotoLogger.log"), true), gridPathSourceService, ioc.GetInstance<ITimeSourceService>());
 
-                dataLogger = new DataLogger(multiChannelRecorder, () => DataLoggingVM.Directory.FullName, ioc.CreateInstance<DataLoggingService>());
+                dataLogger = new DataLogger(multiChannelRecorder, () => DataLoggingVM.Directory?.FullName, ioc.CreateInstance<DataLoggingService>());
 
                 if (SKUService.ShowInspection) {
                     _ = new InspectionDataLoggingService(multiChannelRecorder, ioc.GetInstance<IProjectContext>(), DataRelayService, ioc.GetInstance<ITimeSourceService>());
@@ -516,8 +516,8 @@ namespace DravaFen {
             // Indexing [0] needs at least one PresentationInputVM to be registered; otherwise it
             // throws.
             var presentationInput = ioc.GetAllInstances<PresentationInputVM>().OrderBy(v => v.Id).ToArray()[0];
-            // Receiving and sending use separate connections. Stopping and disposing the send side
-            // leaves receiving untouched.
+            // Receiving and sending use separate connections. Stopping the send side leaves
+            // receiving untouched.
             var rxHubConnection = new HubConnectionBuilder()
                 .WithUrl("https://datarouting.example/controllerhub")
                 .WithAutomaticReconnect(new SoldeNia.Core.Models.ForeverRetryPolicy())
@@ -542,9 +542,10 @@ namespace DravaFen {
                 presentationInput.IsStartedChanged += (o, e) => {
                     if (e == false) {
                         txHubConnection.StopAsync();
-                        txHubConnection.DisposeAsync();
                     }
                     else {
+                        // The receiving identity is the presentation that the input receives.
+                        DataRoutingVM.RawValue = presentationInput.SelectedPresentation?.Presentation.Id.ToString();
                         txHubConnection.StartAsync();
                     }
                 };
@@ -553,7 +554,6 @@ namespace DravaFen {
                 streaming.IsStreamingChanged += (o, e) => {
                     if (e == false) {
                         txHubConnection.StopAsync();
-                        txHubConnection.DisposeAsync();
                     }
                 };
             }

@@ -51,9 +51,9 @@ public class ChannelTests : IDisposable
 
     /// <summary>
     /// The hub's side of the SignalR JSON protocol over a WebSocket on 127.0.0.1: it answers the
-    /// handshake and collects what the station posts.
+    /// handshake and collects what the station invokes on the target (Post unless named).
     /// </summary>
-    private static async Task<(WebSocket, BlockingCollection<JsonElement>)> ServeHubAsync(HttpListener http)
+    private static async Task<(WebSocket, BlockingCollection<JsonElement>)> ServeHubAsync(HttpListener http, string target = "Post")
     {
         var posts = new BlockingCollection<JsonElement>();
         var socket = (await http.GetContextAsync().ContinueWith(async c => await c.Result.AcceptWebSocketAsync(null)).Unwrap()).WebSocket;
@@ -78,7 +78,7 @@ public class ChannelTests : IDisposable
                     }
 
                     var json = JsonDocument.Parse(message).RootElement;
-                    if (json.TryGetProperty("target", out var target) && target.GetString() == "Post")
+                    if (json.TryGetProperty("target", out var invoked) && invoked.GetString() == target)
                         posts.Add(json.GetProperty("arguments").Clone());
                 }
             }
@@ -126,6 +126,34 @@ public class ChannelTests : IDisposable
             await Task.Delay(100);
         Assert.Equal("Port", names[0].ChannelName);
         Assert.Equal(["Port", "Stern"], channels.GetChannels().Select(c => c.Name));
+        await connection.DisposeAsync();
+    }
+
+    [Fact]
+    public async Task TheDataRoutingHubIsAnsweredWithTheReceivingIdentityOnlyOnceItIsSet()
+    {
+        var port = Loopback.FreePort();
+        using var http = new HttpListener();
+        http.Prefixes.Add($"http://127.0.0.1:{port}/");
+        http.Start();
+        var connection = new HubConnectionBuilder()
+            .WithUrl($"http://127.0.0.1:{port}/controllerhub", HttpTransportType.WebSockets, o => o.SkipNegotiation = true)
+            .Build();
+        // As ViewModelLocator.Features: the receive connection answers with DataRoutingVM.RawValue,
+        // which the presentation input sets to the id of the presentation it receives.
+        var routing = new SymeBex.ViewModels.DataRoutingVM(0);
+        _ = new DravaFen.Features.DataRouting.DataIdentityController(connection, () => (string)routing.RawValue!);
+
+        var serving = ServeHubAsync(http, "RegisterIdentity");
+        await connection.StartAsync();
+        var (socket, identities) = await serving;
+        await SendAsync(socket, """{"type":1,"target":"GetIdentity","arguments":[]}""");
+        Assert.False(identities.TryTake(out _, TimeSpan.FromSeconds(1)));
+        routing.RawValue = "42";
+        await SendAsync(socket, """{"type":1,"target":"GetIdentity","arguments":[]}""");
+
+        Assert.True(identities.TryTake(out var registered, TimeSpan.FromSeconds(10)));
+        Assert.Equal(("DataRouting", "42"), (registered[0].GetProperty("Type").GetString(), registered[0].GetProperty("Presentation").GetString()));
         await connection.DisposeAsync();
     }
 

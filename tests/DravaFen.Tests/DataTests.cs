@@ -230,6 +230,19 @@ public class DataTests
     }
 
     [Fact]
+    public void TheHhmmssTimeOfAGgaSentenceDefinedByTheShippedFileIsTakenAsATimeOfToday()
+    {
+        var gps = new RelaySender { Sender = "GPS" };
+        var relay = new DataRelayService();
+        relay.Add(gps);
+        var time = new DataTimeSource(new DataDefinitionParsingService(relay, new DataDefiningService(new FileDataDefinitionProvider()))) { DataSource = gps };
+
+        gps.SendAsync("$GPGGA,081502.00,4807.038,N,01131.000,E,1,08,0.9,545.4,M,46.9,M,,*47");
+
+        Assert.InRange(time.Now(), new DateTimeOffset(DateTime.Today.AddHours(8).AddMinutes(15).AddSeconds(2)), new DateTimeOffset(DateTime.Today.AddHours(8).AddMinutes(15).AddSeconds(12)));
+    }
+
+    [Fact]
     public void OnlyMatchingDefinitionsDefineAndTheLaterOneWinsAField()
     {
         var defining = new DataDefiningService(new Definitions(

@@ -182,16 +182,19 @@ public sealed class EventingTests : IDisposable
     }
 
     [Fact]
-    public void ADirectoryDeletedFromThePlanIsRemovedFromDisk()
+    public void ADirectoryDeletedFromThePlanIsRemovedFromDiskAndFromTheTree()
     {
         var riser = Directory.CreateDirectory(Path.Combine(folder.FullName, "Riser A", "Clamps")).Parent!;
         var plan = new SoldeNia.WPF.Features.Eventing.ViewModels.ProjectPlanVM(new InspectionDirectory(), null!);
+        var root = new DirectoryNode(folder);
+        plan.RootNodes.Add(root);
 
         // DeleteDirectoryCmd is a WPF command, so the method it runs is called.
         typeof(SoldeNia.WPF.Features.Eventing.ViewModels.ProjectPlanVM).GetMethod("DeleteDirectory", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!
-            .Invoke(plan, [new DirectoryNode(riser)]);
+            .Invoke(plan, [root.Children.Single(c => c.Directory.FullName == riser.FullName)]);
 
         Assert.False(Directory.Exists(riser.FullName));
+        Assert.DoesNotContain(root.Children, c => c.Directory.FullName == riser.FullName);
     }
 
     [Fact]

@@ -124,6 +124,30 @@ public sealed class RecordingTests : IDisposable
         Assert.Equal(RecordingStates.NotRecording, recorder.RecordingState);
     }
 
+    private sealed class GridMode : DravaFen.Features.Grid.IGridModeTracker
+    {
+        public bool IsActive => true;
+    }
+
+    [Fact]
+    public async Task AGridRecordingWithNoDataLogFolderChosenReachesRecordingAndLogsInTheProgramsLogFolder()
+    {
+        var (recorder, _) = NewRecorder();
+        var grid = new DravaFen.Features.Grid.MultiChannelRecorder([recorder], new GridMode());
+        grid.SetFilename(Path.Combine(folder, "grid"));
+        var logging = new SoldeNia.WPF.Features.DataLogging.DataLoggingService(new SoldeNia.WPF.Shared.Unsorted.DataRelayService(), new PCTimeSource());
+        var logged = new List<FileInfo>();
+        logging.DataLogged += (_, f) => logged.Add(f);
+        // As ViewModelLocator.Features: the data-log folder of a DataLoggingVM where none is chosen.
+        _ = new SoldeNia.WPF.Features.DataLogging.DataLogger(grid, () => new DravaFen.Features.Data.DataLoggingVM(1).Directory?.FullName, logging);
+
+        await grid.StartAsync();
+
+        Assert.Equal(RecordingStates.Recording, grid.RecordingState);
+        Assert.Equal(Path.GetFullPath("log"), Assert.Single(logged).DirectoryName);
+        await grid.StopAsync();
+    }
+
     [Fact]
     public async Task WithoutAFolderOrAFilenameTheStartIsRefusedAndWithoutAStartedInputItFails()
     {

@@ -9,6 +9,7 @@ namespace SoldeNia.WPF.Features.DataLogging
     /// </summary>
     public class DataLogger
     {
+        private const string logAppPath = "./log";
         private readonly DataLoggingService dataLoggingService;
         private readonly Func<string> logDirectory;
 
@@ -27,8 +28,9 @@ namespace SoldeNia.WPF.Features.DataLogging
                 return;
             }
 
-            // Example: a recording started at 14:05:09 on 3 May 2025 logs to "20250503_140509.csv".
-            dataLoggingService.StartLogging(Path.Combine(logDirectory(), $"{DateTime.Now:yyyyMMdd_HHmmss}.csv"));
+            // Example: a recording started at 14:05:09 on 3 May 2025 logs to "20250503_140509.csv",
+            // in the program's own log folder (logAppPath) while no folder has been chosen.
+            dataLoggingService.StartLogging(Path.Combine(logDirectory() ?? logAppPath, $"{DateTime.Now:yyyyMMdd_HHmmss}.csv"));
         }
     }
 }

@@ -87,7 +87,7 @@ namespace SoldeNia.WPF.Shared.TimeSource
         /// <summary>
         /// Finds a date and time in parsed data by the names of its fields: a field whose name
         /// holds both "date" and "time" (or "timestamp"), else a "date" field with a "time" field,
-        /// else a "time" field alone, which is taken as a time of <paramref name="today"/>.
+        /// else a "time" field alone (hh:mm:ss or hhmmss.ss), which is taken as a time of <paramref name="today"/>.
         /// Names are compared without regard to case; values are read in the invariant culture.
         /// </summary>
         public static bool TryFindDateTime(IDictionary<string, string> data, DateTime today, out DateTime time)
@@ -115,7 +115,8 @@ namespace SoldeNia.WPF.Shared.TimeSource
             }
 
             if (timeField.Value != null
-                && TimeSpan.TryParse(timeField.Value.Trim(), CultureInfo.InvariantCulture, out var timeOfDay)
+                && (TimeSpan.TryParseExact(timeField.Value.Trim(), new[] { "hhmmss", @"hhmmss\.FFFFFFF" }, CultureInfo.InvariantCulture, out var timeOfDay)
+                    || TimeSpan.TryParse(timeField.Value.Trim(), CultureInfo.InvariantCulture, out timeOfDay))
                 && timeOfDay >= TimeSpan.Zero && timeOfDay < TimeSpan.FromDays(1))
             {
                 time = today.Date + timeOfDay;

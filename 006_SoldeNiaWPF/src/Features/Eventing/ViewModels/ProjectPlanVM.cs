@@ -241,9 +241,9 @@ namespace SoldeNia.WPF.Features.Eventing.ViewModels
         {
             if (d is null) return;
             d.Children.Clear();
-            foreach (var childNode in RootNodes) childNode.RefreshChildren();  // Runs GUi Refresh
             var fullPath = d.Directory.FullName;
             if (Directory.Exists(fullPath)) Directory.Delete(fullPath, true);  // Deletes from FileSystem
+            foreach (var childNode in RootNodes) childNode.RefreshChildren();  // Runs GUi Refresh
         }
 
         private void ExportTreeToExcel()
