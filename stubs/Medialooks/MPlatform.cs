@@ -7,7 +7,8 @@
 // file name), a writer's "file-close" and "file-close-info" (name='...' start='...' len='...') when
 // a file ends on a split (then "switch" with the next file) or on close, and a started preview's
 // "wpf_nextframe" once a frame. These are plain .NET objects, not COM objects, so
-// Marshal.ReleaseComObject refuses them (ArgumentException).
+// Marshal.ReleaseComObject refuses them (ArgumentException; off Windows,
+// PlatformNotSupportedException): the program releases only what Marshal.IsComObject accepts.
 // Devices are listed from the environment variable MPLATFORM_STANDIN_DEVICES (none when unset):
 // entries split by ';', each "type=name|input,input|format,format" (inputs and formats optional),
 // e.g. "video=Capture 1|SDI,HDMI|1920x1080@25.00p,1280x720@50.00p;ext_audio=Microphone". A format

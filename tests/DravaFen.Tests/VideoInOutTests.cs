@@ -1,8 +1,11 @@
 using System.Text;
 using DravaFen.Features.Edge;
 using DravaFen.Features.Onvif;
+using DravaFen.Features.RTSPOutput;
 using MPLATFORMLib;
+using SymeBex.FenreRia.Interfaces;
 using SymeBex.FenreRia.Models;
+using SymeBex.FenreRia.Services;
 using Xunit;
 
 namespace DravaFen.Tests;
@@ -75,5 +78,20 @@ public class VideoInOutTests
         file.FileStateGet(out var stopped, out _);
         Assert.Equal(eMState.eMS_Closed, stopped);
         Assert.True(inputPreview.IsStarted);
+    }
+
+    [Fact]
+    public async Task AChannelsRtspOutputStartsAgainAfterItWasStopped()
+    {
+        // Built as the locator builds a channel's output: its inputs, a scaler and the channel number.
+        var input = new FenreRiaSource { IsStarted = true };
+        var output = new RTSPOutputVM(new IPreviewInput[] { input }, new VideoScalingService(), 1);
+
+        await output.Start();
+        Assert.True(output.IsStarted);
+        await output.Stop();
+        Assert.False(output.IsStarted);
+        await output.Start();
+        Assert.True(output.IsStarted);
     }
 }

@@ -11,11 +11,11 @@ namespace SymeBex.FenreRia.Helpers
     public static class Helpers
     {
         /// <summary>
-        /// Null is allowed and ignored.
+        /// Null is allowed and ignored, and so is an object that is not a COM object.
         /// </summary>
         public static void ReleaseComObj(object comObj)
         {
-            if (comObj != null)
+            if (comObj != null && Marshal.IsComObject(comObj))
                 Marshal.ReleaseComObject(comObj);
         }
 

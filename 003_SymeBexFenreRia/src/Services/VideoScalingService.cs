@@ -31,7 +31,8 @@ public class VideoScalingService
 
 		if (item != null)
 		{
-			Marshal.ReleaseComObject(item);
+			if (Marshal.IsComObject(item))
+				Marshal.ReleaseComObject(item);
 		}
 
 		source.FormatVideoGet(eMFormatType.eMFT_Output, out var videoProperties, out _, out _);

@@ -246,7 +246,8 @@ namespace SymeBex.FenreRia.ViewModels
                     byte[] bytes = ms.ToArray();
                     // release frame object before returning the output
                     frame.FrameRelease();
-                    Marshal.ReleaseComObject(frame);
+                    if (Marshal.IsComObject(frame))
+                        Marshal.ReleaseComObject(frame);
                     return bytes;
                 }
             }
@@ -280,7 +281,8 @@ namespace SymeBex.FenreRia.ViewModels
                     captureObject.ObjectFrameGet(out MFrame frame, string.Empty);
                     frame.FrameVideoSaveToFile(path);
                     frame.FrameRelease();
-                    Marshal.ReleaseComObject(frame);
+                    if (Marshal.IsComObject(frame))
+                        Marshal.ReleaseComObject(frame);
                     return true;
                 }
                 catch (Exception)
@@ -372,7 +374,8 @@ namespace SymeBex.FenreRia.ViewModels
                 
 
                 // We need release IMPreview's interface, because we don't respect any conventions in the WPF sample :)
-                Marshal.ReleaseComObject(pEventObject);
+                if (Marshal.IsComObject(pEventObject))
+                    Marshal.ReleaseComObject(pEventObject);
 
                 // Skips the lock and dirty-rect step after a surface that could not be bound.
                 if (!releaseInterface)

@@ -137,7 +137,8 @@ namespace DravaFen.Features.AudioInput
             // The COM writer is closed and released so the file is finalised and a new writer can
             // start next time.
             audioWriter.ObjectClose();
-            Marshal.ReleaseComObject(audioWriter);
+            if (Marshal.IsComObject(audioWriter))
+                Marshal.ReleaseComObject(audioWriter);
             audioWriter = null;
         }
     }

@@ -86,7 +86,8 @@ namespace DravaFen.Features.Inspector
             this.audioWriter?.ObjectClose();
             if (this.audioWriter != null)
             {
-                Marshal.ReleaseComObject(audioWriter);
+                if (Marshal.IsComObject(audioWriter))
+                    Marshal.ReleaseComObject(audioWriter);
             }
         }
 
@@ -103,7 +104,8 @@ namespace DravaFen.Features.Inspector
 
             if (pEventObject != null)
             {
-                _ = Marshal.ReleaseComObject(pEventObject);
+                if (Marshal.IsComObject(pEventObject))
+                    _ = Marshal.ReleaseComObject(pEventObject);
             }
         }
 
@@ -115,7 +117,8 @@ namespace DravaFen.Features.Inspector
         {
             if (pEventObject != null)
             {
-                _ = Marshal.ReleaseComObject(pEventObject);
+                if (Marshal.IsComObject(pEventObject))
+                    _ = Marshal.ReleaseComObject(pEventObject);
             }
         }
     }

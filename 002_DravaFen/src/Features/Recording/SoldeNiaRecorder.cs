@@ -738,7 +738,8 @@ namespace DravaFen.Features.Recording
             image.Save(stream, ImageFormat.Png);
             byte[] aux = stream.ToArray();
             ((IMFrame)frame).FrameRelease();
-            Marshal.ReleaseComObject(frame);
+            if (Marshal.IsComObject(frame))
+                Marshal.ReleaseComObject(frame);
 
             return aux;
         }

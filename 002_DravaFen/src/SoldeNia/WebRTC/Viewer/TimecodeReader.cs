@@ -100,7 +100,8 @@ namespace SoldeNia.WebRTC.Viewer
             using Bitmap bp = MFrame2Bitmap(ref mFrame, out M_VID_PROPS vidProps);
             if (bp == null)
             {
-                Marshal.ReleaseComObject(mFrame);
+                if (Marshal.IsComObject(mFrame))
+                    Marshal.ReleaseComObject(mFrame);
                 GC.Collect();
                 return;
             }
@@ -114,7 +115,8 @@ namespace SoldeNia.WebRTC.Viewer
                 Timecode = value;
             }
 
-            Marshal.ReleaseComObject(mFrame);
+            if (Marshal.IsComObject(mFrame))
+                Marshal.ReleaseComObject(mFrame);
             GC.Collect();
         }
     }
