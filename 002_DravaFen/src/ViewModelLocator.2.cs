@@ -495,10 +495,15 @@ namespace DravaFen
             }
 
             SoldeNiaMultiStreamingVM streamingVm = null;
+            StreamOutputVM streamOutputVm = null;
 
             if (SKUService.ShowStreaming)
             {
                 streamingVm = await Task.Run(() => CloudStreamingFactory.CreateMultiStreamingVM(ioc, idToLoad, recordingInputs, false));
+
+                StreamOutput streamOutput = new(streamingVm.Streamers, [preview]) { SelectedInput = preview };
+                ioc.Register(() => streamOutput, id);
+                streamOutputVm = new(streamOutput);
 
                 ioc.GetInstance<TimedSettingsService>().Register(streamingVm);
             }
@@ -814,6 +819,7 @@ namespace DravaFen
                 PreviewVM = previewVm,
                 SoldeNiaOutputVM = outputVM,
                 SolsaNoringVM = streamingVm,
+                StreamOutputVM = streamOutputVm,
                 SoldeNiaOverlayVM = overlaysVM,
                 RTSPOutputVM = rtsp,
                 MediaCaptureService = mediaCaptureService,

@@ -180,6 +180,8 @@ namespace DravaFen
                     ioc.GetInstance<RayfinRTSPInputVM>("1"),
                     streams[0]);
 
+                _ = new StreamOutputController(ioc.GetInstance<HubConnection>(), ioc.GetInstance<StreamOutput>("1"));
+
                 _ = ioc.CreateInstance<ChannelController>();
             }
 

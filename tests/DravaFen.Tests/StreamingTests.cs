@@ -1,5 +1,7 @@
+using DravaFen.Features.Output;
 using MPLATFORMLib;
 using SoldeNia.WPF.Shared.EventLogs;
+using SymeBex.FenreRia.Interfaces;
 using SymeBex.FenreRia.Models;
 using Xunit;
 
@@ -82,5 +84,26 @@ public class StreamingTests : IDisposable
 
         Assert.False(output.IsStarted);
         Assert.Equal("vp9", output.Encoder);
+    }
+
+    [Fact]
+    public async Task TheOutputChosenInTheStreamOutputViewIsTheOneThatStarts()
+    {
+        var webRtc = new SoldeNiaWebRTCOutput(new MWebRTC_PluginClass(), new ConsoleLogger());
+        var srt = new SRTStreamer(0);
+        var preview = new SoldeNiaPreview(1);
+        var streamOutput = new StreamOutput(new ISolsaNor[] { webRtc, srt }, new object[] { preview }) { SelectedInput = preview };
+        var vm = new StreamOutputVM(streamOutput);
+        var started = new TaskCompletionSource<bool>();
+        srt.IsStartedChanged += (_, s) => started.TrySetResult(s);
+
+        vm.SelectedOutput = srt;
+        // StreamOutput.StartAsync does not await the output's start, so the test waits for it.
+        await streamOutput.StartAsync();
+
+        Assert.True(await started.Task.WaitAsync(TimeSpan.FromSeconds(5)));
+        Assert.True(vm.IsStarted);
+        Assert.False(webRtc.IsStarted);
+        await streamOutput.StopAsync();
     }
 }

@@ -3,6 +3,7 @@ using DravaFen.Features.Channels;
 using DravaFen.Features.Data;
 using DravaFen.Features.Edge;
 using DravaFen.Features.EthernetInput;
+using DravaFen.Features.Output;
 using DravaFen.Features.Rayfin;
 using DravaFen.Features.Reconnection;
 using DravaFen.Features.RDI;
@@ -59,6 +60,7 @@ namespace DravaFen.Services
         public VideoOutputVM SoldeNiaOutputVM { get; set; }
         public SoldeNiaOverlayVM SoldeNiaOverlayVM { get; set; }
         public SoldeNiaMultiStreamingVM SolsaNoringVM { get; set; }
+        public StreamOutputVM StreamOutputVM { get; set; }
         public UDPInputVM UDPInputVM { get; set; }
         public UDPOutputVM UDPOutputVM { get; set; }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using DravaFen.Features.Output;
 using GalaSoft.MvvmLight.CommandWpf;
 using MPLATFORMLib;
 using SoldeNia.Standard.Enum;
@@ -11,7 +12,7 @@ namespace SymeBex.FenreRia.Interfaces;
 /// An output stream that reports its connection state, errors, warnings and start state through
 /// events.
 /// </summary>
-public interface ISolsaNor
+public interface ISolsaNor : IStreamOutput
 {
     event EventHandler Disconnected;
     event EventHandler Connected;
@@ -40,5 +41,6 @@ public interface ISolsaNor
     /// Streams from the given plugin collection.
     /// </summary>
     Task StartAsync(IMPlugins plugin);
+    Task IStreamOutput.StartAsync(object input) => StartAsync((IMPlugins)input);
     Task StopAsync();
 }

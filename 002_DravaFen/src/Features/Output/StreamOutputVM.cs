@@ -35,7 +35,11 @@ namespace DravaFen.Features.Output
         public object SelectedOutput
         {
             get => this.selectedOutput;
-            set => this.Set(ref this.selectedOutput, value);
+            set
+            {
+                this.Set(ref this.selectedOutput, value);
+                this.streamOutput.SelectedOutput = value as IStreamOutput;
+            }
         }
 
         public RelayCommand StartCmd => this.startCmd ?? (this.startCmd = new RelayCommand(
