@@ -1,14 +1,18 @@
 using System;
 using System.Collections.Generic;
+using System.Drawing;
 using System.IO;
 using System.Net.Http;
 using System.Text.Json;
 using System.Threading.Tasks;
 using DravaFen.Features.Rayfin;
+using MPLATFORMLib;
+using SoldeNia.WPF.Features.Recording;
 using SoldeNia.WPF.Shared.Dispatch;
 using SoldeNia.WPF.Shared.EventLogs;
 using Stubs.RayfinCamera;
 using SymeBex.Enums;
+using SymeBex.FenreRia.Interfaces;
 using Xunit;
 
 namespace DravaFen.Tests
@@ -247,6 +251,32 @@ namespace DravaFen.Tests
             var head = await restHelper.RestGetAsync<Dictionary<string, string>>("pantilt/state");
             Assert.InRange(int.Parse(head["pan"]), 10, 200);
             Assert.Equal("0", head["tilt"]);
+        }
+
+        private class StartedInput : IPreviewInput
+        {
+            public event EventHandler<bool?> IsStartedChanged { add { } remove { } }
+            public bool? IsStarted => true;
+            public IMObject GetMObject() => null;
+            public Size GetResolution() => default;
+            public Task StartAsync() => Task.CompletedTask;
+            public Task StopAsync() => Task.CompletedTask;
+        }
+
+        [Fact]
+        public async Task ACameraRecordingStartedByTheRecorderIsAnnouncedToTheView()
+        {
+            var recorder = new RayfinInternalRecorder(restHelper, new[] { new StartedInput() }, new InlineDispatcher()) { Encoder = "H264", Resolution = "HD" };
+            var announced = new List<string>();
+            recorder.PropertyChanged += (_, e) => announced.Add(e.PropertyName);
+
+            await recorder.StartAsync();
+            var state = recorder.RecordingState;
+            await recorder.StopAsync();
+            recorder.StopIsRecordingTimer();
+
+            Assert.Equal(RecordingStates.Recording, state);
+            Assert.Contains(nameof(RayfinInternalRecorder.RecordingState), announced);
         }
 
         [Fact]

@@ -87,6 +87,7 @@ namespace DravaFen.Features.Rayfin
         recordingDuration = value;
 
         RecordingDurationChanged?.Invoke(this, value);
+        RaisePropertyChanged();
       }
     }
 
@@ -102,6 +103,7 @@ namespace DravaFen.Features.Rayfin
         recordingState = value;
 
         RecordingStateChanged?.Invoke(this, value);
+        RaisePropertyChanged();
       }
     }
 
