@@ -4,6 +4,7 @@ using SymeBex.Extensions;
 using SymeBex.FenreRia.Models;
 using MPLATFORMLib;
 using SoldeNia.WPF.Features.Eventing.Models;
+using SoldeNia.WPF.Shared.TagBox;
 
 
 namespace DravaFen.Controls
@@ -33,6 +34,11 @@ namespace DravaFen.Controls
         {
             int index = lastCaretIndex.Clamp(0, lastFocus.Text.Length);
             var text = lastFocus;
+            if (TagList.SelectedItem is TagSuggestion tag)
+            {
+                text.Text = text.Text.Insert(index, "${" + tag.Name + "}");
+                text.GetBindingExpression(TextBox.TextProperty)?.UpdateSource();
+            }
         }
 
         /// <summary>
