@@ -545,7 +545,7 @@ namespace DravaFen {
                     }
                     else {
                         // The receiving identity is the presentation that the input receives.
-                        DataRoutingVM.RawValue = presentationInput.SelectedPresentation?.Presentation.Id.ToString();
+                        DataRoutingVM?.RawValue = presentationInput.SelectedPresentation?.Presentation?.Id.ToString();
                         txHubConnection.StartAsync();
                     }
                 };
