@@ -1,5 +1,6 @@
 using GalaSoft.MvvmLight;
 using SoldeNia.WPF.Infrastructure.Communication;
+using SoldeNia.WPF.Shared.Medialooks;
 using SymeBex.FenreRia.Interfaces;
 using System;
 using System.Collections.Generic;
@@ -15,8 +16,7 @@ namespace SymeBex.FenreRia.Helpers
         /// </summary>
         public static void ReleaseComObj(object comObj)
         {
-            if (comObj != null && Marshal.IsComObject(comObj))
-                Marshal.ReleaseComObject(comObj);
+            MedialooksFrameConverter.ReleaseComObj(comObj);
         }
 
         /// <summary>

@@ -267,9 +267,7 @@ namespace SymeBex.FenreRia.Models
             finally
             {
                 // Frees the probe writer's COM object whether the probe succeeded or not.
-                // Only a COM writer has a reference to release (the stand-in's writer is a plain object).
-                if (Marshal.IsComObject(writer))
-                    Marshal.ReleaseComObject(writer);
+                MedialooksFrameConverter.ReleaseComObj(writer);
             }
 
             return false;

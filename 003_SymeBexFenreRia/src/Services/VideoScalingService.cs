@@ -2,6 +2,7 @@ using System.Drawing;
 using System.Runtime.InteropServices;
 using MPLATFORMLib;
 using SymeBex.FenreRia.Models;
+using SoldeNia.WPF.Shared.Medialooks;
 
 namespace SymeBex.FenreRia.Services;
 
@@ -31,8 +32,7 @@ public class VideoScalingService
 
 		if (item != null)
 		{
-			if (Marshal.IsComObject(item))
-				Marshal.ReleaseComObject(item);
+			MedialooksFrameConverter.ReleaseComObj(item);
 		}
 
 		source.FormatVideoGet(eMFormatType.eMFT_Output, out var videoProperties, out _, out _);

@@ -246,8 +246,7 @@ namespace SymeBex.FenreRia.ViewModels
                     byte[] bytes = ms.ToArray();
                     // release frame object before returning the output
                     frame.FrameRelease();
-                    if (Marshal.IsComObject(frame))
-                        Marshal.ReleaseComObject(frame);
+                    MedialooksFrameConverter.ReleaseComObj(frame);
                     return bytes;
                 }
             }
@@ -281,8 +280,7 @@ namespace SymeBex.FenreRia.ViewModels
                     captureObject.ObjectFrameGet(out MFrame frame, string.Empty);
                     frame.FrameVideoSaveToFile(path);
                     frame.FrameRelease();
-                    if (Marshal.IsComObject(frame))
-                        Marshal.ReleaseComObject(frame);
+                    MedialooksFrameConverter.ReleaseComObj(frame);
                     return true;
                 }
                 catch (Exception)
@@ -374,8 +372,7 @@ namespace SymeBex.FenreRia.ViewModels
                 
 
                 // We need release IMPreview's interface, because we don't respect any conventions in the WPF sample :)
-                if (Marshal.IsComObject(pEventObject))
-                    Marshal.ReleaseComObject(pEventObject);
+                MedialooksFrameConverter.ReleaseComObj(pEventObject);
 
                 // Skips the lock and dirty-rect step after a surface that could not be bound.
                 if (!releaseInterface)

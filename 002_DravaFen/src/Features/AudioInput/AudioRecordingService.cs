@@ -11,6 +11,7 @@ using System.IO;
 using System.Runtime.InteropServices;
 using System.Text.Json.Serialization;
 using System.Text.RegularExpressions;
+using SoldeNia.WPF.Shared.Medialooks;
 
 namespace DravaFen.Features.AudioInput
 {
@@ -137,8 +138,7 @@ namespace DravaFen.Features.AudioInput
             // The COM writer is closed and released so the file is finalised and a new writer can
             // start next time.
             audioWriter.ObjectClose();
-            if (Marshal.IsComObject(audioWriter))
-                Marshal.ReleaseComObject(audioWriter);
+            MedialooksFrameConverter.ReleaseComObj(audioWriter);
             audioWriter = null;
         }
     }

@@ -10,6 +10,7 @@ using SymeBex.FenreRia.Models;
 using System.IO;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using SoldeNia.WPF.Shared.Medialooks;
 
 namespace DravaFen.Features.Inspector
 {
@@ -86,8 +87,7 @@ namespace DravaFen.Features.Inspector
             this.audioWriter?.ObjectClose();
             if (this.audioWriter != null)
             {
-                if (Marshal.IsComObject(audioWriter))
-                    Marshal.ReleaseComObject(audioWriter);
+                MedialooksFrameConverter.ReleaseComObj(audioWriter);
             }
         }
 
@@ -104,8 +104,7 @@ namespace DravaFen.Features.Inspector
 
             if (pEventObject != null)
             {
-                if (Marshal.IsComObject(pEventObject))
-                    _ = Marshal.ReleaseComObject(pEventObject);
+                MedialooksFrameConverter.ReleaseComObj(pEventObject);
             }
         }
 
@@ -117,8 +116,7 @@ namespace DravaFen.Features.Inspector
         {
             if (pEventObject != null)
             {
-                if (Marshal.IsComObject(pEventObject))
-                    _ = Marshal.ReleaseComObject(pEventObject);
+                MedialooksFrameConverter.ReleaseComObj(pEventObject);
             }
         }
     }

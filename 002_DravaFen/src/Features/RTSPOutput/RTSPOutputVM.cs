@@ -227,8 +227,7 @@ namespace DravaFen.Features.RTSPOutput
                 IsStarted = state == eMState.eMS_Running;
                 // The COM object is released and the field cleared so a second Stop takes the
                 // writer == null path.
-                if (Marshal.IsComObject(writer))
-                    Marshal.ReleaseComObject(writer);
+                MedialooksFrameConverter.ReleaseComObj(writer);
                 writer = null;
 
                 // The scaled input is stopped after the writer, which reads from it.

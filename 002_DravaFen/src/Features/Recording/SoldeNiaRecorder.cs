@@ -23,6 +23,7 @@ using SymeBex.DVR.Features.Encoding;
 using SymeBex.Extensions;
 using SymeBex.Interfaces;
 using SymeBex.FenreRia.Interfaces;
+using SoldeNia.WPF.Shared.Medialooks;
 
 namespace DravaFen.Features.Recording
 {
@@ -738,8 +739,7 @@ namespace DravaFen.Features.Recording
             image.Save(stream, ImageFormat.Png);
             byte[] aux = stream.ToArray();
             ((IMFrame)frame).FrameRelease();
-            if (Marshal.IsComObject(frame))
-                Marshal.ReleaseComObject(frame);
+            MedialooksFrameConverter.ReleaseComObj(frame);
 
             return aux;
         }

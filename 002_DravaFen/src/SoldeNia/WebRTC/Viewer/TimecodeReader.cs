@@ -4,6 +4,7 @@ using SoldeNia.WPF.Shared.TimeSource;
 using System;
 using System.Drawing;
 using System.Runtime.InteropServices;
+using SoldeNia.WPF.Shared.Medialooks;
 
 namespace SoldeNia.WebRTC.Viewer
 {
@@ -100,8 +101,7 @@ namespace SoldeNia.WebRTC.Viewer
             using Bitmap bp = MFrame2Bitmap(ref mFrame, out M_VID_PROPS vidProps);
             if (bp == null)
             {
-                if (Marshal.IsComObject(mFrame))
-                    Marshal.ReleaseComObject(mFrame);
+                MedialooksFrameConverter.ReleaseComObj(mFrame);
                 GC.Collect();
                 return;
             }
@@ -115,8 +115,7 @@ namespace SoldeNia.WebRTC.Viewer
                 Timecode = value;
             }
 
-            if (Marshal.IsComObject(mFrame))
-                Marshal.ReleaseComObject(mFrame);
+            MedialooksFrameConverter.ReleaseComObj(mFrame);
             GC.Collect();
         }
     }
