@@ -32,6 +32,7 @@ namespace DravaFen.Controls
         TextBox lastFocus = null;
         private void InsertButton_Click(object sender, RoutedEventArgs e)
         {
+            if (lastFocus == null) return;
             int index = lastCaretIndex.Clamp(0, lastFocus.Text.Length);
             var text = lastFocus;
             if (TagList.SelectedItem is TagSuggestion tag)
