@@ -141,11 +141,14 @@ namespace DravaFen.Features.AudioInput
 
         [JsonIgnore]
         public RelayCommand StartCmd =>
-            startCmd = startCmd ?? new(()=> 
+            startCmd = startCmd ?? new(async ()=> 
             {
                 // Start restarts a running input by stopping it first.
                 if (isStarted.GetValueOrDefault())
-                    Stop();
+                {
+                    await audioInput.StopAsync();
+                    IsStarted = false;
+                }
 
                 // The placeholder entry containing "no external audio" never starts capture, but a
                 // running input is still stopped above.
