@@ -88,7 +88,7 @@ namespace DravaFen.Features.AudioInput
                 // capture.
                 audioWriter?.WriterNameSet(audioPath, " format='mp3' video::codec='null' audio::codec='libmp3lame'");
             }
-            catch (InvalidCastException ex)
+            catch (Exception ex) when (ex is InvalidCastException || ex is COMException)
             {
                 string message = $"Audio recording failed to split.\n{audioPath}\n{ex}";
 
