@@ -50,12 +50,12 @@ public class ClientIOService
         // First throws if no stream configuration is registered. Bit rates, resolutions and frame
         // rates come only from the first one.
         var streamingVM = streamingVMs.First();
-        // Select is deferred, so the camera list is read when the result is enumerated, not inside
-        // this dispatcher call.
+        // ToArray snapshots the camera list inside this dispatcher call, so it is read on the
+        // dispatcher.
         var ipCameras = dispatcher.Invoke(() =>
         {
             var ipCameras = cameraFinder.Cameras.Select(i =>
-                new IPCameraDescription(i.Camera.CameraName, i.Camera.IPAddress));
+                new IPCameraDescription(i.Camera.CameraName, i.Camera.IPAddress)).ToArray();
             return ipCameras;
         });
         // The async lambda starts the window query on the dispatcher. The returned task is awaited
