@@ -30,7 +30,14 @@ namespace DravaFen.Features.DataRouting
             // alone.
             if (e == true && hub.State == HubConnectionState.Disconnected)
             {
-                await hub.StartAsync();
+                try
+                {
+                    await hub.StartAsync();
+                }
+                catch (System.Exception)
+                {
+                    // The hub stays Disconnected and can be started on the next change.
+                }
             }
             else if (e == false)
             {
@@ -49,7 +56,14 @@ namespace DravaFen.Features.DataRouting
             // Same rule as the input handler, so either side starting can open the connection.
             if (e == true && hub.State == HubConnectionState.Disconnected)
             {
-                await hub.StartAsync();
+                try
+                {
+                    await hub.StartAsync();
+                }
+                catch (System.Exception)
+                {
+                    // The hub stays Disconnected and can be started on the next change.
+                }
             }
             else if (e == false)
             {
