@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.Runtime.InteropServices;
 using System.Timers;
 
 using MLCHARGENLib;
@@ -33,6 +34,9 @@ namespace DravaFen.Features.DataSync
         private readonly MMixerClass mixer;
         private Timer encodeTimer;
         private bool overlayAdded;
+
+        [DllImport("gdi32.dll")]
+        private static extern bool DeleteObject(IntPtr hObject);
 
         public DataMixer(IMFormat input, DataRelayService dataOutput, int encodeFrequency)
         {
@@ -170,7 +174,15 @@ namespace DravaFen.Features.DataSync
                     qrCodeOverlay.RemoveItem(qrId, 0);
                 }
 
-                _ = qrCodeOverlay.AddImageByHandle(output.GetHbitmap().ToInt32(), 0, 0, 0, 0, ref qrId);
+                var hBitmap = output.GetHbitmap();
+                try
+                {
+                    _ = qrCodeOverlay.AddImageByHandle(hBitmap.ToInt32(), 0, 0, 0, 0, ref qrId);
+                }
+                finally
+                {
+                    DeleteObject(hBitmap);
+                }
                 _ = qrCodeOverlay.SetItemSize(qrId, 480, 480, default, default);
                 _ = qrCodeOverlay.SetItemAnchorPos(qrId, eCG_Align.CG_ALIGN_RIGHT, eCG_Align.CG_ALIGN_BOTTOM);
                 _ = qrCodeOverlay.ShowItem(qrId, 1, 0);
