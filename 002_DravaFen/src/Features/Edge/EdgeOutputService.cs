@@ -299,6 +299,7 @@ public class EdgeOutputService
         }
         catch
         {
+          IsStreaming = false;
           throw new EdgeStreamingException($"There was an error starting the stream. Please check that the Edge Server is running on port {model.Port} on {model.Address} and that {Address} is a valid address.");
         }
 
