@@ -104,6 +104,7 @@ namespace DravaFen.Features.Edge
             if (clone is not EdgeServerVM other) return Task.CompletedTask;
 
             Address = other.Address;
+            IsAutoReconnect = other.IsAutoReconnect;
 
             // A saved connected state triggers a reconnect. It is fire-and-forget, so its failures
             // are not observed here.
@@ -160,7 +161,7 @@ namespace DravaFen.Features.Edge
                 return;
             }
 
-            if (!IPAddress.TryParse(Address, out var address))
+            if (!IPAddress.TryParse(Address, out var address) && Address.IndexOf(':') >= 0)
                 IPAddress.TryParse(Address.Substring(0, Address.IndexOf(':')), out address);
 
             if (model == null)
