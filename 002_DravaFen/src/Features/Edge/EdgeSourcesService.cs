@@ -128,13 +128,17 @@ namespace DravaFen.Features.Edge
                     var edgeChannels = new List<EdgeChannel>();
                     foreach (var channel in channels)
                     {
-                        // Every channel's address is rewritten to the edge server's IP, with any
-                        // ":port" suffix stripped.
+                        // Every channel's address is rewritten to the edge server's IP (or host name),
+                        // with any ":port" suffix stripped.
+                        var host = edgeServerAddress;
                         if (!IPAddress.TryParse(edgeServerAddress, out var address))
-                            IPAddress.TryParse(edgeServerAddress.Substring(0, edgeServerAddress.IndexOf(':')),
-                                out address);
+                        {
+                            var colon = edgeServerAddress.IndexOf(':');
+                            if (colon >= 0) host = edgeServerAddress.Substring(0, colon);
+                            IPAddress.TryParse(host, out address);
+                        }
 
-                        var edgeChannel = channel with { Address = address.ToString() };
+                        var edgeChannel = channel with { Address = address?.ToString() ?? host };
                         edgeChannels.Add(edgeChannel);
                     }
 
