@@ -4,6 +4,8 @@ using MPLATFORMLib;
 using SoldeNia.WPF.Shared.Extensions;
 using SymeBex.FenreRia.Extensions;
 using SymeBex.FenreRia.Models;
+using SoldeNia.WPF.Shared.EventLogs;
+using System.Diagnostics;
 using System.Collections.ObjectModel;
 using System.Threading.Tasks;
 
@@ -48,7 +50,18 @@ namespace DravaFen.Features.Edge
             set => Set(nameof(SelectedSource), ref selectedSource, value);
         }
 
-        public RelayCommand StartCmd => startCmd ?? (startCmd = new RelayCommand(() => StartAsync()));
+        public RelayCommand StartCmd => startCmd ?? (startCmd = new RelayCommand(async () =>
+        {
+            // Logged here: rethrown from the async void command it would end the program.
+            try
+            {
+                await StartAsync();
+            }
+            catch (Exception ex)
+            {
+                EventLogService.WriteEntry(nameof(NDIInputVM), $"NDI input failed to start.\n{ex}", EventLogEntryType.Error, 1);
+            }
+        }));
 
         public RelayCommand StopCmd => stopCmd ?? (stopCmd = new RelayCommand(() => StopAsync()));
 
