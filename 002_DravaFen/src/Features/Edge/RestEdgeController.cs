@@ -25,7 +25,7 @@ namespace DravaFen.Features.Edge
         }
 
         [Route(HttpVerbs.Get, "/startall")]
-        public void StartAll()
+        public async Task StartAll()
         {
             // Both checks fail the whole request before any output is touched.
             if (!edgeSourcesService.IsConnected)
@@ -41,7 +41,7 @@ namespace DravaFen.Features.Edge
                     // Channels throwing ArgumentNullException are skipped so the rest still start;
                     // an EdgeStreamingException ends the loop and outputs not yet reached stay
                     // stopped.
-                    edgeOutput.StartAsync();
+                    await edgeOutput.StartAsync();
                 }
                 catch (ArgumentNullException) { }
                 catch (EdgeStreamingException ex)
