@@ -117,7 +117,7 @@ public class GridMixerService : ObservableObject
 				double width = 1d / this.columns;
 				double height = 1d / this.rows;
 				this.mixer.StreamsAdd(streamId, validSources[i], "live_src", string.Empty, out MItem item, 0);
-				((IMElements)rootElement).ElementsAdd(string.Empty, "video", $"stream_id={streamId} w={width} h={width} x={width * (0.5 + column) - 0.5} y={0.5 + height * (-0.5 - row)} show=1", out MElement _, 0);
+				((IMElements)rootElement).ElementsAdd(string.Empty, "video", $"stream_id={streamId} w={width} h={height} x={width * (0.5 + column) - 0.5} y={0.5 + height * (-0.5 - row)} show=1", out MElement _, 0);
 			}
 		}
 	}
