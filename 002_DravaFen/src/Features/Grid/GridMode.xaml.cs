@@ -62,8 +62,11 @@ public partial class GridMode
 		locator.GridService.PictureSavingService.PictureSaved -= GridPictureSavingService_PictureSaved;
 		locator.GridService.PictureSavingService.PictureSaved += GridPictureSavingService_PictureSaved;
 
-		locator.MultiRayfinStillVM.StillTaken -= MultiRayfinStillVM_StillTaken;
-		locator.MultiRayfinStillVM.StillTaken += MultiRayfinStillVM_StillTaken;
+		if (locator.MultiRayfinStillVM != null)
+		{
+			locator.MultiRayfinStillVM.StillTaken -= MultiRayfinStillVM_StillTaken;
+			locator.MultiRayfinStillVM.StillTaken += MultiRayfinStillVM_StillTaken;
+		}
 	}
 
 	/// <summary>
