@@ -119,14 +119,16 @@ public class GridVM : ObservableObject
 
 		var useAutoGrid = false;
 		// Only newly started items that have no position yet get the default layout; placed ones
-		// keep theirs.
+		// keep theirs unless auto-align is on, which then lays out every tile for the new count.
 		foreach (var item in removedSnapItems.Where(i => !HasPosition(i)))
 		{
 			SetDefaultPosition(item);
 			useAutoGrid = true;
 		}
 
-		if (useAutoGrid)
+		if (useAutoGrid && IsAutoAlign)
+			AutoAlign();
+		else if (useAutoGrid)
 			RaisePropertyChanged(nameof(SnapItems));
 	}
 }
