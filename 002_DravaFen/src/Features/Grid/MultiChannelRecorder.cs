@@ -243,11 +243,12 @@ namespace DravaFen.Features.Grid
             // trigger a second StopAsync from Recorder_IsRecordingChanged.
             RecordingState = RecordingStates.Waiting;
 
-            foreach (SoldeNiaRecorder r in recorders.Where(r => r.IsRecording))
+            foreach (SoldeNiaRecorder r in recorders)
             {
                 // Not awaited; the state becomes Stopped before the recorders have actually
                 // finished.
-                r.StopAsync();
+                if (r.IsRecording)
+                    r.StopAsync();
                 r.EnableSplitting();
                 r.EnableTemplating();
             }
