@@ -33,7 +33,9 @@ public class RecentInspectionService : ISetting, IId
 
     public async Task ApplySettingsAsync(object clone)
     {
-        RecentInspections.AddRange((clone as RecentInspectionService)!.RecentInspections);
+        var items = new List<string>((clone as RecentInspectionService)!.RecentInspections);
+        RecentInspections.Clear();
+        RecentInspections.AddRange(items);
     }
 
     public void RemoveRecentInspection(string directory)
