@@ -81,12 +81,20 @@ namespace DravaFen.Features.Onvif
             isRunning = false;
             // Cancelling ends the running search and the wait between rounds; the token source is
             // reused or replaced so a later Stop has one to cancel.
-            cancellationTokenSource.Cancel();
-
-            if (!cancellationTokenSource.TryReset())
+            try
             {
-                cancellationTokenSource = new CancellationTokenSource(timeout);
+                cancellationTokenSource?.Cancel();
+
+                if (cancellationTokenSource?.TryReset() == true)
+                {
+                    return;
+                }
             }
+            catch (ObjectDisposedException)
+            {
+            }
+
+            cancellationTokenSource = new CancellationTokenSource(timeout);
         }
 
         private static bool IsNetworkAvailable()
@@ -154,11 +162,12 @@ namespace DravaFen.Features.Onvif
             while (isRunning)
             {
                 var startTime = DateTime.Now;
-                // With no network the loop ends for good and isRunning stays true, so later
-                // StartAsync calls return without searching.
+                // With no network the loop ends and isRunning is cleared, so a later StartAsync
+                // call can search again.
                 if (!IsNetworkAvailable())
                 {
                     EventLogService.WriteEntry(nameof(SoldeNiaOnvifCameraFinder), $"Searching for onvif cameras failed as there is no network available.", EventLogEntryType.Information, 1);
+                    isRunning = false;
                     return;
                 }
                 // Each round has its own timeout; exposing it in the field lets Stop cancel the
@@ -212,7 +221,10 @@ namespace DravaFen.Features.Onvif
                     }
                     catch (OperationCanceledException) when (token.IsCancellationRequested)
                     {
-                        break;
+                        if (!isRunning)
+                        {
+                            break;
+                        }
                     }
                 }
             }
