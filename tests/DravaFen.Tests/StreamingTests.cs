@@ -98,7 +98,6 @@ public class StreamingTests : IDisposable
         srt.IsStartedChanged += (_, s) => started.TrySetResult(s);
 
         vm.SelectedOutput = srt;
-        // StreamOutput.StartAsync does not await the output's start, so the test waits for it.
         await streamOutput.StartAsync();
 
         Assert.True(await started.Task.WaitAsync(TimeSpan.FromSeconds(5)));

@@ -105,12 +105,18 @@ namespace DravaFen.Features.Output
                 await item.StopAsync();
             }
 
-            this.SelectedOutput?.StartAsync(this.SelectedInput);
+            if (this.SelectedOutput != null)
+            {
+                await this.SelectedOutput.StartAsync(this.SelectedInput);
+            }
         }
 
         public async Task StopAsync()
         {
-            await this.SelectedOutput.StopAsync();
+            if (this.SelectedOutput != null)
+            {
+                await this.SelectedOutput.StopAsync();
+            }
         }
 
         private void Item_IsStartedChanged(object sender, bool e)
