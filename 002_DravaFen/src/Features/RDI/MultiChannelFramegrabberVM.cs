@@ -75,8 +75,7 @@ public class MultiChannelFramegrabberVM : ObservableObject, IPictureSavedNotifie
 	public RelayCommand StopRDICmd =>
 		stopRDICmd ?? (stopRDICmd = new RelayCommand(async () =>
 		{
-			if (!await IsPathValidAsync()) return;
-			StopRDIAsync();
+			await StopRDIAsync();
 		}));
 
 	[JsonIgnore]
