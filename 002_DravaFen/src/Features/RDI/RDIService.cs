@@ -4,6 +4,7 @@ using DravaFen.Features.Stills;
 using SymeBex.Extensions;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
@@ -148,7 +149,7 @@ namespace DravaFen.Features.RDI
 
         public async Task<string> StartInternalRDIAsync()
         {
-            await restHelper.RestGetAsync($"/still/rdi/rate/{RDIRate}");
+            await restHelper.RestGetAsync($"/still/rdi/rate/{RDIRate.ToString(CultureInfo.InvariantCulture)}");
 
             RDIInternalActualRateTimer.Interval = TimeSpan.FromSeconds(RDIRate).TotalMilliseconds;
             var task = restHelper.RestGetResponseAsync("/still/rdi/startwithfeedback");
@@ -346,6 +347,8 @@ namespace DravaFen.Features.RDI
                     
                     return;
                 }
+
+                return;
             }
 
             RDITaken?.Invoke(this, null);
