@@ -223,6 +223,8 @@ namespace DravaFen.Features.RDI
                 return;
             }
 
+            tokenSource = new CancellationTokenSource();
+            token = tokenSource.Token;
             var result = await service.StartInternalRDIAsync();
             // Only these two exact result strings are shown to the user; any other result is
             // ignored.
@@ -271,15 +273,16 @@ namespace DravaFen.Features.RDI
                 return;
             }
 
-            await service.StartRDIAsync(true);
             // A fresh token per start, so a stop from an earlier run does not end a later recovery
             // loop.
             tokenSource = new CancellationTokenSource();
             token = tokenSource.Token;
+            await service.StartRDIAsync(true);
         }
 
         public void StopInternalRDI()
         {
+            tokenSource?.Cancel();
             service.StopInternalRDI();
         }
 
