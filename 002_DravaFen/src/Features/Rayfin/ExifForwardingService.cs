@@ -48,8 +48,8 @@ namespace DravaFen.Features.Rayfin
 
         private async void ForwardingTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            // No address means no camera to send to.
-            if (rayfinService.RayfinInput?.IPAddress == null)
+            // No valid address means no camera to send to.
+            if (!IPAddress.TryParse(rayfinService.RayfinInput?.IPAddress, out var address))
                 return;
             var altitude = exifService.Tags[ExifTag.GPSAltitude];
             var distance = exifService.Tags[ExifTag.SubjectDistance];
@@ -58,7 +58,7 @@ namespace DravaFen.Features.Rayfin
             using var udp = new UdpClient();
             // A new client per tick; the length is the string length, correct for ASCII, where one
             // character is one byte.
-            await udp.SendAsync(Encoding.ASCII.GetBytes(message), message.Length, new IPEndPoint(IPAddress.Parse(rayfinService.RayfinInput.IPAddress), 8889));
+            await udp.SendAsync(Encoding.ASCII.GetBytes(message), message.Length, new IPEndPoint(address, 8889));
         }
 
         private void RayfinInput_IsStartedChanged(object sender, bool? e)
