@@ -344,9 +344,8 @@ namespace DravaFen.Features.Rayfin
             get => isAllRayfins;
             set
             {
-                // Set already stores the value, so the comparison after it sees the stored value.
-                Set(() => IsAllRayfins, ref isAllRayfins, value);
-                if (isAllRayfins != value)
+                // Set returns true only when the stored value changed.
+                if (Set(() => IsAllRayfins, ref isAllRayfins, value))
                 {
                     IsAllRayfinsChanged?.Invoke(this, value);
                 }
