@@ -30,6 +30,7 @@ namespace DravaFen.Features.Rayfin
                      {
                          dialog.Show(started, "Contoso", MessageBoxButton.OK);
                          StopRecordingCmd.Execute(null);
+                         break;
                      }
                  }
              })));
