@@ -150,10 +150,10 @@ namespace DravaFen.Features.Rayfin
 						       // Each camera steps its own rate, and the 200 ms wait lets those
 						       // steps land before the first camera's value is read back as the
 						       // shared rate. The first camera is assumed to be typical of all of
-						       // them, and First throws when none is started.
+						       // them, and the current rate is kept when none is started.
 						       Parallel.ForEach(GetRDIVMs(), r => r.RDIRateDownCmd.Execute(null));
 						       await Task.Delay(200);
-						       MultiRDIRate = GetRDIVMs().First().RDIRate;
+						       MultiRDIRate = GetRDIVMs().FirstOrDefault()?.RDIRate ?? multiRDIRate;
 					       },
 					       () => MultiRDIRate > 0.5));
 			}
@@ -169,7 +169,7 @@ namespace DravaFen.Features.Rayfin
 					       {
 						       Parallel.ForEach(GetRDIVMs(), r => r.RDIRateUpCmd.Execute(null));
 						       await Task.Delay(200);
-						       MultiRDIRate = GetRDIVMs().First().RDIRate;
+						       MultiRDIRate = GetRDIVMs().FirstOrDefault()?.RDIRate ?? multiRDIRate;
 					       },
 					       () => MultiRDIRate < 10));
 			}
@@ -409,13 +409,24 @@ namespace DravaFen.Features.Rayfin
 				return;
 			}
 
-			// Subscribed again on every call and never removed in this class, so repeated mode
-			// changes stack duplicate handlers on the same cameras.
+			// Handlers are removed before being added again, so repeated mode changes do not
+			// stack duplicate handlers on the same cameras.
 			foreach (RDIVM vm in GetRDIVMs())
 			{
+				vm.IsRDIChanged -= Rdivm_IsRDIChanged;
+				vm.IsRDIingChanged -= Rdivm_IsRDIingChanged;
+				vm.CaptureFailed -= Rdivm_CaptureFailed;
+				vm.RDITaken -= MultiRDIVM_RDITaken;
+				vm.RDITaken -= PhotoLogger_RDITaken;
 				vm.IsRDIChanged += Rdivm_IsRDIChanged;
 				vm.IsRDIingChanged += Rdivm_IsRDIingChanged;
 				vm.CaptureFailed += Rdivm_CaptureFailed;
+			}
+
+			foreach (PictureTakingVM vm in GetPictureTakingVMs())
+			{
+				vm.PictureTaken -= MultiStillVM_PictureTaken;
+				vm.PictureTaken -= PhotoLogger_PictureTaken;
 			}
 
 			if (!e) // Frame Grab
