@@ -57,6 +57,7 @@ public class MultiSenseSettingsVM : ObservableObject
                await restHelper.RestGetAsync($"/multisense/{( LaserIsOn ? "off" : "on" )}");
                // Waits a second before returning, giving the device time to act on the switch.
                await Task.Delay(1000);
+               dispatcher.Invoke(() => LaserIsOn = !LaserIsOn);
            }
            else
            {
