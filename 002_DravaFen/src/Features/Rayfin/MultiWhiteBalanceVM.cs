@@ -83,8 +83,8 @@ public class MultiWhiteBalanceVM
 
         // Gives the cameras a second to switch mode before the first one's IsAuto is read.
         await Task.Delay( 1000 );
-        // First() throws when no camera is started.
-        if( isActive && !rayfins.First().IsAuto ) SwitchToManualAsync();
+        // Nothing is switched when no camera is started.
+        if( isActive && rayfins.FirstOrDefault()?.IsAuto == false ) SwitchToManualAsync();
     }));
 
     #endregion
