@@ -8,6 +8,7 @@ using SoldeNia.WPF.Shared.Dispatch;
 using SoldeNia.WPF.Shared.Unsorted;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Json;
@@ -660,7 +661,7 @@ public class RayfinControlVM : ObservableObject, ISetting, IId
     {
         if (!IsManualFocus && IsAFRegionEnabled)
         {
-            await restHelper.RestGetAsync($"/lens/focus/region/{clickCoordinates.X}/{clickCoordinates.Y}");
+            await restHelper.RestGetAsync($"/lens/focus/region/{clickCoordinates.X.ToString(CultureInfo.InvariantCulture)}/{clickCoordinates.Y.ToString(CultureInfo.InvariantCulture)}");
 
             // Polls every 100 ms until the camera reports focus locked; if the lock query fails or
             // its body is not a bool, IsFocusingAsync returns false and the wait ends.
@@ -716,7 +717,7 @@ public class RayfinControlVM : ObservableObject, ISetting, IId
         // The busy flag is only raised for the "FCB" lens; for other lenses it stays false
         // throughout.
         IsFocusBusy = lensType == "FCB";
-        float result = await restHelper.RestGetAsync<float>($"/lens/focus/{value}");
+        float result = await restHelper.RestGetAsync<float>($"/lens/focus/{value.ToString(CultureInfo.InvariantCulture)}");
         _ = dispatcher.Invoke(() =>
         {
             return FocusValue = result;
@@ -845,9 +846,9 @@ public class RayfinControlVM : ObservableObject, ISetting, IId
     private async Task FocusFarFasterAsync()
     {
         IsFocusBusy = lensType == "FCB";
-        // Steps half a unit toward far in one request; the float is formatted with the current
-        // culture, so a comma decimal separator ends up in the path.
-        float result = await restHelper.RestGetAsync<float>($"/lens/focus/{FocusValue - 0.5}");
+        // Steps half a unit toward far in one request; the value is formatted with the invariant
+        // culture, so the path always uses a dot decimal separator.
+        float result = await restHelper.RestGetAsync<float>($"/lens/focus/{(FocusValue - 0.5).ToString(CultureInfo.InvariantCulture)}");
         _ = dispatcher.Invoke(() =>
         {
             return FocusValue = result;
@@ -871,7 +872,7 @@ public class RayfinControlVM : ObservableObject, ISetting, IId
         IsFocusBusy = lensType == "FCB";
         // Steps half a unit toward near; the result is not clamped to MaxFocus here, so the camera
         // decides the final value.
-        float result = await restHelper.RestGetAsync<float>($"/lens/focus/{FocusValue + 0.5}");
+        float result = await restHelper.RestGetAsync<float>($"/lens/focus/{(FocusValue + 0.5).ToString(CultureInfo.InvariantCulture)}");
         _ = dispatcher.Invoke(() =>
         {
             return FocusValue = result;
