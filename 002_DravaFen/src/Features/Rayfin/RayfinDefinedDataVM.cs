@@ -13,6 +13,7 @@ namespace DravaFen.Features.Rayfin
         /// </summary>
         private readonly System.Timers.Timer cleanupTimer = new(4000);
         private readonly Dictionary<string, DateTime> dataTimestamps = new();
+        private readonly object dataLock = new();
         private readonly RayfinNetworkVM networkVM;
 
         private readonly TimeSpan ttl = TimeSpan.FromSeconds(15);
@@ -49,6 +50,8 @@ namespace DravaFen.Features.Rayfin
 
         private void CleanupTimer_Elapsed(object? sender, System.Timers.ElapsedEventArgs e)
         {
+            lock (dataLock)
+            {
             // Computed once per tick, so every key in this pass is judged against the same
             // instant.
             DateTime cleanupThreshold = DateTime.Now - tts;
@@ -113,6 +116,7 @@ namespace DravaFen.Features.Rayfin
                     // remove() invoked before OnRemove() has finished executing. Wait until next cleanup cycle.
                 }
             }
+            }
         }
 
         /// <summary>
@@ -121,7 +125,8 @@ namespace DravaFen.Features.Rayfin
         /// </summary>
         private void RayfinNetworkVM_IPChanged(object? sender, EventArgs e)
         {
-            Data.Clear();
+            lock (dataLock)
+                Data.Clear();
         }
 
         private void Repo_DataUpdated(object? sender, Dictionary<string, string> e)
@@ -138,6 +143,8 @@ namespace DravaFen.Features.Rayfin
             if (dataListener?.IPAddress == networkVM?.IPAddress ||
                 (networkVM?.IsStaticIP ?? false) && dataListener?.IPAddress == networkVM?.StaticIPAddress)
             {
+                lock (dataLock)
+                {
                 bool needToNotifyDataChanged = false;
                 // Filter and insert Rayfin data
                 foreach (string key in e.Keys)
@@ -166,6 +173,7 @@ namespace DravaFen.Features.Rayfin
                 {
                     RaisePropertyChanged(nameof(Data));
                     DataChanged?.Invoke(sender, Data);
+                }
                 }
             }
         }
