@@ -134,9 +134,9 @@ namespace DravaFen.Features.Rayfin
             RecordingDirectory = value;
             IsRefreshRequired = false;
 
-            // Escaping leaves "${" as "%24%7B", so this Replace never matches and the dollar is
-            // sent encoded.
-            string dir = Uri.EscapeDataString(RecordingDirectory);
+            // "${" becomes "{" before escaping, so the camera receives the placeholders without
+            // the dollar.
+            string dir = Uri.EscapeDataString(RecordingDirectory.Replace("${", "{"));
             HttpResponseMessage res = await restHelper.RestGetResponseAsync(
                                           "/recording/directorytemplate/" + dir.Replace("${", "{"), 10000);
             if (!res.IsSuccessStatusCode)
@@ -157,7 +157,7 @@ namespace DravaFen.Features.Rayfin
             RecordingFilename = value;
             IsRefreshRequired = false;
 
-            string file = Uri.EscapeDataString(RecordingFilename);
+            string file = Uri.EscapeDataString(RecordingFilename.Replace("${", "{"));
             HttpResponseMessage res =
                 await restHelper.RestGetResponseAsync("/recording/filenametemplate/" + file.Replace("${", "{"), 10000);
             if (!res.IsSuccessStatusCode)
@@ -173,7 +173,7 @@ namespace DravaFen.Features.Rayfin
             StillDirectory = value;
             IsRefreshRequired = false;
 
-            string dir = Uri.EscapeDataString(StillDirectory);
+            string dir = Uri.EscapeDataString(StillDirectory.Replace("${", "{"));
             HttpResponseMessage res = await restHelper.RestGetResponseAsync(
                                           "/still/directorytemplate/" + dir.Replace("${", "{"), 10000);
             if (!res.IsSuccessStatusCode)
@@ -189,7 +189,7 @@ namespace DravaFen.Features.Rayfin
             StillFilename = value;
             IsRefreshRequired = false;
 
-            string file = Uri.EscapeDataString(StillFilename);
+            string file = Uri.EscapeDataString(StillFilename.Replace("${", "{"));
             HttpResponseMessage res =
                 await restHelper.RestGetResponseAsync("/still/filenametemplate/" + file.Replace("${", "{"), 10000);
             if (!res.IsSuccessStatusCode)
