@@ -193,15 +193,19 @@ namespace DravaFen.Features.Rayfin
 
         return string.Empty;
       }
-      catch
+      catch (Exception ex)
       {
-        // Not awaited, so the stop request and the 3 s delay run together before the retry.
-        StopAsync();
-        await Task.Delay(3000);
-        // Retries with no limit while the requests keep throwing.
-        await StartAsync();
+        // Stops the recorder and hands the error text back to the caller to show.
+        try
+        {
+          await StopAsync();
+        }
+        catch (Exception)
+        {
+          RecordingState = RecordingStates.Stopped;
+        }
 
-        return string.Empty;
+        return ex.Message;
       }
     }
 
@@ -300,7 +304,13 @@ namespace DravaFen.Features.Rayfin
         return;
       }
 
-      var durationResponse = await restHelper.RestGetResponseAsync("recording/duration", 10000);
+      HttpResponseMessage durationResponse = null;
+
+      try
+      {
+        durationResponse = await restHelper.RestGetResponseAsync("recording/duration", 10000);
+      }
+      catch (Exception) { };
 
       if (durationResponse is null)
         return;
