@@ -145,9 +145,9 @@ namespace DravaFen.Features.Rayfin
                         dialog.ShowDialog("It does not appear that your graphics card is capable of decoding video with the selected settings. Please set the Rayfin's encoder to one that is supported by your gpu or contact support@example.com for a list of GPU's recommended for your use-case.");
                 }
 
-                // The codec that gets posted is RTSPEncoder, lowercased. SelectedEncoder is
-                // overwritten with it before the payload is built.
-                SelectedEncoder = RTSPEncoder;
+                // The codec that gets posted is the one chosen in RTSPEncoder, lowercased; with none
+                // chosen the previous SelectedEncoder is kept.
+                SelectedEncoder = RTSPEncoder ?? SelectedEncoder;
                 var data = new Dictionary<string, string>
                 {
                     { "Resolution", $"{SelectedResolution.Value.Width}x{SelectedResolution.Value.Height}"},
@@ -301,9 +301,9 @@ namespace DravaFen.Features.Rayfin
                     else config = await RestHelper.RestGetAsync<Dictionary<string, string>>(ip, "/rtsp/get", retries * 4000);
                 }
                 catch { }
-                // After the first failed attempt the camera is pinged. If it does not answer,
-                // retrying stops and the error dialog below is shown.
-                if (retries == 1 && config == null)
+                // After the first failed attempt the camera is pinged when an address was given. If
+                // it does not answer, retrying stops and the error dialog below is shown.
+                if (retries == 1 && config == null && ip != null)
                 {
                     var reply = await (new Ping()).SendPingAsync(ip, 5000);
                     if (reply.Status != IPStatus.Success) break;
@@ -320,7 +320,7 @@ namespace DravaFen.Features.Rayfin
                 // The codec is matched case-insensitively against Encoders; a codec not in the
                 // list gives null.
                 RTSPEncoder = Encoders.FirstOrDefault(e => e.Equals(config["VideoCodec"], StringComparison.InvariantCultureIgnoreCase));
-                SelectedEncoder = RTSPEncoder;
+                SelectedEncoder = RTSPEncoder ?? SelectedEncoder;
             }
             var ver = await restHelper.RestGetAsync<string>("/app/version", 10000);
             Match verMatch = Regex.Match(ver.Trim('"'), "(\\d+)\\.(\\d+)\\.(\\d+)(?:\\.\\d+)?");
