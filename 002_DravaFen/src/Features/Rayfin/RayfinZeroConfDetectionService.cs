@@ -55,7 +55,7 @@ namespace DravaFen.Features.Rayfin
             var cameras = await detector.GetCamerasAsync();
 
             // Remove unplugged cameras
-            foreach (var camera in Cameras.Where(c => !cameras.Select(a => a.TCPAddress.Address).Any(a => a.Equals(c.TCPAddress.Address))).ToList())
+            foreach (var camera in Cameras.Where(c => !cameras.Where(a => a.TCPAddress != null).Select(a => a.TCPAddress.Address).Any(a => a.Equals(c.TCPAddress.Address))).ToList())
             {
                 await RemoveCamera(camera);
             }
