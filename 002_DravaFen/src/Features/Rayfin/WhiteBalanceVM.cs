@@ -7,6 +7,7 @@ using SoldeNia.WPF.Shared.EventLogs;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Globalization;
 using System.Linq;
 using System.Net.Http.Json;
 using System.Threading.Tasks;
@@ -87,7 +88,7 @@ namespace DravaFen.Features.Rayfin
                 {
                     // Any change that Set accepts is sent to the camera, including values that
                     // came back from the camera itself; the returned task is not awaited.
-                    restHelper.RestGetAsync($"whitebalance/bluechannel/{value}");
+                    restHelper.RestGetAsync($"whitebalance/bluechannel/{value.ToString(CultureInfo.InvariantCulture)}");
                     // Re-evaluates the up and down limits, so the buttons disable at 0 and at 3.
                     BUpCmd.RaiseCanExecuteChanged();
                     BDownCmd.RaiseCanExecuteChanged();
@@ -100,13 +101,13 @@ namespace DravaFen.Features.Rayfin
             get => bDownCmd ?? (bDownCmd = new RelayCommand(async () =>
             {
                 // Nudging a gain while a built-in preset is selected moves the selection to
-                // "Manual"; with any other selection the gain edit is treated as editing that
+                // "Manual"; with a saved custom preset selected the gain edit is treated as editing that
                 // custom preset, under its current name.
                 if (OriginalWBPresetList.Contains(SelectedWB))
                 {
                     SelectedWB = WhiteBalancePresets[1];
                 }
-                else if (!OriginalWBPresetList.Contains(SelectedWB))
+                else if (!OriginalWBPresetList.Contains(SelectedWB) && SelectedWB != WhiteBalancePresets[0])
                 {
                     IsCustomPresetSelected = true;
                     SelectedName = SelectedWB;
@@ -126,7 +127,7 @@ namespace DravaFen.Features.Rayfin
                 {
                     SelectedWB = WhiteBalancePresets[1];
                 }
-                else if (!OriginalWBPresetList.Contains(SelectedWB))
+                else if (!OriginalWBPresetList.Contains(SelectedWB) && SelectedWB != WhiteBalancePresets[0])
                 {
                     IsCustomPresetSelected = true;
                     SelectedName = SelectedWB;
@@ -143,7 +144,7 @@ namespace DravaFen.Features.Rayfin
             {
                 if (Set(ref g, value))
                 {
-                    restHelper.RestGetAsync($"whitebalance/greenchannel/{value}");
+                    restHelper.RestGetAsync($"whitebalance/greenchannel/{value.ToString(CultureInfo.InvariantCulture)}");
                     GUpCmd.RaiseCanExecuteChanged();
                     GDownCmd.RaiseCanExecuteChanged();
                 }
@@ -158,7 +159,7 @@ namespace DravaFen.Features.Rayfin
                 {
                     SelectedWB = WhiteBalancePresets[1];
                 }
-                else if (!OriginalWBPresetList.Contains(SelectedWB))
+                else if (!OriginalWBPresetList.Contains(SelectedWB) && SelectedWB != WhiteBalancePresets[0])
                 {
                     IsCustomPresetSelected = true;
                     SelectedName = SelectedWB;
@@ -176,7 +177,7 @@ namespace DravaFen.Features.Rayfin
                 // Scales the slider value by 0.03 and rounds it to two places, e.g. 50 gives 1.5
                 // and 33 gives 0.99; the gain is then read back from the camera.
                 var offset = Math.Round((float)s * 0.03, 2);
-                await restHelper.RestGetAsync<float>($"whitebalance/redchannel/{offset}");
+                await restHelper.RestGetAsync<float>($"whitebalance/redchannel/{offset.ToString(CultureInfo.InvariantCulture)}");
                 var red = await restHelper.RestGetAsync<float>($"whitebalance/redchannel");
                 R = red;
             }));
@@ -187,7 +188,7 @@ namespace DravaFen.Features.Rayfin
             get => updateBCmd ?? (updateBCmd = new RelayCommand<float>(async (s) =>
             {
                 var offset = Math.Round((float)s * 0.03, 2);
-                await restHelper.RestGetAsync<float>($"whitebalance/bluechannel/{offset}");
+                await restHelper.RestGetAsync<float>($"whitebalance/bluechannel/{offset.ToString(CultureInfo.InvariantCulture)}");
                 var red = await restHelper.RestGetAsync<float>($"whitebalance/bluechannel");
                 B = red;
             }));
@@ -199,7 +200,7 @@ namespace DravaFen.Features.Rayfin
             get => updateGCmd ?? (updateGCmd = new RelayCommand<float>(async (s) =>
             {
                 var offset = Math.Round((float)s * 0.03, 2);
-                await restHelper.RestGetAsync<float>($"whitebalance/greenchannel/{offset}");
+                await restHelper.RestGetAsync<float>($"whitebalance/greenchannel/{offset.ToString(CultureInfo.InvariantCulture)}");
                 var red = await restHelper.RestGetAsync<float>($"whitebalance/greenchannel");
                 G = red;
             }));
@@ -213,7 +214,7 @@ namespace DravaFen.Features.Rayfin
                 {
                     SelectedWB = WhiteBalancePresets[1];
                 }
-                else if (!OriginalWBPresetList.Contains(SelectedWB))
+                else if (!OriginalWBPresetList.Contains(SelectedWB) && SelectedWB != WhiteBalancePresets[0])
                 {
                     IsCustomPresetSelected = true;
                     SelectedName = SelectedWB;
@@ -236,7 +237,7 @@ namespace DravaFen.Features.Rayfin
             {
                 if (Set(ref r, value))
                 {
-                    restHelper.RestGetAsync($"whitebalance/redchannel/{value}");
+                    restHelper.RestGetAsync($"whitebalance/redchannel/{value.ToString(CultureInfo.InvariantCulture)}");
                     RUpCmd.RaiseCanExecuteChanged();
                     RDownCmd.RaiseCanExecuteChanged();
                 }
@@ -251,7 +252,7 @@ namespace DravaFen.Features.Rayfin
                 {
                     SelectedWB = WhiteBalancePresets[1];
                 }
-                else if (!OriginalWBPresetList.Contains(SelectedWB))
+                else if (!OriginalWBPresetList.Contains(SelectedWB) && SelectedWB != WhiteBalancePresets[0])
                 {
                     IsCustomPresetSelected = true;
                     SelectedName = SelectedWB;
@@ -269,7 +270,7 @@ namespace DravaFen.Features.Rayfin
                 {
                     SelectedWB = WhiteBalancePresets[1];
                 }
-                else if (!OriginalWBPresetList.Contains(SelectedWB))
+                else if (!OriginalWBPresetList.Contains(SelectedWB) && SelectedWB != WhiteBalancePresets[0])
                 {
                     IsCustomPresetSelected = true;
                     SelectedName = SelectedWB;
