@@ -321,6 +321,7 @@ namespace DravaFen.Features.Recording
             SplitTimeMinutes = clonedSettings.SplitTimeMinutes;
             ReevaluateTagsOnSplit = clonedSettings.ReevaluateTagsOnSplit;
             IsEmbeddingAudio = clonedSettings.IsEmbeddingAudio;
+            RestartOnFailure = clonedSettings.RestartOnFailure;
             MaxBuffer = clonedSettings.MaxBuffer;
 
             return Task.CompletedTask;
