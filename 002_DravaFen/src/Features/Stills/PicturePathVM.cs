@@ -82,6 +82,7 @@ namespace DravaFen.Features.Stills
             BaseDirectory = apply.BaseDirectory;
             DirectoryTemplate = apply.DirectoryTemplate;
             FilenameTemplate = apply.FilenameTemplate;
+            FileType = apply.FileType;
             return Task.CompletedTask;
         }
 
