@@ -93,7 +93,8 @@ public class MediaCaptureService : ObservableObject, ISetting, IId
         {
             try
             {
-                var img = System.Drawing.Image.FromStream(new FileStream(path, FileMode.Open, FileAccess.Read));
+                using var fs = new FileStream(path, FileMode.Open, FileAccess.Read);
+                using var img = System.Drawing.Image.FromStream(fs);
                 var bmpSource = new System.Drawing.Bitmap(img);
                 // Cropped to 16:9 to match the recording and picture thumbnails.
                 var dataBmp = bmpSource.CropCenter(16.0 / 9.0);
@@ -287,7 +288,8 @@ public class MediaCaptureService : ObservableObject, ISetting, IId
         {
             return await Task.Run(() =>
             {
-                var img = System.Drawing.Image.FromStream(new FileStream(path, FileMode.Open, FileAccess.Read));
+                using var fs = new FileStream(path, FileMode.Open, FileAccess.Read);
+                using var img = System.Drawing.Image.FromStream(fs);
                 // Keeps the source aspect ratio at 50 px high: a 1920x1080 image gives 88x50
                 // before the 16:9 crop.
                 var scale = img.Width * 1.0 / img.Height;
