@@ -73,7 +73,11 @@ namespace DravaFen.Services
 
             IsDialogOpen = true;
             // Entries are added on the UI thread because the collection backs a bound list.
-            dispatcher.Invoke(  () => Presentations.AddRange(presentations.Select(p => new PresentationAccessCodeEntry() { Presentation = p })));
+            dispatcher.Invoke(  () =>
+            {
+                Presentations.Clear();
+                Presentations.AddRange(presentations.Select(p => new PresentationAccessCodeEntry() { Presentation = p }));
+            });
         }
 
         private void StartInputs()
