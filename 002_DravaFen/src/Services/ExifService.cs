@@ -27,6 +27,7 @@ namespace DravaFen.Services
         private readonly Dictionary<ExifTag, DateTime> tagTimestamps = [];
         private readonly TimeSpan ttl = TimeSpan.FromSeconds(10);
         private readonly Func<bool> isFlashEnabled;
+        private readonly object syncRoot = new();
 
         public ObservableDictionary<ExifTag, object> Tags { get; } = [];
 
@@ -81,12 +82,15 @@ namespace DravaFen.Services
         {
             // Defaults carry a MaxValue timestamp, so they never count as stale and are never
             // reset twice. Only values set from live data expire.
-            IEnumerable<KeyValuePair<ExifTag, DateTime>> kvps = tagTimestamps.Where(d => d.Value < DateTime.Now - ttl);
-            if (kvps.Any())
+            lock (syncRoot)
             {
-                foreach (KeyValuePair<ExifTag, DateTime> kvp in kvps)
+                IEnumerable<KeyValuePair<ExifTag, DateTime>> kvps = tagTimestamps.Where(d => d.Value < DateTime.Now - ttl).ToList();
+                if (kvps.Any())
                 {
-                    SetTagDefault(kvp.Key);
+                    foreach (KeyValuePair<ExifTag, DateTime> kvp in kvps)
+                    {
+                        SetTagDefault(kvp.Key);
+                    }
                 }
             }
         }
@@ -103,6 +107,7 @@ namespace DravaFen.Services
                             {
                                 continue;
                             }
+                            SetTag(ExifTag.GPSAltitudeRef, "1");
                             SetTag(ExifTag.GPSAltitude, result);
                         }
                         break;
@@ -117,6 +122,7 @@ namespace DravaFen.Services
                             {
                                 continue;
                             }
+                            SetTag(ExifTag.GPSAltitudeRef, value < 0 ? "1" : "0");
                             SetTag(ExifTag.GPSAltitude, value);
                         }
                         break;
@@ -249,22 +255,25 @@ namespace DravaFen.Services
 
         private void SetTag(ExifTag tag, object val)
         {
-            if (Tags.ContainsKey(tag))
+            lock (syncRoot)
             {
-                Tags[tag] = val;
-            }
-            else
-            {
-                Tags.Add(tag, val);
-            }
+                if (Tags.ContainsKey(tag))
+                {
+                    Tags[tag] = val;
+                }
+                else
+                {
+                    Tags.Add(tag, val);
+                }
 
-            if (tagTimestamps.ContainsKey(tag))
-            {
-                tagTimestamps[tag] = DateTime.Now;
-            }
-            else
-            {
-                tagTimestamps.Add(tag, DateTime.Now);
+                if (tagTimestamps.ContainsKey(tag))
+                {
+                    tagTimestamps[tag] = DateTime.Now;
+                }
+                else
+                {
+                    tagTimestamps.Add(tag, DateTime.Now);
+                }
             }
         }
 
@@ -273,22 +282,25 @@ namespace DravaFen.Services
             // GPSAltitudeRef defaults to "1"; every other tag defaults to "Undetected", which the
             // writer skips.
             string defaultValue = tag == ExifTag.GPSAltitudeRef ? "1" : "Undetected";
-            if (Tags.ContainsKey(tag))
+            lock (syncRoot)
             {
-                Tags[tag] = defaultValue;
-            }
-            else
-            {
-                Tags.Add(tag, defaultValue);
-            }
+                if (Tags.ContainsKey(tag))
+                {
+                    Tags[tag] = defaultValue;
+                }
+                else
+                {
+                    Tags.Add(tag, defaultValue);
+                }
 
-            if (tagTimestamps.ContainsKey(tag))
-            {
-                tagTimestamps[tag] = DateTime.MaxValue;
-            }
-            else
-            {
-                tagTimestamps.Add(tag, DateTime.MaxValue);
+                if (tagTimestamps.ContainsKey(tag))
+                {
+                    tagTimestamps[tag] = DateTime.MaxValue;
+                }
+                else
+                {
+                    tagTimestamps.Add(tag, DateTime.MaxValue);
+                }
             }
         }
 
@@ -322,7 +334,13 @@ namespace DravaFen.Services
             }
             catch { }
 
-            foreach (KeyValuePair<ExifTag, object> kvp in Tags)
+            List<KeyValuePair<ExifTag, object>> snapshot;
+            lock (syncRoot)
+            {
+                snapshot = Tags.ToList();
+            }
+
+            foreach (KeyValuePair<ExifTag, object> kvp in snapshot)
             {
                 object o = kvp.Value;
 
@@ -352,6 +370,11 @@ namespace DravaFen.Services
                         {
                             // Negative distances are clamped to zero.
                             d = Math.Max(0, d);
+                        }
+                        // The altitude's sign is written as GPSAltitudeRef.
+                        if (kvp.Key == ExifTag.GPSAltitude)
+                        {
+                            d = Math.Abs(d);
                         }
                         f.Properties.Set(kvp.Key, d);
                     } catch { }

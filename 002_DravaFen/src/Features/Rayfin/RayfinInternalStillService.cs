@@ -149,7 +149,7 @@ namespace DravaFen.Features.Rayfin
         if (exifService.Tags[ExifTag.GPSAltitude] is double altitude)
         {
           // The altitude is sent as the value over 1, for example 15.5 gives "15.5/1".
-          data.Add(ExifTag.GPSAltitude.ToString(), $"{altitude}/1");
+          data.Add(ExifTag.GPSAltitude.ToString(), $"{Math.Abs(altitude)}/1");
         }
       }
 
