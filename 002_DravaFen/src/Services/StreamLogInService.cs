@@ -4,7 +4,9 @@ using SoldeNia.Core.Models;
 using SoldeNia.Standard.Models;
 using DravaFen.Features.Cloud;
 using DravaFen.Misc;
+using SoldeNia.WPF.Shared.EventLogs;
 using System;
+using System.Diagnostics;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
@@ -78,7 +80,7 @@ namespace DravaFen.Services
             }, "2.2");
 
 
-        private void ActivationService_Activated(object sender, ActivationResult e)
+        private async void ActivationService_Activated(object sender, ActivationResult e)
         {
             // Failed activations are ignored here; only a successful one marks validation as valid
             // and loads the clients.
@@ -86,14 +88,22 @@ namespace DravaFen.Services
 
             validationService.IsValid = true;
 
-            Validated(e.ClientInfo.ToArray());
+            try
+            {
+                await Validated(e.ClientInfo.ToArray());
+            }
+            catch (Exception ex)
+            {
+                // Logged here: thrown out of this async void handler it would end the program.
+                EventLogService.WriteEntry(nameof(StreamLogInService), $"Stream log-in failed:\n{ex}", EventLogEntryType.Error);
+            }
         }
 
         private async Task Validated(StreamClientInfo[] clientInfos)
         {
 
-            // An empty client list throws; because callers do not await this task, the exception
-            // is not seen by the event raiser.
+            // An empty client list throws; the event handlers await this task and log the
+            // exception, and IsValidated stays false.
             if (!clientInfos.Any()) throw new Exception("There is no client infomation.");
 
             // The group id is taken from the client with the lowest Id, so the choice does not
@@ -143,7 +153,15 @@ namespace DravaFen.Services
 
             if (!e.IsSuccess) return;
 
-            Validated(e.ClientInfo.ToArray());
+            try
+            {
+                await Validated(e.ClientInfo.ToArray());
+            }
+            catch (Exception ex)
+            {
+                // Logged here: thrown out of this async void handler it would end the program.
+                EventLogService.WriteEntry(nameof(StreamLogInService), $"Stream log-in failed:\n{ex}", EventLogEntryType.Error);
+            }
         }
     }
 }
