@@ -99,6 +99,7 @@ namespace SymeBex.DVR.Models
             switch (text)
             {
                 case "store_path":
+                case "recording_path":
                     if (recordingClass.Directory != null)
                     {
                         return GetReturnHeader(isSoldeNia) + ": " + "recording_path" + GetEqualsChar(isSoldeNia) + recordingClass.Directory.FullName;
@@ -106,6 +107,7 @@ namespace SymeBex.DVR.Models
 
                     return GetReturnHeader(isSoldeNia) + ": recording_path is not set";
                 case "store_prefix":
+                case "recording_prefix":
                     return GetReturnHeader(isSoldeNia) + ": " + "recording_prefix" + GetEqualsChar(isSoldeNia) + recordingClass.FilenameTemplate;
                 default:
                     return GetReturnHeader(isSoldeNia) + ": Invalid load command";
@@ -282,6 +284,7 @@ namespace SymeBex.DVR.Models
 
                             break;
                         case "store_prefix":
+                        case "recording_prefix":
                             recordingClass.SetPrefix(args1);
                             anomRecording.SetPrefix(args1);
                             return GetReturnHeader(isSoldeNia) + ": save " + "recording_prefix" + GetEqualsChar(isSoldeNia) + recordingClass.FilenameTemplate;
