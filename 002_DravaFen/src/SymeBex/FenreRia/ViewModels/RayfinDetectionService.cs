@@ -49,11 +49,16 @@ namespace SymeBex.FenreRia.ViewModels
 
             if (await IsUpdating(e.IPAddress)) return;
 
-            if (onvifCameras.FirstOrDefault(c => c.Camera.IPAddress == e.IPAddress) != null)
+            RayfinCameraControlVM? curCamera;
+            lock (Sync)
             {
-                tempCameras.Add(e);
+                curCamera = onvifCameras.FirstOrDefault(c => c.Camera.IPAddress == e.IPAddress);
+                if (curCamera != null)
+                    tempCameras.Add(e);
+            }
 
-                RayfinCameraControlVM curCamera = onvifCameras.First(c => c.Camera.IPAddress == e.IPAddress);
+            if (curCamera != null)
+            {
                 if (!curCamera.Camera.IsConnectable)
                     curCamera.Camera.IsConnectable = await CheckIsConnectable(curCamera.Camera);
 
@@ -65,7 +70,8 @@ namespace SymeBex.FenreRia.ViewModels
             bool isOutOfDate = await RayfinUpdateService.IsCameraOutOfDateAsync(ip, romService.CurrentRomVersion());
             RayfinCamera camera = new (name, ipAddress, isOutOfDate);
             camera.IsConnectable = await CheckIsConnectable(camera);
-            tempCameras.Add(e);
+            lock (Sync)
+                tempCameras.Add(e);
 
             dispatcher.Invoke(() =>
             {
@@ -79,15 +85,26 @@ namespace SymeBex.FenreRia.ViewModels
 
         private async Task CameraFinder_SearchComplete(object? sender, EventArgs e)
         {
-            foreach (RayfinCameraControlVM camera in onvifCameras.ToList())
+            List<RayfinCameraControlVM> snapshot;
+            lock (Sync)
+                snapshot = onvifCameras.ToList();
+
+            foreach (RayfinCameraControlVM camera in snapshot)
             {
-                if (tempCameras.FirstOrDefault(c => c?.IPAddress == camera.Camera.IPAddress) == null &&
-                    !await IsPingable(camera.Camera.IPAddress))
-                    onvifCameras.Remove(onvifCameras.FirstOrDefault(c => c.Camera.IPAddress == camera.Camera.IPAddress));
+                bool seen;
+                lock (Sync)
+                    seen = tempCameras.FirstOrDefault(c => c?.IPAddress == camera.Camera.IPAddress) != null;
+
+                if (!seen && !await IsPingable(camera.Camera.IPAddress))
+                {
+                    lock (Sync)
+                        onvifCameras.Remove(onvifCameras.FirstOrDefault(c => c.Camera.IPAddress == camera.Camera.IPAddress));
+                }
             }
 
             CombineCameras();
-            tempCameras.Clear();
+            lock (Sync)
+                tempCameras.Clear();
         }
 
         private async Task<bool> CheckIsConnectable(RayfinCamera camera)
