@@ -107,9 +107,9 @@ namespace DravaFen
             catch (System.ArgumentNullException ex)
             {
                 Console.WriteLine(ex);
-                // If fetching sources throws ArgumentNullException, the rest of startup is
-                // skipped, including auto-start and clearing IsInitializing.
-                return;
+                // If fetching sources throws ArgumentNullException, startup continues with no
+                // sources.
+                sources = null;
             }
 
             // A null result from the service is turned into an empty sequence so the loops below
