@@ -234,8 +234,10 @@ namespace DravaFen.ViewModels
             await input.StartAsync(address);
         });
 
+        private RelayCommand? restartInputInputCmd;
+
         [JsonIgnore]
-        public RelayCommand RestartInputInputCmd => restartInputCmd ??= new(async () =>
+        public RelayCommand RestartInputInputCmd => restartInputInputCmd ??= new(async () =>
         {
         });
 
@@ -557,6 +559,12 @@ namespace DravaFen.ViewModels
                 return;
             }
 
+            if (input == null)
+            {
+                IsStarted = false;
+                return;
+            }
+
             var resolution = Channel.Output.SourceResolution;
 
             // The resolution is locked from the source resolution before the input starts.
@@ -722,7 +730,11 @@ namespace DravaFen.ViewModels
         {
             Regex versionRegex = new(@"^(\d+)\.(\d+)\.(\d+)");
 
-            var appVersion = new Version(versionRegex.Match(version).Value);
+            var match = versionRegex.Match(version);
+            if (!match.Success)
+                return false;
+
+            var appVersion = new Version(match.Value);
             if (appVersion == new Version(0, 0, 0))
                 return false;
 
