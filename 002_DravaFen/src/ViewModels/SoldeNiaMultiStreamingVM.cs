@@ -451,8 +451,8 @@ namespace DravaFen.ViewModels
             IsAutoReconnect = clone.IsAutoReconnect;
             PeerIP = clone.PeerIP;
 
-            // Only the id is restored here; ReselectPresentationAsync matches against the current
-            // Presentation, not this id.
+            // Only the id is restored here; ReselectPresentationAsync matches against this id when
+            // no Presentation is set yet.
             PresentationId = clone.PresentationId;
 
             StreamOnStart = clone.StreamOnStart;
@@ -510,7 +510,7 @@ namespace DravaFen.ViewModels
                 return;
             }
 
-            var previousId = Presentation?.Id;
+            var previousId = Presentation?.Id ?? PresentationId;
 
             var found = Presentations.FirstOrDefault(p => p.Id == previousId);
 
@@ -626,7 +626,7 @@ namespace DravaFen.ViewModels
             }
             // When a mixer exists, the stream is sent from its output rather than from the scaled
             // or raw object.
-            videoDeliverable = (IMPlugins)(mixer?.Mixer ?? videoDeliverable);
+            var streamSource = (IMPlugins)(mixer?.Mixer ?? videoDeliverable);
 
             (string uniqueStreamKey, string uniquePath, string uniqueStreamName) =
                 ParseSignalingServerUrl(StreamClientInfo.SignalingServerUrl);
@@ -655,13 +655,14 @@ namespace DravaFen.ViewModels
 
                 try
                 {
-                    await SelectedStreamer.StartAsync(videoDeliverable);
+                    await SelectedStreamer.StartAsync(streamSource);
                     IsReconnecting = false;
                     IsStreaming = true;
                 }
                 catch
                 {
                     IsStreaming = false;
+                    ReleaseFailedStart();
                 }
 
                 return;
@@ -720,7 +721,7 @@ namespace DravaFen.ViewModels
                         SelectedStreamer.PropsSet("soldenia:address", address);
                     }
 
-                    var starter = SelectedStreamer.StartAsync(videoDeliverable);
+                    var starter = SelectedStreamer.StartAsync(streamSource);
                     await starter;
 
                     // The awaited task has already rethrown any fault, so this check only runs
@@ -767,6 +768,7 @@ namespace DravaFen.ViewModels
             if (IsStreaming == false)
             {
                 await logger.LogAsync("Start Failed");
+                ReleaseFailedStart();
             }
             else
             {
@@ -828,10 +830,33 @@ namespace DravaFen.ViewModels
                     ((IMObject)videoDeliverable).ObjectClose();
                     videoDeliverable = null;
                 }
+                // The timecode mixer streams from the deliverable, so it is closed with it.
+                mixer?.Close();
                 Address = string.Empty;
                 IsReconnecting = false;
                 IsStreaming = false;
             });
+        }
+
+        /// <summary>
+        /// A failed start removes its watermark item and closes its scaled copy here, because
+        /// StopAsync returns early when nothing is streaming.
+        /// </summary>
+        private void ReleaseFailedStart()
+        {
+            if (!string.IsNullOrEmpty(watermarkId))
+            {
+                watermark.RemoveItem(watermarkId, 0);
+                watermarkId = string.Empty;
+                videoDeliverable.PluginsRemove(watermark);
+                videoSource.PluginsRemove(watermark);
+            }
+
+            if (!videoSource.Equals(videoDeliverable))
+            {
+                ((IMObject)videoDeliverable).ObjectClose();
+                videoDeliverable = null;
+            }
         }
 
         /// <summary>
