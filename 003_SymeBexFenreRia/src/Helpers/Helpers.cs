@@ -44,9 +44,9 @@ namespace SymeBex.FenreRia.Helpers
         {
             int selected = 0;
             settings.TryLoad(entry, out int input);
-            // A saved index that is zero or more is returned even when it lies beyond the end of
-            // the list. A missing entry gives 0, and an empty list gives -1.
-            if (collection.Count > 0 & (selected = input) >= 0)
+            // A saved index that lies within the list is returned; one beyond the end of the
+            // list gives 0. A missing entry gives 0, and an empty list gives -1.
+            if (collection.Count > 0 & (selected = input) >= 0 & selected < collection.Count)
             {
                 return selected;
             }
