@@ -282,8 +282,9 @@ public static partial class DecoderHelper
 		}
 
 		// For "i"-branded SOCs, the first group is model (i3/5/7) and second is model number (which defines the generation location)
-		if ((int.Parse(cpuDetailsMatch.Groups[1].Value) >= 3 && int.Parse(cpuDetailsMatch.Groups[2].Value) >= 6)
-		    || (int.Parse(cpuDetailsMatch.Groups[1].Value) >= 9 && int.Parse(cpuDetailsMatch.Groups[2].Value) >= 8))
+		// 6th gen onwards: 6xxx to 9xxx, five-digit 10xxx and up, and four-digit mobile 1xxx (i7-1165G7 is 11th gen)
+		if ((int.Parse(cpuDetailsMatch.Groups[1].Value) >= 3 && (int.Parse(cpuDetailsMatch.Groups[2].Value) >= 6000 || cpuDetailsMatch.Groups[2].Value.StartsWith('1')))
+		    || (int.Parse(cpuDetailsMatch.Groups[1].Value) >= 9 && int.Parse(cpuDetailsMatch.Groups[2].Value) >= 8000))
 		{
 			return true;
 		}
