@@ -65,6 +65,7 @@ namespace SymeBex.FenreRia.Models
             // distinct id for its log lines.
             instanceId = Interlocked.Increment(ref nextId);
             var alive = Interlocked.Increment(ref aliveCount);
+            OnEvent += FenreRiaSource_OnEventSafe;
 
             // The full creation stack is logged so every live instance can be traced to the code
             // that created it.
