@@ -45,7 +45,7 @@ namespace SymeBex.FenreRia.Models
                 var parts = Regex.Split(streamURI.Uri, "rtsp://");
 
                 if (parts.Length == 2)
-                    return new Uri($"rtsp://{username}:{password}@{parts[1]}");
+                    return new Uri($"rtsp://{Uri.EscapeDataString(username)}:{Uri.EscapeDataString(password)}@{parts[1]}");
 
                 return null;
             });
