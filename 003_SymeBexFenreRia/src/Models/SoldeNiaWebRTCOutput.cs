@@ -234,6 +234,7 @@ namespace SymeBex.FenreRia.Models
 
         public async Task StopAsync()
         {
+            reconnectionTimer.Stop();
             await Task.Run(async () =>
             {
                 IsStarted = false;
