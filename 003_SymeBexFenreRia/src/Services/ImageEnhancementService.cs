@@ -64,12 +64,13 @@ namespace SymeBex.FenreRia.Services
                         if (bs is BitmapSource)
                         {
                             // Declaring a new source here hides the field of the same name.
-                            Image source = dispatcher.Invoke(() => ImageWpfToGDI(bs));
-
+                            using (Image source = dispatcher.Invoke(() => ImageWpfToGDI(bs)))
                             try
                             {
-                                Image enhanced = imageFilters.EnhanceImage(source);
-                                dispatcher.Invoke(() => EnhancedImage = ImageToSource(enhanced));
+                                using (Image enhanced = imageFilters.EnhanceImage(source))
+                                {
+                                    dispatcher.Invoke(() => EnhancedImage = ImageToSource(enhanced));
+                                }
                                 tcs.TrySetResult(true);
                             }
                             catch (OutOfMemoryException)
@@ -125,7 +126,10 @@ namespace SymeBex.FenreRia.Services
                 enc.Save(outStream);
                 outStream.Flush();
 
-                return Image.FromStream(outStream);
+                using (Image streamed = Image.FromStream(outStream))
+                {
+                    return new Bitmap(streamed);
+                }
             }
         }
     }
