@@ -76,7 +76,7 @@ namespace SymeBex.FenreRia.Services
 
                 if (hasVideo)
                 {
-                    await UpdateCameraAsync(item.Value, item.Key).ConfigureAwait(false);
+                    await dispatcher.Invoke(() => UpdateCameraAsync(item.Value, item.Key));
                 }
                 else
                 {
