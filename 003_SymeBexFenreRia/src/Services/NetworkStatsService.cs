@@ -119,18 +119,20 @@ public class NetworkStatsService : ObservableObject
 
 				// Picks up a Server change made while the loop runs; the host is the part before
 				// any ':' port suffix.
-				if (!Server.Contains(ip))
+				if (Server.Split(':').First() != ip)
 				{
 					ip = Server.Split(':').First();
 				}
 
-				// A failed or thrown ping still records rtt 0, so timeouts enter the window as
-				// zero-latency samples.
-				long rtt = 0;
+				// A failed or thrown ping records rtt -1, so timeouts stay out of the window.
+				long rtt = -1;
 				try
 				{
 					var reply = await ping.SendPingAsync(ip, (int)timeoutSpan.TotalMilliseconds);
-					rtt = reply.RoundtripTime;
+					if (reply.Status == IPStatus.Success)
+					{
+						rtt = reply.RoundtripTime;
+					}
 					Status = reply.Status;
 				}
 				catch
