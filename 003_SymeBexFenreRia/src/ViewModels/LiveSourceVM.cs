@@ -351,7 +351,10 @@ namespace SymeBex.FenreRia.ViewModels
 			await this.livesource.StartAsync().ConfigureAwait(false);
 			// The chosen format is sent to the source again after start; if it is null or not
 			// listed, nothing is sent.
-			this.SetVideoFormat(this.VideoFormat);
+			if (!string.IsNullOrEmpty(this.VideoFormat) && this.VideoFormats.Contains(this.VideoFormat))
+			{
+				this.livesource.FormatVideoSet(this.VideoFormat);
+			}
 		}
 
 		public async Task StartVideoDeviceAsync(ICamera videoDevice)
