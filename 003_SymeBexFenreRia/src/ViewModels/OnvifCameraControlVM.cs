@@ -66,14 +66,23 @@ namespace SymeBex.FenreRia.ViewModels
             }
 
             this.IsFetchingAddress = true;
-            Uri rTSPAddress = await this.rtspGrabber.GetRTSPUriAsync(this.username, this.password, this.Camera.IPAddress)
-                    .ConfigureAwait(false);
+            Uri rTSPAddress;
+            try
+            {
+                rTSPAddress = await this.rtspGrabber.GetRTSPUriAsync(this.username, this.password, this.Camera.IPAddress)
+                        .ConfigureAwait(false);
+            }
+            catch
+            {
+                this.IsFetchingAddress = false;
+                throw;
+            }
             // A null result keeps the previous RTSPAddress but is still returned to the caller.
             if (rTSPAddress != null)
             {
                 this.RTSPAddress = rTSPAddress;
             }
-            // If the lookup throws, this line is not reached and IsFetchingAddress stays true.
+            // If the lookup throws, IsFetchingAddress is reset before the exception is rethrown.
             this.IsFetchingAddress = false;
             return rTSPAddress;
         }

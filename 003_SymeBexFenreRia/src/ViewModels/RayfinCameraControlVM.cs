@@ -40,14 +40,22 @@ namespace SymeBex.FenreRia.ViewModels
             IsFetchingAddress = true;
             // Uses the fields directly, so Username and Password must be set before this call;
             // null keeps the previous RTSPAddress.
-            System.Uri? address = await rtspGrabber.GetRTSPUriAsync(username, password, Camera.IPAddress).ConfigureAwait(false);
+            System.Uri? address;
+            try
+            {
+                address = await rtspGrabber.GetRTSPUriAsync(username, password, Camera.IPAddress).ConfigureAwait(false);
+            }
+            catch
+            {
+                IsFetchingAddress = false;
+                throw;
+            }
             if(address != null)
             {
                 RTSPAddress = address;
             }
 
-            // This is not in a finally block, so an exception from the grabber leaves
-            // IsFetchingAddress set to true.
+            // An exception from the grabber resets IsFetchingAddress before it is rethrown.
             IsFetchingAddress = false;
             return address;
         }
