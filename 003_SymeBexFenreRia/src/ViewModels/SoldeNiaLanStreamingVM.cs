@@ -30,6 +30,8 @@ namespace SymeBex.FenreRia.ViewModels
         public RelayCommand CopyCmd =>
             copyCmd ?? (copyCmd = new RelayCommand(() =>
             {
+                if (SelectedAddress == null)
+                    return;
                 string path = viewAddress.Replace("127.0.0.1", SelectedAddress.ToString()).Replace("localhost", SelectedAddress.ToString());
                 try
                 {
@@ -38,6 +40,10 @@ namespace SymeBex.FenreRia.ViewModels
                 catch { }
             }));
 
-        public IPAddress SelectedAddress => selectedAddress;
+        public IPAddress SelectedAddress
+        {
+            get { return selectedAddress; }
+            set { selectedAddress = value; }
+        }
     }
 }
