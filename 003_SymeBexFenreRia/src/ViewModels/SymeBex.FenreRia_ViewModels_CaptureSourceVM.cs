@@ -251,16 +251,20 @@ namespace SymeBex.FenreRia.ViewModels
             Monitor = item.Monitor;
             LoadByWindowName = item.LoadByWindowName;
 
+            IEnumerable<WindowDescription> windows = Windows;
+            if (VideoDevice == "Window Capture" && windowGrabber != null)
+                windows = (await windowGrabber.GetWindowsAsync()).Select(w => new WindowDescription(w.Value, w.Key.ToString())).ToList();
+
             if (LoadByWindowName)
             {
                 // Matched by title, so a saved window can be found again after its handle has
                 // changed.
-                SelectedWindow = Windows.FirstOrDefault(w => w.Name == item.SelectedWindow?.Name);
+                SelectedWindow = windows.FirstOrDefault(w => w.Name == item.SelectedWindow?.Name);
             }
             else
             {
                 // Otherwise the saved window is used only if the current list contains it.
-                if (item.SelectedWindow != null && Windows.Contains(item.SelectedWindow))
+                if (item.SelectedWindow != null && windows.Contains(item.SelectedWindow))
                     SelectedWindow = item.SelectedWindow;
             }
 
