@@ -196,8 +196,8 @@ namespace SymeBex.DVR.Services
                 BufferExceeded?.Invoke(this, EventArgs.Empty);
             }
 
-            // Parsed with the current culture, unlike the total time above.
-            if (double.TryParse(videoLenght, out double currentFileLength))
+            // Parsed with the invariant culture, like the total time above.
+            if (double.TryParse(videoLenght, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double currentFileLength))
             {
                 VideoLength = TimeSpan.FromSeconds(currentFileLength);
             }

@@ -417,7 +417,7 @@ namespace SymeBex.DVR.Features.Encoding
                 string videoLenString = lenmatch.Groups[1].Value;
 
                 // An unparsable length gives a duration of zero rather than skipping the event.
-                double timeInSeconds = double.TryParse(videoLenString, out double time) ? time : 0.0;
+                double timeInSeconds = double.TryParse(videoLenString, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double time) ? time : 0.0;
 
                 // Calculate offset between system clock and time source
                 var systemNow = DateTimeOffset.Now;
