@@ -368,7 +368,12 @@ namespace SymeBex.DVR.ViewModels
                     return;
                 }
 
+                await StopAsync().ConfigureAwait(true);
                 await StartAsync().ConfigureAwait(true);
+            }
+            else
+            {
+                await StopAsync().ConfigureAwait(true);
             }
         }
 
