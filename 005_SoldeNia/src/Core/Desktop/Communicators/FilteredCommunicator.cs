@@ -143,11 +143,17 @@ namespace SoldeNia.Core.Desktop.Communicators
                     SetDefs(defs);
                 }
 
-                (Matcher as NmeaMatcher)!.DefinitionUpdated += (_, ee) => NmeaDefinitionChanged?.Invoke(this, ee);
+                if (Matcher is NmeaMatcher nmeaMatcher)
+                {
+                    nmeaMatcher.DefinitionUpdated -= NmeaMatcher_DefinitionUpdated;
+                    nmeaMatcher.DefinitionUpdated += NmeaMatcher_DefinitionUpdated;
+                }
             }
 
             MatcherChanged?.Invoke(this, EventArgs.Empty);
         }
+
+        private void NmeaMatcher_DefinitionUpdated(object? sender, NmeaDefinition e) => NmeaDefinitionChanged?.Invoke(this, e);
 
         #endregion Other
     }
