@@ -41,12 +41,12 @@ namespace SoldeNia.Core.Desktop.Models
         }
 
         /// <summary>
-        /// The def argument is not stored, so Definition stays null until it is set, and no
-        /// DefinitionChanged event fires from construction.
+        /// The def argument is stored through Definition, which raises the change notifications.
         /// </summary>
         public DataConsolidator(ObservableCollection<NmeaMatcher> nmeaMatchers, NmeaDefinition def)
         {
             NmeaMatchers = nmeaMatchers;
+            Definition = def;
             // The handler is attached to the collection that was passed in, which replaces the one
             // created by the initialiser, so changes made by the caller are seen here.
             nmeaMatchers.CollectionChanged += NmeaMatchers_CollectionChanged;
