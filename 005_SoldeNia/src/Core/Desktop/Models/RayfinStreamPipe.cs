@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.Drawing;
 using System.Linq.Expressions;
@@ -88,6 +89,8 @@ namespace SoldeNia.Core.Desktop.Models
 
         private NamedPipeServerStream server;
 
+        private Process feedProcess;
+
         #endregion
 
         #region token
@@ -173,9 +176,20 @@ namespace SoldeNia.Core.Desktop.Models
         public void StopStream()
         {
             // Cancelling ends the copy loop and closing the server breaks a blocked pipe write.
-            // The feed process is not stopped here.
+            // The feed process is stopped and released here.
             source?.Cancel();
             server?.Close();
+            try
+            {
+                feedProcess?.Kill();
+            }
+            catch (InvalidOperationException)
+            {
+            }
+            catch (Win32Exception)
+            {
+            }
+            feedProcess?.Dispose();
         }
 
         private void ConfigurePipe()
@@ -186,12 +200,16 @@ namespace SoldeNia.Core.Desktop.Models
             PipeReady?.Invoke(this, EventArgs.Empty);
             // Blocks until a client connects. If the server is closed first, this call throws
             // instead of returning.
-            server.WaitForConnection();
             try
             {
+                server.WaitForConnection();
                 writer = new StreamWriter(server) {AutoFlush = true};
             }
             catch (ObjectDisposedException e)
+            {
+                return;
+            }
+            catch (IOException)
             {
                 return;
             }
@@ -202,6 +220,12 @@ namespace SoldeNia.Core.Desktop.Models
             // The one second delay runs before the feed is started. Since the method is async
             // void, an exception after the await is not returned to any caller.
             await Task.Delay(1000);
+            // A stream stopped during the delay starts no feed, which StopStream could not end.
+            if (token.IsCancellationRequested)
+            {
+                return;
+            }
+
             StartFeed();
             // The feed is started before the pipe, so its output waits in the process buffer until
             // a client connects.
@@ -213,6 +237,7 @@ namespace SoldeNia.Core.Desktop.Models
         {
             // Start ADB stream
             Process proc = new Process();
+            feedProcess = proc;
             ADB.StartStream(proc, target, StreamQuality.Resolution.Width, StreamQuality.Resolution.Height,
                 StreamQuality.Bitrate);
             // The cast gives null if the output stream is not a FileStream, and the copy loop then
@@ -230,12 +255,13 @@ namespace SoldeNia.Core.Desktop.Models
                     {
                         byte[] bytes = new byte[BufferSize];
                         int bytesRead = 0;
-                        // The inner loop ends only when the feed reaches end of stream. The outer
-                        // loop then reads again until cancellation.
+                        // The inner loop ends only when the feed reaches end of stream. The relay
+                        // then ends.
                         while ((bytesRead = baseStream.Read(bytes, 0, bytes.Length)) > 0)
                         {
                             writer.BaseStream.Write(bytes, 0, bytesRead);
                         }
+                        break;
                     }
                     catch (IOException ex)
                     {
