@@ -16,12 +16,20 @@ namespace SoldeNia.WPF.Features.Eventing.Models
         private bool isSelected;
 
         public DirectoryNode(DirectoryInfo directory)
+            : this(directory, true)
+        {
+        }
+
+        private DirectoryNode(DirectoryInfo directory, bool loadChildren)
         {
             this.Directory = directory ?? throw new ArgumentNullException(nameof(directory));
             this.Children = new ObservableCollection<DirectoryNode>();
 
             // This creates the expander for the node.
-            this.LoadChildren();
+            if (loadChildren)
+            {
+                this.LoadChildren();
+            }
         }
 
         public ObservableCollection<DirectoryNode> Children { get; }
@@ -38,6 +46,11 @@ namespace SoldeNia.WPF.Features.Eventing.Models
                 if (this.Set(ref this.isExpanded, value) && value)
                 {
                     this.LoadChildren();
+
+                    foreach (DirectoryNode child in this.Children)
+                    {
+                        child.LoadChildren();
+                    }
                 }
             }
         }
@@ -76,7 +89,7 @@ namespace SoldeNia.WPF.Features.Eventing.Models
 
                 foreach (DirectoryInfo subDirectory in subDirectories)
                 {
-                    this.Children.Add(new DirectoryNode(subDirectory));
+                    this.Children.Add(new DirectoryNode(subDirectory, false));
                 }
             }
             catch
@@ -90,6 +103,14 @@ namespace SoldeNia.WPF.Features.Eventing.Models
             // Resetting the flag forces LoadChildren to clear the children and enumerate again.
             this.hasLoadedChildren = false;
             this.LoadChildren();
+
+            if (this.isExpanded)
+            {
+                foreach (DirectoryNode child in this.Children)
+                {
+                    child.LoadChildren();
+                }
+            }
         }
     }
 }

@@ -246,6 +246,8 @@ namespace SoldeNia.WPF.Features.Eventing.Services
         private static IEnumerable<DirectoryNode> GetRealChildren(DirectoryNode node)
         {
             if (node is null) throw new ArgumentNullException(nameof(node));
+            // Subfolders load lazily, so a branch that was never expanded is read here.
+            node.LoadChildren();
             return node.Children.Where(x => x is not null);
         }
 

@@ -170,6 +170,7 @@ namespace SoldeNia.WPF.Features.Eventing.ViewModels
             // falls back to the root and nothing is expanded.
             foreach (var segment in segments)
             {
+                current.LoadChildren();
                 var child = current.Children.FirstOrDefault(child => child.Name == segment);
                 if (child is null)
                 {
