@@ -24,7 +24,7 @@ namespace SoldeNia.WPF.Features.Eventing.Models
             // Every group after the timestamp is optional, so the pattern matches any text, and
             // only the timestamp decides the result. Example: "12:00,Nav" gives service "Nav" with
             // empty description and data.
-            Match m = Regex.Match(line, @"([^,]*),(?:([^,]*),)?(?:([^,]*),)?(?:([^,]*))?");
+            Match m = Regex.Match(line, @"([^,]*),([^,]*)(?:,([^,]*)(?:,([^,]*))?)?");
             if (m.Success)
             {
                 if (DateTimeOffset.TryParse(m.Groups[1].Value, out var timestamp))
