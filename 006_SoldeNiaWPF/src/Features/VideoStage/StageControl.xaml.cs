@@ -703,16 +703,23 @@ public partial class StageControl : UserControl
         LogSpaces(item, mousePos);
 
         // If snapped: relative restore so the tile "appears" under the mouse
+        Point tileTopLeftWhenGrabbed;
         if (item.IsSnapped)
         {
             RestoreFromSnapUnderMouse(item, mousePos);
 
             // Recompute after restore
             mousePos = e.GetPosition(StageCanvas);
+
+            // Layout has not run yet, so take the restored top-left from the cells
+            tileTopLeftWhenGrabbed = new Point(item.CellX * m.CellW, item.CellY * m.CellH);
+        }
+        else
+        {
+            tileTopLeftWhenGrabbed = item.TransformToAncestor(StageCanvas).Transform(new Point(0, 0));
         }
 
         // Compute grab pivot (pixel offset from tile top-left)
-        var tileTopLeftWhenGrabbed = item.TransformToAncestor(StageCanvas).Transform(new Point(0, 0));
         dragGrabOffsetXPx = mousePos.X - tileTopLeftWhenGrabbed.X;
         dragGrabOffsetYPx = mousePos.Y - tileTopLeftWhenGrabbed.Y;
 
@@ -1078,6 +1085,10 @@ public partial class StageControl : UserControl
 
     private void StageControl_Loaded(object? sender, RoutedEventArgs e)
     {
+        isUnloaded = false;
+        DetachTiles();
+        AttachTiles(Tiles);
+
         StageWidth = StageCanvas.ActualWidth;
         StageHeight = StageCanvas.ActualHeight;
 
