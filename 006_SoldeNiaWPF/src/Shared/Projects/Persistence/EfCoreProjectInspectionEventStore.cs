@@ -36,9 +36,10 @@ public sealed class EfCoreProjectInspectionEventStore : IProjectInspectionEventS
         var entities = categories.Select(ToEntity).ToList();
 
         await using var db = await dbContextFactory.CreateDbContextAsync(cancellationToken);
+        await using var transaction = await db.Database.BeginTransactionAsync(cancellationToken);
         // Saving replaces everything: all events and categories are deleted first. Events go
         // before categories so that no event is left pointing at a deleted category. The deletes
-        // and the insert are separate commands, so if the insert fails the tables stay empty.
+        // and the insert run in one transaction, so if the insert fails the old rows remain.
         await db.InspectionEvents.ExecuteDeleteAsync(cancellationToken);
         await db.InspectionEventCategories.ExecuteDeleteAsync(cancellationToken);
 
@@ -48,6 +49,8 @@ public sealed class EfCoreProjectInspectionEventStore : IProjectInspectionEventS
             await db.InspectionEventCategories.AddRangeAsync(entities, cancellationToken);
             await db.SaveChangesAsync(cancellationToken);
         }
+
+        await transaction.CommitAsync(cancellationToken);
     }
 
     private static IReadOnlyList<string> DeserializeFields(string fieldsJson)
