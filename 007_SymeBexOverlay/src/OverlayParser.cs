@@ -93,17 +93,19 @@ namespace SymeBex.Overlay
 
                 if (targetProps == null || targetProps.Count == 0) return target;
 
+                var componentList = target.Components.ToList();
+                int componentIndex = 0;
                 foreach (var jsonElement in components.EnumerateArray())
                 {
-                    if (jsonElement.ValueKind == JsonValueKind.Object)
+                    var component = componentList.ElementAtOrDefault(componentIndex++);
+                    if (component != null && jsonElement.ValueKind == JsonValueKind.Object)
                     {
                         foreach (var jsonProperty in jsonElement.EnumerateObject())
                         {
-                            foreach (var property in targetProps.Where(p => p.Name == jsonProperty.Name))
+                            foreach (var property in component.GetType().GetProperties().Where(p => p.Name == jsonProperty.Name))
                             {
                                 if (property == null || !property.CanWrite) continue;
 
-                                var component = target.Components.FirstOrDefault(c => c.GetType() == property.ReflectedType);
                                 if (component != null)
                                 {
                                     try
