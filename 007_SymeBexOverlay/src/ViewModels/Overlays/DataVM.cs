@@ -205,11 +205,12 @@ namespace SymeBex.Overlay.ViewModels.Overlays
 
         private void CleanupTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            // Entries older than ttl, e.g. stamped 12:00:00 and checked after 12:00:10, are
-            // removed.
-            var removed = data.Where(d => d.Value.Item2 < (DateTime.Now - ttl));
-            if (removed.Any())
+            List<KeyValuePair<string, (string, DateTime)>> removed;
+            lock (data)
             {
+                // Entries older than ttl, e.g. stamped 12:00:00 and checked after 12:00:10, are
+                // removed.
+                removed = data.Where(d => d.Value.Item2 < (DateTime.Now - ttl)).ToList();
                 foreach (var r in removed)
                 {
                     if (r.Key != null)
@@ -217,7 +218,12 @@ namespace SymeBex.Overlay.ViewModels.Overlays
                         data.Remove(r.Key);
                     }
                 }
+            }
 
+            // The overlay is updated outside the lock, as the data handler does, so no lock is
+            // held while the text change reaches the overlay's listeners.
+            if (removed.Any())
+            {
                 UpdateOverlay();
             }
         }
@@ -275,7 +281,10 @@ namespace SymeBex.Overlay.ViewModels.Overlays
                 // Empty values are skipped so the last non-empty value stays until it expires.
                 if (!string.IsNullOrEmpty(i.Value))
                 {
-                    data.Update(i.Key, (i.Value, DateTime.Now));
+                    lock (data)
+                    {
+                        data.Update(i.Key, (i.Value, DateTime.Now));
+                    }
                 }
             }
 
@@ -299,16 +308,22 @@ namespace SymeBex.Overlay.ViewModels.Overlays
 
         private void UpdateOverlay()
         {
+            KeyValuePair<string, (string, DateTime)>[] snapshot;
+            lock (data)
+            {
+                snapshot = data.ToArray();
+            }
+
             if (string.IsNullOrEmpty(Format))
             {
                 // Builds a default format from the current keys when none is set.
-                Format = string.Join("\n", data.Select(d => d.Key + ": {" + d.Key + "}"));
+                Format = string.Join("\n", snapshot.Select(d => d.Key + ": {" + d.Key + "}"));
             }
 
             var temp = Format;
             // Iterates a snapshot because the cleanup timer may change the dictionary from another
             // thread.
-            foreach (var d in data.ToArray())
+            foreach (var d in snapshot)
             {
                 // Placeholders with no current value are left as literal "{key}" text.
                 temp = temp.Replace("{" + d.Key + "}", d.Value.Item1);
