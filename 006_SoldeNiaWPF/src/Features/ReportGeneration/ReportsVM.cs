@@ -3,6 +3,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using OfficeOpenXml;
 using SoldeNia.WPF.Shared.Dialogs;
+using SoldeNia.WPF.Shared.EventLogs;
 using SoldeNia.WPF.Shared.Helpers;
 using SoldeNia.WPF.Shared.Projects;
 
@@ -57,7 +58,7 @@ namespace SoldeNia.WPF.Features.ReportGeneration
                                     await reportGenerator.Generate(file.FullName, SelectedFormat, Client, projectContext.Project.ProjectDetails, projectContext);
                                     SystemCommandHelper.OpenWithDefaultProgram(file);
                                 }
-                                catch (Exception) { }
+                                catch (Exception ex) { EventLogService.WriteEntry(nameof(ReportsVM), $"The report could not be written or opened:\n{ex}", System.Diagnostics.EventLogEntryType.Error); }
                             });
                         });
 
