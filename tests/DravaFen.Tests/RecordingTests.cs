@@ -149,6 +149,26 @@ public sealed class RecordingTests : IDisposable
     }
 
     [Fact]
+    public async Task AChannelThatStopsOnItsOwnEndsTheGridRecordingAndRecordsByItsTemplatesAgain()
+    {
+        var (recorder, _) = NewRecorder();
+        recorder.SetDirectory(new DirectoryInfo(folder));
+        var grid = new DravaFen.Features.Grid.MultiChannelRecorder([recorder], new GridMode());
+        grid.SetFilename(Path.Combine(folder, "grid"));
+        await grid.StartAsync();
+
+        await recorder.StopAsync();
+        Assert.Equal(RecordingStates.Stopped, grid.RecordingState);
+
+        recorder.DirectoryTemplate = "${channelname}";
+        recorder.FilenameTemplate = "dive_${channel}";
+        await recorder.StartAsync();
+
+        Assert.Equal(Path.Combine(folder, "Cam A", "dive_1.mp4"), recorder.Path);
+        await recorder.StopAsync();
+    }
+
+    [Fact]
     public async Task WithoutAFolderOrAFilenameTheStartIsRefusedAndWithoutAStartedInputItFails()
     {
         var (recorder, _) = NewRecorder();
