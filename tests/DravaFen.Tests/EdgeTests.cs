@@ -37,4 +37,16 @@ public class EdgeTests
         Assert.Equal(HttpStatusCode.OK, stop.StatusCode);
         Assert.False(output.IsStreaming);
     }
+
+    [Fact]
+    public async Task TheSavedChoiceNotToReconnectIsKeptWhenTheSettingsAreApplied()
+    {
+        // The saved copy is not connected, so applying it starts no connection.
+        var sources = new EdgeSourcesService(Array.Empty<EdgeSource>(), [], null!);
+        var server = new EdgeServerVM(0, sources, null!, null!, new EdgeServerModel());
+
+        await server.ApplySettingsAsync(new EdgeServerVM(0) { Address = "127.0.0.1:5000", IsAutoReconnect = false });
+
+        Assert.False(server.IsAutoReconnect);
+    }
 }
