@@ -105,4 +105,14 @@ public class StreamingTests : IDisposable
         Assert.False(webRtc.IsStarted);
         await streamOutput.StopAsync();
     }
+
+    [Fact]
+    public async Task StoppingWithNoOutputChosenDoesNothing()
+    {
+        var streamOutput = new StreamOutput(new ISolsaNor[] { new SRTStreamer(0) }, new object[] { new SoldeNiaPreview(1) });
+
+        await streamOutput.StopAsync();
+
+        Assert.False(streamOutput.IsStarted);
+    }
 }
