@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Globalization;
 using System.IO;
 using System.Net.Http;
 using System.Text.Json;
@@ -252,6 +253,26 @@ namespace DravaFen.Tests
             Assert.InRange(int.Parse(head["pan"]), 10, 200);
             Assert.Equal("0", head["tilt"]);
         }
+
+        [Fact]
+        public async Task TheRDIRateReachesTheCameraWithAPointInACommaCulture()
+        {
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            var rdi = new DravaFen.Features.RDI.RDIService(null, null, null, restHelper);
+            try
+            {
+                Assert.Equal("Success", await rdi.StartInternalRDIAsync());
+            }
+            finally
+            {
+                rdi.RDIInternalActualRateTimer.Stop();
+                CultureInfo.CurrentCulture = culture;
+            }
+
+            Assert.Equal("0.5", camera.Values["still/rdi/rate"]);
+        }
+
 
         private class StartedInput : IPreviewInput
         {
