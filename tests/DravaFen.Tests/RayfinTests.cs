@@ -273,6 +273,21 @@ namespace DravaFen.Tests
             Assert.Equal("0.5", camera.Values["still/rdi/rate"]);
         }
 
+        [Fact]
+        public async Task CameraRDIThatStopsByItselfIsStartedAgain()
+        {
+            var rdi = new DravaFen.Features.RDI.RDIService(null, null, null, restHelper);
+            Assert.Equal("Success", await rdi.StartInternalRDIAsync());
+
+            // The camera stops capturing; the service polls it every 0.5 s and restarts after three misses.
+            camera.Values["still/rdi/isrdiing"] = "false";
+            for (var i = 0; i < 50 && !(camera.Values["still/rdi/isrdiing"] == "true" && rdi.IsRDIing); i++)
+                await Task.Delay(100);
+            await Task.Delay(200);
+            rdi.RDIInternalActualRateTimer.Stop();
+
+            Assert.Equal("true", camera.Values["still/rdi/isrdiing"]);
+        }
 
         private class StartedInput : IPreviewInput
         {
