@@ -94,6 +94,8 @@ namespace DravaFen.Tests
         public async Task FileTemplateSentToTheCameraIsReadBackByAnotherService()
         {
             Assert.True(await new RayfinFileService(restHelper).SetStillDirectoryTemplate("${YYYY}/stills"));
+            // The camera is sent the placeholders without their dollar signs.
+            Assert.Equal("\"{YYYY}/stills\"", camera.Values["still/directorytemplate"]);
 
             var reloaded = new RayfinFileService(restHelper);
             await reloaded.LoadSettings();
