@@ -318,6 +318,18 @@ namespace DravaFen.Tests
         }
 
         [Fact]
+        public async Task ARecordingStartWithoutACameraEndsStoppedWithTheError()
+        {
+            var recorder = new RayfinInternalRecorder(new RestHelper(new RayfinIPService()), new[] { new StartedInput() }, new InlineDispatcher()) { Encoder = "H264", Resolution = "HD" };
+
+            var start = recorder.StartAsync();
+
+            Assert.Same(start, await Task.WhenAny(start, Task.Delay(10000)));
+            Assert.NotEqual(string.Empty, start.Result);
+            Assert.Equal(RecordingStates.Stopped, recorder.RecordingState);
+        }
+
+        [Fact]
         public async Task WithoutACameraCallsGiveDefaults()
         {
             var noCamera = new RestHelper(new RayfinIPService());
