@@ -56,6 +56,21 @@ public class StillsTests : IDisposable
     }
 
     [Fact]
+    public async Task AHeightAboveSeaLevelIsSavedAsAboveSeaLevel()
+    {
+        var data = new ParsedData();
+        var exif = new ExifService(data, () => false);
+        data.Send(new() { ["OrthometricHeight"] = "99" });
+        var path = Path.Combine(folder, "height.jpg");
+
+        await exif.WriteFileWithExifAsync(path, new MemoryStream(Jpeg), DateTimeOffset.Now);
+
+        var tags = (await ImageFile.FromStreamAsync(File.OpenRead(path))).Properties.ToDictionary(p => p.Tag, p => p.Value);
+        Assert.Equal("99/1", tags[ExifTag.GPSAltitude].ToString());
+        Assert.Equal((byte)0, tags[ExifTag.GPSAltitudeRef]);
+    }
+
+    [Fact]
     public async Task WithoutLiveDataOrFlashOnlyTheDateTagsAreWrittenAndAFileThatIsNoJpegIsRefused()
     {
         var exif = new ExifService(new ParsedData(), () => false);
