@@ -81,6 +81,11 @@ public class OnvifCameraTests : IDisposable
         var rayfin = new OnvifCameraControlVM(new OnvifCamera("SoldeNia Rayfin #12 v3.1", "127.0.0.1"), grabber);
         Assert.Equal(new Uri("rtsp://127.0.0.1:5540/ch0"), await rayfin.GetRTSPAddress());
         Assert.Null(rayfin.RTSPAddress);
+
+        // A password with an at-sign is escaped, so the address still points at the camera.
+        lock (Onvif.Core.Client.Camera.Devices)
+            Onvif.Core.Client.Camera.Devices["127.0.0.1"] = new Onvif.Core.Client.Account("127.0.0.1", "admin", "p@ss");
+        Assert.Equal("rtsp://admin:p%40ss@127.0.0.1/", (await grabber.GetRTSPUriAsync("admin", "p@ss", "127.0.0.1")).AbsoluteUri);
     }
 
     [Theory]
