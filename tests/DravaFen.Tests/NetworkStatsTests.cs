@@ -44,6 +44,20 @@ public class NetworkStatsTests
         Assert.Equal(0, stats.PacketLoss);
     }
 
+    [Fact]
+    public async Task AFailedPingGivesNoLatencyOrJitter()
+    {
+        var stats = new NetworkStatsService { Server = string.Empty };
+        var run = stats.StartAsync();
+
+        await WaitFor(() => stats.PacketLoss > 0, TimeSpan.FromSeconds(15));
+        stats.Stop();
+        await run;
+
+        Assert.Equal(-1, stats.Latency);
+        Assert.Equal(-1, stats.Jitter);
+    }
+
     private static async Task WaitFor(Func<bool> condition, TimeSpan timeout)
     {
         var end = DateTime.Now + timeout;
