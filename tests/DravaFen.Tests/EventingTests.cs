@@ -66,6 +66,19 @@ public sealed class EventingTests : IDisposable
     }
 
     [Fact]
+    public async Task CategoriesThatFailToSaveLeaveTheStoredOnesInPlace()
+    {
+        var context = await OpenProjectAsync();
+        await new EventsService(context).LoadAsync();
+
+        // Category names are unique in the database, so this save fails after the old rows are deleted.
+        var twice = new[] { new InspectionEventCategory { Name = "Camera" }, new InspectionEventCategory { Name = "Camera" } };
+        await Assert.ThrowsAsync<Microsoft.EntityFrameworkCore.DbUpdateException>(() => context.InspectionEvents.SaveCategoriesAsync(twice));
+
+        Assert.Equal(InspectionEventDefaults.Create().Select(c => c.Name), (await context.InspectionEvents.GetCategoriesAsync()).Select(c => c.Name));
+    }
+
+    [Fact]
     public async Task UpdatingAnEventThatWasNeverStoredFails()
     {
         var context = await OpenProjectAsync();
