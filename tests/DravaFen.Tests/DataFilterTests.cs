@@ -46,5 +46,18 @@ namespace DravaFen.Tests
             Assert.Equal(string.Empty, communicator.Output("$GPVTG,054.7,T"));
             Assert.Equal(string.Empty, communicator.Output("garbage"));
         }
+
+        [Fact]
+        public void EditingTheCustomFilterWhileNmeaIsChosenButNotYetSetIsReported()
+        {
+            var custom = new SoldeNia.WPF.Infrastructure.Communication.Matcher();
+            var filtered = new FilteredCommunicator(new CompositeCommunicator(), custom, null, 1) { MatcherType = "NMEA" };
+            var changed = false;
+            filtered.MatcherChanged += (_, _) => changed = true;
+
+            custom.Format = "{1}";
+
+            Assert.True(changed);
+        }
     }
 }
