@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Globalization;
 using System.IO;
 using System.Net.Http;
 using System.Text.Json;
@@ -93,6 +94,8 @@ namespace DravaFen.Tests
         public async Task FileTemplateSentToTheCameraIsReadBackByAnotherService()
         {
             Assert.True(await new RayfinFileService(restHelper).SetStillDirectoryTemplate("${YYYY}/stills"));
+            // The camera is sent the placeholders without their dollar signs.
+            Assert.Equal("\"{YYYY}/stills\"", camera.Values["still/directorytemplate"]);
 
             var reloaded = new RayfinFileService(restHelper);
             await reloaded.LoadSettings();
@@ -253,6 +256,41 @@ namespace DravaFen.Tests
             Assert.Equal("0", head["tilt"]);
         }
 
+        [Fact]
+        public async Task TheRDIRateReachesTheCameraWithAPointInACommaCulture()
+        {
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            var rdi = new DravaFen.Features.RDI.RDIService(null, null, null, restHelper);
+            try
+            {
+                Assert.Equal("Success", await rdi.StartInternalRDIAsync());
+            }
+            finally
+            {
+                rdi.RDIInternalActualRateTimer.Stop();
+                CultureInfo.CurrentCulture = culture;
+            }
+
+            Assert.Equal("0.5", camera.Values["still/rdi/rate"]);
+        }
+
+        [Fact]
+        public async Task CameraRDIThatStopsByItselfIsStartedAgain()
+        {
+            var rdi = new DravaFen.Features.RDI.RDIService(null, null, null, restHelper);
+            Assert.Equal("Success", await rdi.StartInternalRDIAsync());
+
+            // The camera stops capturing; the service polls it every 0.5 s and restarts after three misses.
+            camera.Values["still/rdi/isrdiing"] = "false";
+            for (var i = 0; i < 50 && !(camera.Values["still/rdi/isrdiing"] == "true" && rdi.IsRDIing); i++)
+                await Task.Delay(100);
+            await Task.Delay(200);
+            rdi.RDIInternalActualRateTimer.Stop();
+
+            Assert.Equal("true", camera.Values["still/rdi/isrdiing"]);
+        }
+
         private class StartedInput : IPreviewInput
         {
             public event EventHandler<bool?> IsStartedChanged { add { } remove { } }
@@ -277,6 +315,18 @@ namespace DravaFen.Tests
 
             Assert.Equal(RecordingStates.Recording, state);
             Assert.Contains(nameof(RayfinInternalRecorder.RecordingState), announced);
+        }
+
+        [Fact]
+        public async Task ARecordingStartWithoutACameraEndsStoppedWithTheError()
+        {
+            var recorder = new RayfinInternalRecorder(new RestHelper(new RayfinIPService()), new[] { new StartedInput() }, new InlineDispatcher()) { Encoder = "H264", Resolution = "HD" };
+
+            var start = recorder.StartAsync();
+
+            Assert.Same(start, await Task.WhenAny(start, Task.Delay(10000)));
+            Assert.NotEqual(string.Empty, start.Result);
+            Assert.Equal(RecordingStates.Stopped, recorder.RecordingState);
         }
 
         [Fact]

@@ -98,12 +98,21 @@ public class StreamingTests : IDisposable
         srt.IsStartedChanged += (_, s) => started.TrySetResult(s);
 
         vm.SelectedOutput = srt;
-        // StreamOutput.StartAsync does not await the output's start, so the test waits for it.
         await streamOutput.StartAsync();
 
         Assert.True(await started.Task.WaitAsync(TimeSpan.FromSeconds(5)));
         Assert.True(vm.IsStarted);
         Assert.False(webRtc.IsStarted);
         await streamOutput.StopAsync();
+    }
+
+    [Fact]
+    public async Task StoppingWithNoOutputChosenDoesNothing()
+    {
+        var streamOutput = new StreamOutput(new ISolsaNor[] { new SRTStreamer(0) }, new object[] { new SoldeNiaPreview(1) });
+
+        await streamOutput.StopAsync();
+
+        Assert.False(streamOutput.IsStarted);
     }
 }
