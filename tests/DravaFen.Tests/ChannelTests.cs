@@ -37,7 +37,7 @@ public class ChannelTests : IDisposable
     }
 
     /// <summary>
-    /// Two channels as ViewModelLocator_Init builds them: a name and a stream output each. The
+    /// Two channels as ViewModelLocator.Init builds them: a name and a stream output each. The
     /// outputs have no presentations yet, and nothing in these tests is saved.
     /// </summary>
     private static (ChannelService, ChannelNameVM[]) TwoChannels()

@@ -178,7 +178,7 @@ public class DataTests
     [Fact]
     public void ADataLineIsDefinedIntoFieldsThatReachTheLocationAndTheRepoOfItsSource()
     {
-        // As ViewModelLocator.3: the relay's lines are defined by the configured definitions.
+        // As ViewModelLocator.BaseServices: the relay's lines are defined by the configured definitions.
         var serial = new RelaySender { Sender = "GPS" };
         var relay = new DataRelayService();
         relay.Add(serial);
@@ -216,7 +216,7 @@ public class DataTests
     [Fact]
     public void TheTimeOfADataLineFromTheSelectedInputIsTakenByTheDataTimeSource()
     {
-        // As ViewModelLocator.3: the data time source listens to the parsing service, and the
+        // As ViewModelLocator.BaseServices: the data time source listens to the parsing service, and the
         // input chosen in DataTimeSourceVM is its source.
         var serial = new RelaySender { Sender = "Survey" };
         var relay = new DataRelayService();

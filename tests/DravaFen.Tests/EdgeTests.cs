@@ -21,7 +21,7 @@ public class EdgeTests
             Array.Empty<ISolsaNor>(), dataOutput);
         var sources = new EdgeSourcesService(Array.Empty<EdgeSource>(), [(output, () => "Channel 1")], null!);
 
-        // The server as ViewModelLocator.4 builds it (port 13000 there), on a free port of this machine.
+        // The server as ViewModelLocator.WebServices builds it (port 13000 there), on a free port of this machine.
         var port = Loopback.FreePort();
         using var server = new WebServer(o => o.WithUrlPrefix($"http://127.0.0.1:{port}").WithMode(HttpListenerMode.EmbedIO));
         server.WithCors("*", "*", "*").WithLocalSessionManager()

@@ -170,7 +170,7 @@ public sealed class EventingTests : IDisposable
             typeof(DravaFen.Features.Inspector.InspectorService).GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.SetValue(inspector, value);
         }
 
-        // As ViewModelLocator.4 serves /api/inspector on 13000, on a free port of 127.0.0.1.
+        // As ViewModelLocator.WebServices serves /api/inspector on 13000, on a free port of 127.0.0.1.
         var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
         listener.Start();
         var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;

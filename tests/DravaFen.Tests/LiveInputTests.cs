@@ -171,7 +171,7 @@ public class LiveInputTests : IDisposable
     {
         var port = Loopback.FreePort();
         var audio = new InspectorAudioService(new PCTimeSource());
-        // As ViewModelLocator.4 serves /api/audio on the 13000 inspection server, here on 127.0.0.1.
+        // As ViewModelLocator.WebServices serves /api/audio on the 13000 inspection server, here on 127.0.0.1.
         using var server = new WebServer(o => o.WithUrlPrefix($"http://127.0.0.1:{port}").WithMode(HttpListenerMode.EmbedIO));
         server.WithWebApi("/api/audio", m => m.WithController(() => new RemoteAudioController((MPLink)audio.AudioInput)));
         _ = server.RunAsync();

@@ -206,7 +206,7 @@ public sealed class RecordingTests : IDisposable
         var port = Loopback.FreePort();
         var (recorder, _) = NewRecorder();
         recorder.DirectoryTemplate = "${channelname}";
-        // As ViewModelLocator.4 serves /api/recording on port 8088, here on 127.0.0.1.
+        // As ViewModelLocator.WebServices serves /api/recording on port 8088, here on 127.0.0.1.
         using var server = new WebServer(o => o.WithUrlPrefix($"http://127.0.0.1:{port}").WithMode(HttpListenerMode.EmbedIO));
         server.WithWebApi("/api/recording", m => m.WithController(() => new RecordingController(recorder)));
         _ = server.RunAsync();
