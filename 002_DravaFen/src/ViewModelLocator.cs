@@ -57,7 +57,7 @@ namespace DravaFen
     public partial class ViewModelLocator : ObservableObject
     {
         private readonly SimpleIoc ioc;
-        private AccessCodeService accessCodeServicemyVar;
+        private AccessCodeService accessCodeService;
         private ActivationService activationService;
         private SoldeNiaRecorder anomaly;
         private FenreRiaSource audioInput;
@@ -184,8 +184,8 @@ namespace DravaFen
         /// </summary>
         public AccessCodeService AccessCodeService
         {
-            get { return accessCodeServicemyVar; }
-            set { Set(ref accessCodeServicemyVar, value); }
+            get { return accessCodeService; }
+            set { Set(ref accessCodeService, value); }
         }
 
         public ShowProjectHeaderOverlayVM ProjectHeaderOverlayVM
