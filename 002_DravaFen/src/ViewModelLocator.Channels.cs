@@ -468,7 +468,7 @@ namespace DravaFen
                 SoldeNiaWebRTCOutput webRTC = new(new MWebRTC_PluginClass(),
                     new FileLoggingService(new FileInfo("./log/SoldeNiaWebRTCOutput.log"), true));
 
-                ISolsaNor[] cam = [webRTC, new SRTStreamer(0)];
+                IOutputStreamer[] cam = [webRTC, new SRTStreamer(0)];
 
                 EdgeOutputService edgeOutput = new(
                     id: idToLoad,
@@ -818,7 +818,7 @@ namespace DravaFen
                 InputTransitionerService = inputTransitioner,
                 PreviewVM = previewVm,
                 SoldeNiaOutputVM = outputVM,
-                SolsaNoringVM = streamingVm,
+                StreamingVM = streamingVm,
                 StreamOutputVM = streamOutputVm,
                 SoldeNiaOverlayVM = overlaysVM,
                 RTSPOutputVM = rtsp,

@@ -153,7 +153,7 @@ namespace DravaFen
 
                 // Distinct keeps a stream that appears in several collections from being
                 // subscribed more than once.
-                foreach (ISolsaNor stream in ioc.GetAllInstances<IEnumerable<ISolsaNor>>().SelectMany(s => s).Distinct())
+                foreach (IOutputStreamer stream in ioc.GetAllInstances<IEnumerable<IOutputStreamer>>().SelectMany(s => s).Distinct())
                 {
                     // Warnings raised by any stream are shown as toasts.
                     ToasterService toaster = ioc.GetInstance<ToasterService>();
@@ -161,10 +161,10 @@ namespace DravaFen
                 }
 
                 // Startup client IO feature
-                ClientIOService clientIoService = ioc.CreateInstance<ClientIOService>(ioc.GetAllInstances<IEnumerable<ISolsaNor>>().First());
+                ClientIOService clientIoService = ioc.CreateInstance<ClientIOService>(ioc.GetAllInstances<IEnumerable<IOutputStreamer>>().First());
                 ioc.Register(() => clientIoService);
 
-                StreamSyncVM streamSyncVM = new(ioc.GetAllInstances<SoldeNiaPreview>(), ioc.GetAllInstances<IEnumerable<ISolsaNor>>().First());
+                StreamSyncVM streamSyncVM = new(ioc.GetAllInstances<SoldeNiaPreview>(), ioc.GetAllInstances<IEnumerable<IOutputStreamer>>().First());
                 ioc.Register(() => streamSyncVM);
 
                 LocationService = ioc.CreateInstance<LocationService>();

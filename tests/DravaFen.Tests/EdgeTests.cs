@@ -18,7 +18,7 @@ public class EdgeTests
         // One channel's edge output and the sources service, as ViewModelLocator joins them.
         var dataOutput = new EdgeDataOutputService(new DataRelayService(), connectionProvider: () => null!);
         var output = new EdgeOutputService(1, Array.Empty<IPreviewInput>(), new EdgeServerModel(), new VideoScalingService(),
-            Array.Empty<ISolsaNor>(), dataOutput);
+            Array.Empty<IOutputStreamer>(), dataOutput);
         var sources = new EdgeSourcesService(Array.Empty<EdgeSource>(), [(output, () => "Channel 1")], null!);
 
         // The server as ViewModelLocator.WebServices builds it (port 13000 there), on a free port of this machine.

@@ -92,7 +92,7 @@ public class StreamingTests : IDisposable
         var webRtc = new SoldeNiaWebRTCOutput(new MWebRTC_PluginClass(), new ConsoleLogger());
         var srt = new SRTStreamer(0);
         var preview = new SoldeNiaPreview(1);
-        var streamOutput = new StreamOutput(new ISolsaNor[] { webRtc, srt }, new object[] { preview }) { SelectedInput = preview };
+        var streamOutput = new StreamOutput(new IOutputStreamer[] { webRtc, srt }, new object[] { preview }) { SelectedInput = preview };
         var vm = new StreamOutputVM(streamOutput);
         var started = new TaskCompletionSource<bool>();
         srt.IsStartedChanged += (_, s) => started.TrySetResult(s);
@@ -109,7 +109,7 @@ public class StreamingTests : IDisposable
     [Fact]
     public async Task StoppingWithNoOutputChosenDoesNothing()
     {
-        var streamOutput = new StreamOutput(new ISolsaNor[] { new SRTStreamer(0) }, new object[] { new SoldeNiaPreview(1) });
+        var streamOutput = new StreamOutput(new IOutputStreamer[] { new SRTStreamer(0) }, new object[] { new SoldeNiaPreview(1) });
 
         await streamOutput.StopAsync();
 

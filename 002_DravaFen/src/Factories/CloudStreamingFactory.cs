@@ -20,9 +20,9 @@ namespace DravaFen.Factories
             mWebRTC_PluginClass.PropsSet("mode", "sender");
             var webRtc = ioc.CreateInstance<SoldeNiaWebRTCOutput>(mWebRTC_PluginClass);
 
-            ISolsaNor[] streamers = webRtcOnly ? [webRtc] : [webRtc, srt];
+            IOutputStreamer[] streamers = webRtcOnly ? [webRtc] : [webRtc, srt];
 
-            ioc.Register<IEnumerable<ISolsaNor>>(() => streamers, index.ToString());
+            ioc.Register<IEnumerable<IOutputStreamer>>(() => streamers, index.ToString());
 
             var multiVM = ioc.CreateInstance<SoldeNiaMultiStreamingVM>(index.ToString(), inputs, index, new FileLoggingService(new FileInfo("./log/SoldeNiaMultiStreamingVM.log"), autoStart: true));
             ioc.Register(() => multiVM, index.ToString());

@@ -59,7 +59,7 @@ namespace DravaFen.Services
         public UDPOutputVM SRTOutputVM { get; set; }
         public VideoOutputVM SoldeNiaOutputVM { get; set; }
         public SoldeNiaOverlayVM SoldeNiaOverlayVM { get; set; }
-        public SoldeNiaMultiStreamingVM SolsaNoringVM { get; set; }
+        public SoldeNiaMultiStreamingVM StreamingVM { get; set; }
         public StreamOutputVM StreamOutputVM { get; set; }
         public UDPInputVM UDPInputVM { get; set; }
         public UDPOutputVM UDPOutputVM { get; set; }

@@ -80,7 +80,7 @@ namespace DravaFen.ViewModels
         private int reRequestFactor;
         private Size resolution;
         private ServerId selectedServer;
-        private ISolsaNor selectedStreamer;
+        private IOutputStreamer selectedStreamer;
         private RelayCommand showUrlDialogCmd;
         private string srtContainerName = string.Empty;
         private RelayCommand startCmd;
@@ -102,7 +102,7 @@ namespace DravaFen.ViewModels
         [PreferredConstructor]
         public SoldeNiaMultiStreamingVM(
             IEnumerable<IPreviewInput> inputs,
-            IEnumerable<ISolsaNor> streamers,
+            IEnumerable<IOutputStreamer> streamers,
             IDialogService dialog,
             VideoScalingService scaler,
             IEnumerable<ServerId> servers,
@@ -374,7 +374,7 @@ namespace DravaFen.ViewModels
         }
 
         [JsonIgnore]
-        public ISolsaNor SelectedStreamer
+        public IOutputStreamer SelectedStreamer
         {
             get => selectedStreamer;
             set
@@ -428,7 +428,7 @@ namespace DravaFen.ViewModels
         }
 
         [JsonIgnore]
-        public IEnumerable<ISolsaNor> Streamers { get; }
+        public IEnumerable<IOutputStreamer> Streamers { get; }
 
         [JsonIgnore]
         public string StreamId

@@ -21,7 +21,7 @@ namespace SymeBex.FenreRia.Models
     /// Sends the plugin's picture as SRT, reconnecting every 3 seconds after an abort and reporting
     /// Connected only once a restart has held for 12 seconds.
     /// </summary>
-    public class SRTStreamer : ObservableObject, ISolsaNor
+    public class SRTStreamer : ObservableObject, IOutputStreamer
     {
         private int audioBitrate = 64;
         private int bitRate = 256;

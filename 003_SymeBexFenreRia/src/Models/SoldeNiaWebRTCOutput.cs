@@ -21,7 +21,7 @@ using ILogger = SoldeNia.WPF.Infrastructure.Logging.ILogger;
 
 namespace SymeBex.FenreRia.Models
 {
-    public partial class SoldeNiaWebRTCOutput : ObservableObject, ISolsaNor
+    public partial class SoldeNiaWebRTCOutput : ObservableObject, IOutputStreamer
     {
         private readonly ILogger logger;
         private readonly Dictionary<string, string> properties;

@@ -17,7 +17,7 @@ public class ClientIOService
     private readonly InputConfigurationService inputConfigurationService;
     private readonly RayfinDetectionService rayfinDetectionService;
     private readonly IEnumerable<ServerId> servers;
-    private readonly IEnumerable<ISolsaNor> streamers;
+    private readonly IEnumerable<IOutputStreamer> streamers;
     private readonly IStreamConfiguration[] streamingVMs;
     private readonly IWindowGrabber windowGrabber;
 
@@ -27,7 +27,7 @@ public class ClientIOService
         IWindowGrabber windowGrabber,
         IDispatcher dispatcher,
         IStreamConfiguration[] streamingVMs,
-        IEnumerable<ISolsaNor> streamers,
+        IEnumerable<IOutputStreamer> streamers,
         IEnumerable<ServerId> videoServers,
         RayfinDetectionService rayfinDetectionService)
     {

@@ -19,7 +19,7 @@ public class EdgeOutputService
   private readonly EdgeDataOutputService dataOutput;
   private readonly IEnumerable<IPreviewInput> inputs;
   private readonly EdgeServerModel model;
-  private readonly IEnumerable<ISolsaNor> outputs;
+  private readonly IEnumerable<IOutputStreamer> outputs;
   private readonly VideoScalingService scaler;
   private string address;
   private int audioBitrate = 64;
@@ -32,14 +32,14 @@ public class EdgeOutputService
   /// </summary>
   private bool? isStreaming = false;
   private Size resolution;
-  private ISolsaNor selectedStreamer;
+  private IOutputStreamer selectedStreamer;
 
   public EdgeOutputService(
     int id,
     IEnumerable<IPreviewInput> inputs,
     EdgeServerModel model,
     VideoScalingService scaler,
-    IEnumerable<ISolsaNor> outputs,
+    IEnumerable<IOutputStreamer> outputs,
     EdgeDataOutputService dataOutput)
   {
     this.inputs = inputs;
@@ -48,7 +48,7 @@ public class EdgeOutputService
     this.outputs = outputs;
     this.dataOutput = dataOutput;
 
-    foreach (ISolsaNor streamer in outputs)
+    foreach (IOutputStreamer streamer in outputs)
     {
       // On error the state is taken back from the streamer so it stays in step with it.
       streamer.Error += (_, _) => IsStreaming = streamer.IsStarted;
@@ -181,7 +181,7 @@ public class EdgeOutputService
   public IPreviewInput SelectedInput => inputs.FirstOrDefault(i => i.IsStarted == true);
 
   [System.Text.Json.Serialization.JsonIgnore]
-  public ISolsaNor SelectedStreamer
+  public IOutputStreamer SelectedStreamer
   {
     get => selectedStreamer;
     private set => selectedStreamer = value;
@@ -203,7 +203,7 @@ public class EdgeOutputService
     await StartAsync(outputs.First());
   }
 
-  public async Task StartAsync(ISolsaNor streamer)
+  public async Task StartAsync(IOutputStreamer streamer)
   {
     if (streamer == null)
     {

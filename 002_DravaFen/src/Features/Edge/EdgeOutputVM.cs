@@ -40,7 +40,7 @@ namespace DravaFen.Features.Edge
         private bool? isStreaming = false;
         private bool isAudioEnabled = false;
         private Size resolution = new Size();
-        private ISolsaNor selectedStreamer;
+        private IOutputStreamer selectedStreamer;
         private RelayCommand startCmd;
         private RelayCommand stopCmd;
 
@@ -59,7 +59,7 @@ namespace DravaFen.Features.Edge
         /// or streamer list.
         /// </summary>
         [PreferredConstructor]
-        public EdgeOutputVM(IEnumerable<ISolsaNor> streamers,
+        public EdgeOutputVM(IEnumerable<IOutputStreamer> streamers,
             EdgeOutputService edgeOutput,
             IDialogService dialogService,
             IDispatcher dispatcher,
@@ -214,7 +214,7 @@ namespace DravaFen.Features.Edge
         [JsonIgnore] public IPreviewInput SelectedInput => edgeOutput?.SelectedInput;
 
         [JsonIgnore]
-        public ISolsaNor SelectedStreamer
+        public IOutputStreamer SelectedStreamer
         {
             get => selectedStreamer;
             set
@@ -255,7 +255,7 @@ namespace DravaFen.Features.Edge
             if (edgeOutput != null) await edgeOutput.StopAsync();
         });
 
-        [JsonIgnore] public ObservableCollection<ISolsaNor> Streamers { get; } = new ObservableCollection<ISolsaNor>();
+        [JsonIgnore] public ObservableCollection<IOutputStreamer> Streamers { get; } = new ObservableCollection<IOutputStreamer>();
 
         /// <summary>
         /// Copies settings from a deserialized instance. SelectedStreamerType is assigned before

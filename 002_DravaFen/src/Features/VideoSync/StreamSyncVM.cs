@@ -20,10 +20,10 @@ namespace DravaFen.Features.VideoSync
     public class StreamSyncVM
     {
         private readonly IEnumerable<SoldeNiaPreview> previews;
-        private readonly IEnumerable<ISolsaNor> streamers;
+        private readonly IEnumerable<IOutputStreamer> streamers;
         private RelayCommand startCmd;
 
-        public StreamSyncVM(IEnumerable<SoldeNiaPreview> previews, IEnumerable<ISolsaNor> streamers)
+        public StreamSyncVM(IEnumerable<SoldeNiaPreview> previews, IEnumerable<IOutputStreamer> streamers)
         {
             this.previews = previews;
             this.streamers = streamers;

@@ -12,7 +12,7 @@ namespace SymeBex.FenreRia.Interfaces;
 /// An output stream that reports its connection state, errors, warnings and start state through
 /// events.
 /// </summary>
-public interface ISolsaNor : IStreamOutput
+public interface IOutputStreamer : IStreamOutput
 {
     event EventHandler Disconnected;
     event EventHandler Connected;
