@@ -274,8 +274,7 @@ namespace DravaFen
         {
             string patternFull = @"(\d+)\.(\d+)\.(\d+)(?:\.(\d+))?"; // Capture numbers only
 
-            string input = version;
-            Match matchFull = Regex.Match(input, patternFull);
+            Match matchFull = Regex.Match(version, patternFull);
 
             if (matchFull.Success)
             {

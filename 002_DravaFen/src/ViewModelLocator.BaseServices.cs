@@ -213,9 +213,7 @@ namespace DravaFen
 			settingsService.Register(streamCheck);
 			ioc.Register<DravaFen.Features.Cloud.StreamCheck>(() => streamCheck);
 
-			var proxyVM = ioc.GetInstance<ProxyVM>();
-
-			settingsService.Register(proxyVM);
+			settingsService.Register(ioc.GetInstance<ProxyVM>());
 
 			ioc.Register<IMessageRouter>(() => MessageRouter.Instance);
 

@@ -177,8 +177,7 @@ namespace DravaFen {
                     // Each channel is awaited before the next one starts, so channel IDs come out
                     // in order. The result is still sorted below so both branches give the same
                     // order.
-                    var tempId = id;
-                    videoTasks.Add(await CreateVideoAsync(tempId));
+                    videoTasks.Add(await CreateVideoAsync(id));
                 }
 
                 // priorityVideos is a lazy OrderBy over a finished list. Each enumeration sorts

@@ -101,8 +101,7 @@ namespace DravaFen
             IEnumerable<PresentationSources> sources = null;
             try
             {
-                var res = await presentationSourcesService.GetPresentationSourcesAsync(groupId);
-                sources = res;
+                sources = await presentationSourcesService.GetPresentationSourcesAsync(groupId);
             }
             catch (System.ArgumentNullException ex)
             {
@@ -200,8 +199,7 @@ namespace DravaFen
             // outputs bind outputs 0 to 2.
             for (int i = 0; i < Math.Min(repo.Count(), streams.Count()); i++)
             {
-                var server = repo[i];
-                streams[i].StreamClientInfo = server;
+                streams[i].StreamClientInfo = repo[i];
                 streams[i].Presentation = sources.FirstOrDefault(s => s.Presentation.Id == streams[i].PresentationId)?.Presentation;
                 // Falls back to the first source when the saved presentation id has no match, so
                 // an output always gets a presentation whenever any source exists.

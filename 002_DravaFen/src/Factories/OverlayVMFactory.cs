@@ -18,8 +18,7 @@ namespace DravaFen.Factories
             var oSettings = new SubCXDoc($"Settings\\Overlay{id}.xml", false);
             ioc.Register<ISettingsService>(() => oSettings, "Overlay" + id);
 
-            var vm = ioc.CreateInstance<SoldeNiaOverlayVM>(key, id, new CoMLCharGenClass(), ioc.GetInstance<ISettingsService>("Overlay" + id), "Overlay" + id, ioc.GetInstance<DataIOCollectionVM>("datainput"), dataDefinitions);
-            return vm;
+            return ioc.CreateInstance<SoldeNiaOverlayVM>(key, id, new CoMLCharGenClass(), ioc.GetInstance<ISettingsService>("Overlay" + id), "Overlay" + id, ioc.GetInstance<DataIOCollectionVM>("datainput"), dataDefinitions);
         }
     }
 }

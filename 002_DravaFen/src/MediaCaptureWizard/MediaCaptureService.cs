@@ -97,9 +97,7 @@ public class MediaCaptureService : ObservableObject, ISetting, IId
                 using var img = System.Drawing.Image.FromStream(fs);
                 var bmpSource = new System.Drawing.Bitmap(img);
                 // Cropped to 16:9 to match the recording and picture thumbnails.
-                var dataBmp = bmpSource.CropCenter(16.0 / 9.0);
-
-                DataThumbnail = dataBmp.ToBitmapImage();
+                DataThumbnail = bmpSource.CropCenter(16.0 / 9.0).ToBitmapImage();
             }
             catch
             {

@@ -652,8 +652,7 @@ namespace DravaFen.ViewModels
                 return;
             }
 
-            var message = $"Stop called on {input.GetAddress() ?? "Unknown"}";
-            await logger.LogAsync(message);
+            await logger.LogAsync($"Stop called on {input.GetAddress() ?? "Unknown"}");
 
             IsStarted = null;
             await logger.LogAsync("stopping is start null");
@@ -703,8 +702,7 @@ namespace DravaFen.ViewModels
         private async void Input_Connected(object? sender, EventArgs e)
         {
 
-            var message = $"Cloud input connected {((IStreamInput)sender).GetAddress() ?? "Unknown"}";
-            await logger.LogAsync(message);
+            await logger.LogAsync($"Cloud input connected {((IStreamInput)sender).GetAddress() ?? "Unknown"}");
 
             Connected?.Invoke(this, e);
         }
@@ -716,8 +714,7 @@ namespace DravaFen.ViewModels
         {
             AccessCode = string.Empty;
 
-            var message = $"Cloud input disconnected {((IStreamInput)sender).GetAddress() ?? "Unknown"}";
-            await logger.LogAsync(message);
+            await logger.LogAsync($"Cloud input disconnected {((IStreamInput)sender).GetAddress() ?? "Unknown"}");
 
             Disconnected?.Invoke(this, e);
         }
