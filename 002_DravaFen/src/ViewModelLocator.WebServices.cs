@@ -311,8 +311,7 @@ namespace DravaFen
             server.Start();
             nexusTCPServers.Add(server);
             var recordingService = new NexusRecordingService(recorder);
-            var nts = recordingService as INexusTimeSource;
-            compositeNexusTimeSource.Add(nts);
+            compositeNexusTimeSource.Add(recordingService);
             var service = new NexusService(preview, recordingService, server, new NexusOverlayer(preview, chargen), SKUVM.Version.ToString());
         }
 

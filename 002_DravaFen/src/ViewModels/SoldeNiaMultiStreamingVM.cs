@@ -626,7 +626,7 @@ namespace DravaFen.ViewModels
             }
             // When a mixer exists, the stream is sent from its output rather than from the scaled
             // or raw object.
-            var streamSource = (IMPlugins)(mixer?.Mixer ?? videoDeliverable);
+            var streamSource = mixer?.Mixer ?? videoDeliverable;
 
             (string uniqueStreamKey, string uniquePath, string uniqueStreamName) =
                 ParseSignalingServerUrl(StreamClientInfo.SignalingServerUrl);
@@ -893,7 +893,7 @@ namespace DravaFen.ViewModels
                 // on a 1920-wide frame with a 1200×600 logo the result is 1440×720.
                 double scaleFactor = 0.75;
                 var resultant_width = videoProperties.nWidth * scaleFactor;
-                var resultant_height = ((double)logoImage.Height) * resultant_width / logoImage.Width;
+                var resultant_height = logoImage.Height * resultant_width / logoImage.Width;
 
                 // The item is added at size zero, then sized, anchored, set to half transparency
                 // (128) and shown before the plugin is attached.
