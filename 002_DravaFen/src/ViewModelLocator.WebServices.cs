@@ -305,7 +305,7 @@ namespace DravaFen
 
         private async Task StartNexus(int channelIndex, SoldeNiaRecorder recorder, CoMLCharGenClass chargen, PreviewVM preview)
         {
-            var ipAddress = IPAddress.Parse("0.0.0.0");
+            var ipAddress = IPAddress.Any;
             int port = 4500 + channelIndex;
             var server = new NexusTCPServer(ipAddress, port);
             server.Start();
