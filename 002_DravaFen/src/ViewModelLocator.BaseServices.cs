@@ -132,14 +132,14 @@ namespace DravaFen
 				{
 					var emailService = new EmailService(new Uri("https://emailrelay.example"), "<email-relay-key>");
 					var ping = new Ping();
-					var replay = await ping.SendPingAsync(ioc.GetInstance<ISettingsService>().TryLoad("PingAddress", out string pingAddress) ? pingAddress : "8.8.8.8", 5000);
-					if (replay.Status == IPStatus.Success)
+					var reply = await ping.SendPingAsync(ioc.GetInstance<ISettingsService>().TryLoad("PingAddress", out string pingAddress) ? pingAddress : "8.8.8.8", 5000);
+					if (reply.Status == IPStatus.Success)
 					{
 						// Reduces the failed URL to a host name for ping by removing the scheme
 						// and every slash. Any path segments are therefore joined onto the host.
 						var host = e.Replace("https://", string.Empty).Replace("/", string.Empty);
-						replay = await ping.SendPingAsync(host, 5000);
-						var azure = replay.Status == IPStatus.Success;
+						reply = await ping.SendPingAsync(host, 5000);
+						var azure = reply.Status == IPStatus.Success;
 						// Lists only the IPv4 addresses of this machine for the report.
 						var nic = new List<IPAddress>(from ip in Dns.GetHostEntry(Dns.GetHostName()).AddressList where ip.AddressFamily == AddressFamily.InterNetwork select ip);
 

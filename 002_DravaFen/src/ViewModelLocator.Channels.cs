@@ -681,8 +681,8 @@ namespace DravaFen
 
                 MWriterClass oBufWriter = new();
                 oBufWriter.PropsSet("events.use_window", "false");
-                RecordingStatsService oBufRecombingStats = new(oBufWriter);
-                SymeBex.DVR.Features.Encoding.SoldeNiaWriter oBufWriterEncoder = new("mp4", "", appName, scalingService, oBufWriter, oBufRecombingStats, ioc.GetInstance<ITimeSourceService>());
+                RecordingStatsService oBufRecordingStats = new(oBufWriter);
+                SymeBex.DVR.Features.Encoding.SoldeNiaWriter oBufWriterEncoder = new("mp4", "", appName, scalingService, oBufWriter, oBufRecordingStats, ioc.GetInstance<ITimeSourceService>());
 
                 // Clip recorders name their files with the clip parser, while the video parser is
                 // passed as the second parser.

@@ -92,7 +92,7 @@ namespace DravaFen
         /// Backs HasStartedLoggingIn; the property setter raises the change notification, so set
         /// the property rather than this field.
         /// </summary>
-        private bool hasStartedLogginIn;
+        private bool hasStartedLoggingIn;
         private DataRelayService inputRelay;
         private InspectorService inspectorService;
         private LicenseService licenseService;
@@ -402,10 +402,10 @@ namespace DravaFen
         {
             get
             {
-                return hasStartedLogginIn;
+                return hasStartedLoggingIn;
             }
 
-            private set { Set(ref hasStartedLogginIn, value); }
+            private set { Set(ref hasStartedLoggingIn, value); }
         }
 
         public InspectorService InspectorService
@@ -647,9 +647,9 @@ namespace DravaFen
         {
             // The host name is built from the deployment environment, so each environment reaches
             // its own client hub; the environment service must be set before this runs.
-            string serverURl = "https://appclienthub" + EnvironmentHelpers.EnvironmentToString(EnvironmentService.DeploymentEnvironment) + ".example/ClientHub";
+            string serverUrl = "https://appclienthub" + EnvironmentHelpers.EnvironmentToString(EnvironmentService.DeploymentEnvironment) + ".example/ClientHub";
             var clientHub = new HubConnectionBuilder()
-                .WithUrl(serverURl)
+                .WithUrl(serverUrl)
                 .WithAutomaticReconnect(new SoldeNia.Core.Models.ForeverRetryPolicy())
                 .Build();
 
