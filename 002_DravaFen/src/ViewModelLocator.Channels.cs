@@ -468,18 +468,18 @@ namespace DravaFen
                 SoldeNiaWebRTCOutput webRTC = new(new MWebRTC_PluginClass(),
                     new FileLoggingService(new FileInfo("./log/SoldeNiaWebRTCOutput.log"), true));
 
-                IOutputStreamer[] cam = [webRTC, new SRTStreamer(0)];
+                IOutputStreamer[] edgeStreamers = [webRTC, new SRTStreamer(0)];
 
                 EdgeOutputService edgeOutput = new(
                     id: idToLoad,
                     inputs: recordingInputs,
                     model: edgeServerModel,
                     scaler: videoScalingService,
-                    outputs: cam,
+                    outputs: edgeStreamers,
                     dataOutput: edgeDataOutputService);
 
                 edgeOutputVM = new(
-                    streamers: cam,
+                    streamers: edgeStreamers,
                     edgeOutput: edgeOutput,
                     dialogService: ioc.GetInstance<IDialogService>(),
                     dispatcher: ioc.GetInstance<IDispatcher>(),
@@ -599,7 +599,7 @@ namespace DravaFen
                 // channel 1's inputs and parsers.
                 if (i == 0)
                 {
-                    anomaly = new(idToLoad, recordingInputs, ioc.GetInstance<IEnumerable<string>>(), anomalyEncoder, parsingService, parsingService);
+                    anomalyRecorder = new(idToLoad, recordingInputs, ioc.GetInstance<IEnumerable<string>>(), anomalyEncoder, parsingService, parsingService);
                 }
 
                 // The recording timer for this channel comes from the encoder when there is one,
@@ -732,8 +732,8 @@ namespace DravaFen
                 {
                     MWriterClass srtWriterClass = new();
                     srtWriterClass.PropsSet("events.use_window", "false");
-                    RecordingStatsService srt = new(srtWriterClass);
-                    srtWriter = new SymeBex.DVR.Features.Encoding.SoldeNiaWriter("mpegts", $"srt://", appName, scalingService, srtWriterClass, srt, ioc.GetInstance<ITimeSourceService>())
+                    RecordingStatsService srtStats = new(srtWriterClass);
+                    srtWriter = new SymeBex.DVR.Features.Encoding.SoldeNiaWriter("mpegts", $"srt://", appName, scalingService, srtWriterClass, srtStats, ioc.GetInstance<ITimeSourceService>())
                     {
                         IsSplittingEnabled = false, ForceScaling = true
                     };

@@ -251,7 +251,7 @@ namespace DravaFen {
                 // must exist.
                 var interpretation = new CoabisInterpretation(
                     recorders.First(),
-                    anomaly,
+                    anomalyRecorder,
                     pictureVMs.First().Item2,
                     new SubCUDP(1252),
                     new SubCUDP(1259)

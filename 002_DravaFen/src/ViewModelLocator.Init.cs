@@ -191,8 +191,8 @@ namespace DravaFen
             }
 
             //Get available presentations list for each stream output
-            foreach (SoldeNiaMultiStreamingVM add in streams)
-                await add.RefreshPresentationsAsync();
+            foreach (SoldeNiaMultiStreamingVM stream in streams)
+                await stream.RefreshPresentationsAsync();
 
             // Only as many outputs as there are stream client entries are bound; any extra outputs
             // keep no server info and are never auto-started here. For example, 3 entries and 4

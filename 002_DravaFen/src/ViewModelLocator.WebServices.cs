@@ -216,7 +216,7 @@ namespace DravaFen
                             return new PictureController(new InspectionFramegrabService(firstPictureVM.Item1, firstPictureVM.Item2));
                         }))
                     .WithWebApi("/api/anomalies", m => m
-                        .WithController(() => new AnomalyController(anomaly)))
+                        .WithController(() => new AnomalyController(anomalyRecorder)))
                     .WithWebApi("/api/overlays", m => m
                         .WithController(() => new OverlayController(overlayer)))
                     .WithWebApi("/api/stats", m => m

@@ -59,7 +59,7 @@ namespace DravaFen
         private readonly SimpleIoc ioc;
         private AccessCodeService accessCodeService;
         private ActivationService activationService;
-        private SoldeNiaRecorder anomaly;
+        private SoldeNiaRecorder anomalyRecorder;
         private FenreRiaSource audioInput;
         private AudioInputVM audioInputVM;
         private InspectorAudioService audioService;
