@@ -169,15 +169,15 @@ namespace DravaFen {
             bool sequential = Array.Find(Environment.GetCommandLineArgs(), a => a.Equals("Sequential", StringComparison.InvariantCultureIgnoreCase)) is not null;
             if (sequential) {
                 var videoTasks = new List<PriorityVideo>();
-                for (int id = 0; id < SKUVM.NumberOfChannels; id++) {
+                for (int i = 0; i < SKUVM.NumberOfChannels; i++) {
                     // The interpolated text is built now, so each entry shows its own channel
-                    // number, e.g. "Video 1" for id 0.
-                    this.ProgressService.Add(new Tuple<Func<bool>, string>(() => { return true; }, $"Video {id + 1}"));
+                    // number, e.g. "Video 1" for i = 0.
+                    this.ProgressService.Add(new Tuple<Func<bool>, string>(() => { return true; }, $"Video {i + 1}"));
                     this.ProgressService.EvaluateTriggers();
                     // Each channel is awaited before the next one starts, so channel IDs come out
                     // in order. The result is still sorted below so both branches give the same
                     // order.
-                    videoTasks.Add(await CreateVideoAsync(id));
+                    videoTasks.Add(await CreateVideoAsync(i));
                 }
 
                 // priorityVideos is a lazy OrderBy over a finished list. Each enumeration sorts
@@ -187,11 +187,11 @@ namespace DravaFen {
             else {
 
                 var videoTasks = new List<Task<PriorityVideo>>();
-                for (int id = 0; id < SKUVM.NumberOfChannels; id++) {
+                for (int i = 0; i < SKUVM.NumberOfChannels; i++) {
                     // A C# for loop shares one variable across all iterations. Without this copy,
-                    // the lambdas started below could read a later value of id, and channels could
+                    // the lambdas started below could read a later value of i, and channels could
                     // be built twice or skipped.
-                    int tempId = id;
+                    int tempId = i;
                     // Task.Run puts every channel build on the thread pool, so they run at the
                     // same time. Each build can finish in any order.
                     videoTasks.Add(Task.Run(async () => await CreateVideoAsync(tempId).ConfigureAwait(false)));
@@ -260,11 +260,11 @@ namespace DravaFen {
 
             var gridFramegrabbers = ioc.GetAllInstances<DravaFen.Services.FrameGrabService>().OrderBy(f => f.Id).ToArray();
             List<(FrameGrabService, IPathParsingService)> framegrabPaths = new();
-            for (int id = 0; id < gridFramegrabbers.Length; id++) {
+            for (int i = 0; i < gridFramegrabbers.Length; i++) {
                 // The i-th grid framegrabber is paired with the i-th picture path service, both
                 // sorted by Id. There must be at least as many picture path services as
                 // framegrabbers, or the indexing throws.
-                framegrabPaths.Add(new(gridFramegrabbers[id], picturePathServices.OrderBy(p => p.Id).ToArray()[id].PathParsingService));
+                framegrabPaths.Add(new(gridFramegrabbers[i], picturePathServices.OrderBy(p => p.Id).ToArray()[i].PathParsingService));
             }
             PathParsingService gridDirectoryPathParsingService = new(
                             0,
