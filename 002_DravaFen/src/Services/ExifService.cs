@@ -128,7 +128,7 @@ namespace DravaFen.Services
                         break;
                     case "Latitude":
                         {
-                            (uint deg, uint min, float sec) = GPSCoordinateFromDouble(kvp.Value);
+                            (uint deg, uint min, float sec) = GPSCoordinateFromString(kvp.Value);
                             SetTag(ExifTag.GPSLatitude, (deg, min, sec));
                         }
                         break;
@@ -139,7 +139,7 @@ namespace DravaFen.Services
                         break;
                     case "Longitude":
                         {
-                            (uint deg, uint min, float sec) = GPSCoordinateFromDouble(kvp.Value);
+                            (uint deg, uint min, float sec) = GPSCoordinateFromString(kvp.Value);
                             SetTag(ExifTag.GPSLongitude, (deg, min, sec));
                         }
                         break;
@@ -194,7 +194,7 @@ namespace DravaFen.Services
             return string.Empty;
         }
 
-        private (uint deg, uint minutes, float seconds) GPSCoordinateFromDouble(string value)
+        private (uint deg, uint minutes, float seconds) GPSCoordinateFromString(string value)
         {
             // Parses "dddmm.mmmm" into whole degrees, whole minutes and seconds taken from the
             // fractional minutes. For example, "4530.5" gives (45, 30, 30). Input that does not
@@ -225,7 +225,7 @@ namespace DravaFen.Services
             return (degree, minutes, seconds);
         }
 
-        private (float deg, float minutes, float seconds) GPSCoordinateFromDouble_Old(string value)
+        private (float deg, float minutes, float seconds) GPSCoordinateFromString_Old(string value)
         {
             Match match = Regex.Match(value, @"(\d?\d?\d)(\d\d)(?:\.(\d+))?");
 
