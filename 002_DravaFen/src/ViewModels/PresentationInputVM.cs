@@ -294,7 +294,7 @@ namespace DravaFen.ViewModels
         private readonly IdentityService identityService;
         private IStreamInput input;
         private readonly ILogger logger;
-        private PresentationInputVM pClone;
+        private PresentationInputVM savedSettings;
         private readonly PresentationSourcesService presentationService;
         private string resolution;
         private readonly IEnumerable<IStreamInput> streamInputs;
@@ -305,7 +305,7 @@ namespace DravaFen.ViewModels
 
         public async Task ApplySettingsAsync(object clone)
         {
-            pClone = clone as PresentationInputVM;
+            savedSettings = clone as PresentationInputVM;
             Console.WriteLine();
         }
 
@@ -341,18 +341,18 @@ namespace DravaFen.ViewModels
 
         public async Task SelectPresentationAsync()
         {
-            if (pClone == null)
+            if (savedSettings == null)
                 return;
 
-            SelectedPresentation = PresentationSources.FirstOrDefault(p => p.Presentation?.Id == pClone.SelectedPresentation?.Presentation?.Id);
+            SelectedPresentation = PresentationSources.FirstOrDefault(p => p.Presentation?.Id == savedSettings.SelectedPresentation?.Presentation?.Id);
 
             if (SelectedPresentation != null)
             {
                 // Channels are matched by stream key here, whereas refresh and stop match them by
                 // name.
-                if (SelectedPresentation.Channels.Any(c => c.Output.StreamKey == pClone.Channel?.Output?.StreamKey))
+                if (SelectedPresentation.Channels.Any(c => c.Output.StreamKey == savedSettings.Channel?.Output?.StreamKey))
                 {
-                    Channel = pClone.Channel;
+                    Channel = savedSettings.Channel;
                     // A restored channel auto-starts only when the access code is ignored.
                     // Otherwise the operator has to enter a code first.
                     if (!IgnoreAccessCode)
