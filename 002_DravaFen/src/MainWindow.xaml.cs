@@ -47,8 +47,8 @@ namespace DravaFen
         /// </summary>
         public override async void OnApplyTemplate()
         {
-            var d = GetTemplateChild("TopBar") as Rectangle;
-            if (d != null) d.MouseLeftButtonDown += TopBar_MouseDown;
+            var topBar = GetTemplateChild("TopBar") as Rectangle;
+            if (topBar != null) topBar.MouseLeftButtonDown += TopBar_MouseDown;
             var versionText = GetTemplateChild("CurrentVersion") as TextBlock;
             ViewModelLocator locator = FindResource("Locator") as ViewModelLocator;
             currentEnvironment = locator!.SKUVM.Version!.Environment;
