@@ -34,11 +34,11 @@ namespace DravaFen.Controls
         {
             if (lastFocus == null) return;
             int index = lastCaretIndex.Clamp(0, lastFocus.Text.Length);
-            var text = lastFocus;
+            var textBox = lastFocus;
             if (TagList.SelectedItem is TagSuggestion tag)
             {
-                text.Text = text.Text.Insert(index, "${" + tag.Name + "}");
-                text.GetBindingExpression(TextBox.TextProperty)?.UpdateSource();
+                textBox.Text = textBox.Text.Insert(index, "${" + tag.Name + "}");
+                textBox.GetBindingExpression(TextBox.TextProperty)?.UpdateSource();
             }
         }
 

@@ -275,7 +275,7 @@ public class MediaCaptureService : ObservableObject, ISetting, IId
         return Task.CompletedTask;
     }
 
-    private async Task<System.Drawing.Bitmap?> BitmapFromImageFileAsync(string path, double ar = 16d / 9d)
+    private async Task<System.Drawing.Bitmap?> BitmapFromImageFileAsync(string path, double aspectRatio = 16d / 9d)
     {
         // Gives up with null if the file never becomes readable in time, and the caller then skips
         // updating the thumbnail.
@@ -292,7 +292,7 @@ public class MediaCaptureService : ObservableObject, ISetting, IId
                 // before the 16:9 crop.
                 var scale = img.Width * 1.0 / img.Height;
                 var thumbnail = new System.Drawing.Bitmap(img, (int)(50 * scale), 50);
-                return thumbnail.CropCenter(ar);
+                return thumbnail.CropCenter(aspectRatio);
 
             });
         }
