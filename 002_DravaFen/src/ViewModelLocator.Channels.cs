@@ -443,7 +443,7 @@ namespace DravaFen
                 edgeInputVM = new(
                     id: idToLoad,
                     inputs: dataStreamInputs,
-                    sourceRepo: sources,
+                    sourceRepo: edgeSources,
                     dialog: ioc.GetInstance<IDialogService>(),
                     ioc.GetInstance<IReadOnlyAudioInputState>());
 

@@ -508,7 +508,7 @@ namespace DravaFen {
             }
 
             if (SKUService.ShowEdgeDefault) {
-                edgeSourcesService = new EdgeSourcesService(sources, edgeServices.ToArray(), ioc.GetInstance<SoldeNia.WPF.Shared.Dispatch.IDispatcher>());
+                edgeSourcesService = new EdgeSourcesService(edgeSources, edgeServices.ToArray(), ioc.GetInstance<SoldeNia.WPF.Shared.Dispatch.IDispatcher>());
                 EdgeServerVM = new(0, edgeSourcesService, ioc.GetInstance<SoldeNia.WPF.Shared.Dispatch.IDispatcher>(), ioc.GetInstance<SoldeNia.WPF.Shared.Toasts.ToasterService>(), edgeServerModel);
                 settingsService.Register(EdgeServerVM);
             }

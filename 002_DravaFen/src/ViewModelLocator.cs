@@ -93,7 +93,7 @@ namespace DravaFen
         /// the property rather than this field.
         /// </summary>
         private bool hasStartedLoggingIn;
-        private DataRelayService inputRelay;
+        private DataRelayService dataRelayService;
         private InspectorService inspectorService;
         private LicenseService licenseService;
         private LocationService locationService;
@@ -168,7 +168,7 @@ namespace DravaFen
 
         private ConcurrentBag<SnapPreviewVM> snapItemVMs = new ConcurrentBag<SnapPreviewVM>();
 
-        private ConcurrentBag<DravaFen.Features.Edge.EdgeSource> sources = new ConcurrentBag<DravaFen.Features.Edge.EdgeSource>();
+        private ConcurrentBag<DravaFen.Features.Edge.EdgeSource> edgeSources = new ConcurrentBag<DravaFen.Features.Edge.EdgeSource>();
 
         private ConcurrentBag<SoldeNiaWriter> soldeNiaWriters = new ConcurrentBag<SoldeNiaWriter>();
 
@@ -253,9 +253,9 @@ namespace DravaFen
         {
             get
             {
-                return inputRelay;
+                return dataRelayService;
             }
-            private set { Set(ref inputRelay, value); }
+            private set { Set(ref dataRelayService, value); }
         }
 
         public DataRoutingService DataRoutingService
