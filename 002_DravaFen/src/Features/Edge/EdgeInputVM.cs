@@ -85,7 +85,7 @@ public class EdgeInputVM : ObservableObject, IPreviewInputVM, ISetting, IId
   {
     if (isStarted == true && audioInputState.IsInitialized)
     {
-      ((IAudioInput)selectedInput).SetAudioGain(e);
+      selectedInput.SetAudioGain(e);
     }
   }
 
@@ -260,7 +260,7 @@ public class EdgeInputVM : ObservableObject, IPreviewInputVM, ISetting, IId
     selectedInput.LockResolution(SelectedChannel.InputReslution);
     if (audioInputState.IsInitialized)
     {
-      ((IAudioInput)selectedInput).SetAudioDevice(audioInputState.DeviceName, audioInputState.Gain);
+      selectedInput.SetAudioDevice(audioInputState.DeviceName, audioInputState.Gain);
     }
 
     try

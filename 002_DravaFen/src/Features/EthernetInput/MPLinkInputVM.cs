@@ -251,7 +251,7 @@ namespace DravaFen.Features.EthernetInput
             // The colour plugin is added before any start, so it is part of the pipeline from the
             // first frame.
             var color = new CoMColorsClass();
-            ((MFileClass)mpLink).PluginsAdd(color , 0);
+            mpLink.PluginsAdd(color , 0);
             mpLink.IsStartedChanged += FileClass_IsStartedChanged;
             mpLink.Connected += (_, _) =>
             { HasVideo = true; };
@@ -798,10 +798,10 @@ namespace DravaFen.Features.EthernetInput
             // far are still published.
             try
             {
-                ((MFileClass)mpLink).PropsGetCount("file::info" , out propCount);
+                mpLink.PropsGetCount("file::info" , out propCount);
                 for (int p = 0; p < propCount; p++)
                 {
-                    ((MFileClass)mpLink).PropsGetByIndex("file::info" , p , ref propName , ref propValue , ref isNode);
+                    mpLink.PropsGetByIndex("file::info" , p , ref propName , ref propValue , ref isNode);
                     _fullStats += $"\n{propName}: {propValue}";
                 }
             }

@@ -93,7 +93,7 @@ public class GridMixerService : ObservableObject
 		// Only inputs whose nullable IsStarted is true are placed; null counts as not started.
 		var validSources = this.inputs
 			.Where(p => p.IsStarted.GetValueOrDefault())
-			.Select(p => (object)p.GetSource())
+			.Select(p => p.GetSource())
 			.ToArray();
 
 		// Rows and columns both come from the started-source count, so the grid is sized for the

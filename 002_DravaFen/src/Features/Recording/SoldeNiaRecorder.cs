@@ -733,12 +733,12 @@ namespace DravaFen.Features.Recording
             // The frame and its COM reference are released only after the PNG bytes are copied out
             // of the stream.
             input.GetMObject().ObjectFrameGet(out MFrame frame, string.Empty);
-            ((IMFrame)frame).FrameVideoGetHbitmap(out long bitmapHandle);
+            frame.FrameVideoGetHbitmap(out long bitmapHandle);
             using Bitmap image = Image.FromHbitmap(new IntPtr(bitmapHandle));
             using MemoryStream stream = new();
             image.Save(stream, ImageFormat.Png);
             byte[] aux = stream.ToArray();
-            ((IMFrame)frame).FrameRelease();
+            frame.FrameRelease();
             MedialooksFrameConverter.ReleaseComObj(frame);
 
             return aux;
