@@ -13,8 +13,7 @@ namespace DravaFen.Features.Rayfin
         {
             // The value is cast straight to float, so a boxed value of any other type throws.
             // Example: 1.5 gives ceiling(49.995) = 50.
-            var tmp = Math.Ceiling((float)value * 33.33);
-            return tmp;
+            return Math.Ceiling((float)value * 33.33);
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
