@@ -183,7 +183,7 @@ namespace DravaFen.Features.DataSync
                 {
                     DeleteObject(hBitmap);
                 }
-                _ = qrCodeOverlay.SetItemSize(qrId, 480, 480, default, default);
+                _ = qrCodeOverlay.SetItemSize(qrId, QrCodeSize, QrCodeSize, default, default);
                 _ = qrCodeOverlay.SetItemAnchorPos(qrId, eCG_Align.CG_ALIGN_RIGHT, eCG_Align.CG_ALIGN_BOTTOM);
                 _ = qrCodeOverlay.ShowItem(qrId, 1, 0);
             }

@@ -21,7 +21,7 @@ namespace DravaFen.Features.Rayfin
         /// <summary>
         /// 30 seconds at 10 ticks per second gives 300 ticks for the progress bar.
         /// </summary>
-        private int maximum = (10 * UpdateTime.Seconds);
+        private int maximum = (UpdateFramerate * UpdateTime.Seconds);
         private string outputFormat;
         private System.Timers.Timer updateProgressTimer = new()
         {
