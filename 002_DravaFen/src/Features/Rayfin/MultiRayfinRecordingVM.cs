@@ -13,7 +13,7 @@ namespace DravaFen.Features.Rayfin
         private readonly IDialogService dialog = dialog;
         private readonly IEnumerable<RecordingSelectionService> recordings = recordings;
         private RelayCommand startRecordingCmd;
-        private RelayCommand stoptRecordingCmd;
+        private RelayCommand stopRecordingCmd;
 
         public RelayCommand StartRecordingCmd
         {
@@ -38,7 +38,7 @@ namespace DravaFen.Features.Rayfin
 
         public RelayCommand StopRecordingCmd
         {
-            get => (stoptRecordingCmd ?? (stoptRecordingCmd = new RelayCommand(() =>
+            get => (stopRecordingCmd ?? (stopRecordingCmd = new RelayCommand(() =>
             {
                 foreach (var rayfin in GetStartedRayfins())
                     rayfin.StopAsync();

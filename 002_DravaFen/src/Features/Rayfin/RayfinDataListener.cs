@@ -6,10 +6,10 @@ namespace DravaFen.Features.Rayfin
     public class RayfinDataListener : ISenderReceiver<CommunicationData>, IDisposable
     {
         private readonly string ipAddress;
-        private readonly SubCUDPListener updListener;
+        private readonly SubCUDPListener udpListener;
 
         /// <summary>
-        /// Parameterless constructor for deserialization only; it leaves updListener null, so
+        /// Parameterless constructor for deserialization only; it leaves udpListener null, so
         /// Dispose on such an instance throws.
         /// </summary>
         [JsonConstructor]
@@ -17,11 +17,11 @@ namespace DravaFen.Features.Rayfin
         {
         }
 
-        public RayfinDataListener(SubCUDPListener updListener, string ipAddress)
+        public RayfinDataListener(SubCUDPListener udpListener, string ipAddress)
         {
-            this.updListener = updListener;
+            this.udpListener = udpListener;
             this.ipAddress = ipAddress;
-            updListener.DataReceived += UpdListener_DataReceived;
+            udpListener.DataReceived += UdpListener_DataReceived;
         }
 
         public event EventHandler<string>? DataReceived;
@@ -31,7 +31,7 @@ namespace DravaFen.Features.Rayfin
 
         public void Dispose()
         {
-            updListener.DataReceived -= UpdListener_DataReceived;
+            udpListener.DataReceived -= UdpListener_DataReceived;
         }
 
         /// <summary>
@@ -48,7 +48,7 @@ namespace DravaFen.Features.Rayfin
             return $"Rayfin {IPAddress} @ 8886";
         }
 
-        private void UpdListener_DataReceived(object? sender, (System.Net.IPEndPoint remote, string data) e)
+        private void UdpListener_DataReceived(object? sender, (System.Net.IPEndPoint remote, string data) e)
         {
             // Several listeners can share one UDP socket; each forwards only packets whose sender
             // address matches its own.

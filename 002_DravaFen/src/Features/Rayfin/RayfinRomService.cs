@@ -211,7 +211,7 @@ namespace DravaFen.Features.Rayfin
                 Match match = Regex.Match(ver?.ToString(), VersionNumberPattern);
                 if (match.Success)
                 {
-                    this.CurrentVersion = GetDispalyVersion(match);
+                    this.CurrentVersion = GetDisplayVersion(match);
                 }
             };
 
@@ -253,7 +253,7 @@ namespace DravaFen.Features.Rayfin
         }
         return string.Empty;
     }
-    private string GetDispalyVersion(Match match)
+    private string GetDisplayVersion(Match match)
     {
         if (envService.DeploymentEnvironment == DeploymentEnvironments.QA)
         {
@@ -262,7 +262,7 @@ namespace DravaFen.Features.Rayfin
         return "v" + match.Value;
     }
 
-    private string GetDispalyVersion(SoldeNiaVersion ver)
+    private string GetDisplayVersion(SoldeNiaVersion ver)
     {
         if (ver == this.defaultVersion)
         {
@@ -279,7 +279,7 @@ namespace DravaFen.Features.Rayfin
     {
         SoldeNiaVersion maxVersion = defaultVersion;
         SoldeNiaVersion current = CurrentRomVersion();
-        CurrentVersion = GetDispalyVersion(current);
+        CurrentVersion = GetDisplayVersion(current);
         if (!NetworkInterface.GetIsNetworkAvailable())
         {
             LatestVersion = "Unknown";
@@ -290,7 +290,7 @@ namespace DravaFen.Features.Rayfin
 
         UpdateService updateSvc = new UpdateService(container, current.ToString(), SimpleIoc.Default.GetInstance<IToasterService>());
 
-        string? updateVerion = string.Empty;
+        string? updateVersion = string.Empty;
         // USE RAYFIN MATCHED VERSION TO FIND lATEST ROM COMPATIBLE WITH SoldeNia APP
         if (this.envService.DeploymentEnvironment != DeploymentEnvironments.In_Field)
         {
@@ -298,35 +298,35 @@ namespace DravaFen.Features.Rayfin
             if (maxVersion != null && maxVersion > defaultVersion)
             {
 #pragma warning disable IDE1005 // Simplify conditional expression
-                updateVerion = (await updateSvc.GetLatestVersionAsync(new SoldeNiaVersion(maxVersion.Major, maxVersion.Minor, 99999, 99999, envService.DeploymentEnvironment)))?.ToString();
+                updateVersion = (await updateSvc.GetLatestVersionAsync(new SoldeNiaVersion(maxVersion.Major, maxVersion.Minor, 99999, 99999, envService.DeploymentEnvironment)))?.ToString();
 #pragma warning restore IDE1005
             }
             else
             {
-                updateVerion = (await updateSvc.GetLatestVersionAsync())?.ToString();
-                EventLogService.WriteEntry("RayfinRomService", "GetIsUpdateAvailableAsync", $"Warning: {SKUService.ApplicationAbbrev} version {myVersion} found it's max Rayfin version to be null and will allow download of {updateVerion}\nIt searched for {SKUService.ApplicationAbbrev} and version {myVersion.Major}.{myVersion.Minor}.x", EventLogEntryType.Warning, 1);
+                updateVersion = (await updateSvc.GetLatestVersionAsync())?.ToString();
+                EventLogService.WriteEntry("RayfinRomService", "GetIsUpdateAvailableAsync", $"Warning: {SKUService.ApplicationAbbrev} version {myVersion} found it's max Rayfin version to be null and will allow download of {updateVersion}\nIt searched for {SKUService.ApplicationAbbrev} and version {myVersion.Major}.{myVersion.Minor}.x", EventLogEntryType.Warning, 1);
 
             }
         }
         else
         {
-            updateVerion = (await updateSvc.GetLatestVersionAsync())?.ToString();
+            updateVersion = (await updateSvc.GetLatestVersionAsync())?.ToString();
         }
 
-        if (!string.IsNullOrEmpty(updateVerion) && updateVerion != "Unknown")
+        if (!string.IsNullOrEmpty(updateVersion) && updateVersion != "Unknown")
         {
-            Match match = Regex.Match(updateVerion, VersionNumberPattern);
+            Match match = Regex.Match(updateVersion, VersionNumberPattern);
             if (match.Success)
             {
-                this.LatestVersion = GetDispalyVersion(match);
+                this.LatestVersion = GetDisplayVersion(match);
             }
             else
             {
-                this.LatestVersion = "v" + updateVerion;
+                this.LatestVersion = "v" + updateVersion;
             }
         }
 
-        if (!SoldeNiaVersion.TryParse(updateVerion, out SoldeNiaVersion? latestVer))
+        if (!SoldeNiaVersion.TryParse(updateVersion, out SoldeNiaVersion? latestVer))
         {
             return false;
         }
