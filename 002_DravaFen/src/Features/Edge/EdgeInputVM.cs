@@ -75,9 +75,9 @@ public class EdgeInputVM : ObservableObject, IPreviewInputVM, ISetting, IId
     // the current gain itself.
     audioInputState.GainChanged += AudioInputState_GainChanged;
     Icon = System.Windows.Application.Current.TryFindResource("Edge") as PathGeometry;
-    // Every property change rebuilds Summary; PropertChanged skips Summary's own change so this
+    // Every property change rebuilds Summary; UpdateSummary skips Summary's own change so this
     // does not recurse.
-    PropertyChanged += (_, e) => PropertChanged(e);
+    PropertyChanged += (_, e) => UpdateSummary(e);
     this.sourceRepo.CollectionChanged += SourceRepo_CollectionChanged;
   }
 
@@ -318,7 +318,7 @@ public class EdgeInputVM : ObservableObject, IPreviewInputVM, ISetting, IId
     return SelectedSource.Channels.First(c => c.Index == index);
   }
 
-  private void PropertChanged(PropertyChangedEventArgs e)
+  private void UpdateSummary(PropertyChangedEventArgs e)
   {
     if (e.PropertyName == nameof(Summary))
     {

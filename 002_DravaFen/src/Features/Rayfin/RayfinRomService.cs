@@ -97,12 +97,12 @@ namespace DravaFen.Features.Rayfin
         {
             return null;
         }
-        if (!SoldeNiaVersion.TryParse(version, out SoldeNiaVersion? ZimVer))
+        if (!SoldeNiaVersion.TryParse(version, out SoldeNiaVersion? romVersion))
         {
             return null;
         }
 
-        return ZimVer;
+        return romVersion;
     }
 
     public SoldeNiaVersion CurrentRomVersion()
