@@ -68,7 +68,7 @@ public class PopoutService : ObservableObject, ISetting, IId
 		if (previewVm.IsStarted)
 		{
 			IsPopoutEnabled = e;
-			ScreenName = previewVm.GetFullScreenDispalyName();
+			ScreenName = previewVm.GetFullScreenDisplayName();
 		}
 		else
 		{

@@ -199,7 +199,7 @@ namespace SymeBex.FenreRia.ViewModels
             fullScreenWindow.MoveToScreen(screenName);
         }
 
-        public string GetFullScreenDispalyName() => fullScreenWindow?.MyScreen ?? string.Empty;
+        public string GetFullScreenDisplayName() => fullScreenWindow?.MyScreen ?? string.Empty;
         /// <summary>
         /// Throws if no input has started yet, because previewObject stays null until StartPreview.
         /// </summary>
