@@ -18,7 +18,7 @@ namespace SymeBex.FenreRia.ViewModels
 
         private bool isFetchingAddress;
         private string password;
-        private Uri rtspPAddress;
+        private Uri rtspAddress;
         private string username;
 
         public OnvifCameraControlVM(IOnvifCamera camera, IRTSPGrabber rtspGrabber)
@@ -44,8 +44,8 @@ namespace SymeBex.FenreRia.ViewModels
 
         public Uri RTSPAddress
         {
-            get => this.rtspPAddress;
-            private set => this.Set(nameof(this.RTSPAddress), ref this.rtspPAddress, value);
+            get => this.rtspAddress;
+            private set => this.Set(nameof(this.RTSPAddress), ref this.rtspAddress, value);
         }
 
         public string Username
@@ -66,10 +66,10 @@ namespace SymeBex.FenreRia.ViewModels
             }
 
             this.IsFetchingAddress = true;
-            Uri rTSPAddress;
+            Uri address;
             try
             {
-                rTSPAddress = await this.rtspGrabber.GetRTSPUriAsync(this.username, this.password, this.Camera.IPAddress)
+                address = await this.rtspGrabber.GetRTSPUriAsync(this.username, this.password, this.Camera.IPAddress)
                         .ConfigureAwait(false);
             }
             catch
@@ -78,13 +78,13 @@ namespace SymeBex.FenreRia.ViewModels
                 throw;
             }
             // A null result keeps the previous RTSPAddress but is still returned to the caller.
-            if (rTSPAddress != null)
+            if (address != null)
             {
-                this.RTSPAddress = rTSPAddress;
+                this.RTSPAddress = address;
             }
             // If the lookup throws, IsFetchingAddress is reset before the exception is rethrown.
             this.IsFetchingAddress = false;
-            return rTSPAddress;
+            return address;
         }
     }
 }

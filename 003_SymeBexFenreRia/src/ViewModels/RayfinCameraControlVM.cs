@@ -14,7 +14,7 @@ namespace SymeBex.FenreRia.ViewModels
         private bool isFetchingAddress = false;
         private bool isUpdating;
         private string password;
-        private System.Uri rtspPAddress;
+        private System.Uri rtspAddress;
         private string username;
 
         public RayfinCameraControlVM(RayfinCamera camera, IRTSPGrabber rtspGrabber)
@@ -27,7 +27,7 @@ namespace SymeBex.FenreRia.ViewModels
         public bool IsFetchingAddress { get => isFetchingAddress; set => Set(nameof(IsFetchingAddress), ref isFetchingAddress, value); }
         public bool IsUpdating { get => isUpdating; set => Set(nameof(IsUpdating), ref isUpdating, value); }
         public string Password { get => password; set => Set(nameof(Password), ref password, value); }
-        public System.Uri RTSPAddress { get => rtspPAddress; private set => Set(nameof(RTSPAddress), ref rtspPAddress, value); }
+        public System.Uri RTSPAddress { get => rtspAddress; private set => Set(nameof(RTSPAddress), ref rtspAddress, value); }
         public string Username { get => username; set => Set(nameof(Username), ref username, value); }
 
         public async Task<System.Uri> GetRTSPAddress()
