@@ -20,7 +20,7 @@ namespace SymeBex.FenreRia.ViewModels
         private readonly IDispatcher dispatcher;
         private readonly string filter;
         private readonly IRTSPGrabber rtspGrabber;
-        private readonly IList<IOnvifCamera> tempCameras = new List<IOnvifCamera>();
+        private readonly IList<IOnvifCamera> seenCameras = new List<IOnvifCamera>();
         private bool? isConnected = false;
 
         public FilteredOnvifCameraService(IOnvifCameraFinder cameraFinder, IRTSPGrabber rtspGrabber, IDispatcher dispatcher, string? filter)
@@ -57,7 +57,7 @@ namespace SymeBex.FenreRia.ViewModels
                 }
                 // Every matching sighting is recorded, even duplicates, so the removal pass knows
                 // which IPs were seen in this search.
-                tempCameras.Add(e);
+                seenCameras.Add(e);
                 lock (Sync)
                 {
                     if (Cameras.FirstOrDefault(c => c.Camera.IPAddress == e.IPAddress) == null)
@@ -83,7 +83,7 @@ namespace SymeBex.FenreRia.ViewModels
             // visited.
             for (var i = Cameras.Count - 1; i >= 0; i--)
             {
-                if (tempCameras.FirstOrDefault(c => c.IPAddress == Cameras[i].Camera.IPAddress) == null)
+                if (seenCameras.FirstOrDefault(c => c.IPAddress == Cameras[i].Camera.IPAddress) == null)
                 {
                     lock (Sync)
                     {
@@ -93,7 +93,7 @@ namespace SymeBex.FenreRia.ViewModels
             }
             // Cleared after each search so the next search starts its list of seen cameras from
             // empty.
-            tempCameras.Clear();
+            seenCameras.Clear();
         }
     }
 }

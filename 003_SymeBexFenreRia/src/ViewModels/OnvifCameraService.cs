@@ -25,7 +25,7 @@ namespace SymeBex.FenreRia.ViewModels
         /// Cameras reported during the current search, compared against Cameras when the search
         /// completes and then cleared.
         /// </summary>
-        private readonly IList<IOnvifCamera> tempCameras = new List<IOnvifCamera>();
+        private readonly IList<IOnvifCamera> seenCameras = new List<IOnvifCamera>();
 
         public ObservableCollection<OnvifCameraControlVM> Cameras { get; } = new ObservableCollection<OnvifCameraControlVM>();
 
@@ -52,12 +52,12 @@ namespace SymeBex.FenreRia.ViewModels
         {
             dispatcher.Invoke(() =>
             {
-                // Discarded before tempCameras, so a filtered camera is also treated as absent and
+                // Discarded before seenCameras, so a filtered camera is also treated as absent and
                 // removed when the search completes.
                 if (filterRayfins && e.CameraName.ToLower().Contains("rayfin"))
                     return;
 
-                tempCameras.Add(e);
+                seenCameras.Add(e);
 
                 lock (Sync)
                 {
@@ -80,7 +80,7 @@ namespace SymeBex.FenreRia.ViewModels
                 // visited.
                 for (int i = Cameras.Count - 1; i >= 0; i--)
                 {
-                    if (tempCameras.FirstOrDefault(c => c.IPAddress == Cameras[i].Camera.IPAddress) == null)
+                    if (seenCameras.FirstOrDefault(c => c.IPAddress == Cameras[i].Camera.IPAddress) == null)
                     {
                         lock (Sync)
                         {
@@ -90,7 +90,7 @@ namespace SymeBex.FenreRia.ViewModels
                 }
 
                 // Runs only after the comparison, so the next search starts from an empty set.
-                tempCameras.Clear();
+                seenCameras.Clear();
             });
         }
 

@@ -41,7 +41,7 @@ namespace SymeBex.FenreRia.ViewModels
 
         private static readonly Object Sync = new();
 
-        private readonly IList<IOnvifCamera> tempCameras = [];
+        private readonly IList<IOnvifCamera> seenCameras = [];
         private async Task CameraFinder_CameraFound(object? sender, IOnvifCamera e)
         {
             if (!e.CameraName.Contains("Rayfin")) return;
@@ -54,7 +54,7 @@ namespace SymeBex.FenreRia.ViewModels
             {
                 curCamera = onvifCameras.FirstOrDefault(c => c.Camera.IPAddress == e.IPAddress);
                 if (curCamera != null)
-                    tempCameras.Add(e);
+                    seenCameras.Add(e);
             }
 
             if (curCamera != null)
@@ -71,7 +71,7 @@ namespace SymeBex.FenreRia.ViewModels
             RayfinCamera camera = new (name, ipAddress, isOutOfDate);
             camera.IsConnectable = await CheckIsConnectable(camera);
             lock (Sync)
-                tempCameras.Add(e);
+                seenCameras.Add(e);
 
             dispatcher.Invoke(() =>
             {
@@ -93,7 +93,7 @@ namespace SymeBex.FenreRia.ViewModels
             {
                 bool seen;
                 lock (Sync)
-                    seen = tempCameras.FirstOrDefault(c => c?.IPAddress == camera.Camera.IPAddress) != null;
+                    seen = seenCameras.FirstOrDefault(c => c?.IPAddress == camera.Camera.IPAddress) != null;
 
                 if (!seen && !await IsPingable(camera.Camera.IPAddress))
                 {
@@ -104,7 +104,7 @@ namespace SymeBex.FenreRia.ViewModels
 
             CombineCameras();
             lock (Sync)
-                tempCameras.Clear();
+                seenCameras.Clear();
         }
 
         private async Task<bool> CheckIsConnectable(RayfinCamera camera)
