@@ -29,7 +29,7 @@ public class MPLink : MFileClass, IFileClass, IPreviewInput, IStreamInput, IAudi
 	public MPLink()
 	{
 		liveClass = new MLiveClass();
-		OnEvent += SoldeNiaFileClass_OnEventSafe;
+		OnEvent += MPLink_OnEventSafe;
 	}
 
 	public bool HasSignal
@@ -176,9 +176,9 @@ public class MPLink : MFileClass, IFileClass, IPreviewInput, IStreamInput, IAudi
 	{
 		return Task.Run(() =>
 		{
-			var objueName = Guid.NewGuid().ToString();
+			var objectName = Guid.NewGuid().ToString();
 			Parameters = properties;
-			ObjectNameSet(objueName);
+			ObjectNameSet(objectName);
 			FileNameSet(address, properties);
 			FilePlayStart();
 			PropsSet("network.buffer_min", "5");
@@ -187,7 +187,7 @@ public class MPLink : MFileClass, IFileClass, IPreviewInput, IStreamInput, IAudi
 			liveClass.PropsSet("object::stabilize_fps", "true");
 			liveClass.PropsSet("object::no_signal.enabled", "false");
 			liveClass.PropsSet("object::no_signal.max_wait_msec", "500");
-			liveClass.DeviceSet("mplink", "mp://" + objueName, string.Empty);
+			liveClass.DeviceSet("mplink", "mp://" + objectName, string.Empty);
 			liveClass.ObjectStart(null);
 			IsStarted = true;
 		});
@@ -210,7 +210,7 @@ public class MPLink : MFileClass, IFileClass, IPreviewInput, IStreamInput, IAudi
 	/// <summary>
 	/// Both "start" and a "connect" with "true" raise Connected, so listeners may get it twice.
 	/// </summary>
-	private async void SoldeNiaFileClass_OnEventSafe(string bsChannelID, string bsEventName, string bsEventParam,
+	private async void MPLink_OnEventSafe(string bsChannelID, string bsEventName, string bsEventParam,
 		object pEventObject)
 	{
 		switch (bsEventName)
