@@ -50,7 +50,7 @@ namespace SymeBex.FenreRia.ViewModels
 
 		private RelayCommand getMoreFormatsCmd;
 		private string resolution;
-		private RelayCommand<string> setDeviceCmd;
+		private RelayCommand<string> setVideoDeviceCmd;
 		private RelayCommand<string> setVideoFormatCmd;
 		private RelayCommand<string> setVideoInputCmd;
 		private bool showMoreFormatsButton;
@@ -111,7 +111,7 @@ namespace SymeBex.FenreRia.ViewModels
 			livesource.IsStartedChanged += (_, e) => this.Input_IsStartedChanged(e);
 			// Any property change except Summary rebuilds Summary, so setting Summary itself does
 			// not loop.
-			this.PropertyChanged += (_, e) => this.PropertChanged(e);
+			this.PropertyChanged += (_, e) => this.LiveSourceVM_PropertyChanged(e);
 			this.audioInputState.GainChanged += this.AudioInputState_GainChanged;
 		}
 
@@ -147,7 +147,7 @@ namespace SymeBex.FenreRia.ViewModels
 		}
 
 		[JsonIgnore]
-		public RelayCommand<string> SetVideoDeviceCmd => this.setDeviceCmd ?? (this.setDeviceCmd = new RelayCommand<string>(this.SetVideoDevice, false));
+		public RelayCommand<string> SetVideoDeviceCmd => this.setVideoDeviceCmd ?? (this.setVideoDeviceCmd = new RelayCommand<string>(this.SetVideoDevice, false));
 
 		[JsonIgnore]
 		public RelayCommand<string> SetVideoFormatCmd => this.setVideoFormatCmd ?? (this.setVideoFormatCmd = new RelayCommand<string>(this.SetVideoFormat, false));
@@ -467,9 +467,9 @@ namespace SymeBex.FenreRia.ViewModels
 			}
 		}
 
-		private void PropertChanged(System.ComponentModel.PropertyChangedEventArgs EventArgs)
+		private void LiveSourceVM_PropertyChanged(System.ComponentModel.PropertyChangedEventArgs e)
 		{
-			if (EventArgs.PropertyName != nameof(this.Summary))
+			if (e.PropertyName != nameof(this.Summary))
 			{
 				string res = $"Device: {this.VideoDevice}";
 				res += $"\nVideoInput: {this.VideoInput}";
