@@ -77,14 +77,14 @@ namespace SymeBex.FenreRia.ViewModels
 
             // An input that is already running when this is built starts the preview straight
             // away; with several running inputs, the last one in the list wins.
-            foreach (var preview2 in Inputs)
+            foreach (var input in Inputs)
             {
-                if (preview2 != null)
+                if (input != null)
                 {
-                    preview2.IsStartedChanged += Input_IsStartedChanged;
-                    if (preview2.IsStarted == true)
+                    input.IsStartedChanged += Input_IsStartedChanged;
+                    if (input.IsStarted == true)
                     {
-                        StartPreview(preview2);
+                        StartPreview(input);
                     }
                 }
             }
@@ -99,11 +99,11 @@ namespace SymeBex.FenreRia.ViewModels
         /// </summary>
         ~PreviewVM()
         {
-            foreach (var preview in Inputs)
+            foreach (var input in Inputs)
             {
-                if (preview != null)
+                if (input != null)
                 {
-                    preview.IsStartedChanged -= Input_IsStartedChanged;
+                    input.IsStartedChanged -= Input_IsStartedChanged;
                 }
             }
         }
@@ -314,16 +314,16 @@ namespace SymeBex.FenreRia.ViewModels
 
         private void Input_IsStartedChanged(object? sender, bool? e)
         {
-            IPreviewInput? p = sender as IPreviewInput;
+            IPreviewInput? input = sender as IPreviewInput;
             // Any input that starts takes the preview over, even if another one is still running.
             if (e == true)
             {
-                StartPreview(p);
+                StartPreview(input);
                 return;
             }
             // A stop only counts when it comes from the input now being previewed; stops from
             // other inputs are ignored.
-            if (p == previewObject)
+            if (input == previewObject)
             {
                 Stop();
                 InputIsStartedChanged?.Invoke(this, e);
