@@ -63,22 +63,22 @@ namespace SymeBex.FenreRia.Services
                     {
                         livesource.InputSet(name);
 
-                        IEnumerable<string> inputs = livesource.GetVideoFormats();
-                        List<string> actualInputs = new List<string>();
+                        IEnumerable<string> videoFormats = livesource.GetVideoFormats();
+                        List<string> uniqueFormats = new List<string>();
                         string pattern = @"\d+x\d+@\d+\.\d+\w .+";
 
-                        foreach (string item in inputs)
+                        foreach (string item in videoFormats)
                         {
                             Match match = Regex.Match(item, pattern);
 
-                            if (match.Success && !actualInputs.Any(f => f.Contains(match.Value)))
+                            if (match.Success && !uniqueFormats.Any(f => f.Contains(match.Value)))
                             {
-                                actualInputs.Add(item);
+                                uniqueFormats.Add(item);
                             }
                         }
 
                         // Keeps at most 100 formats per input.
-                        formats.Add(name, actualInputs.Take(100));
+                        formats.Add(name, uniqueFormats.Take(100));
                     }
 
                     configurations.Add(new CaptureCardDescription(devName, formats));
