@@ -27,7 +27,7 @@ namespace SymeBex.FenreRia.Models
                 if (cam == null)
                     return null;
 
-                var srtSetup = new StreamSetup()
+                var streamSetup = new StreamSetup()
                 {
                     Stream = StreamType.RTPUnicast,
                     Transport = new Transport()
@@ -39,7 +39,7 @@ namespace SymeBex.FenreRia.Models
                 // Uses the first media profile; an empty profile list makes profile null and the
                 // next line throws.
                 var profile = (await cam.Media.GetProfilesAsync()).Profiles.FirstOrDefault();
-                var streamURI = await cam.Media.GetStreamUriAsync(srtSetup, profile!.token);
+                var streamURI = await cam.Media.GetStreamUriAsync(streamSetup, profile!.token);
 
                 // Build URI with username and password in the authority component
                 var parts = Regex.Split(streamURI.Uri, "rtsp://");
