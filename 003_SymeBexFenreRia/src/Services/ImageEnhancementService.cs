@@ -28,7 +28,7 @@ namespace SymeBex.FenreRia.Services
         private ImageSource enhancedImage;
         private bool isEnhancing;
 
-        private CancellationTokenSource source;
+        private CancellationTokenSource tokenSource;
         private CancellationToken token;
 
         public ImageEnhancementService(SoldeNiaImage source, IDispatcher dispatcher)
@@ -48,8 +48,8 @@ namespace SymeBex.FenreRia.Services
         /// </summary>
         public async Task EnhanceImage()
         {
-            source = new CancellationTokenSource();
-            token = source.Token;
+            tokenSource = new CancellationTokenSource();
+            token = tokenSource.Token;
 
             TaskCompletionSource<bool> tcs = new TaskCompletionSource<bool>();
             _ = Task.Run(() =>
@@ -63,7 +63,6 @@ namespace SymeBex.FenreRia.Services
 
                         if (bs is BitmapSource)
                         {
-                            // Declaring a new source here hides the field of the same name.
                             using (Image source = dispatcher.Invoke(() => ImageWpfToGDI(bs)))
                             try
                             {
@@ -87,12 +86,12 @@ namespace SymeBex.FenreRia.Services
 
         public void StopEnhance()
         {
-            if (source == null)
+            if (tokenSource == null)
             {
                 return;
             }
 
-            source.Cancel();
+            tokenSource.Cancel();
             IsEnhancing = false;
         }
 
