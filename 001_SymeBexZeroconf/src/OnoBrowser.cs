@@ -31,8 +31,8 @@ public class OnoBrowser : IZeroConfDetector
         {
             try
             {
-                var z = await ZeroconfResolver.BrowseDomainsAsync();
-                var results = await ZeroconfResolver.ResolveAsync(z.Select(g => g.Key));
+                var domains = await ZeroconfResolver.BrowseDomainsAsync();
+                var results = await ZeroconfResolver.ResolveAsync(domains.Select(g => g.Key));
                 cameras = results.Where(r => r.Services.Select(s => s.Key).Any(k => k.Contains("SoldeNiaRayfin")));
             }
             catch (NetworkInformationException e)
@@ -78,10 +78,10 @@ public class OnoBrowser : IZeroConfDetector
 
         foreach (var camera in cameras)
         {
-            var firstResult = camera.Services.First();
+            var firstService = camera.Services.First();
             // Only the first service is parsed. Each "key = value" line of its text form becomes
             // an entry, and a later duplicate key replaces an earlier one.
-            var matches = Regex.Matches(firstResult.ToString(), "(\\w+) = (.+)");
+            var matches = Regex.Matches(firstService.ToString(), "(\\w+) = (.+)");
             var results = new Dictionary<string, string>();
             foreach (Match match in matches)
             {
