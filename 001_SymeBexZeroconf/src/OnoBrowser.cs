@@ -90,8 +90,7 @@ public class OnoBrowser : IZeroConfDetector
 
             try
             {
-                var newJson = JsonSerializer.Serialize(results);
-                var newCamera = JsonSerializer.Deserialize<CameraInfo>(newJson);
+                var newCamera = JsonSerializer.Deserialize<CameraInfo>(JsonSerializer.Serialize(results));
                 // Hosts without an address are skipped. A parse or deserialize failure drops only
                 // that camera.
                 if (string.IsNullOrEmpty(camera.IPAddress))

@@ -75,8 +75,7 @@ public class MPLink : MFileClass, IFileClass, IPreviewInput, IStreamInput, IAudi
 	/// </summary>
 	public double GetBuffer()
 	{
-		var bufferStr = PropsGet("file::buffer.video");
-		double.TryParse(bufferStr, out double buffer);
+		double.TryParse(PropsGet("file::buffer.video"), out double buffer);
 		return buffer;
 	}
 

@@ -63,9 +63,7 @@ namespace SymeBex.FenreRia.Models
             {
                 SearchComplete?.Invoke(this, EventArgs.Empty);
                 
-                var error = e.ToString();
-
-                EventLogService.WriteEntry(nameof(OnvifCameraFinder), error, EventLogEntryType.Warning, 1);
+                EventLogService.WriteEntry(nameof(OnvifCameraFinder), e.ToString(), EventLogEntryType.Warning, 1);
             }
         }
 

@@ -62,8 +62,7 @@ namespace SymeBex.FenreRia.ViewModels
                 {
                     if (Cameras.FirstOrDefault(c => c.Camera.IPAddress == e.IPAddress) == null)
                     {
-                        var cameraVM = new OnvifCameraControlVM(e, rtspGrabber);
-                        Cameras.Add(cameraVM);
+                        Cameras.Add(new OnvifCameraControlVM(e, rtspGrabber));
                     }
                 }
             });

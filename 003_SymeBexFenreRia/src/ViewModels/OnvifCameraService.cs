@@ -65,8 +65,7 @@ namespace SymeBex.FenreRia.ViewModels
                     // not duplicated.
                     if (Cameras.FirstOrDefault(c => c.Camera.IPAddress == e.IPAddress) == null)
                     {
-                        OnvifCameraControlVM it = new(e, rtspGrabber);
-                        Cameras.Add(it);
+                        Cameras.Add(new OnvifCameraControlVM(e, rtspGrabber));
                     }
                 }
             });
