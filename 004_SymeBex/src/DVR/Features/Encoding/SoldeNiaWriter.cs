@@ -457,12 +457,12 @@ namespace SymeBex.DVR.Features.Encoding
 
                 // For suffix numbering the segment is counted as splitNumber minus one, and its
                 // expected on-disk suffix is double that number; e.g. splitNumber 3 gives
-                // previewSplitNumber 2, so _0004.mp4 is renamed to _0002.mp4.
-                var previewSplitNumber = splitNumber - 1;
-                var doubledSplitSuffix = (previewSplitNumber * 2).ToString("D4");
+                // previousSplitNumber 2, so _0004.mp4 is renamed to _0002.mp4.
+                var previousSplitNumber = splitNumber - 1;
+                var doubledSplitSuffix = (previousSplitNumber * 2).ToString("D4");
                 if (file.EndsWith("_" + doubledSplitSuffix + ".mp4"))
                 {
-                    file = file.Replace("_" + doubledSplitSuffix + ".mp4", $"_{previewSplitNumber:D4}.mp4");
+                    file = file.Replace("_" + doubledSplitSuffix + ".mp4", $"_{previousSplitNumber:D4}.mp4");
                     try
                     {
                         File.Move(bsEventParam, file);
