@@ -119,15 +119,15 @@ namespace SymeBex.DVR.Services
             string videoTime;
             writer.PropsGet("stat::video_time", out videoTime);
             statsValue.AppendLine($"Video Time: {videoTime}");
-            string videoLenght;
-            writer.PropsGet("stat::last::video_len", out videoLenght);
-            statsValue.AppendLine($"Last Video Length: {videoLenght}");
+            string videoLength;
+            writer.PropsGet("stat::last::video_len", out videoLength);
+            statsValue.AppendLine($"Last Video Length: {videoLength}");
             string totalVideoTime;
             writer.PropsGet("stat::total::video_time", out totalVideoTime);
             statsValue.AppendLine($"Total Video Time: {totalVideoTime}");
-            string totalVideoLenght;
-            writer.PropsGet("stat::total::video_len", out totalVideoLenght);
-            statsValue.AppendLine($"Total Video Length: {totalVideoLenght}");
+            string totalVideoLength;
+            writer.PropsGet("stat::total::video_len", out totalVideoLength);
+            statsValue.AppendLine($"Total Video Length: {totalVideoLength}");
 
             string fps;
             writer.PropsGet("stat::total::fps", out fps);
@@ -197,7 +197,7 @@ namespace SymeBex.DVR.Services
             }
 
             // Parsed with the invariant culture, like the total time above.
-            if (double.TryParse(videoLenght, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double currentFileLength))
+            if (double.TryParse(videoLength, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double currentFileLength))
             {
                 VideoLength = TimeSpan.FromSeconds(currentFileLength);
             }
