@@ -341,7 +341,7 @@ namespace SymeBex.DVR.ViewModels
                 input.IsStartedChanged += Input_IsStartedChanged;
             }
 
-            recordingMonitor.Elapsed += RecordingTimer_Elapsed;
+            recordingMonitor.Elapsed += RecordingMonitor_Elapsed;
             // Monitoring starts immediately and runs for the life of the object; nothing shown
             // stops it or unsubscribes.
             recordingMonitor.Start();
@@ -419,7 +419,7 @@ namespace SymeBex.DVR.ViewModels
         /// Timer callback on a thread-pool thread, so the Error and IsStarted updates happen off
         /// the UI thread.
         /// </summary>
-        private async void RecordingTimer_Elapsed(object sender, ElapsedEventArgs e)
+        private async void RecordingMonitor_Elapsed(object sender, ElapsedEventArgs e)
         {
             // Nothing to report when recording is neither configured nor wanted.
             if (BlackBoxDirectory == null && !IsBlackBoxEnabled)
