@@ -25,7 +25,7 @@ namespace SoldeNia.Core.Desktop.Messaging.Services
             new Dictionary<string, Dictionary<string, string>>();
 
         private readonly Dictionary<string, string> shortcuts = new Dictionary<string, string>();
-        private RelayCommand<string> getCmd;
+        private RelayCommand<string> getHelpCmd;
         private string help = "";
 
         public XMLHelpService()
@@ -53,7 +53,7 @@ namespace SoldeNia.Core.Desktop.Messaging.Services
         /// </summary>
         public RelayCommand<string> GetHelpCmd
         {
-            get { return getCmd ?? (getCmd = new RelayCommand<string>(GetHelp)); }
+            get { return getHelpCmd ?? (getHelpCmd = new RelayCommand<string>(GetHelp)); }
         }
 
         /// <summary>
@@ -161,13 +161,13 @@ namespace SoldeNia.Core.Desktop.Messaging.Services
             string title = helpDictionary[entry]["title"];
             string info = helpDictionary[entry]["info"];
             string shortcut = helpDictionary[entry].ContainsKey("shortcut") ? helpDictionary[entry]["shortcut"] : string.Empty;
-            HelpEventArgs info1 = new HelpEventArgs(title, info, shortcut);
+            HelpEventArgs helpArgs = new HelpEventArgs(title, info, shortcut);
 
             // Help raises no change notification, so bound views see it only when they read it
             // again.
             Help = info;
-            OnSourceChanged(info1);
-            OnNotify(new NotifyEventArgs(info1.ToString(), MessageTypes.Info));
+            OnSourceChanged(helpArgs);
+            OnNotify(new NotifyEventArgs(helpArgs.ToString(), MessageTypes.Info));
         }
 
         public event EventHandler<HelpEventArgs> SourceChanged;
