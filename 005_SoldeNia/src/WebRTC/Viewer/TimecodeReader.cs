@@ -68,17 +68,17 @@ namespace SoldeNia.WebRTC.Viewer
             mFrame.FrameVideoGetBytes(out int dataSize, out long pVidData);
             mFrame.FrameAVPropsGet(out M_AV_PROPS avProps);
 
-            Bitmap? bp = null;
+            Bitmap? bitmap = null;
             try
             {
-                bp = new Bitmap(avProps.vidProps.nWidth, Math.Abs(avProps.vidProps.nHeight),
+                bitmap = new Bitmap(avProps.vidProps.nWidth, Math.Abs(avProps.vidProps.nHeight),
                        avProps.vidProps.nRowBytes, System.Drawing.Imaging.PixelFormat.Format32bppRgb, new IntPtr(pVidData));
             }
             catch (Exception)
             {
             }
             vidProps = avProps.vidProps;
-            return bp;
+            return bitmap;
         }
 
         private void MLiveClass_OnFrameSafe(string bsChannelID, object pMFrame)
@@ -98,18 +98,18 @@ namespace SoldeNia.WebRTC.Viewer
                 return;
             }
 
-            using Bitmap bp = MFrame2Bitmap(ref mFrame, out M_VID_PROPS vidProps);
-            if (bp == null)
+            using Bitmap bitmap = MFrame2Bitmap(ref mFrame, out M_VID_PROPS vidProps);
+            if (bitmap == null)
             {
                 MedialooksFrameConverter.ReleaseComObj(mFrame);
                 GC.Collect();
                 return;
             }
 
-            using Bitmap txtP = bp.Clone(
-                    new Rectangle(0, bp.Height - 32, bp.Width, 32), bp.PixelFormat);
+            using Bitmap timecodeStrip = bitmap.Clone(
+                    new Rectangle(0, bitmap.Height - 32, bitmap.Width, 32), bitmap.PixelFormat);
 
-            if (DateTime.TryParse(GetTime(txtP), out DateTime value))
+            if (DateTime.TryParse(GetTime(timecodeStrip), out DateTime value))
             {
                 TimeSpan time = DateTime.UtcNow - value;
                 Timecode = value;
