@@ -236,17 +236,17 @@ namespace SymeBex.DVR.Models
                             fileInfo = new FileInfo(args0);
                         }
 
-                        bool flag;
+                        bool stillTaken;
                         if (fileInfo == null)
                         {
                             try
                             {
                                 await framegrabClass.TakePictureAsync();
-                                flag = true;
+                                stillTaken = true;
                             }
                             catch
                             {
-                                flag = false;
+                                stillTaken = false;
                             }
                         }
                         else
@@ -254,15 +254,15 @@ namespace SymeBex.DVR.Models
                             try
                             {
                                 await framegrabClass.TakePictureAsync(args0);
-                                flag = true;
+                                stillTaken = true;
                             }
                             catch
                             {
-                                flag = false;
+                                stillTaken = false;
                             }
                         }
 
-                        string returnSuffix = (flag ? ": Take Still OK" : ": Take Still FAIL");
+                        string returnSuffix = (stillTaken ? ": Take Still OK" : ": Take Still FAIL");
                         return returnPrefix + returnSuffix;
                     }
                 case "save":
