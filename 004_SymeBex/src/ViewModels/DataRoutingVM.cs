@@ -226,8 +226,7 @@ namespace SymeBex.ViewModels
             // Ordinal match on the assembly-qualified name; if no communicator matches, InputToAdd
             // becomes null and the setter then clears InputToAddType too. With two communicators
             // of the same type the first one wins.
-            var input = Communicators.FirstOrDefault(c => string.Equals(c?.GetType().AssemblyQualifiedName, InputToAddType, StringComparison.Ordinal));
-            InputToAdd = input;
+            InputToAdd = Communicators.FirstOrDefault(c => string.Equals(c?.GetType().AssemblyQualifiedName, InputToAddType, StringComparison.Ordinal));
 
         }
 

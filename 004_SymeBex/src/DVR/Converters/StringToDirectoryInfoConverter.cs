@@ -9,8 +9,7 @@ namespace SymeBex.DVR.Converters
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
             // A null value throws here; the path need not exist for a DirectoryInfo to be built.
-            var info = new DirectoryInfo(value.ToString());
-            return info;
+            return new DirectoryInfo(value.ToString());
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)

@@ -95,8 +95,7 @@ namespace SymeBex.DVR.Models
 
         public string Get(string args0, bool isSoldeNia)
         {
-            string text = args0;
-            switch (text)
+            switch (args0)
             {
                 case "store_path":
                 case "recording_path":
@@ -262,8 +261,7 @@ namespace SymeBex.DVR.Models
                             }
                         }
 
-                        string returnSuffix = (stillTaken ? ": Take Still OK" : ": Take Still FAIL");
-                        return returnPrefix + returnSuffix;
+                        return returnPrefix + (stillTaken ? ": Take Still OK" : ": Take Still FAIL");
                     }
                 case "save":
                 case "set":
@@ -305,8 +303,7 @@ namespace SymeBex.DVR.Models
                 case "anom":
                 case "a":
                     {
-                        string text = args0;
-                        switch (text)
+                        switch (args0)
                         {
                             case "tfileraw":
                                 {

@@ -56,8 +56,7 @@ namespace SoldeNia.Core.Desktop
             }
             try
             {
-                var info = new DriveInfo(drive);
-                return await IsDriveValidAsync(info, minimumPercentage);
+                return await IsDriveValidAsync(new DriveInfo(drive), minimumPercentage);
             }
             catch
             {

@@ -322,8 +322,7 @@ namespace SymeBex.DVR.Features.Encoding
             {   // We don't know what type of objects could come in so let's just revert to default resolution
             }
             // Bitrate comes back in megabits and gets an "M" suffix, e.g. 8 becomes "8M".
-            var mbps = Helpers.Encoding.GetBitrate(resolution, codec);
-            return mbps + "M";
+            return Helpers.Encoding.GetBitrate(resolution, codec) + "M";
         }
 
         private IEnumerable<string> GetCodecsPrivate()

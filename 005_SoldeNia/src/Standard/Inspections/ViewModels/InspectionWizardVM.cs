@@ -50,8 +50,7 @@ namespace SoldeNia.Standard.Inspections.ViewModels
                 {
                     // The new inspection folder is the chosen directory plus the inspection name,
                     // so both must be set before this runs; the can-execute check ensures that.
-                    var dir = new DirectoryInfo(InspectionFile);
-                    Start(dir);
+                    Start(new DirectoryInfo(InspectionFile));
                 }, () => InspectionDirectory != null && IsInspectionNameValid && !InspectionFileExists));
             }
         }

@@ -78,8 +78,7 @@ namespace SoldeNia.Core.Desktop.Messaging.Services
         public void AddToRepository(ISettingsService settings)
         {
             // Only the settings under the "SoldeNia" key are loaded.
-            var all = settings.LoadAll("SoldeNia");
-            foreach (XInfo x in all)
+            foreach (XInfo x in settings.LoadAll("SoldeNia"))
             {
                 string key = x.Name;
                 if (!helpDictionary.Keys.Contains(key))
