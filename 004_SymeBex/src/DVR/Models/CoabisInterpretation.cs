@@ -205,7 +205,7 @@ namespace SymeBex.DVR.Models
                             storeFreeSpace = GetDriveSpacePercentage(Path.GetPathRoot(recordingClass.Directory.FullName));
                         }
 
-                        return isSoldeNia ? $"{GetReturnHeader(isSoldeNia)}: STATUS state=>{state} store=>{storeFreeSpace}" : (GetReturnHeader(isSoldeNia) + ":" + (((GetReturnHeader(isSoldeNia) == "CINSP") ? " STATUS" : string.Empty).ToString() + " state" + GetEqualsChar(isSoldeNia) + state) + " store" + GetEqualsChar(isSoldeNia) + storeFreeSpace);
+                        return isSoldeNia ? $"{GetReturnHeader(isSoldeNia)}: STATUS state=>{state} store=>{storeFreeSpace}" : (GetReturnHeader(isSoldeNia) + ":" + (((GetReturnHeader(isSoldeNia) == "CINSP") ? " STATUS" : string.Empty) + " state" + GetEqualsChar(isSoldeNia) + state) + " store" + GetEqualsChar(isSoldeNia) + storeFreeSpace);
                     }
                 case "record":
                 case "start_recording":

@@ -62,7 +62,7 @@ namespace SymeBex.DVR.Services
                 var directoryAllFiles = folder.GetFiles();
                 // Decimal gigabytes: 150,000,000,000 bytes is 150 GB, over the default limit of
                 // 100.
-                var directoryGB = (double)directoryAllFiles.Sum(f => f.Length) / 1e9;
+                var directoryGB = directoryAllFiles.Sum(f => f.Length) / 1e9;
                 if (directoryGB > GBLimit)
                 {
                     LimitExceeded?.Invoke(this, EventArgs.Empty);

@@ -484,7 +484,7 @@ namespace SymeBex.DVR.ViewModels
 
             // Example: 250,000,000 bytes free gives 250 MB, which is ≤ 300, so the drive counts as
             // full and no restart is attempted.
-            if (((double)drive.AvailableFreeSpace * 1e-6) <= MinimumSpaceRequired)
+            if ((drive.AvailableFreeSpace * 1e-6) <= MinimumSpaceRequired)
             {
                 Error = "Error: Drive: " + drive.Name + " is full.";
                 return;
