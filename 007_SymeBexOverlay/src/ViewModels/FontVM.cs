@@ -32,10 +32,10 @@ namespace SymeBex.Overlay.ViewModels
         private string selectedFont = "Segoe UI";
         private string strokeColor = "Black";
         private int strokeThickness;
-        private readonly string dColor;
-        private readonly string dBGColor;
-        private readonly string dSelectedFont;
-        private readonly string dOverlayFontSize;
+        private readonly string defaultColor;
+        private readonly string defaultBGColor;
+        private readonly string defaultSelectedFont;
+        private readonly string defaultOverlayFontSize;
 
         /// <summary>
         /// Constructor for Overlay for changing the visual look of your overlay text.
@@ -46,10 +46,10 @@ namespace SymeBex.Overlay.ViewModels
         public FontVM(string id, ISettingsService settings, IDispatcher dispatcher, string bgColor = "White(0)") : base(id, settings, dispatcher)
         {
             this.bgColor = bgColor;
-            dColor = color;
-            dBGColor = bgColor;
-            dSelectedFont = selectedFont;
-            dOverlayFontSize = overlayFontSize;
+            defaultColor = color;
+            defaultBGColor = bgColor;
+            defaultSelectedFont = selectedFont;
+            defaultOverlayFontSize = overlayFontSize;
         }
 
         /// <summary>
@@ -143,10 +143,10 @@ namespace SymeBex.Overlay.ViewModels
         /// <inheritdoc />
         public override void Reset()
         {
-            Color = dColor;
-            BGColor = dBGColor;
-            SelectedFont = dSelectedFont;
-            OverlayFontSize = dOverlayFontSize;
+            Color = defaultColor;
+            BGColor = defaultBGColor;
+            SelectedFont = defaultSelectedFont;
+            OverlayFontSize = defaultOverlayFontSize;
         }
     }
 }

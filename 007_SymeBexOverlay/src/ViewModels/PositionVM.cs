@@ -8,16 +8,16 @@ namespace SymeBex.Overlay.ViewModels
     public class PositionVM : BaseOverlayVM
     {
 
-        private readonly string dAnchor;
-        private readonly int dXOffset, dYOffset;
+        private readonly string defaultAnchor;
+        private readonly int defaultXOffset, defaultYOffset;
 
         public PositionVM(string id, ISettingsService settings, IDispatcher dispatcher) : base(id, settings, dispatcher)
         {
             // Captures the field values as they stand when this constructor body runs, before any
             // loaded setting is applied, so Reset returns to "Top-Left" with both offsets zero.
-            dAnchor = anchor;
-            dXOffset = xOffset;
-            dYOffset = yOffset;
+            defaultAnchor = anchor;
+            defaultXOffset = xOffset;
+            defaultYOffset = yOffset;
         }
 
 
@@ -74,9 +74,9 @@ namespace SymeBex.Overlay.ViewModels
         {
             // Assigning through the properties, not the fields, routes each change through Set so
             // change notifications fire.
-            Anchor = dAnchor;
-            X = dXOffset;
-            Y = dYOffset;
+            Anchor = defaultAnchor;
+            X = defaultXOffset;
+            Y = defaultYOffset;
         }
 
 

@@ -11,14 +11,14 @@ namespace SymeBex.Overlay.ViewModels
     /// </summary>
     public class TransparencyVM : BaseOverlayVM
     {
-        private readonly int dAlpha;
+        private readonly int defaultAlpha;
         private int alpha = 100;
 
         public TransparencyVM(string id, ISettingsService settings, IDispatcher dispatcher) : base(id, settings, dispatcher)
         {
             // Captures the field initializer value (100) before any settings load, so Reset
             // returns to that default rather than a loaded value.
-            dAlpha = Alpha;
+            defaultAlpha = Alpha;
         }
 
         [Savable]
@@ -32,7 +32,7 @@ namespace SymeBex.Overlay.ViewModels
 
         public override void Reset()
         {
-            Alpha = dAlpha;
+            Alpha = defaultAlpha;
         }
     }
 }
