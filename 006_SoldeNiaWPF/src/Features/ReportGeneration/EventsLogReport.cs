@@ -21,7 +21,7 @@ public class EventsLogReport : IReportFormat
 	private readonly List<int> columnWidths = new List<int>
 	{ 25, 40, 40, 15, 20, 20, 20, 20, 20, 15, 15, 15, 15, 45, 15, 15, 15, 15 };
 
-	struct localFuncInfo
+	struct ReportContext
 	{
 		public OfficeOpenXml.ExcelWorksheet sheet;
 		public FileInfo file;
@@ -33,35 +33,35 @@ public class EventsLogReport : IReportFormat
 	/// precedes the first entry. Assumes data is in ascending timestamp order, since Last takes the
 	/// latest match by position.
 	/// </summary>
-	private static string FindData(DateTimeOffset dt, ref localFuncInfo a)
+	private static string FindData(DateTimeOffset dt, ref ReportContext context)
 	{
-		if (!a.data.Any()) return string.Empty;
-		if (dt < a.data.First().Timestamp) return string.Empty;
-		return a.data.Last(d => d.Timestamp <= dt).Data;
+		if (!context.data.Any()) return string.Empty;
+		if (dt < context.data.First().Timestamp) return string.Empty;
+		return context.data.Last(d => d.Timestamp <= dt).Data;
 	}
 
-	private static void SetRange(ExcelRange range, object value, ref localFuncInfo a)
+	private static void SetRange(ExcelRange range, object value, ref ReportContext context)
 	{
 		range.Merge = true;
 		range.Style.VerticalAlignment = OfficeOpenXml.Style.ExcelVerticalAlignment.Center;
-		a.sheet.SetValue(range.Start.Row, range.Start.Column, value);
+		context.sheet.SetValue(range.Start.Row, range.Start.Column, value);
 	}
 
 	/// <summary>
 	/// Builds a HYPERLINK formula whose path is relative to the report's folder, so the links keep
 	/// working when the report is moved together with the media.
 	/// </summary>
-	private static bool SetLink(int row, int col, string url, string operation, string linkText, ref localFuncInfo a)
+	private static bool SetLink(int row, int col, string url, string operation, string linkText, ref ReportContext context)
 	{
-		var relative = Path.GetRelativePath(a.file.DirectoryName ?? a.file.FullName, url ?? string.Empty);
-		var r = a.sheet.Cells[row, col];
+		var relative = Path.GetRelativePath(context.file.DirectoryName ?? context.file.FullName, url ?? string.Empty);
+		var r = context.sheet.Cells[row, col];
 		if (operation == "Image")
 		{
-			ReportPalette.ApplyFill(a.sheet.Cells[row, col], ReportPalette.PhotoBackground, ReportPalette.PhotoForeground);
+			ReportPalette.ApplyFill(context.sheet.Cells[row, col], ReportPalette.PhotoBackground, ReportPalette.PhotoForeground);
 		}
 		if (operation == "Video")
 		{
-			ReportPalette.ApplyFill(a.sheet.Cells[row, col], ReportPalette.VideoBackground, ReportPalette.VideoForeground);
+			ReportPalette.ApplyFill(context.sheet.Cells[row, col], ReportPalette.VideoBackground, ReportPalette.VideoForeground);
 		}
 		r.Formula = $"HYPERLINK(\"{relative}\", \"{linkText}\")";
 		return true;
@@ -76,34 +76,34 @@ public class EventsLogReport : IReportFormat
 	IEnumerable<OperationRecord> operations,
 	IEnumerable<SoldeNia.WPF.Features.DataLogging.DataLog> data)
 	{
-		var localConstraint = new localFuncInfo();
-		localConstraint.data = data;
-		localConstraint.sheet = sheet;
-		localConstraint.file = file;
+		var context = new ReportContext();
+		context.data = data;
+		context.sheet = sheet;
+		context.file = file;
 		try
 		{
 			// Set the widths of the columns for the sheet, this is universal across sheets
 			for (int i = 0; i < columnWidths.Count; i++)
 			{
 				var colnum = i + 1;
-				localConstraint.sheet.Column(colnum).Width = columnWidths[i];
+				context.sheet.Column(colnum).Width = columnWidths[i];
 			}
 
 			var titlesArr = titles.ToArray();
 			if (titlesArr.Length != 0)
 			{
-				var tencell = localConstraint.sheet.Cells["A1"];
-				tencell.Style.Font.Size = 24;
-				tencell.Style.Font.Bold = true;
-				tencell.Value = titlesArr[0];
+				var titleCell = context.sheet.Cells["A1"];
+				titleCell.Style.Font.Size = 24;
+				titleCell.Style.Font.Bold = true;
+				titleCell.Value = titlesArr[0];
 			}
 
 			if (titlesArr.Length > 1)
 			{
-				var televencell = localConstraint.sheet.Cells["C1"];
-				televencell.Style.Font.Size = 24;
-				televencell.Style.Font.Bold = true;
-				televencell.Value = titlesArr[1];
+				var secondTitleCell = context.sheet.Cells["C1"];
+				secondTitleCell.Style.Font.Size = 24;
+				secondTitleCell.Style.Font.Bold = true;
+				secondTitleCell.Value = titlesArr[1];
 
 			}
 
@@ -112,10 +112,10 @@ public class EventsLogReport : IReportFormat
 			//run through project details
 			foreach (var (key, value) in projectDetails)
 			{
-				localConstraint.sheet.SetValue(row, col, key + ":");
-				localConstraint.sheet.Cells[row, col].Style.HorizontalAlignment = OfficeOpenXml.Style.ExcelHorizontalAlignment.Right;
+				context.sheet.SetValue(row, col, key + ":");
+				context.sheet.Cells[row, col].Style.HorizontalAlignment = OfficeOpenXml.Style.ExcelHorizontalAlignment.Right;
 
-				localConstraint.sheet.SetValue(row, col + 1, value);
+				context.sheet.SetValue(row, col + 1, value);
 				if (col == 2)
 				{
 					col = 4;
@@ -128,14 +128,14 @@ public class EventsLogReport : IReportFormat
 			}
 
 			row += 2;
-			ReportPalette.ApplyColumnHeader(localConstraint.sheet.Cells[$"A{row}:N{row}"]);
-			localConstraint.sheet.Row(row).Height = 25;
+			ReportPalette.ApplyColumnHeader(context.sheet.Cells[$"A{row}:N{row}"]);
+			context.sheet.Row(row).Height = 25;
 
 			for (int i = 0; i < columnLabels.Count; i++)
 			{
-				localConstraint.sheet.SetValue(row, i + 1, columnLabels[i]);
+				context.sheet.SetValue(row, i + 1, columnLabels[i]);
 			}
-			var d = localConstraint.sheet.Cells[$"A{row}"];
+			var d = context.sheet.Cells[$"A{row}"];
 
 
 			//ok.  now we're going to need to handle the actual events
@@ -176,19 +176,19 @@ public class EventsLogReport : IReportFormat
 
 					if (evt?.Current?.Category.Contains("Anomaly") == true)
 					{
-						ReportPalette.ApplyFill(localConstraint.sheet.Cells[$"A{contentRow}:N{contentRow + 1}"],
+						ReportPalette.ApplyFill(context.sheet.Cells[$"A{contentRow}:N{contentRow + 1}"],
 							ReportPalette.AnomalyBackground, ReportPalette.AnomalyForeground);
 					}
 
-					SetRange(localConstraint.sheet.Cells[contentRow, 1, contentRow + 1, 1], evt?.Current.Timestamp.ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture), ref localConstraint);
-					SetRange(localConstraint.sheet.Cells[contentRow, 2, contentRow + 1, 2], evt?.Current.ProjectPlanItem, ref localConstraint);
-					SetRange(localConstraint.sheet.Cells[contentRow, 3, contentRow + 1, 3], evt?.Current.Category + " / " + evt?.Current.EventName, ref localConstraint);
+					SetRange(context.sheet.Cells[contentRow, 1, contentRow + 1, 1], evt?.Current.Timestamp.ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture), ref context);
+					SetRange(context.sheet.Cells[contentRow, 2, contentRow + 1, 2], evt?.Current.ProjectPlanItem, ref context);
+					SetRange(context.sheet.Cells[contentRow, 3, contentRow + 1, 3], evt?.Current.Category + " / " + evt?.Current.EventName, ref context);
 
 					// Elapsed time is shown only once a video has started. Example: start
 					// 10:00:00, event 10:02:30, shown as 00:02:30.
 					if (lastStart > DateTimeOffset.MinValue)
 					{
-						SetRange(localConstraint.sheet.Cells[contentRow, 4, contentRow + 1, 4], (evt?.Current.Timestamp - lastStart)?.ToString(@"hh\:mm\:ss", System.Globalization.CultureInfo.InvariantCulture), ref localConstraint);
+						SetRange(context.sheet.Cells[contentRow, 4, contentRow + 1, 4], (evt?.Current.Timestamp - lastStart)?.ToString(@"hh\:mm\:ss", System.Globalization.CultureInfo.InvariantCulture), ref context);
 					}
 
 
@@ -199,24 +199,24 @@ public class EventsLogReport : IReportFormat
 						for (int chan = 1; chan < 6; chan++)
 						{
 							if (videos[chan] != null)
-								SetLink(contentRow, 4 + chan, videos[chan].FullName, "Video", $"vid{chan}", ref localConstraint);
+								SetLink(contentRow, 4 + chan, videos[chan].FullName, "Video", $"vid{chan}", ref context);
 						}
 					}
 
-					SetRange(localConstraint.sheet.Cells[contentRow, 14, contentRow + 1, 14], evt?.Current.Data, ref localConstraint);
+					SetRange(context.sheet.Cells[contentRow, 14, contentRow + 1, 14], evt?.Current.Data, ref context);
 
-					var logData = FindData(evt?.Current.Timestamp ?? DateTimeOffset.MinValue, ref localConstraint);
+					var logData = FindData(evt?.Current.Timestamp ?? DateTimeOffset.MinValue, ref context);
 
-					localConstraint.sheet.Cells[contentRow, 15, contentRow + 1, 15].Merge = true;
-					localConstraint.sheet.Cells[contentRow, 16, contentRow + 1, 16].Merge = true;
+					context.sheet.Cells[contentRow, 15, contentRow + 1, 15].Merge = true;
+					context.sheet.Cells[contentRow, 16, contentRow + 1, 16].Merge = true;
 					// Takes latitude and longitude from a GGA sentence in the log data. Groups 3
 					// and 5 are the values, and groups 4 and 6 are the hemispheres, where S or W
 					// adds a minus sign.
 					var gps = Regex.Match(logData, @"(\$\w\wGGA),([^,]+),([^,]+),([^,]+),([^,]+),([^,]+),([^,]+)");
 					if (gps.Success)
 					{
-						SetRange(localConstraint.sheet.Cells[contentRow, 15, contentRow + 1, 15], (gps.Groups[4].Value == "S" ? "-" : "") + gps.Groups[3].Value, ref localConstraint);
-						SetRange(localConstraint.sheet.Cells[contentRow, 16, contentRow + 1, 16], (gps.Groups[6].Value == "W" ? "-" : "") + gps.Groups[5].Value, ref localConstraint);
+						SetRange(context.sheet.Cells[contentRow, 15, contentRow + 1, 15], (gps.Groups[4].Value == "S" ? "-" : "") + gps.Groups[3].Value, ref context);
+						SetRange(context.sheet.Cells[contentRow, 16, contentRow + 1, 16], (gps.Groups[6].Value == "W" ? "-" : "") + gps.Groups[5].Value, ref context);
 					}
 
 					//move to next value
@@ -237,10 +237,10 @@ public class EventsLogReport : IReportFormat
 					// no match or the number does not parse.
 					if (Regex.Match(ops?.Current?.Service ?? String.Empty, @"Ch(\d+)") is { Success: true } matched) Int32.TryParse(matched.Groups[1].Value, out chan);
 
-					var why = ops?.Current.Data;
+					var mediaFile = ops?.Current.Data;
 
-					var @in = Path.Combine(localConstraint.file.DirectoryName ?? string.Empty, why ?? string.Empty);
-					if (string.IsNullOrEmpty(@in)) {if (ops != null) ops.MoveNext(); continue;}
+					var mediaPath = Path.Combine(context.file.DirectoryName ?? string.Empty, mediaFile ?? string.Empty);
+					if (string.IsNullOrEmpty(mediaPath)) {if (ops != null) ops.MoveNext(); continue;}
 					if (type == "Video" && ops?.Current?.Description == "File Completed")
 					{
 						// Completing any channel clears every channel, so later events get no
@@ -250,14 +250,14 @@ public class EventsLogReport : IReportFormat
 					if (type == "Video" && ops?.Current?.Description == "File Started")
 					{
 						lastStart = ops.Current.Timestamp;
-						videos[chan] = new FileInfo(@in);
+						videos[chan] = new FileInfo(mediaPath);
 					}
 
 					// Photos are linked on the second row of the preceding event, in columns J to
 					// M for channels 1 to 4.
 					if (type == "Image" && chan > 0 && ops is { Current.Data: not null })
 					{
-						SoldeNia.WPF.Features.ReportGeneration.EventsLogReport.SetLink(contentRow - 1, 9 + chan, @in, String.IsNullOrEmpty(type) ? String.Empty : type, $"ph{chan}", ref localConstraint);
+						SoldeNia.WPF.Features.ReportGeneration.EventsLogReport.SetLink(contentRow - 1, 9 + chan, mediaPath, String.IsNullOrEmpty(type) ? String.Empty : type, $"ph{chan}", ref context);
 					}
 
 					if (ops != null)
