@@ -262,7 +262,7 @@ public sealed class ResizeThumbBehavior : Behavior<Thumb>
         if (stage is null)
         {
             // try templated parent (in case Thumb is inside a template)
-            stage = ((FrameworkElement)AssociatedObject)?.TemplatedParent as StageControl;
+            stage = AssociatedObject?.TemplatedParent as StageControl;
         }
 
         GridCount = stage?.GridCount ?? 12;
