@@ -87,8 +87,7 @@ namespace SymeBex.Overlay
             
             for (int i = 0; i < points.Count; i++)
             {
-                var p = new Point(points[i].X * PercentScale, points[i].Y * PercentScale);
-                adjustedPoints[i] = p;
+                adjustedPoints[i] = new Point(points[i].X * PercentScale, points[i].Y * PercentScale);
             }
         }
 

@@ -85,8 +85,7 @@ public class EventsLogReport : IReportFormat
 			// Set the widths of the columns for the sheet, this is universal across sheets
 			for (int i = 0; i < columnWidths.Count; i++)
 			{
-				var colnum = i + 1;
-				context.sheet.Column(colnum).Width = columnWidths[i];
+				context.sheet.Column(i + 1).Width = columnWidths[i];
 			}
 
 			var titlesArr = titles.ToArray();

@@ -916,8 +916,7 @@ public partial class StageControl : UserControl
 
         pendingLayoutOp = Dispatcher.BeginInvoke(() =>
         {
-            var videos = Tiles;
-            LayoutVideos(videos ?? Enumerable.Empty<VideoWindow>(), LayoutMode, GridCount);
+            LayoutVideos(Tiles ?? Enumerable.Empty<VideoWindow>(), LayoutMode, GridCount);
         }, DispatcherPriority.Loaded);
     }
 
