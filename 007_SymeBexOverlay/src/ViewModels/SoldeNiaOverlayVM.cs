@@ -514,7 +514,7 @@ namespace SymeBex.Overlay.ViewModels
             var stringType = overlayType == "Rectangle" || overlayType == "Ellipse"
                 ? "Shape" 
                 : overlayType;
-            var type = OverlayTypes.FirstOrDefault(o => o.Name.ToString() == stringType);
+            var type = OverlayTypes.FirstOrDefault(o => o.Name == stringType);
             if (type != null)
             {
                 await AddAsync(type, id, settings);
@@ -548,7 +548,7 @@ namespace SymeBex.Overlay.ViewModels
         }
         Type GetOverlayType(string overlayType)
         {
-            return OverlayTypes.FirstOrDefault(o => o.Name.ToString() == overlayType);
+            return OverlayTypes.FirstOrDefault(o => o.Name == overlayType);
         }
         CG_ITEM_PROPS GetProps(string id)
         {
