@@ -162,7 +162,7 @@ namespace SoldeNia.WPF.Features.ReportGeneration
                 // columns.
                 FileInfo[] videoFiles = new FileInfo[7];
 
-                var XMerge = (OfficeOpenXml.ExcelRange range, object value) =>
+                var setRange = (OfficeOpenXml.ExcelRange range, object value) =>
                 {
                     range.Merge = true;
                     range.Style.VerticalAlignment = OfficeOpenXml.Style.ExcelVerticalAlignment.Center;
@@ -187,7 +187,7 @@ namespace SoldeNia.WPF.Features.ReportGeneration
                     return string.Empty;
                 };
 
-                var xSetHyperlink = (int row, int col, string url, string operation, string linkText) =>
+                var setLink = (int row, int col, string url, string operation, string linkText) =>
                 {
                     // Links are written relative to the report folder so the workbook and media
                     // can be moved together.
@@ -257,15 +257,15 @@ namespace SoldeNia.WPF.Features.ReportGeneration
                             continue;
                         }
 
-                        XMerge(sheet.Cells[rowStart, 1, rowStart + 1, 1], eventEnumerator?.Current.Timestamp.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture));
-                        XMerge(sheet.Cells[rowStart, 2, rowStart + 1, 2], eventEnumerator?.Current.ProjectPlanItem);
-                        XMerge(sheet.Cells[rowStart, 3, rowStart + 1, 3], $"{eventEnumerator?.Current.Category} / {eventEnumerator?.Current.EventName}");
+                        setRange(sheet.Cells[rowStart, 1, rowStart + 1, 1], eventEnumerator?.Current.Timestamp.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture));
+                        setRange(sheet.Cells[rowStart, 2, rowStart + 1, 2], eventEnumerator?.Current.ProjectPlanItem);
+                        setRange(sheet.Cells[rowStart, 3, rowStart + 1, 3], $"{eventEnumerator?.Current.Category} / {eventEnumerator?.Current.EventName}");
 
                         // Duration is shown only after a File Started operation has set start,
                         // e.g. start 10:00:00 and event 10:03:15 gives 00:03:15.
                         if (start > DateTimeOffset.MinValue)
                         {
-                            XMerge(sheet.Cells[rowStart, 4, rowStart + 1, 4], (eventEnumerator?.Current.Timestamp - start)?.ToString(@"hh\:mm\:ss", CultureInfo.InvariantCulture));
+                            setRange(sheet.Cells[rowStart, 4, rowStart + 1, 4], (eventEnumerator?.Current.Timestamp - start)?.ToString(@"hh\:mm\:ss", CultureInfo.InvariantCulture));
                         }
 
                         if (videoFiles.Any(v => v != null))
@@ -274,15 +274,15 @@ namespace SoldeNia.WPF.Features.ReportGeneration
                             {
                                 if (videoFiles[i] != null)
                                 {
-                                    xSetHyperlink(rowStart, 4 + i, videoFiles[i].FullName, "Video", $"vid{i}");
+                                    setLink(rowStart, 4 + i, videoFiles[i].FullName, "Video", $"vid{i}");
                                 }
                             }
                         }
 
-                        XMerge(sheet.Cells[rowStart, 16, rowStart + 1, 16], eventEnumerator?.Current.Data);
+                        setRange(sheet.Cells[rowStart, 16, rowStart + 1, 16], eventEnumerator?.Current.Data);
 
                         string gpsData = getDataValue(eventEnumerator?.Current.Timestamp ?? DateTimeOffset.MinValue);
-                        XMerge(sheet.Cells[rowStart, 19, rowStart + 1, 19], gpsData);
+                        setRange(sheet.Cells[rowStart, 19, rowStart + 1, 19], gpsData);
 
                         sheet.Cells[rowStart, 17, rowStart + 1, 17].Merge = true;
                         sheet.Cells[rowStart, 18, rowStart + 1, 18].Merge = true;
@@ -291,8 +291,8 @@ namespace SoldeNia.WPF.Features.ReportGeneration
                         var match = Regex.Match(gpsData, @"(\$\w\wGGA),([^,]+),([^,]+),([^,]+),([^,]+),([^,]+),([^,]+)");
                         if (match.Success)
                         {
-                            XMerge(sheet.Cells[rowStart, 17, rowStart + 1, 17], $"{(match.Groups[4].Value == "S" ? "-" : string.Empty)}{match.Groups[3].Value}");
-                            XMerge(sheet.Cells[rowStart, 18, rowStart + 1, 18], $"{(match.Groups[6].Value == "W" ? "-" : string.Empty)}{match.Groups[5].Value}");
+                            setRange(sheet.Cells[rowStart, 17, rowStart + 1, 17], $"{(match.Groups[4].Value == "S" ? "-" : string.Empty)}{match.Groups[3].Value}");
+                            setRange(sheet.Cells[rowStart, 18, rowStart + 1, 18], $"{(match.Groups[6].Value == "W" ? "-" : string.Empty)}{match.Groups[5].Value}");
                         }
 
                         eventEnumerator?.MoveNext();
@@ -342,7 +342,7 @@ namespace SoldeNia.WPF.Features.ReportGeneration
                         // the column matching their channel.
                         if (serviceType == "Image" && channelNumber > 0 && operationEnumerator?.Current.Data != null)
                         {
-                            xSetHyperlink(rowStart - 1, 10 + channelNumber, absolutePath, serviceType, $"ph{channelNumber}");
+                            setLink(rowStart - 1, 10 + channelNumber, absolutePath, serviceType, $"ph{channelNumber}");
                         }
 
                         operationEnumerator?.MoveNext();
