@@ -54,7 +54,7 @@ namespace SoldeNia.WPF.Features.Eventing.Services
                 TimeSpan playbackDistance =
                     @event.Timestamp - playbackTime.Value;
 
-                bool eventHasorStartsDuringPlaybackTime =
+                bool eventStartsAtOrAfterPlaybackTimeWithinTolerance =
                     playbackDistance >= TimeSpan.Zero
                     && playbackDistance <= LeadingTolerance;
 
@@ -62,7 +62,7 @@ namespace SoldeNia.WPF.Features.Eventing.Services
                     playbackDistance < TimeSpan.Zero
                     && playbackDistance >= -LaggingTolerance;
 
-                if (!eventHasorStartsDuringPlaybackTime
+                if (!eventStartsAtOrAfterPlaybackTimeWithinTolerance
                     && !eventStartedBeforePlaybackTimeWithinTolerance)
                 {
                     continue;
