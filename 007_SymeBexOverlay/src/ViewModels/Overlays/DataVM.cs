@@ -49,7 +49,7 @@ namespace SymeBex.Overlay.ViewModels.Overlays
             // When communicators change, a source lost earlier is reopened by the remembered name.
             InputCollection.Communicators.CollectionChanged += Communicators_CollectionChanged;
 
-            this.dataRepo.DataUpdated += ParsingService_DataDefined;
+            this.dataRepo.DataUpdated += DataRepo_DataUpdated;
             cleanupTimer.Elapsed += CleanupTimer_Elapsed;
             cleanupTimer.Start();
         }
@@ -155,7 +155,7 @@ namespace SymeBex.Overlay.ViewModels.Overlays
                 Selected.DataReceived -= SenderReceiver_DataReceived;
             }
 
-            dataRepo.DataUpdated -= ParsingService_DataDefined;
+            dataRepo.DataUpdated -= DataRepo_DataUpdated;
             // Detaching the handler is enough to stop updates; the timer itself keeps running.
             cleanupTimer.Elapsed -= CleanupTimer_Elapsed;
 
@@ -245,7 +245,7 @@ namespace SymeBex.Overlay.ViewModels.Overlays
             }
         }
 
-        private void ParsingService_DataDefined(object sender, Dictionary<string, string> e)
+        private void DataRepo_DataUpdated(object sender, Dictionary<string, string> e)
         {
             // Only data from the currently selected source is shown.
             if (sender != Selected)
