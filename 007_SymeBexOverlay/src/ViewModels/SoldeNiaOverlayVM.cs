@@ -688,21 +688,21 @@ namespace SymeBex.Overlay.ViewModels
         /// </summary>
         void RemoveOverlay(BaseOverlayVM overlayControl)
         {
-            var ID = overlayControl.SettingsID;
+            var settingsId = overlayControl.SettingsID;
             RemoveEvents(overlayControl);
             overlayControl.Remove();
 
             if (overlayControl is ProjectHeaderOverlayVM header)
             {
                 header.ShowRequested -= ProjectHeaderOverlay_ShowRequested;
-                var backgroundId = $"header_background{(string)ID}";
-                var textId = $"header_text{(string)ID}";
+                var backgroundId = $"header_background{(string)settingsId}";
+                var textId = $"header_text{(string)settingsId}";
                 RemoveOverlayFromModel(backgroundId);
                 RemoveOverlayFromModel(textId);
             }
             else
             {
-                RemoveOverlayFromModel(ID.ID);
+                RemoveOverlayFromModel(settingsId.ID);
             }
             // Removal from the bound collection goes through the dispatcher because this can run
             // off the UI thread.
