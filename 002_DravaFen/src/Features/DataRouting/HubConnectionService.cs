@@ -30,14 +30,7 @@ namespace DravaFen.Features.DataRouting
             // alone.
             if (e == true && hub.State == HubConnectionState.Disconnected)
             {
-                try
-                {
-                    await hub.StartAsync();
-                }
-                catch (System.Exception)
-                {
-                    // The hub stays Disconnected and can be started on the next change.
-                }
+                await StartHubAsync();
             }
             else if (e == false)
             {
@@ -56,20 +49,28 @@ namespace DravaFen.Features.DataRouting
             // Same rule as the input handler, so either side starting can open the connection.
             if (e == true && hub.State == HubConnectionState.Disconnected)
             {
-                try
-                {
-                    await hub.StartAsync();
-                }
-                catch (System.Exception)
-                {
-                    // The hub stays Disconnected and can be started on the next change.
-                }
+                await StartHubAsync();
             }
             else if (e == false)
             {
                 // Either side stopping closes the one shared connection, even if the other is
                 // still running.
                 await hub.StopAsync();
+            }
+        }
+
+        /// <summary>
+        /// A hub that cannot be reached stays Disconnected and can be started on the next change;
+        /// thrown out of the async void handlers it would end the program.
+        /// </summary>
+        private async Task StartHubAsync()
+        {
+            try
+            {
+                await hub.StartAsync();
+            }
+            catch (System.Exception)
+            {
             }
         }
     }
