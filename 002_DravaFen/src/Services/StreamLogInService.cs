@@ -88,13 +88,21 @@ namespace DravaFen.Services
 
             validationService.IsValid = true;
 
+            await ValidatedOrLogAsync(e.ClientInfo.ToArray());
+        }
+
+        /// <summary>
+        /// Logs what Validated throws: thrown out of the async void handlers it would end the
+        /// program.
+        /// </summary>
+        private async Task ValidatedOrLogAsync(StreamClientInfo[] clientInfos)
+        {
             try
             {
-                await Validated(e.ClientInfo.ToArray());
+                await Validated(clientInfos);
             }
             catch (Exception ex)
             {
-                // Logged here: thrown out of this async void handler it would end the program.
                 EventLogService.WriteEntry(nameof(StreamLogInService), $"Stream log-in failed:\n{ex}", EventLogEntryType.Error);
             }
         }
@@ -153,15 +161,7 @@ namespace DravaFen.Services
 
             if (!e.IsSuccess) return;
 
-            try
-            {
-                await Validated(e.ClientInfo.ToArray());
-            }
-            catch (Exception ex)
-            {
-                // Logged here: thrown out of this async void handler it would end the program.
-                EventLogService.WriteEntry(nameof(StreamLogInService), $"Stream log-in failed:\n{ex}", EventLogEntryType.Error);
-            }
+            await ValidatedOrLogAsync(e.ClientInfo.ToArray());
         }
     }
 }
