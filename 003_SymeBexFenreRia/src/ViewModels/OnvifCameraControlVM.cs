@@ -71,19 +71,17 @@ namespace SymeBex.FenreRia.ViewModels
             {
                 address = await this.rtspGrabber.GetRTSPUriAsync(this.username, this.password, this.Camera.IPAddress)
                         .ConfigureAwait(false);
+                // A null result keeps the previous RTSPAddress but is still returned to the caller.
+                if (address != null)
+                {
+                    this.RTSPAddress = address;
+                }
             }
-            catch
+            finally
             {
+                // Reset whether the lookup returned or threw.
                 this.IsFetchingAddress = false;
-                throw;
             }
-            // A null result keeps the previous RTSPAddress but is still returned to the caller.
-            if (address != null)
-            {
-                this.RTSPAddress = address;
-            }
-            // If the lookup throws, IsFetchingAddress is reset before the exception is rethrown.
-            this.IsFetchingAddress = false;
             return address;
         }
     }

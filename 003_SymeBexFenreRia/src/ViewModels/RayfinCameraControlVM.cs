@@ -44,19 +44,17 @@ namespace SymeBex.FenreRia.ViewModels
             try
             {
                 address = await rtspGrabber.GetRTSPUriAsync(username, password, Camera.IPAddress).ConfigureAwait(false);
+                if(address != null)
+                {
+                    RTSPAddress = address;
+                }
             }
-            catch
+            finally
             {
+                // Reset whether the grabber returned or threw.
                 IsFetchingAddress = false;
-                throw;
-            }
-            if(address != null)
-            {
-                RTSPAddress = address;
             }
 
-            // An exception from the grabber resets IsFetchingAddress before it is rethrown.
-            IsFetchingAddress = false;
             return address;
         }
 
