@@ -138,7 +138,7 @@ namespace DravaFen.Features.Rayfin
             // the dollar.
             string dir = Uri.EscapeDataString(RecordingDirectory.Replace("${", "{"));
             HttpResponseMessage res = await restHelper.RestGetResponseAsync(
-                                          "/recording/directorytemplate/" + dir.Replace("${", "{"), 10000);
+                                          "/recording/directorytemplate/" + dir, 10000);
             if (!res.IsSuccessStatusCode)
             {
                 return false;
@@ -159,7 +159,7 @@ namespace DravaFen.Features.Rayfin
 
             string file = Uri.EscapeDataString(RecordingFilename.Replace("${", "{"));
             HttpResponseMessage res =
-                await restHelper.RestGetResponseAsync("/recording/filenametemplate/" + file.Replace("${", "{"), 10000);
+                await restHelper.RestGetResponseAsync("/recording/filenametemplate/" + file, 10000);
             if (!res.IsSuccessStatusCode)
             {
                 return false;
@@ -175,7 +175,7 @@ namespace DravaFen.Features.Rayfin
 
             string dir = Uri.EscapeDataString(StillDirectory.Replace("${", "{"));
             HttpResponseMessage res = await restHelper.RestGetResponseAsync(
-                                          "/still/directorytemplate/" + dir.Replace("${", "{"), 10000);
+                                          "/still/directorytemplate/" + dir, 10000);
             if (!res.IsSuccessStatusCode)
             {
                 return false;
@@ -191,7 +191,7 @@ namespace DravaFen.Features.Rayfin
 
             string file = Uri.EscapeDataString(StillFilename.Replace("${", "{"));
             HttpResponseMessage res =
-                await restHelper.RestGetResponseAsync("/still/filenametemplate/" + file.Replace("${", "{"), 10000);
+                await restHelper.RestGetResponseAsync("/still/filenametemplate/" + file, 10000);
             if (!res.IsSuccessStatusCode)
             {
                 return false;
