@@ -106,16 +106,13 @@ namespace SymeBex.Overlay
                             {
                                 if (property == null || !property.CanWrite) continue;
 
-                                if (component != null)
+                                try
                                 {
-                                    try
-                                    {
-                                        // Use a more robust conversion that handles nulls, enums, and common types
-                                        var value = ConvertJsonValue(jsonProperty.Value, property.PropertyType);
-                                        property.SetValue(component, value);
-                                    }
-                                    catch { } // Skip if type mismatch occurs during assignment
+                                    // Use a more robust conversion that handles nulls, enums, and common types
+                                    var value = ConvertJsonValue(jsonProperty.Value, property.PropertyType);
+                                    property.SetValue(component, value);
                                 }
+                                catch { } // Skip if type mismatch occurs during assignment
                             }
                         }
                     }
