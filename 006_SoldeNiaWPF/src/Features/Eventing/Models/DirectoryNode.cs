@@ -46,11 +46,7 @@ namespace SoldeNia.WPF.Features.Eventing.Models
                 if (this.Set(ref this.isExpanded, value) && value)
                 {
                     this.LoadChildren();
-
-                    foreach (DirectoryNode child in this.Children)
-                    {
-                        child.LoadChildren();
-                    }
+                    this.LoadGrandchildren();
                 }
             }
         }
@@ -106,10 +102,18 @@ namespace SoldeNia.WPF.Features.Eventing.Models
 
             if (this.isExpanded)
             {
-                foreach (DirectoryNode child in this.Children)
-                {
-                    child.LoadChildren();
-                }
+                this.LoadGrandchildren();
+            }
+        }
+
+        /// <summary>
+        /// An expanded node's children read their own subfolders, so each shows its expander.
+        /// </summary>
+        private void LoadGrandchildren()
+        {
+            foreach (DirectoryNode child in this.Children)
+            {
+                child.LoadChildren();
             }
         }
     }
