@@ -38,6 +38,29 @@ public class ReconnectionTests
         counter.ResetDropoutCmd.Execute(null);
         Assert.Equal(0, counter.Dropouts);
     }
+
+    [Fact]
+    public async Task AWebRTCInputWithoutASignalWaitsLongerBeforeAHardReset()
+    {
+        var input = new FenreRiaWebRTCInput(2);
+        var hardReset = false;
+        input.HardReset += (_, _) => hardReset = true;
+        await input.StartAsync("http://127.0.0.1:9/room/live");
+        try
+        {
+            // The first 3-second wait passes without a signal: the input tries again with a longer wait.
+            var deadline = DateTime.UtcNow.AddSeconds(10);
+            while (!hardReset && input.WaitForSignal <= TimeSpan.FromSeconds(3) && DateTime.UtcNow < deadline)
+                await Task.Delay(50);
+            Assert.False(hardReset);
+            Assert.Equal(TimeSpan.FromSeconds(4), input.WaitForSignal);
+        }
+        finally
+        {
+            await input.StopAsync();
+        }
+    }
+
     private sealed class InlineDispatcher : IDispatcher
     {
         public T Invoke<T>(Func<T> func) => func();

@@ -38,7 +38,7 @@ namespace SymeBex.FenreRia.Models
         private readonly TimeSpan defaultWaitForSignal = TimeSpan.FromSeconds(3);
         private readonly long instanceId;
         private readonly ILogger logger;
-        private readonly TimeSpan maxWaitForSignal = TimeSpan.FromSeconds(1);
+        private readonly TimeSpan maxWaitForSignal = TimeSpan.FromSeconds(10);
         private readonly object stateLock = new();
         private string? address;
         private long closeCount;
@@ -315,8 +315,8 @@ namespace SymeBex.FenreRia.Models
                     {
                         await logger.LogAsync(address + " doesn't have signal try to start again, try waiting longer next time?");
                         TryCloseObjectSafe();
-                        // maxWaitForSignal (1 s) is below the 3 s default, so the first interval
-                        // without a signal already fails this check and raises HardReset.
+                        // Each interval without a signal waits 1 s longer, from the 3 s default up
+                        // to maxWaitForSignal (10 s); one more without a signal then raises HardReset.
                         if (WaitForSignal < maxWaitForSignal)
                         {
                             WaitForSignal += TimeSpan.FromSeconds(1);
