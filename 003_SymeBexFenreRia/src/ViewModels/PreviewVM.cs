@@ -210,9 +210,15 @@ namespace SymeBex.FenreRia.ViewModels
             // Setting the back buffer to zero first makes the image drop its old binding, so
             // setting the same saved pointer again still counts as a rebind.
             previewImage.Lock();
-            previewImage.SetBackBuffer(D3DResourceType.IDirect3DSurface9, IntPtr.Zero, IsSoftwareFallbackEnabled);
-            previewImage.SetBackBuffer(D3DResourceType.IDirect3DSurface9, pSavedSurfaceIUnk, IsSoftwareFallbackEnabled);
-            previewImage.Unlock();
+            try
+            {
+                previewImage.SetBackBuffer(D3DResourceType.IDirect3DSurface9, IntPtr.Zero, IsSoftwareFallbackEnabled);
+                previewImage.SetBackBuffer(D3DResourceType.IDirect3DSurface9, pSavedSurfaceIUnk, IsSoftwareFallbackEnabled);
+            }
+            finally
+            {
+                previewImage.Unlock();
+            }
 
             previewSource = previewImage;
             RaisePropertyChanged(nameof(PreviewSource));
