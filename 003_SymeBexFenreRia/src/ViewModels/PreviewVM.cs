@@ -226,9 +226,10 @@ namespace SymeBex.FenreRia.ViewModels
 
         public Task StartAsync()
         {
-            // Restarts the last input that was previewed; before any input has started this passes
-            // null and StartPreview throws.
-            StartPreview(previewObject);
+            // Restarts the last input that was previewed; before any input has started there is
+            // none, and nothing is started.
+            if (previewObject != null)
+                StartPreview(previewObject);
             return Task.CompletedTask;
         }
 
