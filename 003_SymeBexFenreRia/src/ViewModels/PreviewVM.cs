@@ -271,9 +271,9 @@ namespace SymeBex.FenreRia.ViewModels
 
         public async Task<bool> TakeFramegrabAsync(string path)
         {
-            // previewObject is an IPreviewInput; if it does not also implement IMObject the cast
-            // gives null and the call inside Task.Run fails, so false is returned.
-            return await TakeFramegrabAsync(path, previewObject as IMObject);
+            // Grabs from the previewed input's object; before any input has started there is none,
+            // the call inside Task.Run fails, and false is returned.
+            return await TakeFramegrabAsync(path, previewObject?.GetMObject());
         }
 
         public async Task<bool> TakeFramegrabAsync(string path, IMObject captureObject)
