@@ -3,8 +3,10 @@ using System.Net.Sockets;
 using DravaFen.Features.Edge;
 using EmbedIO;
 using EmbedIO.WebApi;
+using MPLATFORMLib;
 using SoldeNia.WPF.Shared.Unsorted;
 using SymeBex.FenreRia.Interfaces;
+using SymeBex.FenreRia.Models;
 using SymeBex.FenreRia.Services;
 using Xunit;
 
@@ -12,6 +14,30 @@ namespace DravaFen.Tests;
 
 public class EdgeTests
 {
+    private sealed class StartedInput : IPreviewInput
+    {
+        public event EventHandler<bool?> IsStartedChanged { add { } remove { } }
+        public bool? IsStarted => true;
+        public IMObject GetMObject() => null!;
+        public System.Drawing.Size GetResolution() => default;
+        public Task StartAsync() => Task.CompletedTask;
+        public Task StopAsync() => Task.CompletedTask;
+    }
+
+    [Fact]
+    public async Task TheEncoderChosenForTheEdgeOutputIsTheOneTheWebRtcStreamerIsGiven()
+    {
+        var webRtc = new SoldeNiaWebRTCOutput(new MWebRTC_PluginClass(), new ConsoleLogger());
+        var dataOutput = new EdgeDataOutputService(new DataRelayService(), connectionProvider: () => null!);
+        var output = new EdgeOutputService(1, [new StartedInput()], new EdgeServerModel(), new VideoScalingService(),
+            [webRtc], dataOutput) { Encoder = "h264" };
+
+        await output.StartAsync(webRtc);
+
+        Assert.Equal("h264", output.Encoder);
+        Assert.Equal("h264", webRtc.Encoder);
+    }
+
     [Fact]
     public async Task TheEdgeApiRefusesToStartWhileNotConnectedAndStopsWithoutCondition()
     {

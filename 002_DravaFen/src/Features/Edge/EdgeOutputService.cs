@@ -213,9 +213,9 @@ public class EdgeOutputService
     // The streamer is chosen again from outputs by transmission type, so a passed instance that is
     // not in outputs still maps to the registered one.
     SelectedStreamer = outputs.First(o => o.TransmissionType == streamer.TransmissionType);
-    // The encoder is copied from the streamer, so it replaces any value set on Encoder before the
-    // start.
-    Encoder = streamer.Encoder;
+    // The encoder is copied from the streamer only when none is set on Encoder, so a value set
+    // before the start is kept and passed to the streamer.
+    Encoder ??= streamer.Encoder;
 
     IsStreaming = null;
 
