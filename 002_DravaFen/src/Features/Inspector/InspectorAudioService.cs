@@ -88,6 +88,7 @@ namespace DravaFen.Features.Inspector
             if (this.audioWriter != null)
             {
                 MedialooksFrameConverter.ReleaseComObj(audioWriter);
+                this.audioWriter = null;
             }
         }
 
