@@ -253,10 +253,11 @@ namespace DravaFen.Features.Rayfin
 							                                                 {
 							                                                 }
 						                                                 })));
-						       // Set once all start attempts finish, including attempts that
-						       // failed. Rdivm_IsRDIingChanged later corrects it from the real
-						       // per-camera state.
-						       IsMultiRDIing = true;
+						       // Set once every start call has returned, from the cameras that are
+						       // capturing, so cameras that failed to start do not count. A camera
+						       // that starts later, after its checks, is picked up by
+						       // Rdivm_IsRDIingChanged, which follows the real per-camera state.
+						       IsMultiRDIing = GetRDIVMs().Any(r => r.IsRDIing);
 					       }));
 			}
 		}
