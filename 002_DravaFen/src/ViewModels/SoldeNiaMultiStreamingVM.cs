@@ -775,8 +775,9 @@ namespace DravaFen.ViewModels
                 await logger.LogAsync("Start Succeeded");
             }
 
-            // Retries by calling itself with no delay and no upper bound for as long as
-            // auto-reconnect stays on and starts keep failing. The retry count is only logged.
+            // Retries by calling itself every 3 seconds, as the streamers retry a dropped stream,
+            // for as long as auto-reconnect stays on and starts keep failing. The retry count is
+            // only logged.
             if (!success && IsAutoReconnect)
             {
                 await logger.LogAsync("Attempting reconnected");
@@ -785,6 +786,7 @@ namespace DravaFen.ViewModels
                     $"Attempting reconnect to {address}\nRetry Count: {retries + 1}",
                     EventLogEntryType.Warning);
 
+                await Task.Delay(TimeSpan.FromSeconds(3));
                 await StartAsync(retries + 1);
             }
         }
