@@ -133,10 +133,10 @@ namespace SymeBex.Overlay
 
         internal void UpdateDataValue(string id, string value)
         {
-            // currentValue is written by TryParse, so an unparseable value resets it to 0 even
-            // though the label is left unchanged.
-            if(double.TryParse(value, out this.currentValue))
+            // An unparseable value leaves currentValue and its label unchanged.
+            if(double.TryParse(value, out var newValue))
             {
+                this.currentValue = newValue;
                 CharGen.SetItemProperties(id + valueSuffix, "text", $"{value}{measurement}", string.Empty, 0);
             }
         }
@@ -165,9 +165,9 @@ namespace SymeBex.Overlay
 
         internal void UpdateMinimum(string id, string value)
         {
-            // A failed parse sets minimum to 0, which changes the height of later bars.
-            if (int.TryParse(value, out this.minimum))
+            if (int.TryParse(value, out var newMin))
             {
+                minimum = newMin;
                 CharGen.SetItemProperties(id + minSuffix, "text", $"{minimum}{measurement}", string.Empty, 0);
             }
         }

@@ -33,6 +33,13 @@ public class OverlayGraphicsTests
         charGen.GetItemProperties("alt-view-area-group", "cg-props::pos-x", out var groupX);
         Assert.Equal(("12m", "10m", "25", "2"), (label, min, groupY, groupX));
 
+        // Unreadable updates keep the last minimum and value, as their labels do.
+        altimeter.UpdateMinimum("alt", "n/a");
+        altimeter.UpdateDataValue("alt", "n/a");
+        altimeter.AddLine("n/a");
+        charGen.GetItemBaseProps("alt1-altitude", out bar, out _);
+        Assert.Contains("height='30'", bar);
+
         altimeter.UpdateMaximum("alt", "15");
         charGen.GetItemProperties("alt-view-area-group", "cg-props::pos-y", out groupY);
         Assert.Equal("100", groupY);
