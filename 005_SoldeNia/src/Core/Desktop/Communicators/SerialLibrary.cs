@@ -5,6 +5,7 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Management;
 using System.Text.RegularExpressions;
+using SoldeNia.Standard.Helpers;
 using SoldeNia.WPF.Infrastructure.Communication;
 using SymeBex.Messaging.Models;
 
@@ -28,6 +29,7 @@ namespace SoldeNia.Core.Desktop.Communicators
 
         private readonly ManagementEventWatcher addWatcher;
         private readonly ManagementEventWatcher removeWatcher;
+        private readonly AppDispatcher dispatcher = new();
         /// <summary>
         /// Lazy builds the instance on first access, which also starts the WMI watchers.
         /// </summary>
@@ -233,8 +235,8 @@ namespace SoldeNia.Core.Desktop.Communicators
         #region Events
 
         /// <summary>
-        /// WMI raises this on a worker thread, so the ObservableCollections are changed off the UI
-        /// thread.
+        /// WMI raises this on a worker thread, so the bound lists are changed through the UI
+        /// thread's dispatcher.
         /// </summary>
         private void WMI_DeviceChanged(object sender, EventArrivedEventArgs e)
         {
@@ -250,11 +252,11 @@ namespace SoldeNia.Core.Desktop.Communicators
                     string eventType = e.NewEvent.ClassPath.ClassName;
                     if (eventType == InstanceCreationEvent)//__InstanceCreationEvent
                     {
-                        AddSerial(description);
+                        dispatcher.Invoke(() => AddSerial(description));
                     }
                     else if (eventType == InstanceDeletionEvent)//__InstanceDeletionEvent
                     {
-                        RemoveSerial(match.Value);
+                        dispatcher.Invoke(() => RemoveSerial(match.Value));
                     }
                 }
             }
