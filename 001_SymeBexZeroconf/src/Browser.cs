@@ -42,9 +42,9 @@ public class Browser : IZeroConfDetector
     }
 
     /// <summary>
-    /// Throws unless StartServer has run. The returned task completes only after a resolve finishes
-    /// while isFinal is set, so a search that finds nothing, or whose last resolve fails, never
-    /// completes.
+    /// Throws unless StartServer has run. The returned task completes once a resolve finishes
+    /// after the last service of a batch is found, or with whatever was collected once the
+    /// 2-second resolve timeout passes with no new service found.
     /// </summary>
     public async Task<IEnumerable<Dictionary<string, string>>> GetDevices(string type)
     {
@@ -57,11 +57,14 @@ public class Browser : IZeroConfDetector
         var isFinal = false;
 
         var tcs = new TaskCompletionSource<bool>();
+        var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(2));
+        timeout.Token.Register(() => tcs.TrySetCanceled());
 
-        // isFinal is set after ResolveWithTimeout returns, so it reflects the latest batch flag
-        // seen by the time a resolve callback runs, not the service that callback belongs to.
+        // isFinal is set before the resolve starts, so it reflects the latest batch flag seen by
+        // the time a resolve callback runs, not the service that callback belongs to.
         NetServiceBrowser.ServiceFound serviceFoundHandler = (a, service, moreComing) =>
         {
+            isFinal = !moreComing;
             service.DidResolveService += s =>
             {
                 {
@@ -86,7 +89,7 @@ public class Browser : IZeroConfDetector
             };
 
             service.ResolveWithTimeout(2);
-            isFinal = !moreComing;
+            timeout.CancelAfter(TimeSpan.FromSeconds(2));
         };
         nsBrowser.DidFindService += serviceFoundHandler;
         try
@@ -95,8 +98,8 @@ public class Browser : IZeroConfDetector
         }
         catch
         {
-            // A failed search cancels the task, and the cancellation is swallowed below so the
-            // method returns whatever was collected.
+            // A failed search, like the timeout, cancels the task, and the cancellation is
+            // swallowed below so the method returns whatever was collected.
             tcs.TrySetCanceled();
         }
 
