@@ -209,7 +209,7 @@ namespace SoldeNia.Core.Desktop.Communicators
         {
             // Removal is matched on the short COM name, while AddSerial matches on the full
             // description.
-            if (AvailableSerial.FirstOrDefault(s => s.Address["ComPort"] == comPort) is ICommunicator communicator)
+            if (AvailableSerial.FirstOrDefault(s => GetPortFromDescription(s.Address["PortDescription"]) == comPort) is ICommunicator communicator)
             {
                 RemoveSerial(communicator);
             }
