@@ -106,6 +106,23 @@ public sealed class ReportTests : IDisposable
         Assert.Equal(string.Empty, sheet.Cells[header + 3, 3].Text);
     }
 
+    /// <summary>
+    /// The operations end before the events (a recording started at the top and no more files),
+    /// so the merge runs past the end of the operations while events are still to be written.
+    /// </summary>
+    [Fact]
+    public async Task EventsAfterTheLastOperationAreStillWritten()
+    {
+        OperationRecord[] startOnly = [new(Start, "Recording: Ch1", "File Started", "Leg A\\clip.mp4")];
+
+        var events = await WriteReportAsync(new EventsLogReport { Name = ReportNames.EventLog }, startOnly);
+        int header = HeaderRow(events, "Timestamp");
+        Assert.Equal(["Anomaly / Issue / Corrosion", "Object Identified / Anode"], new[] { header + 1, header + 3 }.Select(r => events.Cells[r, 3].Text));
+
+        var anomalies = await WriteReportAsync(new AnomalyLogReport { Name = ReportNames.AnomalyLog }, startOnly);
+        Assert.Equal("Anomaly / Issue / Corrosion", anomalies.Cells[HeaderRow(anomalies, "Timestamp") + 1, 3].Text);
+    }
+
     [Fact]
     public async Task InspectionLogHasOneRowPerEventWithTheDataOfItsMoment()
     {

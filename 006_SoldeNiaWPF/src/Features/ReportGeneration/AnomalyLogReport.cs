@@ -140,17 +140,17 @@ namespace SoldeNia.WPF.Features.ReportGeneration
                 }
 
                 var eventEnumerator = events.GetEnumerator();
-                // Each enumerator is advanced only when its sequence has items, so Current stays
-                // null for an empty sequence and the loop below treats it as exhausted.
-                if (events.Any())
+                // Each enumerator is set to null once it has no more items, so Current is never
+                // read past the end, and the loop below treats null as exhausted.
+                if (!eventEnumerator.MoveNext())
                 {
-                    eventEnumerator.MoveNext();
+                    eventEnumerator = null;
                 }
 
                 var operationEnumerator = operations.GetEnumerator();
-                if (operations.Any())
+                if (!operationEnumerator.MoveNext())
                 {
-                    operationEnumerator.MoveNext();
+                    operationEnumerator = null;
                 }
 
                 rowStart++;
@@ -253,7 +253,7 @@ namespace SoldeNia.WPF.Features.ReportGeneration
                         // Events outside the Anomaly category are skipped without using up a row.
                         if ((eventEnumerator?.Current?.Category.Contains("Anomaly") ?? false) == false)
                         {
-                            eventEnumerator?.MoveNext();
+                            if (eventEnumerator?.MoveNext() != true) eventEnumerator = null;
                             continue;
                         }
 
@@ -295,7 +295,7 @@ namespace SoldeNia.WPF.Features.ReportGeneration
                             setRange(sheet.Cells[rowStart, 18, rowStart + 1, 18], $"{(match.Groups[6].Value == "W" ? "-" : string.Empty)}{match.Groups[5].Value}");
                         }
 
-                        eventEnumerator?.MoveNext();
+                        if (eventEnumerator?.MoveNext() != true) eventEnumerator = null;
                     }
 
                     if (od < ed)
@@ -321,7 +321,7 @@ namespace SoldeNia.WPF.Features.ReportGeneration
                         string absolutePath = Path.Combine(file.DirectoryName ?? string.Empty, operationEnumerator?.Current.Data ?? string.Empty);
                         if (string.IsNullOrEmpty(absolutePath))
                         {
-                            operationEnumerator?.MoveNext();
+                            if (operationEnumerator?.MoveNext() != true) operationEnumerator = null;
                             continue;
                         }
 
@@ -345,7 +345,7 @@ namespace SoldeNia.WPF.Features.ReportGeneration
                             setLink(rowStart - 1, 10 + channelNumber, absolutePath, serviceType, $"ph{channelNumber}");
                         }
 
-                        operationEnumerator?.MoveNext();
+                        if (operationEnumerator?.MoveNext() != true) operationEnumerator = null;
 
                         // Operations never move the row, so several operations can decorate one
                         // event's rows.

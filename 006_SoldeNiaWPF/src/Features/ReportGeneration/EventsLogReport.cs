@@ -140,8 +140,10 @@ public class EventsLogReport : IReportFormat
 			//ok.  now we're going to need to handle the actual events
 			//we need to iterate on both events and operations, knowing that either one or the other will 
 			//always contain the smallest timestamp between the two, and that time is the time the operation will appear
-			var evt = events.GetEnumerator(); if (events.Any()) evt.MoveNext();
-			var ops = operations.GetEnumerator(); if (operations.Any()) ops.MoveNext();
+			// An enumerator is set to null once it has no more items, so Current is never read past
+			// the end, and the loop below treats null as exhausted.
+			var evt = events.GetEnumerator(); if (!evt.MoveNext()) evt = null;
+			var ops = operations.GetEnumerator(); if (!ops.MoveNext()) ops = null;
 			var contentRow = row + 1;
 			bool eos = false; // end of stream
 			DateTimeOffset lastStart = DateTimeOffset.MinValue;
@@ -219,8 +221,8 @@ public class EventsLogReport : IReportFormat
 					}
 
 					//move to next value
-					if (evt != null)
-						evt.MoveNext();
+					if (evt != null && !evt.MoveNext())
+						evt = null;
 
 				}
 				// When an event was just handled, opsts is usually greater than evtts, so this
@@ -239,7 +241,7 @@ public class EventsLogReport : IReportFormat
 					var mediaFile = ops?.Current.Data;
 
 					var mediaPath = Path.Combine(context.file.DirectoryName ?? string.Empty, mediaFile ?? string.Empty);
-					if (string.IsNullOrEmpty(mediaPath)) {if (ops != null) ops.MoveNext(); continue;}
+					if (string.IsNullOrEmpty(mediaPath)) {if (ops != null && !ops.MoveNext()) ops = null; continue;}
 					if (type == "Video" && ops?.Current?.Description == "File Completed")
 					{
 						// Completing any channel clears every channel, so later events get no
@@ -259,8 +261,8 @@ public class EventsLogReport : IReportFormat
 						SoldeNia.WPF.Features.ReportGeneration.EventsLogReport.SetLink(contentRow - 1, 9 + chan, mediaPath, String.IsNullOrEmpty(type) ? String.Empty : type, $"ph{chan}", ref context);
 					}
 
-					if (ops != null)
-						ops.MoveNext();
+					if (ops != null && !ops.MoveNext())
+						ops = null;
 				}
 				else
 				{
