@@ -123,6 +123,19 @@ public sealed class ReportTests : IDisposable
         Assert.Equal("Anomaly / Issue / Corrosion", anomalies.Cells[HeaderRow(anomalies, "Timestamp") + 1, 3].Text);
     }
 
+    /// <summary>
+    /// A video on channel 7 has no slot in the report's video columns. The failure reaches the
+    /// report generator, which then saves nothing, instead of a half-written sheet being saved as
+    /// if complete.
+    /// </summary>
+    [Fact]
+    public async Task AReportThatFailsPartWayThrowsToItsCaller()
+    {
+        OperationRecord[] videoOnChannel7 = [new(Start, "Recording: Ch7", "File Started", "Leg A\\clip.mp4")];
+
+        await Assert.ThrowsAsync<IndexOutOfRangeException>(() => WriteReportAsync(new EventsLogReport { Name = ReportNames.EventLog }, videoOnChannel7));
+    }
+
     [Fact]
     public async Task InspectionLogHasOneRowPerEventWithTheDataOfItsMoment()
     {

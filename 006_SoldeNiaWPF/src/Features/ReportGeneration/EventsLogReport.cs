@@ -273,6 +273,9 @@ public class EventsLogReport : IReportFormat
 		}
 		catch (Exception)
 		{
+			// The caller logs the failure and saves nothing, so a half-written sheet is not passed
+			// off as the whole report.
+			throw;
 		}
 	}
 }
