@@ -134,6 +134,7 @@ public sealed class ReportTests : IDisposable
         OperationRecord[] videoOnChannel7 = [new(Start, "Recording: Ch7", "File Started", "Leg A\\clip.mp4")];
 
         await Assert.ThrowsAsync<IndexOutOfRangeException>(() => WriteReportAsync(new EventsLogReport { Name = ReportNames.EventLog }, videoOnChannel7));
+        await Assert.ThrowsAsync<IndexOutOfRangeException>(() => WriteReportAsync(new AnomalyLogReport { Name = ReportNames.AnomalyLog }, videoOnChannel7));
     }
 
     [Fact]

@@ -358,6 +358,9 @@ namespace SoldeNia.WPF.Features.ReportGeneration
             }
             catch (Exception)
             {
+                // The caller logs the failure and saves nothing, so a half-written sheet is not
+                // passed off as the whole report.
+                throw;
             }
         }
     }
