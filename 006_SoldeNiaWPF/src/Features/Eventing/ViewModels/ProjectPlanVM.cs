@@ -130,8 +130,8 @@ namespace SoldeNia.WPF.Features.Eventing.ViewModels
         public RelayCommand<string> SetRootDirectoryCmd => new(SetRootDirectory);
 
         /// <summary>
-        /// Replaces the whole tree with a single root, loads its children, and starts it expanded.
-        /// A blank or missing path leaves the current tree unchanged.
+        /// Replaces the whole tree with a single root, loads its children, and starts it expanded
+        /// with nothing selected. A blank or missing path leaves the current tree unchanged.
         /// </summary>
         public void SetRootDirectory(string path)
         {
@@ -144,6 +144,8 @@ namespace SoldeNia.WPF.Features.Eventing.ViewModels
             root.LoadChildren();
             root.IsExpanded = true;
             RootNodes.Add(root);
+            // A node of the old tree must not stay selected as the create target or notified path.
+            SelectedNode = null;
             LastNotification.Update("${ProjectPlanItem}", root?.Directory.Name ?? string.Empty);
             UpdateLastNotification();
             // Export is enabled only while a root exists, so its CanExecute has to be re-queried
