@@ -61,7 +61,6 @@ public sealed class ResizeThumbBehavior : Behavior<Thumb>
         base.OnAttached();
 
         AssociatedObject.Loaded += OnLoaded;
-        AssociatedObject.Unloaded += OnUnloaded;
         AssociatedObject.DragStarted += OnDragStarted;
         AssociatedObject.DragDelta += OnDragDelta;
         AssociatedObject.DragCompleted += OnDragCompleted;
@@ -239,15 +238,15 @@ public sealed class ResizeThumbBehavior : Behavior<Thumb>
         }
     }
 
-    private void OnUnloaded(object? sender, RoutedEventArgs e)
+    protected override void OnDetaching()
     {
-        // All handlers are detached on unload, and OnAttached is the only place that attaches
-        // them. A Thumb that is unloaded and then loaded again will not resize.
+        // The handlers are detached only when the behavior is, not on unload, so a Thumb that is
+        // unloaded and loaded again (its view switched away and back) still resizes.
         AssociatedObject.Loaded -= OnLoaded;
-        AssociatedObject.Unloaded -= OnUnloaded;
         AssociatedObject.DragStarted -= OnDragStarted;
         AssociatedObject.DragDelta -= OnDragDelta;
         AssociatedObject.DragCompleted -= OnDragCompleted;
+        base.OnDetaching();
     }
 
     /// <summary>
